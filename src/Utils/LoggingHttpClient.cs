@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Ralvelia.Services;
+
+namespace Ralvelia.Utils
+{
+    /// <summary>
+    /// HttpClient wrapper with automatic logging support
+    /// </summary>
+    public class LoggingHttpClient : IDisposable
+    {
+        /// <summary>
+        /// Headers passed to any call are written into DefaultRequestHeaders and stay there for
+        /// every later request on this client.
+        /// </summary>
+        private readonly HttpClient _client;
+
+        public LoggingHttpClient()
+        {
+            // This constructor creates its own client, which Dispose releases.
+            _client = new HttpClient();
+        }
+
+        public LoggingHttpClient(HttpClient client)
+        {
+            // A client passed in is also disposed by this wrapper's Dispose.
+            _client = client;
+        }
+
+        public async Task<HttpResponseMessage> GetAsync(string url, Dictionary<string, string>? headers = null)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                // Add custom headers if provided
+                if (headers != null)
+                {
+                    foreach (var header in headers)
+                    {
+                        if (_client.DefaultRequestHeaders.Contains(header.Key))
+                            _client.DefaultRequestHeaders.Remove(header.Key);
+                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    }
+                }
+
+                var response = await _client.GetAsync(url);
+                sw.Stop();
+
+                // Reading the body to log it buffers the full response before it is returned to
+                // the caller.
+                var responseBody = await response.Content.ReadAsStringAsync();
+                HttpLogger.Instance.LogResponse("GET", url, (int)response.StatusCode, responseBody, sw.Elapsed, null, headers);
+
+                return response;
+            }
+            catch (Exception ex)
+            {
+                sw.Stop();
+                // The error is logged and then rethrown, so callers still see the original
+                // exception.
+                HttpLogger.Instance.LogError("GET", url, ex.Message, sw.Elapsed, null, headers);
+                throw;
+            }
+        }
+
+        public async Task<HttpResponseMessage> PostAsync(string url, HttpContent? content, Dictionary<string, string>? headers = null)
+        {
+            var sw = Stopwatch.StartNew();
+            // This stays null when there is no content or reading fails, so the error log then
+            // carries no request body.
+            string? requestBody = null;
+
+            try
+            {
+                if (content != null)
+                {
+                    // Reading the content consumes it, so it is rebuilt as UTF-8 StringContent
+                    // that keeps its media type, defaulting to application/json. Other content
+                    // headers are not copied across.
+                    requestBody = await content.ReadAsStringAsync();
+                    var mediaType = content.Headers.ContentType?.MediaType ?? "application/json";
+                    content = new StringContent(requestBody, Encoding.UTF8, mediaType);
+                }
+
+                if (headers != null)
+                {
+                    foreach (var header in headers)
+                    {
+                        if (_client.DefaultRequestHeaders.Contains(header.Key))
+                            _client.DefaultRequestHeaders.Remove(header.Key);
+                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    }
+                }
+
+                var response = await _client.PostAsync(url, content);
+                sw.Stop();
+
+                var responseBody = await response.Content.ReadAsStringAsync();
+                HttpLogger.Instance.LogResponse("POST", url, (int)response.StatusCode, responseBody, sw.Elapsed, requestBody, headers);
+
+                return response;
+            }
+            catch (Exception ex)
+            {
+                sw.Stop();
+                HttpLogger.Instance.LogError("POST", url, ex.Message, sw.Elapsed, requestBody, headers);
+                throw;
+            }
+        }
+
+        public async Task<HttpResponseMessage> PutAsync(string url, HttpContent? content, Dictionary<string, string>? headers = null)
+        {
+            var sw = Stopwatch.StartNew();
+            string? requestBody = null;
+
+            try
+            {
+                if (content != null)
+                {
+                    requestBody = await content.ReadAsStringAsync();
+                    var mediaType = content.Headers.ContentType?.MediaType ?? "application/json";
+                    content = new StringContent(requestBody, Encoding.UTF8, mediaType);
+                }
+
+                if (headers != null)
+                {
+                    foreach (var header in headers)
+                    {
+                        if (_client.DefaultRequestHeaders.Contains(header.Key))
+                            _client.DefaultRequestHeaders.Remove(header.Key);
+                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    }
+                }
+
+                var response = await _client.PutAsync(url, content);
+                sw.Stop();
+
+                var responseBody = await response.Content.ReadAsStringAsync();
+                HttpLogger.Instance.LogResponse("PUT", url, (int)response.StatusCode, responseBody, sw.Elapsed, requestBody, headers);
+
+                return response;
+            }
+            catch (Exception ex)
+            {
+                sw.Stop();
+                HttpLogger.Instance.LogError("PUT", url, ex.Message, sw.Elapsed, requestBody, headers);
+                throw;
+            }
+        }
+
+        public async Task<HttpResponseMessage> DeleteAsync(string url, Dictionary<string, string>? headers = null)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                if (headers != null)
+                {
+                    foreach (var header in headers)
+                    {
+                        if (_client.DefaultRequestHeaders.Contains(header.Key))
+                            _client.DefaultRequestHeaders.Remove(header.Key);
+                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    }
+                }
+
+                var response = await _client.DeleteAsync(url);
+                sw.Stop();
+
+                var responseBody = await response.Content.ReadAsStringAsync();
+                HttpLogger.Instance.LogResponse("DELETE", url, (int)response.StatusCode, responseBody, sw.Elapsed, null, headers);
+
+                return response;
+            }
+            catch (Exception ex)
+            {
+                sw.Stop();
+                HttpLogger.Instance.LogError("DELETE", url, ex.Message, sw.Elapsed, null, headers);
+                throw;
+            }
+        }
+
+        public void Dispose()
+        {
+            _client?.Dispose();
+        }
+    }
+}
