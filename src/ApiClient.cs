@@ -106,15 +106,15 @@ public static class ApiClient
         {
             string trimmed = raw?.Trim();
             // Only the trimmed text decides the path: a body that does not start with { or [
-            // counts as plain text. A 204 with an empty body succeeds only when T is string, and
-            // fails as "not valid JSON format" for any other type.
+            // counts as plain text. A 204 with an empty body succeeds only when T is string or
+            // object, and fails as "not valid JSON format" for any other type.
             if (string.IsNullOrEmpty(trimmed) ||
                 (!trimmed.StartsWith("{") && !trimmed.StartsWith("[")))
             {
-                // String results get the untrimmed raw body, and an empty body gives an empty
-                // string. A body starting with { or [ still goes to Deserialize, which fails for
-                // string unless the body is a JSON string literal.
-                if (typeof(T) == typeof(string))
+                // String and object results get the untrimmed raw body, and an empty body gives an
+                // empty string. A body starting with { or [ still goes to Deserialize, which fails
+                // for string unless the body is a JSON string literal.
+                if (typeof(T) == typeof(string) || typeof(T) == typeof(object))
                     return ApiResponse<T>.Ok((T)(object)raw, (int)code);
                 if (typeof(T) == typeof(bool))
                 {

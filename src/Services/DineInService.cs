@@ -199,7 +199,7 @@ namespace Ralvelia.Services
         /// because its fields are read before the request is sent; a null order throws and comes
         /// back as the exception message.
         /// </summary>
-        public async Task<(RestoDiscountCheckResponse data, string error)> CheckDiscountAsync(string discountCode, decimal totalAmount, decimal? totalForMinimum, RestoOrder restoOrderForCheck)
+        public async Task<(RestoDiscountCheckResponse? Response, string? ErrorMessage)> CheckDiscountAsync(string discountCode, decimal totalAmount, decimal? totalForMinimum, RestoOrder? restoOrderForCheck)
         {
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Firebase.Database;
+using Firebase.Database.Streaming;
 using Firebase.Database.Query;
 
 namespace Ralvelia.Services;
@@ -176,8 +177,8 @@ public sealed class FirebaseRestoOrderSyncListener : IDisposable
         _lastUpdatedAt = updatedAt;
         // Any changeType other than "CREATE" (any case), including null, is reported as Update.
         var changeType = string.Equals(node?.changeType, "CREATE", StringComparison.OrdinalIgnoreCase)
-            ? RestoOrderSyncChangeType.Create
-            : RestoOrderSyncChangeType.Update;
+            ? RestoOrderSyncChangeType.CREATE
+            : RestoOrderSyncChangeType.UPDATE;
 
         SafeInvoke(() => _onSignal?.Invoke(changeType));
     }

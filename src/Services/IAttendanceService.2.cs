@@ -23,7 +23,7 @@ namespace Ralvelia.Services
         /// The employee id is typed as object, so callers may pass either a number or a string.
         /// </summary>
         Task<AttendanceCorrectionHistoryResponse> GetAttendanceCorrectionsAsync(object employeeId, string status, int page, int limit = 20);
-        Task<(bool Success, int StatusCode, string Message)> SubmitLeaveRequestAsync(SubmitLeaveRequestDto dto);
+        Task<(bool Success, int StatusCode, string? RawErrorJson)> SubmitLeaveRequestAsync(SubmitLeaveRequestDto dto);
         Task<string?> UploadCheckinImageAsync(byte[] imageBytes, int employeeId);
         Task<LeaveRequestHistoryResponse> GetLeaveRequestsAsync(object employeeId, int page, int limit = 20);
         /// <summary>
@@ -31,7 +31,7 @@ namespace Ralvelia.Services
         /// </summary>
         Task<List<EmployeeScheduleDto>> GetEmployeeSchedulesAsync(int employeeId, int month, int year);
         Task<List<EmployeeShiftDto>> GetEmployeeShiftsAsync(int employeeId);
-        Task<(bool Success, string? Message)> SaveEmployeeScheduleAsync(SaveEmployeeScheduleDto dto);
+        Task<(bool Success, string? Error)> SaveEmployeeScheduleAsync(SaveEmployeeScheduleDto dto);
         /// <summary>
         /// Requires the employee id alongside the schedule id.
         /// </summary>

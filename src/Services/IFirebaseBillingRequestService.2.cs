@@ -44,3 +44,11 @@ public interface IFirebaseLowQtyInventoryService : IDisposable
     void StartListening(int userId, Action<int?> onNotification);
     void StopListening();
 }
+
+public interface IFirebaseShopeeCancellationService : IFirebaseMarketplaceCancellationService
+{
+}
+
+public interface IFirebaseTiktokCancellationService : IFirebaseMarketplaceCancellationService
+{
+}

@@ -256,7 +256,7 @@ public class OrderService : IOrderService
             // the backend path.
             if (GlobalCurrentUserState.Instance.IsTurnOnSpfClient == true)
             {
-                if (GlobalCurrentUserState.Instance.IsFoSpfCliPart != true && order.orderSource.IsSpfOrder())
+                if (GlobalCurrentUserState.Instance.IsFoSpfCliPart != true && Helper.IsSpfOrder(order.orderSource))
                 {
                     // The connector has to match on both index and merchant name; the index alone
                     // is not enough to pick the connector.
@@ -275,7 +275,7 @@ public class OrderService : IOrderService
                         "https://gmerchant.deliverynow.vn/api/v5/order/ready",
                         order.orderId,
                         GlobalCurrentUserState.Instance.SpfClientSign == true,
-                        GlobalCurrentUserState.Instance.SpfClientSignReuseTimes == true,
+                        GlobalCurrentUserState.Instance.SpfClientSignReuseTimes ?? 0,
                         GlobalCurrentUserState.Instance.UsingSpfAlternativeProvider == true,
                         GlobalCurrentUserState.Instance.UsingSpfGateway == true,
                         GlobalCurrentUserState.Instance.UsingSpfThirdV == true,

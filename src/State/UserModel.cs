@@ -1,5 +1,4 @@
 using Ralvelia.Models;
-using Ralvelia.ViewModels;
 using System;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;

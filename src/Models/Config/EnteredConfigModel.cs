@@ -16,3 +16,16 @@ public class StoreJsonAppConfig
 
     public EnteredConfigModel Entered { get; set; } = new();
 }
+
+public class UserConfigModel
+{
+    public string UserAccessToken { get; set; } = "";
+
+    public string UserEmail { get; set; } = "";
+
+    public string UserPhone { get; set; } = "";
+
+    public bool LoggedIn { get; set; }
+
+    public bool Checked { get; set; }
+}

@@ -11,6 +11,7 @@ namespace Ralvelia.Models.Enum
     {
         PENDING = 0,
         APPROVED = 1,
-        DECLINED = 2
+        DECLINED = 2,
+        NOT_FOUND = 3
     }
 }

@@ -29,6 +29,8 @@ namespace Ralvelia.Models.Enum
         A4_PRINTER = 5,
         USB_XPRINTER = 6,
         POS_IMIN_BUILT_IN_PRINTER = 7,
-        POS_LCPRINTER_BUILT_IN_PRINTER = 8
+        POS_LCPRINTER_BUILT_IN_PRINTER = 8,
+        BLE_BIXOLON_ANATEK = 9,
+        BLE_AIVALAB_ANATEK = 10
     }
 }

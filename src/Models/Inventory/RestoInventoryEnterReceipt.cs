@@ -58,3 +58,37 @@ public class EnterReceiptCriteria
     [JsonPropertyName("toDate")]
     public DateTime ToDate { get; set; }
 }
+
+public class RestoInventoryEnterReceipt
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("enterReceiptStatus")]
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public RestoInventoryEnterReceiptStatus EnterReceiptStatus { get; set; }
+
+    [JsonPropertyName("enterDate")]
+    public DateTime? EnterDate { get; set; }
+
+    [JsonPropertyName("completeEnterInventory")]
+    public bool CompleteEnterInventory { get; set; }
+
+    [JsonPropertyName("note")]
+    public string? Note { get; set; }
+
+    [JsonPropertyName("receiptItems")]
+    public List<RestoInventoryEnterReceiptItem> ReceiptItems { get; set; } = new();
+}
+
+public class EnterReceiptPageResponse
+{
+    [JsonPropertyName("content")]
+    public List<RestoInventoryEnterReceipt> Content { get; set; } = new();
+
+    [JsonPropertyName("totalElements")]
+    public int TotalElements { get; set; }
+
+    [JsonPropertyName("totalPages")]
+    public int TotalPages { get; set; }
+}
