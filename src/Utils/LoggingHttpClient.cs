@@ -14,10 +14,21 @@ namespace Ralvelia.Utils
     public class LoggingHttpClient : IDisposable
     {
         /// <summary>
-        /// Headers passed to any call are written into DefaultRequestHeaders and stay there for
-        /// every later request on this client.
+        /// Headers passed to a call go on that request only, so one call's token never reaches
+        /// another request or host.
         /// </summary>
         private readonly HttpClient _client;
+
+        private static HttpRequestMessage CreateRequest(HttpMethod method, string url, HttpContent? content, Dictionary<string, string>? headers)
+        {
+            var request = new HttpRequestMessage(method, url) { Content = content };
+            if (headers != null)
+            {
+                foreach (var header in headers)
+                    request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            return request;
+        }
 
         public LoggingHttpClient()
         {
@@ -36,18 +47,8 @@ namespace Ralvelia.Utils
             var sw = Stopwatch.StartNew();
             try
             {
-                // Add custom headers if provided
-                if (headers != null)
-                {
-                    foreach (var header in headers)
-                    {
-                        if (_client.DefaultRequestHeaders.Contains(header.Key))
-                            _client.DefaultRequestHeaders.Remove(header.Key);
-                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
-                    }
-                }
 
-                var response = await _client.GetAsync(url);
+                var response = await _client.SendAsync(CreateRequest(HttpMethod.Get, url, null, headers));
                 sw.Stop();
 
                 // Reading the body to log it buffers the full response before it is returned to
@@ -86,17 +87,7 @@ namespace Ralvelia.Utils
                     content = new StringContent(requestBody, Encoding.UTF8, mediaType);
                 }
 
-                if (headers != null)
-                {
-                    foreach (var header in headers)
-                    {
-                        if (_client.DefaultRequestHeaders.Contains(header.Key))
-                            _client.DefaultRequestHeaders.Remove(header.Key);
-                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
-                    }
-                }
-
-                var response = await _client.PostAsync(url, content);
+                var response = await _client.SendAsync(CreateRequest(HttpMethod.Post, url, content, headers));
                 sw.Stop();
 
                 var responseBody = await response.Content.ReadAsStringAsync();
@@ -126,17 +117,7 @@ namespace Ralvelia.Utils
                     content = new StringContent(requestBody, Encoding.UTF8, mediaType);
                 }
 
-                if (headers != null)
-                {
-                    foreach (var header in headers)
-                    {
-                        if (_client.DefaultRequestHeaders.Contains(header.Key))
-                            _client.DefaultRequestHeaders.Remove(header.Key);
-                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
-                    }
-                }
-
-                var response = await _client.PutAsync(url, content);
+                var response = await _client.SendAsync(CreateRequest(HttpMethod.Put, url, content, headers));
                 sw.Stop();
 
                 var responseBody = await response.Content.ReadAsStringAsync();
@@ -157,17 +138,8 @@ namespace Ralvelia.Utils
             var sw = Stopwatch.StartNew();
             try
             {
-                if (headers != null)
-                {
-                    foreach (var header in headers)
-                    {
-                        if (_client.DefaultRequestHeaders.Contains(header.Key))
-                            _client.DefaultRequestHeaders.Remove(header.Key);
-                        _client.DefaultRequestHeaders.Add(header.Key, header.Value);
-                    }
-                }
 
-                var response = await _client.DeleteAsync(url);
+                var response = await _client.SendAsync(CreateRequest(HttpMethod.Delete, url, null, headers));
                 sw.Stop();
 
                 var responseBody = await response.Content.ReadAsStringAsync();

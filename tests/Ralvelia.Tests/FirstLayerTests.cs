@@ -38,6 +38,17 @@ public class ApiClientTests : BackendTest
     }
 
     [Fact]
+    public async Task A_call_s_headers_do_not_ride_along_on_the_next_call()
+    {
+        Server.Seed("GET", "/things/1", new { name = "a", count = 1 });
+
+        await ApiClient.GetAsync<Echo>(Server.BaseUrl + "/things/1", new() { ["Authorization"] = "Bearer store-token" });
+        await ApiClient.GetAsync<Echo>(Server.BaseUrl + "/things/1");
+
+        Assert.False(Server.Requests[^1].Headers.ContainsKey("Authorization"));
+    }
+
+    [Fact]
     public async Task An_http_error_keeps_the_status_and_the_raw_body()
     {
         Server.Seed("GET", "/broken", 500, "{\"message\":\"boom\"}");
@@ -93,6 +104,7 @@ public class ApiClientTests : BackendTest
     }
 }
 
+[Collection("backend")]
 public class ConfigServiceTests
 {
     [Fact]
