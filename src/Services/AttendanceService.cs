@@ -36,9 +36,9 @@ public class AttendanceService : IAttendanceService
             // wrapped as a single page.
             if (result.Success && result.Data is not null)
                 return result.Data;
-            // The list retry only happens when the first call succeeded; a failed HTTP call
-            // returns null without a second request.
-            if (result.Success)
+            // The list retry happens when the server answered 2xx but the body was not a page
+            // object; a failed HTTP call returns null without a second request.
+            if (result.StatusCode is >= 200 and <= 299)
             {
                 var listResult = await ApiClient.GetAsync<List<ActiveEmployeeDto>>(url, headers);
                 if (listResult.Success && listResult.Data is not null)

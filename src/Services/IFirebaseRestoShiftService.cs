@@ -8,6 +8,6 @@ public interface IFirebaseRestoShiftService : IDisposable
     /// Disposing should stop the subscription as StopListening does, so the callback no longer
     /// fires.
     /// </summary>
-    void StartListening(int userId, Action<string> onShiftEvent);
+    void StartListening(int userId, Action<string?> onShiftEvent);
     void StopListening();
 }

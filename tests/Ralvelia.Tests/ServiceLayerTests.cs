@@ -112,6 +112,19 @@ public class ServiceLayerTests : BackendTest
     }
 
     [Fact]
+    public async Task Active_employees_come_as_a_page_or_as_a_bare_list()
+    {
+        Server.Seed("GET", "/employee/v1/active_employees", 200, "{\"content\":[{\"id\":1,\"name\":\"An\"}],\"totalElements\":21,\"totalPages\":2}");
+        var page = await new AttendanceService(_auth).GetActiveEmployeesAsync(0);
+        Assert.Equal(2, page!.TotalPages);
+
+        Server.Seed("GET", "/employee/v1/active_employees", 200, "[{\"id\":1,\"name\":\"An\"},{\"id\":2,\"name\":\"Bình\"}]");
+        var list = await new AttendanceService(_auth).GetActiveEmployeesAsync(0);
+        Assert.Equal(new[] { "An", "Bình" }, list!.Content.Select(e => e.Name));
+        Assert.Equal(1, list.TotalPages);
+    }
+
+    [Fact]
     public async Task A_loyalty_wallet_is_found_by_phone_and_a_blank_phone_asks_nothing()
     {
         Server.Seed("POST", "/crm_mgnt/v1/find_loyalty_wallet/*", 200, "{\"id\":3,\"customerPhone\":\"0901234567\",\"totalPoint\":120}");
