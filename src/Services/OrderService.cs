@@ -344,7 +344,7 @@ public class OrderService : IOrderService
             var headers = GetAuthHeaders(token);
 
             var requestBody = new { };
-            var response = await ApiClient.PostAsync<object, string?>(
+            var response = await ApiClient.PostAsync<object, object>(
                 $"{_baseUrlC2}/api/v1/approve_web_order/{orderId}", requestBody, headers);
             if (!response.Success)
             {
@@ -353,7 +353,7 @@ public class OrderService : IOrderService
             // C2 may return Data as a raw boolean ("true") or as a JSON object wrapping the value
             // (e.g. {"success":...}). Stay permissive: only flag failure when
             // the body explicitly carries a specific known field that is false.
-            var data = response.Data?.Trim();
+            var data = response.Data?.ToString()?.Trim();
             if (string.IsNullOrEmpty(data))
             {
                 return true; // Empty body — HTTP 2xx already conveyed success.

@@ -72,6 +72,20 @@ public class ServiceLayerTests : BackendTest
     }
 
     [Fact]
+    public async Task A_web_order_approval_is_refused_only_by_an_explicit_false()
+    {
+        var orders = new OrderService(_auth);
+        Server.Seed("POST", "/api/v1/approve_web_order/W1", 200, "{\"success\":true}");
+        Assert.True(await orders.ApproveWebOrderAsync("W1"));
+        Server.Seed("POST", "/api/v1/approve_web_order/W1", 200, "{\"success\":false}");
+        Assert.False(await orders.ApproveWebOrderAsync("W1"));
+        Server.Seed("POST", "/api/v1/approve_web_order/W1", 200, "");
+        Assert.True(await orders.ApproveWebOrderAsync("W1"));
+        Server.Seed("POST", "/api/v1/approve_web_order/W1", 409, "{}");
+        Assert.False(await orders.ApproveWebOrderAsync("W1"));
+    }
+
+    [Fact]
     public async Task The_dine_in_menu_is_read_from_the_restaurant_host()
     {
         Server.Seed("GET", "/resto_mgnt/v1/order_resto_categories", 200,
