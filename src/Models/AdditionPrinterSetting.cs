@@ -102,6 +102,8 @@ namespace Ralvelia.Models
         public string? printerType { get; set; }
         public bool? autoPrint { get; set; }
         public bool? autoPrintResto { get; set; }
+        public bool? autoPrintKitchenBill { get; set; }
+        public bool? autoPrintKitchenBillResto { get; set; }
         public bool? hidePriceWhenPrint { get; set; }
         public bool? hidePriceWhenPrintResto { get; set; }
         public bool? hideHeaderWhenPrint { get; set; }
@@ -144,6 +146,8 @@ namespace Ralvelia.Models
                 printerType = Helper.GetEnumValueFromString<PrinterType>(printerType ?? string.Empty),
                 autoPrint = autoPrint ?? false,
                 autoPrintResto = autoPrintResto ?? false,
+                autoPrintKitchenBill = autoPrintKitchenBill ?? false,
+                autoPrintKitchenBillResto = autoPrintKitchenBillResto ?? false,
                 hidePriceWhenPrint = hidePriceWhenPrint ?? false,
                 hidePriceWhenPrintResto = hidePriceWhenPrintResto ?? false,
                 hideHeaderWhenPrint = hideHeaderWhenPrint ?? false,

@@ -135,6 +135,7 @@ public class MerchantOrder
     public PrintStatus printStatus { get; set; }
     
     public PrintStatus printLabelStatus { get; set; }
+    public PrintStatus? printKitchenStatus { get; set; }
     
     public string restoPaymentQrCode { get; set; } = string.Empty;
     

@@ -26,6 +26,10 @@ public class PrinterSetting
     
     public bool? autoPrintResto { get; set; }
     
+    public bool? autoPrintKitchenBill { get; set; }
+    
+    public bool? autoPrintKitchenBillResto { get; set; }
+    
     public bool? hidePriceWhenPrint { get; set; }
     
     public bool? hidePriceWhenPrintResto { get; set; }
