@@ -22,6 +22,8 @@ namespace Ralvelia.Models
         public decimal? doanhThuSauKm { get; set; }
         public decimal? percentChiPhi { get; set; }
         public decimal? tongDoanhThuRong { get; set; }
+        public decimal? tongGiamThueNq204 { get; set; }
+        public decimal? doanhThuTruocGiamThueNq204 { get; set; }
         public decimal? tongSoDon { get; set; }
         public string? connectorIdx { get; set; }
         public string? merchantName { get; set; }
