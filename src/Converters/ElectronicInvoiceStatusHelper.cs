@@ -1,5 +1,4 @@
 using Ralvelia.Models;
-using Ralvelia.Models.InvoicerC;
 using System;
 using System.Windows;
 

@@ -10,8 +10,9 @@ namespace Ralvelia.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Unknown strings and non-string values, including null, both fall to grey.
-            if (value is string status)
+            // The order's printStatus (PrintStatus enum) is matched by its name. Unknown values,
+            // including null, fall to grey.
+            if ((value as string ?? (value as Enum)?.ToString()) is string status)
             {
                 // Schema `merchant.orders.print_status`: PRINTED / NOT_PRINTED.
                 // Giữ thêm nhánh 'DA_IN' / 'CHUA_IN' để tương thích trace/user mapping cũ.

@@ -31,8 +31,8 @@ namespace Ralvelia.Converters
                 return System.Windows.Visibility.Collapsed;
             }
 
-            // ✅ Kiểm tra trạng thái đơn hàng - hỗ trợ NEW và SAN_SANG
-            if (!(order.orderStatus == MerchantOrderStatus.NEW ||
+            // ✅ Kiểm tra trạng thái đơn hàng - hỗ trợ MOI và SAN_SANG
+            if (!(order.orderStatus == MerchantOrderStatus.MOI ||
                   order.orderStatus == MerchantOrderStatus.SAN_SANG))
             {
                 return System.Windows.Visibility.Collapsed;

@@ -7,7 +7,7 @@ namespace Ralvelia.Converters
 {
     /// <summary>
     /// Hiện nút "Đánh dấu đã sẵn sàng giao" khi source đơn thuộc StoresHaveOrderReady, đơn không phải tạm thời,
-    /// orderId chưa có trong danh sách truyền vào và orderStatus == NEW.
+    /// orderId chưa có trong danh sách truyền vào và orderStatus == MOI.
     /// </summary>
     public class ShowMarkReadyButtonConverter : IMultiValueConverter
     {
@@ -28,7 +28,7 @@ namespace Ralvelia.Converters
             // marked.
             if (values[1] is IList list && list.Contains(order.orderId))
                 return Visibility.Collapsed;
-            if (order.orderStatus != Models.Enum.MerchantOrderStatus.NEW) return Visibility.Collapsed;
+            if (order.orderStatus != Models.Enum.MerchantOrderStatus.MOI) return Visibility.Collapsed;
 
             // The source check runs last, after the cheaper field checks.
             if (!Utils.Helper.IsSupportedOrderReady(order.orderSource))

@@ -151,6 +151,7 @@ namespace Ralvelia.Models
 
     public class ChangePasswordDto
     {
+        public string? email { get; set; }
         public string currentPassword { get; set; } = string.Empty;
         public string newPassword { get; set; } = string.Empty;
         public string confirmNewPassword { get; set; } = string.Empty;

@@ -75,6 +75,11 @@ public interface IPrinterService
     Task MarkOrderPrintedAsync(MerchantOrder merchantOrder);
 
     /// <summary>
+    /// Records that the kitchen ticket of the order was printed; true when a server accepted it.
+    /// </summary>
+    Task<bool> MarkOrderKitchenPrintedAsync(MerchantOrder merchantOrder);
+
+    /// <summary>
     /// Takes the additional printers too, so the drawer can be opened through whichever printer it
     /// is wired to.
     /// </summary>

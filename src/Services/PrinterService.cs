@@ -283,6 +283,38 @@ namespace Ralvelia.Services
             catch (Exception) { }
         }
         /// <summary>
+        /// Same two-server flow as MarkOrderPrintedAsync, for the kitchen ticket. Returns true when
+        /// one of the servers accepted the mark; the order's printKitchenStatus changes only then.
+        /// </summary>
+        public async Task<bool> MarkOrderKitchenPrintedAsync(MerchantOrder merchantOrder)
+        {
+            if (merchantOrder == null || string.IsNullOrEmpty(merchantOrder.orderId)) return false;
+            try
+            {
+                var token = await _authService.GetTokenAsync();
+                var headers = new Dictionary<string, string>
+                {
+                    { "Authorization", $"Bearer {token}" }
+                };
+
+                var result = await ApiClient.PostAsync<object, string>($"{AppConfig.ServerC2BaseUrl}/api/v1/orders/printed_kitchen/{merchantOrder.orderId}", new { }, headers);
+                if (!result.Success)
+                {
+                    result = await ApiClient.PostAsync<object, string>($"{AppConfig.ServerBaseUrl}/api/v1/orders/printed_kitchen/{merchantOrder.orderId}", new { }, headers);
+                }
+                if (result.Success)
+                {
+                    merchantOrder.printKitchenStatus = PrintStatus.DA_IN;
+                }
+                return result.Success;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// This changes the order object the caller passed in. It runs only after the server has
         /// accepted the printed mark.
         /// </summary>

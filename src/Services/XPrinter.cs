@@ -1,5 +1,4 @@
 using Ralvelia.Config;
-using Ralvelia.CustomWindown;
 using Ralvelia.Models;
 using Ralvelia.Models.Enum;
 using Ralvelia.State;

@@ -17,7 +17,8 @@ namespace Ralvelia.Utils
 
         public static bool IsBluetoothPrinter(PrinterType? type)
         {
-            if (type == PrinterType.BLE_BIXOLON_ANATEK ||
+            if (type == PrinterType.BLUETOOH_PRINTER ||
+                type == PrinterType.BLE_BIXOLON_ANATEK ||
                 type == PrinterType.BLE_AIVALAB_ANATEK)
             {
                 return true;

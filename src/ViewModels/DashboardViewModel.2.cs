@@ -6,22 +6,15 @@ using System.Threading.Tasks;
 using Ralvelia.Models;
 using System.Windows;
 using System.Windows.Controls;
-using Ralvelia.API.Service;
-using Ralvelia.Helpers.Globals.Global.ClientMQTT;
 using Ralvelia.Models.Enum;
-using Ralvelia.Models.Firebase;
-using Ralvelia.Models.State;
-using Ralvelia.Models.WindowApp;
 using Ralvelia.Services;
 using Ralvelia.State;
 using Ralvelia.Utils;
 using Ralvelia.ViewModels.PageViewModels;
-using Ralvelia.ViewModels.SubPageVMs.DonTaiQuan;
 using Ralvelia.Views.Pages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using Batteries_V2.Helpers.Globals.Global.App;
 
 namespace Ralvelia.ViewModels;
 
@@ -512,7 +505,7 @@ public partial class DashboardViewModel : ObservableObject
             }
 
             var unread = await notificationService
-                .CountUnreadNotificationsAsync(topicStubGroupLimit: 50, examplesPerStubGroup: 25)
+                .CountUnreadNotificationsAsync(pageSize: 50, maxPages: 25)
                 .ConfigureAwait(false);
 
             // The unread count is computed off the UI thread after ConfigureAwait(false), so the

@@ -1,11 +1,9 @@
-using Ralvelia.Data.Repositories;
 using Ralvelia.Models;
 using Ralvelia.ViewModels.DrawerViewModels;
 using Ralvelia.Views;
 using Ralvelia.Views.Pages.DrawerViews;
 using Ralvelia.Navigation;
 using Ralvelia.Services;
-using Ralvelia.Services.Firebase;
 using Ralvelia.State;
 using Ralvelia.Utils;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -71,7 +69,7 @@ namespace Ralvelia.ViewModels
                 apslvm.SaveCompleted += onAdditionLabelSaveCompleted;
             }
         }
-        private void NavigateToDonHangMoiRoot()
+        private void NavigateToSettingsRoot()
         {
             var page = GetOrCreateDonHangMoiPage();
             if (page is Ralvelia.Views.Pages.DonHangMoiPage donHangMoiPage &&
@@ -502,7 +500,7 @@ namespace Ralvelia.ViewModels
                 return;
             }
 
-            suggestPage.Initialize(navigationService, isFirebaseLowQtyNavigation: true);
+            suggestPage.Initialize(navigationService, onlyLowQuantity: true);
             navigationService.NavigateTo(suggestPage);
         }
 

@@ -73,7 +73,9 @@ namespace Ralvelia.ViewModels
                     var responseResult = await ApiClient.PostAsync<RequestChangePasswordDto, string>(AppConfig.ServerC2BaseUrl + "/auth/v1/forgot_password", requestResetPasswordDto);
                     if (responseResult.Success && responseResult.StatusCode == 200)
                     {
-                        var resetPasswordPage = new ResetPasswordPage(new ResetPasswordVM(_navigation, _pageNavigation));
+                        var resetPasswordVM = new ResetPasswordVM(_navigation, _pageNavigation);
+                        resetPasswordVM.Initialize(Email);
+                        var resetPasswordPage = new ResetPasswordPage(resetPasswordVM);
                         _pageNavigation.NavigateTo(resetPasswordPage);
                     }
                     else

@@ -125,6 +125,7 @@ namespace Ralvelia.ViewModels
             }
             catch (Exception ex)
             {
+                StatusMessage = $"Lỗi: {ex.Message}";
             }
         }
 

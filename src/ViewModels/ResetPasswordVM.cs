@@ -97,6 +97,7 @@ namespace Ralvelia.ViewModels
 
             var body = new ChangePasswordDto
             {
+                email = Email,
                 confirmNewPassword = ConfirmPassword,
                 newPassword = NewPassword,
                 currentPassword = ResetToken // Token is used as current password in reset flow

@@ -1,6 +1,5 @@
 using Ralvelia.Actions;
 using Ralvelia.Config;
-using Ralvelia.Constants;
 using Ralvelia.Models;
 using Ralvelia.Navigation;
 using Ralvelia.Services;

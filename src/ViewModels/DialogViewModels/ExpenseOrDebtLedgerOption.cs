@@ -1,4 +1,3 @@
-using Ralvelia.ViewModels.CommonViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -326,12 +326,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 if (result != null)
                 {
                     OnMergeSuccess?.Invoke();
-
-                    // Closing is guarded because the dialog host may already have closed.
-                    if (DialogHost.IsDialogOpen("RootDialog"))
-                    {
-                        DialogHost.Close("RootDialog");
-                    }
+                    CloseRootDialog();
                 }
             }
             catch (Exception)
@@ -343,6 +338,18 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 // current selection.
                 IsMerging = false;
                 UpdateSelection();
+            }
+        }
+
+        /// <summary>
+        /// Kept apart from MergeOrders so the merge itself touches no WPF type.
+        /// </summary>
+        private static void CloseRootDialog()
+        {
+            // Closing is guarded because the dialog host may already have closed.
+            if (DialogHost.IsDialogOpen("RootDialog"))
+            {
+                DialogHost.Close("RootDialog");
             }
         }
     }

@@ -425,17 +425,24 @@ namespace Ralvelia.ViewModels.DialogViewModels
                     restoElectronicInvoiceConfigurationDto = state.RestoElectronicInvoiceConfigurationDto
                 };
 
+                var anyPrinted = false;
                 if (printMain && mainSetting != null && HasIp(mainSetting.ip))
                 {
-                    // Marking is handed to KitchenPrinter through markPrinted. This method neither
-                    // marks the order nor calls _onPrinted.
-                    await KitchenPrinter.PrintAsync(mainSetting, _order, printerOption, isAdditional: false, offlineToast: true, markPrinted: true);
+                    // A success on any kitchen printer, main or extra, marks the kitchen ticket
+                    // printed below.
+                    anyPrinted |= await KitchenPrinter.PrintAsync(mainSetting, _order, printerOption, isAdditionPrinter: false, showConnectionError: true);
                 }
 
                 // Kitchen extras print one at a time. A throw stops the remaining printers.
                 foreach (var setting in extras)
                 {
-                    await KitchenPrinter.PrintAsync(setting.AsPrinterSetting(), _order, printerOption, isAdditional: true, offlineToast: true, markPrinted: true);
+                    anyPrinted |= await KitchenPrinter.PrintAsync(setting.AsPrinterSetting(), _order, printerOption, isAdditionPrinter: true, showConnectionError: true);
+                }
+
+                // MARK: Mark printed
+                if (anyPrinted && _printerService != null && await _printerService.MarkOrderKitchenPrintedAsync(_order))
+                {
+                    _onPrinted?.Invoke(_order);
                 }
             }
             catch (Exception)
@@ -470,7 +477,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 // MARK: Main print
                 if (printMain && mainSetting != null && HasIp(mainSetting.ip))
                 {
-                    var main = await _labelPrinterService.PrintLabel(mainSetting, _order, state.AppSetings, state.User, dishConfigs: dishConfigs);
+                    var main = await _labelPrinterService.PrintLabel(mainSetting, _order, state.AppSetings, state.User, restoDishConfigurations: dishConfigs);
                     // Unlike the bill, a success on any label printer, main or extra, marks the
                     // labels printed.
                     anyPrinted |= main != null;
@@ -481,14 +488,14 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 {
                     // Extras print in sequence, so one failure skips the rest and also skips the
                     // marking.
-                    var item = await _labelPrinterService.PrintLabel(setting.AsPrinterLabelSetting(), _order, state.AppSetings, state.User, dishConfigs: dishConfigs);
+                    var item = await _labelPrinterService.PrintLabel(setting.AsPrinterLabelSetting(), _order, state.AppSetings, state.User, restoDishConfigurations: dishConfigs);
                     anyPrinted |= item != null;
                 }
 
                 // MARK: Mark printed
                 if (anyPrinted)
                 {
-                    await _labelPrinterService.MarkOrderLabelPrintedAsync(_order, printedViaApp: true);
+                    await _labelPrinterService.MarkOrderLabelPrintedAsync(_order, isLastLabelToPrint: true);
                     _onPrinted?.Invoke(_order);
                 }
             }

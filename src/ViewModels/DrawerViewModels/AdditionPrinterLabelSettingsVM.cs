@@ -186,6 +186,10 @@ public partial class AdditionPrinterLabelSettingsVM : ObservableObject
 
     public ObservableCollection<JalnoroBluetoothPrinter> BluetoothPrinters { get; } = new();
     public ObservableCollection<UsbPrinterDisplayItem> UsbPrinters { get; } = new();
+    /// <summary>
+    /// Finds Wifi/LAN printers on this network; picking one fills Ip.
+    /// </summary>
+    public LanPrinterScanVM LanScan { get; }
 
     // Raised after the settings have been saved or deleted on the server
     public event EventHandler? SaveCompleted;
@@ -193,6 +197,7 @@ public partial class AdditionPrinterLabelSettingsVM : ObservableObject
     public AdditionPrinterLabelSettingsVM(IAuthService authService)
     {
         _authService = authService;
+        LanScan = new LanPrinterScanVM(ip => Ip = ip);
     }
 
     public async Task LoadConnectorsAsync()

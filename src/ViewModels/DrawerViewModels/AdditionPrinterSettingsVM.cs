@@ -152,6 +152,10 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
         // ── USB ──────────────────────────────────────
         public ObservableCollection<UsbPrinterDisplayItem> UsbPrinters { get; } = new();
+        /// <summary>
+        /// Finds Wifi/LAN printers on this network; picking one fills Ip.
+        /// </summary>
+        public LanPrinterScanVM LanScan { get; }
 
         [ObservableProperty]
         private bool showUsbSearchButton;
@@ -189,6 +193,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         public AdditionPrinterSettingsVM(IAuthService authService)
         {
             _authService = authService;
+            LanScan = new LanPrinterScanVM(ip => Ip = ip);
         }
 
         // ── Load connectors ─────────────────────────
@@ -801,7 +806,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
                     if (displayNames.Add(installed))
                     {
-                        UsbPrinters.Add(new UsbPrinterDisplayItem(installed, isDriverInstalled: true));
+                        UsbPrinters.Add(new UsbPrinterDisplayItem(installed, IsSelectable: true));
                     }
                 }
 
@@ -820,7 +825,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 // Remaining PnP devices are present but not yet have installed driver.
                 foreach (var pnp in pnpPrinters.Where(p => !matchedPnp.Contains(p)))
                 {
-                    UsbPrinters.Add(new UsbPrinterDisplayItem(pnp, isDriverInstalled: false));
+                    UsbPrinters.Add(new UsbPrinterDisplayItem(pnp, IsSelectable: false));
                 }
 
                 // The empty-list message appears only when both sources come back empty. A thrown

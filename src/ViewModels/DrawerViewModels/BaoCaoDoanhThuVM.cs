@@ -13,7 +13,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
     /// Revenue variant of the sales report. The base supplies Report and the email flow. This class
     /// turns the summary into day cards and a per-connector merchant list.
     /// </summary>
-    public class BaoCaoDoanhThuVM : SalesReportVMBase
+    public partial class BaoCaoDoanhThuVM : SalesReportVMBase
     {
         public const string ReportRevenueUrl = "https://store.example/dashboard/general-report/revenue/";
 

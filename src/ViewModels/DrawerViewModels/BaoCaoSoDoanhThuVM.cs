@@ -142,7 +142,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         private bool IsValidDateRange()
         {
             if (EndDate.Date < StartDate.Date) return false;
-            return (EndDate.Date - StartDate.Date).TotalDays <= MaxDays;
+            // Both ends count, as in DayCount, so at most 93 calendar days are asked for.
+            return DayCount <= MaxDays;
         }
 
         private bool CanExportReport()

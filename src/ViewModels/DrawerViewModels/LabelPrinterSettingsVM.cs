@@ -29,6 +29,10 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
         public ObservableCollection<JalnoroBluetoothPrinter> BluetoothPrinters { get; } = new();
         public ObservableCollection<UsbPrinterDisplayItem> UsbPrinters { get; } = new();
+        /// <summary>
+        /// Finds Wifi/LAN printers on this network; picking one fills Ip.
+        /// </summary>
+        public LanPrinterScanVM LanScan { get; }
 
         public ObservableCollection<LabelPrinterTypeItem> PrinterLabelTypeList { get; } = new()
         {
@@ -152,6 +156,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         public LabelPrinterSettingsVM(IAuthService authService)
         {
             _authService = authService;
+            LanScan = new LanPrinterScanVM(ip => Ip = ip);
             // This picks the list entry that matches the configured default size. "50_30" is used
             // only when no entry has exactly that width and height.
             var defaultDim = LabelDimensionList.FirstOrDefault(d => d.Width == AppConfig.default_printer_label_width && d.Height == AppConfig.default_printer_label_height);

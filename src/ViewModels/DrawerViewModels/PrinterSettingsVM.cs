@@ -6,7 +6,6 @@ using Ralvelia.Models;
 using Ralvelia.Models.Enum;
 using Ralvelia.Services;
 using Ralvelia.Utils;
-using Ralvelia.Services.ReverseTask;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
@@ -145,6 +144,11 @@ public partial class PrinterSettingsVM : ObservableObject
 
     public ObservableCollection<UsbPrinterDisplayItem> UsbPrinters { get; } = new();
 
+    /// <summary>
+    /// Finds Wifi/LAN printers on this network; picking one fills Ip.
+    /// </summary>
+    public LanPrinterScanVM LanScan { get; }
+
     public event EventHandler? SaveCompleted;
 
     // ── Collections ───────────────────────────────────────────────────────
@@ -174,6 +178,7 @@ public partial class PrinterSettingsVM : ObservableObject
     {
         _settingsService = settingsService;
         _authService = authService;
+        LanScan = new LanPrinterScanVM(ip => Ip = ip);
     }
 
     // ── Load ──────────────────────────────────────────────────────────────
@@ -535,7 +540,7 @@ public partial class PrinterSettingsVM : ObservableObject
 
                 if (addedNames.Add(installed))
                 {
-                    UsbPrinters.Add(new UsbPrinterDisplayItem(installed, isSelectable: true));
+                    UsbPrinters.Add(new UsbPrinterDisplayItem(installed, IsSelectable: true));
                 }
             }
 
@@ -556,7 +561,7 @@ public partial class PrinterSettingsVM : ObservableObject
             // Whatever PnP names remain have no driver, so they are shown but cannot be picked.
             foreach (var pnpName in pnpPrinters.Where(p => !matchedPnp.Contains(p)))
             {
-                UsbPrinters.Add(new UsbPrinterDisplayItem(pnpName, isSelectable: false));
+                UsbPrinters.Add(new UsbPrinterDisplayItem(pnpName, IsSelectable: false));
             }
 
             if (UsbPrinters.Count == 0)

@@ -156,8 +156,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
                 byte[] graphicBytes = pngQrCode.GetGraphic(
                     pixelsPerModule: 8,
-                    darkColor:       new byte[] { 0, 0, 0 },
-                    lightColor:      new byte[] { 255, 255, 255 },
+                    darkColorRgba:   new byte[] { 0, 0, 0 },
+                    lightColorRgba:  new byte[] { 255, 255, 255 },
                     drawQuietZones:  true
                 );
 

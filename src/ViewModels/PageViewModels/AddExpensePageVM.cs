@@ -283,34 +283,7 @@ public partial class AddExpensePageVM : ObservableObject
         IsLoading = true;
         try
         {
-            // The expense is stored as a single dish of quantity 1 whose price and unit price are
-            // the negated amount, e.g. 50000 entered becomes -50000, so the order total comes out
-            // negative.
-            var request = new RestoOrderDish
-            {
-                name = ExpenseNameText.Trim(),
-                quantity = 1,
-                price = -amountAbs,
-                unitPrice = -amountAbs,
-                discountPrice = null,
-                unitDiscountPrice = null,
-                comment = Note ?? string.Empty
-            };
-
-            // Table id -1 means the order belongs to no table; the expense type name goes into the
-            // table name slot, while the editable text becomes the dish name.
-            var order = new RestoOrder
-            {
-                temporaryOrder = false,
-                restoTableId = -1,
-                restoTableName = SelectedExpense.name ?? string.Empty,
-                comment = string.Empty,
-                deviceInfo = Helper.GetCurrentDeviceInfo()
-            };
-            order.restoOrderDishes.Add(request);
-            var merchantStaffId = GlobalCurrentUserState.Instance.MerchantStaffId;
-            if (merchantStaffId.HasValue)
-                order.merchantStaffId = merchantStaffId;
+            var order = BuildExpenseOrder(ExpenseNameText, amountAbs, Note, SelectedExpense);
 
             var createResult = await _dineInService.SaveRestoOrderV3Async(order);
             // A null result or an empty order id both count as failure; nothing is completed and
@@ -356,5 +329,41 @@ public partial class AddExpensePageVM : ObservableObject
         {
             IsLoading = false;
         }
+    }
+
+    /// <summary>
+    /// Dựng order "phí" của một khoản chi: một món âm giá trên bàn -1, gắn nhân viên đang đăng nhập.
+    /// </summary>
+    public static RestoOrder BuildExpenseOrder(string expenseName, decimal amountAbs, string? note, RestoExpense expenseType)
+    {
+        // The expense is stored as a single dish of quantity 1 whose price and unit price are
+        // the negated amount, e.g. 50000 entered becomes -50000, so the order total comes out
+        // negative.
+        var request = new RestoOrderDish
+        {
+            name = expenseName.Trim(),
+            quantity = 1,
+            price = -amountAbs,
+            unitPrice = -amountAbs,
+            discountPrice = null,
+            unitDiscountPrice = null,
+            comment = note ?? string.Empty
+        };
+
+        // Table id -1 means the order belongs to no table; the expense type name goes into the
+        // table name slot, while the editable text becomes the dish name.
+        var order = new RestoOrder
+        {
+            temporaryOrder = false,
+            restoTableId = -1,
+            restoTableName = expenseType.name ?? string.Empty,
+            comment = string.Empty,
+            deviceInfo = Helper.GetCurrentDeviceInfo()
+        };
+        order.restoOrderDishes.Add(request);
+        var merchantStaffId = GlobalCurrentUserState.Instance.MerchantStaffId;
+        if (merchantStaffId.HasValue)
+            order.merchantStaffId = merchantStaffId;
+        return order;
     }
 }

@@ -26,6 +26,11 @@ namespace Ralvelia.ViewModels.PageViewModels
         private static bool IsTurnOffHrmImageCheck =>
             GlobalCurrentUserState.Instance.IsTurnOffHrmImageCheck ?? false;
         private readonly ChiTietNhanVienPageVM _parentVM;
+        /// <summary>
+        /// The PIN verified on the detail page, sent with check-in/out; null when the signed-in
+        /// user skipped verification, so no PIN is sent.
+        /// </summary>
+        private readonly string? _passcode;
 
         [ObservableProperty]
         private EmployeeDetailDto employeeDetail;
@@ -160,6 +165,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             _attendanceService = attendanceService;
             _nav = nav;
             _parentVM = parentVM;
+            _passcode = passcode == ChiTietNhanVienPageVM.AutoVerifiedPasscode ? null : passcode;
             EmployeeDetail = employeeDetail;
             _ = PrefetchCoordsAsync();
         }
@@ -202,21 +208,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                     employeeId,
                     SelectedDate);
 
-                // Records is bound to the UI, so it is replaced on the dispatcher even if the
-                // await resumed elsewhere. ShowEmpty is raised manually because it depends on
-                // Records.Count.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    Records.Clear();
-                    if (response?.Records != null)
-                    {
-                        foreach (var r in response.Records)
-                        {
-                            Records.Add(r);
-                        }
-                    }
-                    OnPropertyChanged(nameof(ShowEmpty));
-                });
+                ShowRecords(response);
             }
             catch (Exception)
             {
@@ -226,6 +218,25 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 IsLoadingHistory = false;
             }
+        }
+
+        private void ShowRecords(AttendanceHistoryResponse? response)
+        {
+            // Records is bound to the UI, so it is replaced on the dispatcher even if the
+            // await resumed elsewhere. ShowEmpty is raised manually because it depends on
+            // Records.Count.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                Records.Clear();
+                if (response?.Records != null)
+                {
+                    foreach (var r in response.Records)
+                    {
+                        Records.Add(r);
+                    }
+                }
+                OnPropertyChanged(nameof(ShowEmpty));
+            });
         }
 
         // F3.3: Date navigation commands
@@ -348,6 +359,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 var body = new CheckInDto
                 {
                     EmployeeId = EmployeeDetail.GetEmployeeIdInt(),
+                    Passcode = _passcode,
                     ImageKey = imageKey,
                 };
 

@@ -26,6 +26,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         private ReportSummaryResult _reportSummaryResult;
         private System.Timers.Timer _pollingTimer;
         private bool _isTurnOffInventorySystemCalculation;
+        private bool _disposed;
 
         public ObservableCollection<SoldDishItem> SoldDishes { get; } = new();
         public ObservableCollection<ReportImpactInventorySummary> RawIngredients { get; } = new();
@@ -155,7 +156,8 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             // Polls at most 30 times with a 5 second pause after each attempt, so the report gets
             // about two and a half minutes to reach COMPLETED before the timeout message appears.
-            while (attempt < maxAttempts)
+            // Leaving the page (Dispose) ends the polling.
+            while (attempt < maxAttempts && !_disposed)
             {
                 try
                 {
@@ -225,6 +227,8 @@ namespace Ralvelia.ViewModels.PageViewModels
                 attempt++;
                 await Task.Delay(5000);
             }
+
+            if (_disposed) return;
 
             // The counter reaches maxAttempts only when every attempt saw PREPARING or CREATED.
             // Every other outcome breaks out first with its own status text.
@@ -339,7 +343,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         }
 
         /// <summary>Áp kết quả hủy từ VM vào item.</summary>
-        private static void ApplyDisposal(ReportImpactInventorySummary item, DisposalMode mode,
+        public static void ApplyDisposal(ReportImpactInventorySummary item, DisposalMode mode,
             double? disposeQuantity, string? reasonType, string? reason)
         {
             // A partial disposal subtracts from the base quantity, not from the current entry, so
@@ -587,6 +591,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
         public void Dispose()
         {
+            _disposed = true;
             _pollingTimer?.Stop();
             _pollingTimer?.Dispose();
         }

@@ -374,12 +374,12 @@ public partial class CustomerAnalysisPageVM : ObservableObject {
         if (item is null || _navigationService is null || string.IsNullOrEmpty(item.OrderId)) return;
 
         // Prefers the fully deserialized order; the fallback carries only id, display id, source
-        // and connector index, and an unknown source string maps to UNDEFINED.
+        // and connector index, and an unknown source string maps to COMMON.
         var order = item.FullOrder ?? new MerchantOrder
         {
             orderId = item.OrderId,
             displayOrderId = item.DisplayOrderId,
-            orderSource = Enum.TryParse<Models.Enum.MerchantOrderSource>(item.OrderSource, out var src) ? src : Models.Enum.MerchantOrderSource.UNDEFINED,
+            orderSource = Enum.TryParse<Models.Enum.MerchantOrderSource>(item.OrderSource, out var src) ? src : Models.Enum.MerchantOrderSource.COMMON,
             connectorIdx = item.ConnectorIdx
         };
 

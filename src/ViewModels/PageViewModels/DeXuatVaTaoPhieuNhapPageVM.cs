@@ -160,15 +160,26 @@ namespace Ralvelia.ViewModels.PageViewModels
         }
 
         // ─── Temp data check & restore ───
-        private async Task CheckAndOfferTempData()
+        /// <summary>
+        /// A saved draft is offered again only while it is at most 24 hours old.
+        /// </summary>
+        public static bool HasTempDataToOffer(DateTime now)
         {
             // Only offer if there's saved data
             if (_tempSavedItems.Count == 0 && string.IsNullOrWhiteSpace(_tempNote))
-                return;
+                return false;
 
             // Ignore temp data older than 24 hours
-            if (_tempSavedAt.HasValue && (DateTime.Now - _tempSavedAt.Value).TotalHours > 24)
-                return; // don't prompt
+            if (_tempSavedAt.HasValue && (now - _tempSavedAt.Value).TotalHours > 24)
+                return false; // don't prompt
+
+            return true;
+        }
+
+        private async Task CheckAndOfferTempData()
+        {
+            if (!HasTempDataToOffer(DateTime.Now))
+                return;
 
             // The delay lets the freshly loaded page render before the dialog opens over it.
             await Task.Delay(400);
@@ -294,15 +305,27 @@ namespace Ralvelia.ViewModels.PageViewModels
         [RelayCommand]
         private void SaveTemp()
         {
+            if (!SaveTempData())
+            {
+                MaterialDialogHelper.ShowWarningAsync("Có giá trị số lượng không hợp lệ.", "Lỗi lưu tạm");
+                return;
+            }
+
+            MaterialDialogHelper.ShowSuccessToast("Lưu tạm thành công!", 5000);
+        }
+
+        /// <summary>
+        /// Stores the current entries and note as the draft; false, storing nothing, when an entry
+        /// is not a number.
+        /// </summary>
+        public bool SaveTempData()
+        {
             // Validate number input before saving
             var allItems = RawIngredients.Concat(ConversionItems).Concat(CookConversions).ToList();
             // Blank inputs are allowed in a draft; only non-empty invalid text blocks saving.
             // Creating a receipt requires a valid value for every selected item.
             if (allItems.Any(item => !string.IsNullOrWhiteSpace(item.ActualQuantityInput) && !IsValidNumber(item.ActualQuantityInput)))
-            {
-                MaterialDialogHelper.ShowWarningAsync("Có giá trị số lượng không hợp lệ.", "Lỗi lưu tạm");
-                return;
-            }
+                return false;
 
             // Save current state to static temp storage
             _tempSavedItems = allItems.Select(x => new TempItemData
@@ -314,8 +337,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             _tempNote = Note;
             _tempSavedAt = DateTime.Now;
-
-            MaterialDialogHelper.ShowSuccessToast("Lưu tạm thành công!", 5000);
+            return true;
         }
 
         [RelayCommand]

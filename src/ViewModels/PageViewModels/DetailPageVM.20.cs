@@ -117,7 +117,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
         }
 
-        private async Task ReloadCurrentOrderAsync()
+        private async Task RefreshCurrentOrderFromServerAsync()
         {
             var current = MerchantOrderObj;
             if (current == null || string.IsNullOrEmpty(current.orderId))

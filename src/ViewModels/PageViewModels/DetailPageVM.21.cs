@@ -8,7 +8,7 @@ namespace Ralvelia.ViewModels.PageViewModels
     public partial class DetailPageVM : ObservableObject
     {
         /// <summary>Popup Chi Tiết (WPF): sau thanh toán — in hoá đơn tại hàng.</summary>
-        public async Task RunDetailPrintBillAndRelatedAsync()
+        public async Task RunPrintAfterDetailPaymentAsync()
         {
             if (_printerService == null || MerchantOrderObj == null)
                 return;

@@ -9,30 +9,14 @@ using Ralvelia.Models;
 using Ralvelia.Models.Enum;
 using Ralvelia.Navigation;
 using Ralvelia.Navigation.ParameterModels;
-using Ralvelia.Services.APIs;
-using Ralvelia.Services.ClosedXMLExcel;
-using Ralvelia.Services.Download;
-using Ralvelia.Services.Mqtt.Helpers;
-using Ralvelia.Services.Mqtt.Presenters;
-using Ralvelia.Services.Socket;
-using Ralvelia.Services.SoundManager;
-using Ralvelia.Services.Task;
-using Ralvelia.Services.Thermal;
-using Ralvelia.Services.ThreadHandle;
 using Ralvelia.State;
 using Ralvelia.Utils;
 using Ralvelia.ViewModels.DialogViewModels;
-using Ralvelia.Views.Components.Popups;
 using Ralvelia.Views.Pages;
 using Newtonsoft.Json;
-using LogHelper = global::Ralvelia.Helpers.Log.LogHelper;
-using GuideModel = global::Ralvelia.Models.Guide;
 using System.Text.Json;
 using System.Windows.Threading;
-using Ralvelia.Controls;
-using Ralvelia.Models.Firebase;
 using Ralvelia.Navigation.ParameterModels;
-using Ralvelia.Services.APIs;
 using Ralvelia.State;
 using Ralvelia.Utils;
 using Ralvelia.ViewModels.DialogViewModels;
@@ -44,7 +28,6 @@ using Newtonsoft.Json;
 using QRCoder;
 using MediaColor = System.Windows.Media.Color;
 using System.Windows;
-using Ralvelia.Services.APIs;
 using Ralvelia.State;
 using Ralvelia.Utils;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -53,14 +36,9 @@ using Ralvelia.Models.Enum;
 using Ralvelia.Navigation;
 using Ralvelia.Navigation.ParameterModels;
 using Ralvelia.Services;
-using Ralvelia.Services.APIs;
-using Ralvelia.Services.CloseXML;
-using Ralvelia.Services.ClosedXMLExcel;
 using Ralvelia.State;
 using Ralvelia.Utils;
-using Ralvelia.Views.Components.Popups;
 using Ralvelia.Views.Pages;
-using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
@@ -94,8 +72,10 @@ namespace Ralvelia.ViewModels.PageViewModels
                 return;
             }
             // SourcePage is set before any refresh because later visibility rules (electronic
-            // invoice section, customer analysis button) read it.
-            SourcePage = parameter.SourcePage;
+            // invoice section, customer analysis button) read it. The delivery page opened from
+            // here returns with SourcePage "Detail"; the page the order was opened from is kept.
+            if (parameter.SourcePage != "Detail" || string.IsNullOrEmpty(SourcePage))
+                SourcePage = parameter.SourcePage;
             MerchantOrder order = parameter.MerchantOrder;
             // A parameter without an order leaves the previous order and its display untouched.
             if (order == null) return;

@@ -5,11 +5,8 @@ using Ralvelia.Models;
 using Ralvelia.Models.Enum;
 using Ralvelia.State;
 using Ralvelia.Navigation;
-using Ralvelia.Services.Interfaces;
 using Ralvelia.ViewModels.DialogViewModels;
 using Ralvelia.Utils;
-using Ralvelia.Services.ThirdPartyService.Firebase;
-using Ralvelia.Services.VietQR;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Threading.Tasks;
@@ -17,7 +14,6 @@ using System.Windows;
 using MaterialDesignThemes.Wpf;
 using System.Text.Json;
 using Ralvelia.ViewModels;
-using Ralvelia.Services.PrintServices.ESC.Resto;
 
 namespace Ralvelia.ViewModels.PageViewModels
 {
@@ -31,7 +27,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             var isHTSAccount = Helper.IsHoTroAccount(state.User);
             var isKDeliveryOrder = Helper.CheckKDeliveryOrder(order.orderSource);
             var isWebOrTaiQuanOrder = Helper.CheckWebOrTaiQuanOrder(order.orderSource);
-            var isLichSuDonHang = SourcePage == "LichSuDonHang";
+            var isLichSuDonHang = SourcePage == "LichSu";
 
             ShowDishFormulaButton = !isHTSAccount && !isSubAccount && !Helper.IsMarketplaceOrder(order.orderSource);
 
@@ -84,7 +80,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 ShowPayButton = false;
             }
 
-            ShowMarkOrderReadyButton = order.orderStatus == OrderStatus.PENDING &&
+            ShowMarkOrderReadyButton = order.orderStatus == MerchantOrderStatus.MOI &&
                                        !string.Equals(_markedReadyOrderId, order.orderId, StringComparison.Ordinal) &&
                                        Helper.IsFoodAppOrder(order.orderSource) &&
                                        Helper.IsSupportedOrderReady(order.orderSource);

@@ -1,18 +1,8 @@
 using Ralvelia.Models;
 using Ralvelia.Models.Enum;
-using Ralvelia.Services.Orders;
-using Ralvelia.Services.Orders.Interfaces;
 using Ralvelia.State;
 using Ralvelia.Utils;
-using Ralvelia.Utils.Device;
-using Ralvelia.Utils.FileExporters;
-using Ralvelia.Utils.Persistence;
-using Ralvelia.Utils.Printer;
-using Ralvelia.Utils.UI.Constants;
 using Ralvelia.ViewModels;
-using Ralvelia.Utils.Web;
-using Ralvelia.Utils.Websocket;
-using Ralvelia.Views.Pages.OrderPage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Firebase;
@@ -277,6 +267,34 @@ namespace Ralvelia.ViewModels.PageViewModels
                 }
                 catch (OperationCanceledException) { }
             }, token);
+        }
+
+        /// <summary>
+        /// One poll: asks the server for the order's payment status and, once it is paid, records it
+        /// on the order and shows the success icon (completion then uses the payment-attempt staff).
+        /// </summary>
+        private async Task CheckPaymentStatusAsync()
+        {
+            var order = MerchantOrderObj;
+            if (order == null || string.IsNullOrEmpty(order.orderId)) return;
+            var status = await _orderService.GetOrderPaymentStatusAsync(order.orderId);
+            if (status == null || !Helper.IsAlreadyPaid(status.restoPaymentStatus)) return;
+            order.restoPaymentStatus = status.restoPaymentStatus;
+            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+            {
+                ShowPaymentSuccessIcon = true;
+                ShowPaymentStatusPending = false;
+                ShowPaymentStatusPaid = true;
+                RefreshPaymentModalManualCompleteButton();
+            });
+        }
+
+        /// <summary>
+        /// Polling ends once the payment was detected or the order is already completed.
+        /// </summary>
+        private bool IsOrderComplete()
+        {
+            return ShowPaymentSuccessIcon || MerchantOrderObj?.orderStatus == MerchantOrderStatus.HOAN_THANH;
         }
 
         /// <summary>

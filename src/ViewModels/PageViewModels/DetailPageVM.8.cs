@@ -9,7 +9,6 @@ using Ralvelia.Navigation.ParameterModels;
 using Ralvelia.Services;
 using Ralvelia.State;
 using Ralvelia.Utils;
-using Ralvelia.ViewModels.CustomControlViewModels;
 using Ralvelia.Views.Pages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

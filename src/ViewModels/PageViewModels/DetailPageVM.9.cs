@@ -4,7 +4,6 @@ using Ralvelia.Models.Enum;
 using Ralvelia.Services;
 using Ralvelia.State;
 using Ralvelia.Utils;
-using Ralvelia.Views.Warnings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;

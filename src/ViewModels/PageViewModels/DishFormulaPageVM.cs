@@ -2,7 +2,6 @@ using Ralvelia.Models;
 using Ralvelia.Navigation;
 using Ralvelia.Navigation.ParameterModels;
 using Ralvelia.Services;
-using Ralvelia.Stores;
 using Ralvelia.Utils;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

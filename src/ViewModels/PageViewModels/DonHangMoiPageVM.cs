@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
+using System.IO;
 using System.ComponentModel;
 using System.Linq;
 using System.Net.Http;
@@ -542,6 +543,10 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 _ = HandleAdditionLabelPrintQueuesAsync(ordersLabelQueueToAdditionPrint);
             }
+
+            // Kitchen tickets: the service keeps only new orders on printers with kitchen
+            // auto-print on, and marks each order once its tickets are out.
+            _ = KitchenAutoPrintService.StartAsync(_printerService, ordersToAdd, onOrderMarked: RefreshOrderInCollection);
 
             // Canceled orders are loaded about one second after every processed poll, including
             // the empty case above. The load runs off the UI flow and its errors are swallowed
@@ -2248,7 +2253,8 @@ namespace Ralvelia.ViewModels.PageViewModels
         /// </summary>
         private bool IsAlreadyPrinted(PrintStatus printStatus)
         {
-            return printStatus == PrintStatus.DA_IN;
+            // The enum is named in full: inside this view model PrintStatus is the string property.
+            return printStatus == Models.Enum.PrintStatus.DA_IN;
         }
 
         [RelayCommand]
@@ -2538,16 +2544,34 @@ namespace Ralvelia.ViewModels.PageViewModels
         [RelayCommand]
         private void SetupGrabMerchant()
         {
+            ExecuteDashboardDrawerCommand(DashboardVM?.NavigateToGrabSettingsCommand);
         }
 
         [RelayCommand]
         private void OpenGeneralSettings()
         {
+            ExecuteDashboardDrawerCommand(DashboardVM?.NavigateToGeneralSettingsCommand);
         }
 
         [RelayCommand]
         private void OpenPrinterSettings()
         {
+            ExecuteDashboardDrawerCommand(DashboardVM?.NavigateToMainPrinterSettingsCommand);
+        }
+
+        /// <summary>
+        /// The drawer pages live on the dashboard's drawer stack, so these shortcuts run the
+        /// dashboard's own drawer commands (which also check they may run).
+        /// </summary>
+        private static DashboardViewModel? DashboardVM =>
+            Application.Current?.Windows.OfType<DashboardWindow>().FirstOrDefault()?.DataContext as DashboardViewModel;
+
+        private static void ExecuteDashboardDrawerCommand(System.Windows.Input.ICommand? command)
+        {
+            if (command?.CanExecute(null) == true)
+            {
+                command.Execute(null);
+            }
         }
 
         [RelayCommand]

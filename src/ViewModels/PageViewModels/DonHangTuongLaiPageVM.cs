@@ -39,13 +39,6 @@ namespace Ralvelia.ViewModels.PageViewModels
         private CancellationTokenSource? _mqttCancellationTokenSource;
         private readonly Dictionary<string, IMqttClient> _mqttClients = new();
 
-        internal class MqttUserCredentials
-        {
-            public int uid { get; set; }
-            public int foodyUid { get; set; }
-            public string username { get; set; } = string.Empty;
-        }
-
         // Polling interval in milliseconds (40 giây)
         private const int POLLING_INTERVAL_MS = 40000;
 

@@ -231,6 +231,14 @@ public partial class KiemKhoMainPageVM : ObservableObject
             }
         }
 
+        OpenChiTietKiemKho();
+    }
+
+    /// <summary>
+    /// Kept apart from the age check above, which runs without any view.
+    /// </summary>
+    private void OpenChiTietKiemKho()
+    {
         // Resolved per navigation from the root provider; when the provider is null nothing
         // happens.
         var page = App.ServiceProvider?.GetRequiredService<ChiTietKiemKhoPage>();
@@ -258,7 +266,7 @@ public partial class KiemKhoMainPageVM : ObservableObject
         var page = App.ServiceProvider?.GetRequiredService<DeXuatVaTaoPhieuNhapPage>();
         if (page != null)
         {
-            page.Initialize(_nav, isFromXuatHuy: false);
+            page.Initialize(_nav, onlyLowQuantity: false);
             _nav.NavigateTo(page);
         }
     }

@@ -392,8 +392,8 @@ namespace Ralvelia.ViewModels.PageViewModels
             bool? confirm = await MaterialDialogHelper.ShowConfirmYesNoAsync(
                 $"{card.TimeText} · {DateLabel}",
                 title: "Xóa ca?",
-                confirmText: "Xóa",
-                cancelText: "Hủy");
+                yesText: "Xóa",
+                noText: "Hủy");
             // A null result from a dismissed dialog counts as cancel.
             if (confirm != true)
                 return;

@@ -6,7 +6,6 @@ using Ralvelia.Models;
 using Ralvelia.Navigation;
 using Ralvelia.Services;
 using Ralvelia.Utils;
-using Ralvelia.Views.MiniViews;
 
 namespace Ralvelia.ViewModels.PageViewModels;
 

@@ -341,7 +341,10 @@ public partial class TaiQuanEndShiftPageVM : ObservableObject
     {
         var page = App.ServiceProvider.GetRequiredService<CashDenominationPage>();
         page.SetNavigationService(_navPageService);
-        _navPageService.NavigateTo(page);
+        // The last count is handed on so reopening the page keeps what was already counted.
+        _navPageService.NavigateTo(page, CloseShiftMoneySummary.Count > 0
+            ? new CashDenominationResult { ByDenomination = CloseShiftMoneySummary }
+            : null);
     }
 
     [RelayCommand]

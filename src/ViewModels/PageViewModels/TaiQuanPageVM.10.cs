@@ -2,11 +2,8 @@ using System.Collections.ObjectModel;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
-using Ralvelia.Constants;
-using Ralvelia.Helpers;
 using Ralvelia.Models;
 using Ralvelia.Services;
-using Ralvelia.Stores;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
@@ -16,16 +13,7 @@ namespace Ralvelia.ViewModels.PageViewModels;
 
 public partial class TaiQuanPageVM : ObservableObject
 {
-    /// <summary>
-    /// Generates the public FilteredDineInOrders property with change notification. Replacing the
-    /// whole collection raises PropertyChanged, but adding or removing items raises only the
-    /// collection's own events.
-    /// </summary>
-    [ObservableProperty] private ObservableCollection<MerchantOrder> _filteredDineInOrders = [];
-
     [ObservableProperty] private bool _isDineInOrderSourceFiltering;
-
-    [ObservableProperty] private string _searchingDineInOrderCode = string.Empty;
 
     [ObservableProperty] private bool _isDineInSearchEmpty;
 
@@ -40,10 +28,6 @@ public partial class TaiQuanPageVM : ObservableObject
 
     [ObservableProperty] private bool _isLoadingOrders;
 
-    [ObservableProperty] private string? _kitchenSortType;
-
-    [ObservableProperty] private ObservableCollection<TableMapItem> _tableMapItems = [];
-
     /// <summary>
     /// Stored separately from TableMapItems, so these three counts must be updated whenever the
     /// table map changes.
@@ -53,14 +37,6 @@ public partial class TaiQuanPageVM : ObservableObject
     [ObservableProperty] private int _occupiedTableCount;
 
     [ObservableProperty] private int _availableTableCount;
-
-    /// <summary>
-    /// Adding or removing items raises CollectionChanged only. CartItemCount and CartTotal are
-    /// separate fields and must be recalculated with it.
-    /// </summary>
-    [ObservableProperty] private ObservableCollection<RestoOrderDish> _cartItems = [];
-
-    [ObservableProperty] private ObservableCollection<RestoOrderDiscount> _cartDiscounts = [];
 
     /// <summary>
     /// Lets bindings re-evaluate when discounts change without the CartDiscounts collection itself
@@ -81,12 +57,6 @@ public partial class TaiQuanPageVM : ObservableObject
 
     [ObservableProperty] private bool _isRequestPrintConfirmModalVisible;
 
-    [ObservableProperty] private ObservableCollection<DetailPrintEditedOptionRow> _taiQuanPrintEditedModalOptions = [];
-
-    [ObservableProperty] private string _orderComment = string.Empty;
-
-    [ObservableProperty] private ObservableCollection<RestoTable> _tables = [];
-
     [ObservableProperty] private RestoTable? _selectedTable;
 
     [ObservableProperty] private bool _isTurnOnShift;
@@ -103,8 +73,4 @@ public partial class TaiQuanPageVM : ObservableObject
     [ObservableProperty] private bool _isBepKitchenActionBusy;
 
     [ObservableProperty] private bool _isBepKitchenAcceptBusy;
-
-    [ObservableProperty] private string _activeRightTab;
-
-    [ObservableProperty] private string _deliveryCustomerName = string.Empty;
 }

@@ -10,17 +10,13 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Ralvelia.Converters;
-using Ralvelia.Core;
 using Ralvelia.Models;
 using Ralvelia.Services;
 using Ralvelia.ViewModels.DialogViewModels;
 using Ralvelia.Views;
-using Ralvelia.Views.Controls;
-using Ralvelia.Views.Converters;
 using Ralvelia.Views.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Ralvelia.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
@@ -30,13 +26,9 @@ namespace Ralvelia.ViewModels.PageViewModels
     public partial class TaiQuanPageVM : ObservableObject
     {
         #region Delivery Customer Properties
-        [ObservableProperty] private string _deliveryCustomerPhone = string.Empty;
-        [ObservableProperty] private string _deliveryCustomerEmail = string.Empty;
-        [ObservableProperty] private string _deliveryAddress = string.Empty;
         [ObservableProperty] private double _deliveryAddressLat = 0;
         [ObservableProperty] private double _deliveryAddressLng = 0;
         [ObservableProperty] private DateTime? _expectedDeliveryTime = null;
-        [ObservableProperty] private string _shippingCostInput = string.Empty;
         [ObservableProperty] private bool _hasShippingCost = false;
         [ObservableProperty] private bool _isShipperInternal = false;
         [ObservableProperty] private bool _shouldFocusShippingFee;
@@ -50,7 +42,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         {
             if (string.IsNullOrWhiteSpace(value))
             {
-                ResetDiscountNudge(clearPhoneKey: true);
+                ResetDiscountNudge(resetBaseline: true);
             }
         }
 
@@ -69,12 +61,6 @@ namespace Ralvelia.ViewModels.PageViewModels
 
         #region Manual Percentage Discount Properties
 
-        /// <summary>
-        /// Starts as a percentage value, matching the "%" mode below.
-        /// </summary>
-        [ObservableProperty] private string _manualDiscountAmount = "100%";
-        [ObservableProperty] private string _manualDiscountMode = "%";
-
         partial void OnManualDiscountAmountChanged(string value)
         {
             OnPropertyChanged(nameof(PercentagePreviewText));
@@ -85,22 +71,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
         #endregion
 
-        #region Discount — Group by Dish
-
-        /// <summary>Danh sách discount giảm giá trên từng món</summary>
-        [ObservableProperty] private ObservableCollection<RestoDiscount> _discountsDishToShow = [];
-
-        /// <summary>Danh sách discount giảm giá trên phí giao hàng</summary>
-        [ObservableProperty] private ObservableCollection<RestoDiscount> _discountsShippingToShow = [];
-
-        #endregion
-
         #region Cart Surcharges — Phụ thu mềm per-món
-
-        /// <summary>
-        /// Danh sách phụ thụ mềm cho món đang chọn (nếu có)
-        /// </summary>
-        [ObservableProperty] private ObservableCollection<RestoOrderSurcharge> _cartSurcharges = [];
 
         /// <summary>
         /// Replacing the surcharge list changes the total shown; edits inside the same collection
@@ -114,11 +85,6 @@ namespace Ralvelia.ViewModels.PageViewModels
         #endregion
 
         #region KM OR Filtering
-
-        /// <summary>
-        /// Danh sách chương trình KM đủ điều kiện.
-        /// </summary>
-        [ObservableProperty] private ObservableCollection<RestoSalesProgram> _salesProgramsEligible = [];
 
         [ObservableProperty] private int _promoDishCount = 0;
 
@@ -162,8 +128,8 @@ namespace Ralvelia.ViewModels.PageViewModels
         }
 
         /// <summary>
-        /// Paired with DiscountNudgeCount; ResetDiscountNudge with clearPhoneKey also clears this
-        /// key.
+        /// Paired with DiscountNudgeCount; bumped on every batch of new phone offers so the nudge
+        /// animation replays.
         /// </summary>
         [ObservableProperty] private int _discountNudgeKey;           // Số điện thoại đã có gợi ý
         [ObservableProperty] private int _discountNudgeCount;          // Số lần đã gợi ý
@@ -313,6 +279,22 @@ namespace Ralvelia.ViewModels.PageViewModels
 
         public IAsyncRelayCommand<string> ChangeKitchenSortTypeCommand =>
             _changeKitchenSortTypeCommand ??= new AsyncRelayCommand<string>(ChangeKitchenSortTypeAsync);
+
+        /// <summary>
+        /// Đổi luật sắp xếp Đơn bếp: lưu lựa chọn trên máy này rồi tải lại danh sách. Giá trị không
+        /// hợp lệ (kể cả null = sắp xếp mặc định) được lưu và gửi là null.
+        /// </summary>
+        private async Task ChangeKitchenSortTypeAsync(string? value)
+        {
+            var validated = MerchantOrderSortType.IsValid(value) ? value : null;
+            if (validated == KitchenSortType) return;
+            KitchenSortType = validated;
+            Ralvelia.Utils.KitchenOrderSortStorage.Set(Ralvelia.Utils.KitchenOrderSortStorage.KEY_DON_BEP, validated);
+            // LoadDineInOrdersAsync returns at once while a load runs, so wait for it to finish.
+            while (IsLoadingOrders)
+                await Task.Delay(50);
+            await LoadDineInOrdersAsync();
+        }
 
         #endregion
     }

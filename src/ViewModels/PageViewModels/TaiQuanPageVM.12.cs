@@ -34,23 +34,6 @@ namespace Ralvelia.ViewModels.PageViewModels;
 
 public partial class TaiQuanPageVM : ObservableObject
 {
-    private sealed class DeliveryTabSnapshot
-    {
-        public string DeliveryCustomerName { get; init; } = string.Empty;
-        public string DeliveryCustomerPhone { get; init; } = string.Empty;
-        public string DeliveryCustomerEmail { get; init; } = string.Empty;
-        public string DeliveryAddress { get; init; } = string.Empty;
-        public double DeliveryAddressLat { get; init; }
-        public double DeliveryAddressLng { get; init; }
-        public DateTime? ExpectedDeliveryTime { get; init; }
-        public string ShippingCostInput { get; init; } = string.Empty;
-        public bool IsShipperInternal { get; init; }
-        public bool HasShippingCost { get; init; }
-        public long? DeliveryContactBookId { get; init; }
-        /// <summary>Phí ship dòng hàng hóa (menu option); dùng khi <see cref="HasShippingCost"/> false nhưng có trên đơn.</summary>
-        public decimal? ShippingFeeFromCartDish { get; init; }
-    }
-
     /// <summary>
     /// Update Dish, Option, Custom text, promo
     /// </summary>

@@ -1,7 +1,4 @@
-using Ralvelia.Exceptions;
 using Ralvelia.Models;
-using Ralvelia.Services.API;
-using Ralvelia.Services.NavigationServices;
 using Ralvelia.State;
 using Ralvelia.Utils;
 using Ralvelia.ViewModels.DialogViewModels;
@@ -109,6 +106,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         {
             OnPropertyChanged(nameof(ShowCloseShiftInHeader));
             OnPropertyChanged(nameof(ShowAddExpenseInHeader));
+            OnPropertyChanged(nameof(ShowDebtLedgerInHeader));
         }
 
         [RelayCommand]
@@ -363,30 +361,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
         private void BuildTableMap()
         {
-            var items = new ObservableCollection<TableMapItem>();
-            foreach (var table in Tables)
-            {
-                // Orders are assigned to a table by matching serviceType against the table name.
-                var tableOrders = DineInOrders.Where(o => o.serviceType == table.name).ToList();
-                items.Add(new TableMapItem
-                {
-                    IdTable = table.id,
-                    NameTable = table.name,
-                    IsOccupied = tableOrders.Count > 0,
-                    Orders = tableOrders
-                });
-            }
-            // Orders with no serviceType are grouped into one extra card with id -1, placed first
-            // and counted as occupied.
-            var noTableOrders = DineInOrders.Where(o => string.IsNullOrEmpty(o.serviceType)).ToList();
-            if (noTableOrders.Count > 0)
-                items.Insert(0, new TableMapItem
-                {
-                    IdTable = -1,
-                    NameTable = "Tạo lại đơn",
-                    IsOccupied = true,
-                    Orders = noTableOrders
-                });
+            var items = TableMapOrdersDialogVM.GroupOrdersByTable(Tables, DineInOrders);
 
             var user = GlobalCurrentUserState.Instance.User;
             foreach (var item in items)

@@ -1,9 +1,6 @@
 using System.Collections.ObjectModel;
-using Ralvelia.ApiConfiguration;
-using Ralvelia.Components.Buttons;
 using Ralvelia.Models;
 using Ralvelia.Models.Enum;
-using Ralvelia.Resources;
 using Ralvelia.Services;
 using Ralvelia.State;
 using Ralvelia.Utils;
@@ -396,7 +393,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 {
                     response = IsBepKitchenRole
                         ? await _dineInService.GetKitchenAcceptedOrdersV3Async(
-                            forAcceptExternalOrder: false,
+                            showReadyOrder: false,
                             sortType: KitchenSortType)
                         : await _dineInService.GetDonHangTaiQuanAsync();
                 }

@@ -1,5 +1,3 @@
-using Ralvelia.ADUtils;
-using Ralvelia.Cache;
 using Ralvelia.Models;
 using Ralvelia.Services;
 using Ralvelia.State;
@@ -17,7 +15,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using MaterialDesignThemes.Wpf;
-using Ralvelia.Printing;
 using System.Diagnostics;
 using Ralvelia.Views.Pages;
 using Ralvelia.Navigation;
@@ -279,7 +276,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
                 LoadDeliveryInfoFromCart();
 
-                _ = RefreshDiscountsForCustomerPhoneAsync(useDebounce: false);
+                _ = RefreshDiscountsForCustomerPhoneAsync(forceRefresh: false);
 
                 // The shipping fee is found by its exact dish name, and its price is shown with no
                 // decimal places.
@@ -312,7 +309,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             if (!table.IsOccupied)
             {
                 SelectedTable = Tables.FirstOrDefault(t => t.id == table.IdTable);
-                ClearCartCore(clearCustomer: false);
+                ClearCartCore(resetSelectedTableToFirst: false);
                 ActiveLeftTab = "menuTab";
                 return;
             }
@@ -328,7 +325,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 return;
 
             SelectedTable = Tables.FirstOrDefault(t => t.id == table.IdTable);
-            ClearCartCore(clearCustomer: false);
+            ClearCartCore(resetSelectedTableToFirst: false);
             ActiveLeftTab = "menuTab";
         }
 
@@ -566,7 +563,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             if (hasOptionGroups || isFlexiblePrice)
             {
-                await ShowDishOptionDialog(dish);
+                await ShowDishOptionDialog(dish, null);
             }
             else
             {

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Ralvelia.DineIn;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Ralvelia.Models;
@@ -12,7 +11,6 @@ using Ralvelia.Services;
 using Ralvelia.Utils;
 using Ralvelia.ViewModels.DialogViewModels;
 using Ralvelia.Views.Dialogs;
-using Ralvelia.Views.PageViews;
 using MaterialDesignThemes.Wpf;
 
 namespace Ralvelia.ViewModels.PageViewModels

@@ -1,15 +1,10 @@
-using Ralvelia.Enums;
-using Ralvelia.Messages;
 using Ralvelia.Models;
 using Ralvelia.Models.Enum;
-using Ralvelia.Models.QRPayment;
 using Ralvelia.Services;
 using Ralvelia.State;
-using Ralvelia.ViewModels.BasePaymentProvider;
 using Ralvelia.ViewModels.DialogViewModels;
 using Ralvelia.Utils;
 using Ralvelia.Views.Dialogs;
-using Ralvelia.Windows.BillRenderer;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Input;

@@ -1,11 +1,8 @@
-using Ralvelia.Messages;
 using Ralvelia.Models;
 using Ralvelia.Navigation;
 using Ralvelia.Navigation.ParameterModels;
-using Ralvelia.PageService;
 using Ralvelia.Services;
 using Ralvelia.Utils;
-using Ralvelia.ViewModels.UserDefinedModels;
 using Ralvelia.Views.Pages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -13,10 +10,8 @@ using CommunityToolkit.Mvvm.Messaging;
 using System.Linq;
 using System.Windows;
 using System.Text.Json;
-using Ralvelia.Repositories;
 using System.Globalization;
 using SkiaSharp;
-using Region = Ralvelia.ViewModels.UserDefinedModels.Region;
 
 namespace Ralvelia.ViewModels.PageViewModels
 {
@@ -38,7 +33,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 			IsShipperInternal = false;
 			// Clearing the phone forces a reload of phone-based discounts and a promo recheck.
 			// Saving delivery info later refreshes without forcing.
-			RefreshDiscountsForCustomerPhoneAsync(forceReload: true);
+			RefreshDiscountsForCustomerPhoneAsync(forceRefresh: true);
 			CheckPromoIfCustomerPhoneChanged();
 		}
 
@@ -73,7 +68,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 				_editingOrder.expectedDeliveryTime = ExpectedDeliveryTime;
 				_editingOrder.shipperInternal = IsShipperInternal;
 			}
-			RefreshDiscountsForCustomerPhoneAsync(forceReload: false);
+			RefreshDiscountsForCustomerPhoneAsync(forceRefresh: false);
 			CheckPromoIfCustomerPhoneChanged();
 		}
 
@@ -488,7 +483,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 				var amountCheckDiscount = selectedDiscount.isShippingDiscount == true ? totalShipping : totalExcludeDiscount;
 				var subtotalForCapRule = selectedDiscount.isShippingDiscount == true ? totalExcludeDiscount : (decimal?)null;
 
-				var restoOrderForCheck = BuildRestoOrder(includeSystemShipFeeLine: false);
+				var restoOrderForCheck = BuildRestoOrder(false);
 		
 				var (result, msg) = await _dineInService.CheckDiscountAsync(
 					selectedDiscount.code,

@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using NuGet.Versioning;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -19,14 +18,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using static Ralvelia.Constants.ConstantEnum;
 using System.Security.Cryptography;
-using Ralvelia.Constants;
 using Microsoft.Web.WebView2.Core;
-using Ralvelia.Models.Response;
-using Ralvelia.Models.ResponseItem;
-using Ralvelia.Models.Entities;
-using Ralvelia.Repositories;
 namespace Ralvelia.ViewModels.PageViewModels
 {
     public partial class TaiQuanPageVM : ObservableObject
@@ -294,7 +287,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                         ? _editedOrderMainDishSnapshotKey
                         : null;
                 var hasMainChanges = Ralvelia.Utils.EditedOrderDishChangeHelper.HasMainDishChanges(
-                    snapForFinalize, merchantOrder.items, useSnapshotForMainDishComparison: true);
+                    snapForFinalize, merchantOrder.items, fallbackToEditedState: true);
 
                 // Reprint confirmation applies only to edits of a saved final order whose main
                 // dishes changed and that has a server id; the cart is kept until that modal is
@@ -353,7 +346,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                     ? _editedOrderMainDishSnapshotKey
                     : null;
             if (!Ralvelia.Utils.EditedOrderDishChangeHelper.HasMainDishChanges(
-                    mainSnap, result.items, useSnapshotForMainDishComparison: true))
+                    mainSnap, result.items, fallbackToEditedState: true))
                 return false;
 
             var s = GlobalCurrentUserState.Instance;

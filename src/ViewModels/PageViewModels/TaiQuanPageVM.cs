@@ -32,6 +32,7 @@ public partial class TaiQuanPageVM : ObservableObject
     private ObservableCollection<RestoDish> _filteredDishes = new();
 
     /// <summary>Một phần FilteredDishes để UI không phải thêm từng ~200 nút một lúc.</summary>
+    [ObservableProperty]
     private ObservableCollection<RestoDish> _visibleFilteredDishes = new();
     [ObservableProperty]
     private string _searchQuery = string.Empty;
@@ -484,6 +485,7 @@ public partial class TaiQuanPageVM : ObservableObject
 
         OnPropertyChanged(nameof(ShowCloseShiftInHeader));
         OnPropertyChanged(nameof(ShowAddExpenseInHeader));
+        OnPropertyChanged(nameof(ShowDebtLedgerInHeader));
     }
 
     /// <summary>Nhãn header / cờ bếp / ẩn Trạng thái bàn (Firebase) phụ thuộc cùng quyền tài khoản bếp.</summary>

@@ -27,6 +27,12 @@ namespace Ralvelia.ViewModels.PageViewModels
         /// </summary>
         private readonly ChiTietNhanVienPageVM _parentVM;
 
+        /// <summary>
+        /// The PIN verified on the detail page, sent with the request; null when the signed-in
+        /// user skipped verification.
+        /// </summary>
+        private readonly string? _passcode;
+
         #endregion
 
 
@@ -41,6 +47,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             _nav = nav;
             _employeeDetail = employeeDetail;
             _parentVM = parentVM;
+            _passcode = passcode == ChiTietNhanVienPageVM.AutoVerifiedPasscode ? null : passcode;
         }
 
         #region Identity (read-only)
@@ -336,6 +343,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 var dto = new SubmitLeaveRequestDto
                 {
                     SkipApproval = skipApproval,
+                    Passcode = _passcode,
                     EmployeeId = _employeeDetail.GetEmployeeIdInt(),
                     LeaveType = SelectedLeaveType,
                     Reason = string.IsNullOrWhiteSpace(Reason) ? null : Reason.Trim(),

@@ -13,6 +13,7 @@ using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Windows.Media.MediaProperties;
 using Windows.Storage.Streams;
+using BitmapEncoder = Windows.Graphics.Imaging.BitmapEncoder;
 
 namespace Ralvelia.Views.Dialogs
 {

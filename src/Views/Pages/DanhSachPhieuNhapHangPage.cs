@@ -14,7 +14,7 @@ namespace Ralvelia.Views.Pages
     /// <summary>
     /// Trang Danh sách phiếu nhập hàng
     /// </summary>
-    public partial class DanhSachPhieuNhapHangPage : UserControl, IComponentHeaderConfig, IComponentBottomTabConfig
+    public partial class DanhSachPhieuNhapHangPage : UserControl, IComponentHeaderConfig, IComponentBottomTabConfig, INavigatablePage
     {
         private DanhSachPhieuNhapHangPageVM? _viewModel;
         private readonly IInventoryService _inventoryService;
@@ -62,6 +62,15 @@ namespace Ralvelia.Views.Pages
         public void OnNavigatedBack()
         {
             _viewModel?.OnNavigatedBack();
+        }
+
+        /// <summary>
+        /// The navigation service calls this when the page is shown, also on GoBack from the
+        /// receipt detail; the list is fetched again only when the detail asked for it.
+        /// </summary>
+        public void OnNavigatedTo(object? parameter)
+        {
+            OnNavigatedBack();
         }
 
         #endregion

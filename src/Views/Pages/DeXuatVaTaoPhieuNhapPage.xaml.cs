@@ -17,7 +17,19 @@ namespace Ralvelia.Views.Pages
         public bool ShowBackButton => true;
         public bool CanGoBack => true;
         public bool ShowBottomTab => false;
-        public Func<System.Threading.Tasks.Task>? OnReceiptCreated { get; set; }
+        private Func<System.Threading.Tasks.Task>? _onReceiptCreated;
+        /// <summary>
+        /// May be set before or after Initialize; the current view model always gets the callback.
+        /// </summary>
+        public Func<System.Threading.Tasks.Task>? OnReceiptCreated
+        {
+            get => _onReceiptCreated;
+            set
+            {
+                _onReceiptCreated = value;
+                if (_viewModel != null) _viewModel.OnReceiptCreated = value;
+            }
+        }
 
         public DeXuatVaTaoPhieuNhapPage(IInventoryService inventoryService)
         {
@@ -28,16 +40,13 @@ namespace Ralvelia.Views.Pages
         /// <summary>
         /// Initialize must run before the page is shown, because _viewModel is only declared
         /// non-null and stays null until this call. Calling it again replaces the view model and
-        /// starts a fresh load.
+        /// starts a fresh load. The low-stock alert opens the page with only the low items.
         /// </summary>
-        public void Initialize(IPageNavigationService nav, bool onlyLowQuantity = false)
+        public void Initialize(IPageNavigationService nav, bool onlyLowQuantity = false, bool isFirebaseLowQtyNavigation = false)
         {
-            // The wrapper lambda reads OnReceiptCreated when it is invoked, but it is only created
-            // when the property was already set before Initialize, so the callback must be
-            // assigned first.
             _viewModel = new DeXuatVaTaoPhieuNhapPageVM(_inventoryService, nav)
             {
-                OnlyLowQuantity = onlyLowQuantity,
+                OnlyLowQuantity = onlyLowQuantity || isFirebaseLowQtyNavigation,
                 OnReceiptCreated = OnReceiptCreated != null ? () => OnReceiptCreated() : null
             };
             DataContext = _viewModel;

@@ -10,10 +10,7 @@ using Ralvelia.Models;
 using Ralvelia.Services;
 using Ralvelia.State;
 using Ralvelia.Utils;
-using Ralvelia.Utils.Handlers;
 using Ralvelia.ViewModels.PageViewModels;
-using Ralvelia.Views.MerchantWeb;
-using Ralvelia.Views.Windows;
 using Ralvelia.Navigation;
 
 namespace Ralvelia.Views.Pages;

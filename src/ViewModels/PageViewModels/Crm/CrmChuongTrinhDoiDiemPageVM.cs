@@ -5,7 +5,6 @@ using System.Linq;
 using Ralvelia.Models;
 using Ralvelia.Services;
 using Ralvelia.Utils;
-using Ralvelia.ViewModels.PageViewModels.Hr;
 using Ralvelia.Views.Components.Crm;
 
 namespace Ralvelia.ViewModels.PageViewModels.Crm

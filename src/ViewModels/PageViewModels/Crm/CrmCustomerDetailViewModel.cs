@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Ralvelia.Models;
-using Ralvelia.Services.Crm;
 using Ralvelia.Utils;
 
 #nullable disable

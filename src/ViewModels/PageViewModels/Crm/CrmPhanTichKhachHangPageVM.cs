@@ -318,7 +318,7 @@ public partial class CrmPhanTichKhachHangPageVM : ObservableObject
         // While loading, every stat shows an ellipsis instead of possibly stale numbers.
         string V(string value) => IsLoading ? "…" : value;
 
-        var cells = new List<(string Value, string Label)>
+        var cells = new List<(string Label, string Value)>
         {
             ("Khách hàng", V(CrmFormat.FormatNumber(_totalCustomers))),
             ("Tổng đơn", V(CrmFormat.FormatNumber(_totalOrders))),
@@ -335,7 +335,7 @@ public partial class CrmPhanTichKhachHangPageVM : ObservableObject
         }
 
         // Every cell after the first is flagged, in list order.
-        Stats = cells.Select((s, i) => new CrmStatItem(s.Value, s.Label, i > 0)).ToList();
+        Stats = cells.Select((s, i) => new CrmStatItem(s.Label, s.Value, i > 0)).ToList();
     }
 
     private void RaiseViewState()

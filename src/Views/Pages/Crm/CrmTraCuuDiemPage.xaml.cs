@@ -29,9 +29,6 @@ namespace Ralvelia.Views.Pages.Crm
         public bool ShowBackButton => true;
         public bool CanGoBack => true;
         public bool ShowBottomTab => false;
-        /// <summary>
-        /// Navigating here does nothing, so any earlier input stays in the view model.
-        /// </summary>
-        public void OnNavigatedTo(object? parameter) { }
+        public void OnNavigatedTo(object? parameter) => _viewModel.OnNavigatedTo(parameter);
     }
 }

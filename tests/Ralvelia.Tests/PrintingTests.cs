@@ -1,0 +1,318 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Ralvelia.Models;
+using Ralvelia.Models.Enum;
+using Ralvelia.Services;
+using Ralvelia.State;
+using Ralvelia.ViewModels.DrawerViewModels;
+using Xunit;
+
+namespace Ralvelia.Tests;
+
+/// <summary>
+/// Printing without WPF: the markup the receipts, kitchen tickets, cancel slips and labels are
+/// rendered from, raw ESC/POS sent to a printer stand-in, marking printed on the backend, and the
+/// printer settings pages' load and save. (Rendering markup to raster needs WPF, so it is not run.)
+/// </summary>
+[Collection("backend")]
+public class PrintingTests : BackendTest
+{
+    private const string NL = "@@NL@@";
+
+    private sealed class Token : IAuthService
+    {
+        public Task<string> GetTokenAsync() => Task.FromResult("tok");
+    }
+
+    /// <summary>A network printer on 127.0.0.1 that keeps every byte it is sent.</summary>
+    private sealed class PrinterStandIn : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly MemoryStream _bytes = new();
+
+        public PrinterStandIn()
+        {
+            _listener.Start();
+            _ = AcceptAsync();
+        }
+
+        public string Port => ((IPEndPoint)_listener.LocalEndpoint).Port.ToString();
+
+        private async Task AcceptAsync()
+        {
+            try
+            {
+                while (true)
+                {
+                    using var client = await _listener.AcceptTcpClientAsync();
+                    var stream = client.GetStream();
+                    var buffer = new byte[4096];
+                    int n;
+                    while ((n = await stream.ReadAsync(buffer)) > 0)
+                        lock (_bytes) _bytes.Write(buffer, 0, n);
+                }
+            }
+            catch (Exception) { /* stopped */ }
+        }
+
+        public async Task<byte[]> ReceivedAsync(int atLeast)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                lock (_bytes) if (_bytes.Length >= atLeast) return _bytes.ToArray();
+                await Task.Delay(20);
+            }
+            lock (_bytes) return _bytes.ToArray();
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+
+    private static readonly byte[] DrawerKick = { 0x1B, 0x70, 0x00, 0x19, 0xFA };
+
+    private static MerchantOrder Order(string id, params MerchantOrderItem[] items) => new()
+    {
+        orderId = id,
+        displayOrderId = "D" + id,
+        orderSource = MerchantOrderSource.RESTO,
+        items = items.ToList(),
+    };
+
+    private static MerchantOrderItem Item(string name, double qty, decimal price = 0, string unit = "", string comment = "") =>
+        new() { name = name, quantity = qty, unit = unit, comment = comment, fare = new MerchantOrderItemFee { original_price = price } };
+
+    private static PrinterService Printers() => new(null!, new Token());
+
+    public override void Dispose()
+    {
+        var state = GlobalCurrentUserState.Instance;
+        state.PrinterSetting = null!;
+        state.PrinterLabelSetting = null!;
+        state.AdditionPrinterSettings = new();
+        base.Dispose();
+    }
+
+    // ── Job 6: open the cash drawer ──────────────────────────────────────
+
+    [Fact]
+    public async Task Opening_the_cash_drawer_sends_the_kick_to_the_configured_printer()
+    {
+        using var printer = new PrinterStandIn();
+        var setting = new PrinterSetting { ip = "127.0.0.1", port = printer.Port, printerType = PrinterType.XPRINTER, allowOpenCashDrawer = true };
+
+        var opened = await Printers().OpenCashDrawerOnlyAsync(setting, null!);
+
+        Assert.True(opened);
+        Assert.Equal(DrawerKick, await printer.ReceivedAsync(DrawerKick.Length));
+    }
+
+    [Fact]
+    public async Task The_drawer_falls_back_to_the_first_extra_printer_that_allows_it_and_skips_unsupported_types()
+    {
+        using var main = new PrinterStandIn();
+        using var extra = new PrinterStandIn();
+        var mainOff = new PrinterSetting { ip = "127.0.0.1", port = main.Port, printerType = PrinterType.XPRINTER, allowOpenCashDrawer = false };
+        var extras = new[]
+        {
+            new AdditionPrinterSetting { ip = "127.0.0.1", port = main.Port, printerType = "XPRINTER", allowOpenCashDrawer = false },
+            new AdditionPrinterSetting { ip = "127.0.0.1", port = extra.Port, printerType = "XPRINTER", allowOpenCashDrawer = true },
+        };
+        var epson = new PrinterSetting { ip = "127.0.0.1", port = main.Port, printerType = PrinterType.EPSON_PRINTER, allowOpenCashDrawer = true };
+
+        Assert.True(await Printers().OpenCashDrawerOnlyAsync(mainOff, extras));
+        Assert.Equal(DrawerKick, await extra.ReceivedAsync(DrawerKick.Length));
+        Assert.False(await Printers().OpenCashDrawerOnlyAsync(epson, null!));
+        Assert.False(await Printers().OpenCashDrawerOnlyAsync(new PrinterSetting { allowOpenCashDrawer = true, port = main.Port }, null!));
+        Assert.Empty(await main.ReceivedAsync(1));
+    }
+
+    // ── Jobs 1, 4, 5: marking printed on the backend ─────────────────────
+
+    [Fact]
+    public async Task Marking_printed_reports_to_the_backend_and_updates_the_order_only_when_accepted()
+    {
+        var calls = 0;
+        Server.SeedHandler("POST", "/api/v1/orders/printed/O1", _ => ++calls == 1 ? (500, "{}") : (200, "\"ok\""));
+        Server.Seed("POST", "/api/v1/orders/printed_label_V2/O1", 200, "\"ok\"");
+        Server.Seed("POST", "/api/v1/orders/printed_kitchen/O1", 200, "\"ok\"");
+        Server.Seed("POST", "/api/v1/orders/printed_kitchen/O2", 500, "{}");
+        var order = new MerchantOrder { orderId = "O1", printStatus = PrintStatus.CHUA_IN, printBillCount = 2, printLabelStatus = PrintStatus.CHUA_IN, printLabelCount = 1 };
+
+        await Printers().MarkOrderPrintedAsync(order);
+        Assert.Equal(2, calls); // the first server failed, the second accepted
+        Assert.Equal(PrintStatus.DA_IN, order.printStatus);
+        Assert.Equal(3, order.printBillCount);
+        Assert.Equal("Bearer tok", Server.Last("POST", "/printed/O1")!.Headers["Authorization"]);
+
+        // A label that is not the last of its batch marks the order but does not count.
+        await new LabelPrinterService(new Token()).MarkOrderLabelPrintedAsync(order, isLastLabelToPrint: false);
+        Assert.Equal(PrintStatus.DA_IN, order.printLabelStatus);
+        Assert.Equal(1, order.printLabelCount);
+        Assert.Equal("{\"isLastLabelToPrint\":false}", Server.Last("POST", "/printed_label_V2/O1")!.Body);
+
+        Assert.True(await Printers().MarkOrderKitchenPrintedAsync(order));
+        Assert.Equal(PrintStatus.DA_IN, order.printKitchenStatus);
+
+        var refused = new MerchantOrder { orderId = "O2" };
+        Assert.False(await Printers().MarkOrderKitchenPrintedAsync(refused));
+        Assert.Null(refused.printKitchenStatus);
+        Assert.Equal(2, Server.Requests.Count(r => r.Path.EndsWith("/printed_kitchen/O2")));
+    }
+
+    // ── Job 5: kitchen tickets ───────────────────────────────────────────
+
+    [Fact]
+    public void A_kitchen_ticket_lists_dishes_with_toppings_notes_and_units_and_a_supplement_only_the_change()
+    {
+        var setting = new PrinterSetting { id = 1, ip = "127.0.0.1", printerWidthMM = 80 };
+        var pho = Item("Pho bo", 2, unit: "Bat", comment: "it hanh");
+        var order = Order("K1", pho, Item("++Trung", 2), Item("++Quay", 4), Item("Tra da", 1));
+        order.orderNote = "giao nhanh";
+
+        var content = KitchenPrinter.BuildXPrinterTableContent(KitchenPrinter.BuildTicket(order, setting, new PrinterOption()), setting);
+
+        Assert.StartsWith("[C,B,XL]PHIẾU CHẾ BIẾN" + NL, content);
+        Assert.Contains("DK1" + NL, content);
+        Assert.Contains("Ghi chú từ khách hàng: giao nhanh" + NL, content);
+        Assert.Contains("[TB,B,BL]62:L;22:C;16:C@@TD@@Tên món@@TD@@ĐVT@@TD@@SL" + NL, content);
+        Assert.Contains("[TB,BL]62:L;22:C;16:C@@TD@@{b}Pho bo@@BR@@+ Trung@@BR@@+ Quay x4@@BR@@{b}{i}* it hanh@@TD@@Bat@@TD@@{b}2" + NL, content);
+        Assert.Contains("@@TD@@{b}Tra da@@TD@@@@TD@@{b}1" + NL, content);
+
+        pho.editedState = DishEditState.ITEM_EDITED;
+        pho.quantity = 5;
+        pho.oldQuantity = 2;
+        var supplement = KitchenPrinter.BuildTicket(order, setting, new PrinterOption { isPrintOnlyChangeDish = true });
+        Assert.Equal("BỔ SUNG", supplement.Subtitle);
+        Assert.Equal("3", Assert.Single(supplement.Items).Quantity);
+
+        Assert.Null(KitchenPrinter.BuildTicket(Order("K2"), setting, new PrinterOption()));
+    }
+
+    [Fact]
+    public async Task Kitchen_auto_print_handles_new_orders_once_and_marks_them_on_the_backend()
+    {
+        Server.Seed("POST", "/api/v1/orders/printed_kitchen/*", 200, "\"ok\"");
+        var state = GlobalCurrentUserState.Instance;
+        state.PrinterSetting = new PrinterSetting { ip = "127.0.0.1", port = "9", autoPrintKitchenBill = true, autoPrintKitchenBillResto = true };
+        var fresh = Order("KA1");                                   // nothing for the kitchen: handled without printing
+        var done = Order("KA2");
+        done.printKitchenStatus = PrintStatus.DA_IN;                // already printed elsewhere
+        var marked = new List<MerchantOrder>();
+
+        await KitchenAutoPrintService.StartAsync(Printers(), new[] { fresh, done }, onOrderMarked: marked.Add);
+        await KitchenAutoPrintService.StartAsync(Printers(), new[] { fresh });
+
+        Assert.Same(fresh, Assert.Single(marked));
+        Assert.Equal(PrintStatus.DA_IN, fresh.printKitchenStatus);
+        Assert.Single(Server.Requests, r => r.Path.Contains("printed_kitchen"));
+
+        state.PrinterSetting.autoPrintKitchenBill = state.PrinterSetting.autoPrintKitchenBillResto = false;
+        Assert.False(KitchenAutoPrintService.HasKitchenAutoPrint(state.PrinterSetting,
+            new[] { new AdditionPrinterSetting { autoPrintKitchenBill = false } }));
+        var extra = new AdditionPrinterSetting { printerType = "XPRINTER", autoPrintKitchenBillResto = true };
+        Assert.True(KitchenAutoPrintService.HasKitchenAutoPrint(state.PrinterSetting, new[] { extra }));
+        Assert.True(extra.AsPrinterSetting().autoPrintKitchenBillResto);
+    }
+
+    // ── Job 2: cancel slips ──────────────────────────────────────────────
+
+    [Fact]
+    public void A_cancel_slip_names_the_order_and_its_cancel_time()
+    {
+        var order = Order("C1");
+        order.canceledTime = new DateTime(2025, 3, 21, 14, 5, 0);
+
+        var wide = new XPrinter().BuildCanceledBillContent(order, new PrinterSetting { printerWidthMM = 80 });
+        var narrow = new XPrinter().BuildCanceledBillContent(order, new PrinterSetting { printerWidthMM = 58 });
+
+        Assert.StartsWith("[B]Đơn hàng bị huỷ" + NL, wide);
+        Assert.Contains("DC1" + NL, wide);
+        Assert.Contains("Thời gian huỷ: 14:05", wide);
+        Assert.StartsWith("[B,XL]Đơn hàng bị huỷ" + NL, narrow);
+        Assert.DoesNotContain("Thời gian huỷ", new XPrinter().BuildCanceledBillContent(Order("C2"), new PrinterSetting()));
+    }
+
+    // ── Job 1: labels ────────────────────────────────────────────────────
+
+    [Fact]
+    public void Labels_print_one_per_portion_with_the_count_the_dish_and_its_toppings()
+    {
+        var setting = new PrinterLabelSetting { id = 3, ip = "127.0.0.1", labelSize = "L", printerWidthMM = 50, printerHeightMM = 30 };
+        var order = Order("L1", Item("Tra sua", 2, price: 60000, comment: "it da"), Item("++Tran chau", 1, price: 10000), Item("Banh mi", 1, price: 20000));
+
+        var labels = new XPrinterLabel().BuildBillContent(order, setting, new Dictionary<string, string>(), null);
+
+        Assert.Equal(3, labels.Count);
+        Assert.Contains("DL1(1/3)", labels[0]);
+        Assert.Contains("DL1(2/3)", labels[1]);
+        Assert.Contains("DL1(3/3)", labels[2]);
+        Assert.Contains("[B,L]Tra sua" + NL, labels[0]);
+        Assert.Contains("Tran chau (x1)", labels[1]);
+        Assert.Contains("Ghi chú: it da", labels[0]);
+        Assert.DoesNotContain("Tran chau", labels[2]);
+        Assert.All(labels, l => Assert.Contains("[FOOTER,B,L]", l));
+
+        order.items[2].editedState = DishEditState.ITEM_ADDED;
+        var changedOnly = new XPrinterLabel().BuildBillContent(order, setting, new Dictionary<string, string>(), null, isPrintOnlyChangeDish: true);
+        Assert.Contains("Banh mi", Assert.Single(changedOnly));
+    }
+
+    // ── Job 7: printer settings ──────────────────────────────────────────
+
+    [Fact]
+    public async Task Bill_printer_settings_load_from_the_server_and_save_back()
+    {
+        Server.Seed("GET", "/api/v1/printer_settings", new { id = 7, ip = "192.168.1.50", port = "9100", printerType = "XPRINTER", autoPrint = true, printerWidthMM = 58, numberPrintedBills = 2, billHeader = "Xin chao" });
+        Server.SeedHandler("POST", "/api/v1/save_printer_settings", r => (200, r.Body));
+        var vm = new PrinterSettingsVM(null!, new Token());
+
+        await vm.LoadAsync();
+        Assert.Equal(PrinterType.XPRINTER, vm.SelectedPrinterType);
+        Assert.Equal("192.168.1.50", vm.Ip);
+        Assert.Equal(58, vm.PrinterWidthMM);
+        Assert.Equal("2", vm.NumberPrintedBillsText);
+
+        vm.AllowOpenCashDrawer = true;
+        vm.NumberPrintedBillsText = "3";
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        var sent = JsonNode.Parse(Server.Last("POST", "save_printer_settings")!.Body)!;
+        Assert.Equal(7, (int)sent["id"]!);
+        Assert.Equal("192.168.1.50", (string)sent["ip"]!);
+        Assert.Equal(3, (int)sent["numberPrintedBills"]!);
+        Assert.True((bool)sent["allowOpenCashDrawer"]!);
+        Assert.True(GlobalCurrentUserState.Instance.PrinterSetting.allowOpenCashDrawer);
+        Assert.Equal("Cài đặt máy in đã được lưu lại.", vm.StatusMessage);
+
+        // Choosing Bluetooth clears the address; saving without one is refused locally.
+        vm.SelectedPrinterType = PrinterType.BLUETOOH_PRINTER;
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.Single(Server.Requests, r => r.Path.EndsWith("save_printer_settings"));
+        Assert.Equal("Vui lòng nhập địa chỉ MAC máy in bluetooth.", vm.StatusMessage);
+    }
+
+    [Fact]
+    public async Task Label_printer_settings_load_their_size_and_margins_and_save_back()
+    {
+        Server.Seed("GET", "/api/v1/printer_label_settings", new { id = 4, ip = "10.0.0.9", port = "9100", printerLabelType = "ETHERNET_XPRINTER", printerWidthMM = 40, printerHeightMM = 30, spaceLeft = 2, spaceTop = 3, labelSize = "L" });
+        Server.SeedHandler("POST", "/api/v1/save_printer_label_settings", r => (200, r.Body));
+        var vm = new LabelPrinterSettingsVM(new Token());
+
+        await vm.LoadAsync();
+        Assert.Equal("40_30", vm.SelectedLabelDimension);
+        Assert.Equal("2", vm.SpaceLeft); // the stored margins win over the size's preset
+        Assert.Equal("10.0.0.9", vm.Ip);
+
+        vm.SelectedLabelDimension = "60_40"; // a size picked by hand applies its preset margins
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        var sent = JsonNode.Parse(Server.Last("POST", "save_printer_label_settings")!.Body)!;
+        Assert.Equal(60, (int)sent["printerWidthMM"]!);
+        Assert.Equal(40, (int)sent["printerHeightMM"]!);
+        Assert.Equal(4, (int)sent["spaceTop"]!);
+        Assert.Equal("ETHERNET_XPRINTER", (string)sent["printerLabelTypeEnum"]!);
+        Assert.Equal("L", (string)sent["labelSize"]!);
+        Assert.Equal(60, GlobalCurrentUserState.Instance.PrinterLabelSetting.printerWidthMM);
+    }
+}
