@@ -28,35 +28,7 @@ public static class ServiceProviderConfiguration
         // is created afresh per request only when that type is registered as transient below.
         services.AddSingleton<NaviPageServiceFactory>();
 
-        // API Services (Singleton for shared state)
-        services.AddSingleton<IAuthService, AuthServiceImpl>();
-        services.AddSingleton<IOrderService, OrderService>();
-        services.AddSingleton<IMerchantReviewService, MerchantReviewService>();
-        services.AddSingleton<IFoodAppReviewService, FoodAppReviewService>();
-        services.AddSingleton<IWebsiteReviewService, WebsiteReviewService>();
-        services.AddSingleton<IPrinterService, PrinterService>();
-        services.AddSingleton<ILabelPrinterService, LabelPrinterService>();
-        services.AddSingleton<IAudioService, AudioService>();
-        services.AddSingleton<ISettingsService, SettingsService>();
-        services.AddSingleton<IDineInService, DineInService>();
-        services.AddSingleton<IDebtService, DebtService>();
-        services.AddSingleton<ICrmLoyaltyService, CrmLoyaltyService>();
-        services.AddSingleton<ICrmManagementService, CrmManagementService>();
-        services.AddSingleton<INotificationService, NotificationService>();
-        services.AddSingleton<IFirebasePrintingRequestService, FirebasePrintingRequestService>();
-        services.AddSingleton<IFirebaseSpfCancellationService, FirebaseSpfCancellationService>();
-        services.AddSingleton<IFirebaseShopeeCancellationService, FirebaseShopeeCancellationService>();
-        services.AddSingleton<IFirebaseTiktokCancellationService, FirebaseTiktokCancellationService>();
-        services.AddSingleton<IFirebaseBillingRequestService, FirebaseBillingRequestService>();
-        services.AddSingleton<IFirebaseRestoShiftService, FirebaseRestoShiftService>();
-        services.AddSingleton<IFirebaseRestoFeedbackService, FirebaseRestoFeedbackService>();
-        services.AddSingleton<IFirebaseLowQtyInventoryService, FirebaseLowQtyInventoryService>();
-        services.AddSingleton<IInventoryService, InventoryService>();
-        services.AddSingleton<IAttendanceService, AttendanceService>();
-        services.AddSingleton<TrayIconService>();
-        // Registered by concrete type, so consumers must ask for TrayIconService and
-        // UpdateAppService directly; no interface resolves to them.
-        services.AddSingleton<UpdateAppService>();
+        AddApiServices(services);
 
         // ViewModels
         services.AddTransient<LoginVM>();
@@ -176,5 +148,41 @@ public static class ServiceProviderConfiguration
         // the life of the app. Each call to this method builds a separate container with its own
         // set of singletons.
         return services.BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// The REST, Firebase, printing, audio, tray and update services, all singletons.
+    /// </summary>
+    public static void AddApiServices(IServiceCollection services)
+    {
+        // API Services (Singleton for shared state)
+        services.AddSingleton<IAuthService, AuthServiceImpl>();
+        services.AddSingleton<IOrderService, OrderService>();
+        services.AddSingleton<IMerchantReviewService, MerchantReviewService>();
+        services.AddSingleton<IFoodAppReviewService, FoodAppReviewService>();
+        services.AddSingleton<IWebsiteReviewService, WebsiteReviewService>();
+        services.AddSingleton<IPrinterService, PrinterService>();
+        services.AddSingleton<ILabelPrinterService, LabelPrinterService>();
+        services.AddSingleton<IAudioService, AudioService>();
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSingleton<IDineInService, DineInService>();
+        services.AddSingleton<IDebtService, DebtService>();
+        services.AddSingleton<ICrmLoyaltyService, CrmLoyaltyService>();
+        services.AddSingleton<ICrmManagementService, CrmManagementService>();
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<IFirebasePrintingRequestService, FirebasePrintingRequestService>();
+        services.AddSingleton<IFirebaseSpfCancellationService, FirebaseSpfCancellationService>();
+        services.AddSingleton<IFirebaseShopeeCancellationService, FirebaseShopeeCancellationService>();
+        services.AddSingleton<IFirebaseTiktokCancellationService, FirebaseTiktokCancellationService>();
+        services.AddSingleton<IFirebaseBillingRequestService, FirebaseBillingRequestService>();
+        services.AddSingleton<IFirebaseRestoShiftService, FirebaseRestoShiftService>();
+        services.AddSingleton<IFirebaseRestoFeedbackService, FirebaseRestoFeedbackService>();
+        services.AddSingleton<IFirebaseLowQtyInventoryService, FirebaseLowQtyInventoryService>();
+        services.AddSingleton<IInventoryService, InventoryService>();
+        services.AddSingleton<IAttendanceService, AttendanceService>();
+        services.AddSingleton<TrayIconService>();
+        // Registered by concrete type, so consumers must ask for TrayIconService and
+        // UpdateAppService directly; no interface resolves to them.
+        services.AddSingleton<UpdateAppService>();
     }
 }

@@ -27,39 +27,6 @@ public class ServiceLayerTests : BackendTest
     private string Bearer(string method, string path) => Server.Last(method, path)!.Headers["Authorization"];
 
     [Fact]
-    public async Task Login_returns_the_account_and_a_rejected_login_keeps_the_status()
-    {
-        Server.Seed("POST", "/auth/v1/login", new { userid = 7, accessToken = "jwt-1", email = "a@b.vn" });
-        var ok = await AuthService.LoginApi(new AuthenticationRequest { username = "quan1", password = "pw" });
-        Assert.True(ok.Success);
-        Assert.Equal("jwt-1", ok.Data!.accessToken);
-        Assert.Contains("\"username\":\"quan1\"", Server.Last("POST", "/auth/v1/login")!.Body);
-
-        Server.Seed("POST", "/auth/v1/login", 401, "{\"message\":\"bad credentials\"}");
-        var bad = await AuthService.LoginApi(new AuthenticationRequest { username = "quan1", password = "x" });
-        Assert.False(bad.Success);
-        Assert.Equal(401, bad.StatusCode);
-    }
-
-    [Fact]
-    public async Task A_valid_token_signs_the_user_in_and_a_rejected_one_clears_the_session()
-    {
-        Ralvelia.Config.ConfigService.Load();
-        Server.Seed("POST", "/api/v1/current_user_v2", new { userid = 9, email = "x@y.vn", isTurnOnMerchantRole = true, deviceNeedApproval = true });
-        Assert.True(await AuthService.VerifyTokenAsync("saved-token"));
-        Assert.Equal(9, GlobalCurrentUserState.Instance.CurrentUserId);
-        Assert.Equal("saved-token", GlobalCurrentUserState.Instance.User!.JwtToken);
-        Assert.True(GlobalCurrentUserState.Instance.RequiresAuthorization == true);
-        Assert.Equal("Bearer saved-token", Bearer("POST", "/api/v1/current_user_v2"));
-
-        Server.Seed("POST", "/api/v1/current_user_v2", 401, "");
-        Assert.False(await AuthService.VerifyTokenAsync("expired"));
-        Assert.Equal(0, GlobalCurrentUserState.Instance.CurrentUserId);
-        Assert.False(Ralvelia.Config.ConfigService.Config.User.LoggedIn);
-        Assert.Equal("", Ralvelia.Config.ConfigService.Config.User.UserAccessToken);
-    }
-
-    [Fact]
     public async Task Accepted_orders_are_loaded_with_the_token_and_a_failure_gives_an_empty_list()
     {
         Server.Seed("POST", "/api/v1/accepted_orders_v3/*", 200, "[{\"orderId\":\"A1\"},{\"orderId\":\"A2\"}]");

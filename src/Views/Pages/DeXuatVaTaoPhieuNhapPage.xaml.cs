@@ -40,13 +40,13 @@ namespace Ralvelia.Views.Pages
         /// <summary>
         /// Initialize must run before the page is shown, because _viewModel is only declared
         /// non-null and stays null until this call. Calling it again replaces the view model and
-        /// starts a fresh load. The low-stock alert opens the page with only the low items.
+        /// starts a fresh load.
         /// </summary>
-        public void Initialize(IPageNavigationService nav, bool onlyLowQuantity = false, bool isFirebaseLowQtyNavigation = false)
+        public void Initialize(IPageNavigationService nav, bool onlyLowQuantity = false)
         {
             _viewModel = new DeXuatVaTaoPhieuNhapPageVM(_inventoryService, nav)
             {
-                OnlyLowQuantity = onlyLowQuantity || isFirebaseLowQtyNavigation,
+                OnlyLowQuantity = onlyLowQuantity,
                 OnReceiptCreated = OnReceiptCreated != null ? () => OnReceiptCreated() : null
             };
             DataContext = _viewModel;
