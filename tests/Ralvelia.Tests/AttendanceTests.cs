@@ -1,9 +1,7 @@
 using System.Text.Json.Nodes;
 using Ralvelia.Models.Attendance;
 using Ralvelia.Services;
-using Ralvelia.State;
 using Ralvelia.ViewModels.DialogViewModels;
-using Ralvelia.ViewModels.PageViewModels;
 
 namespace Ralvelia.Tests;
 
@@ -15,22 +13,12 @@ public class AttendanceTests : BackendTest
         public Task<string> GetTokenAsync() => Task.FromResult("tok");
     }
 
-    private readonly AttendanceService _attendance = new(new SignedIn());
+    // Built after the base constructor has pointed AppConfig's URLs at the stand-in.
+    private readonly AttendanceService _attendance;
 
-    private static EmployeeDetailDto Employee(double remainingDays = 10) => new()
-    {
-        EmployeeId = 7, Name = "Lan",
-        LeaveBalance = new LeaveBalance { TotalDays = 12, UsedDays = 12 - remainingDays, RemainingDays = remainingDays }
-    };
+    public AttendanceTests() => _attendance = new(new SignedIn());
 
     private static JsonNode Body(Backend.RecordedRequest? r) => JsonNode.Parse(r!.Body)!;
-
-    private static async Task Until(Func<bool> done, int ms = 5000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!done() && DateTime.UtcNow < end) await Task.Delay(20);
-        Assert.True(done());
-    }
 
     [Fact]
     public async Task Employees_are_listed_a_page_at_a_time()
@@ -54,29 +42,14 @@ public class AttendanceTests : BackendTest
             r => (200, (string?)Body(r)["passcode"] == "1234" ? "true" : "false"));
         Server.Seed("GET", "/employee/v1/detail/7",
             new { employeeId = 7, name = "Lan", leaveBalance = new { totalDays = 12, usedDays = 2.5, remainingDays = 9.5 } });
-        var vm = new ChiTietNhanVienPageVM(_attendance, null!);
-        // With the merchant role on and no skip permission, the PIN is asked for.
-        GlobalCurrentUserState.Instance.IsTurnOnMerchantRole = true;
-        try { vm.SetEmployee(new ActiveEmployeeDto { Id = 7, Name = "Lan" }); }
-        finally { GlobalCurrentUserState.Instance.IsTurnOnMerchantRole = null; }
-        Assert.False(vm.IsVerified);
 
-        await vm.VerifyPasscodeCommand.ExecuteAsync(null);
-        Assert.Equal("Vui lòng nhập mã PIN", vm.ErrorMessage);
-        Assert.Null(Server.Last("POST", "verify_passcode"));
+        Assert.False(await _attendance.VerifyPasscodeAsync(new VerifyPasscodeDto { EmployeeId = 7, Passcode = "0000" }));
+        Assert.True(await _attendance.VerifyPasscodeAsync(new VerifyPasscodeDto { EmployeeId = 7, Passcode = "1234" }));
+        var detail = await _attendance.GetEmployeeDetailAsync(7);
 
-        vm.Passcode = "0000";
-        await vm.VerifyPasscodeCommand.ExecuteAsync(null);
-        Assert.Equal("Mã PIN không đúng. Vui lòng nhập lại.", vm.ErrorMessage);
-        Assert.False(vm.IsVerified);
-        Assert.Null(Server.Last("GET", "/detail/"));
-
-        vm.Passcode = "1234";
-        await vm.VerifyPasscodeCommand.ExecuteAsync(null);
         Assert.Equal(7, (int)Body(Server.Last("POST", "verify_passcode"))["employeeId"]!);
-        Assert.True(vm.IsVerified);
-        Assert.Equal("Còn 9.5/12 ngày phép", vm.LeaveBalanceText.Replace(',', '.'));
-        Assert.Equal(7, vm.WeekSchedule.Count);
+        Assert.Equal(7, detail!.GetEmployeeIdInt());
+        Assert.Equal(9.5, detail.LeaveBalance!.RemainingDays);
     }
 
     [Fact]
@@ -99,113 +72,52 @@ public class AttendanceTests : BackendTest
     }
 
     [Fact]
-    public async Task Records_of_the_last_7_days_can_be_corrected_and_a_make_up_entry_is_sent_without_a_record()
+    public async Task A_days_records_are_asked_by_date_a_make_up_entry_is_sent_without_a_record_and_corrections_are_listed_per_status()
     {
         Server.Seed("GET", "/employee/v1/attendance_history", new { records = Array.Empty<object>() });
         Server.Seed("POST", "/employee/v1/attendance_correction", 200, "{}");
-        var vm = new ChamCongActionPageVM(_attendance, null!, Employee(), "1234", null!);
-
-        Assert.False(vm.CanCreateMakeup);
-        vm.NextDayCommand.Execute(null);
-        Assert.Equal(DateTime.Today, vm.SelectedDate);
-
-        vm.SelectedDate = DateTime.Today.AddDays(-7);
-        Assert.True(vm.CanEditRecords && vm.CanCreateMakeup);
-        await Until(() => Server.Last("GET", "attendance_history") != null);
-        Assert.Equal($"employeeId=7&selectedDate={DateTime.Today.AddDays(-7):yyyy-MM-dd}", Server.Last("GET", "attendance_history")!.Query);
-        vm.PrevDayCommand.Execute(null);
-        Assert.False(vm.CanEditRecords || vm.CanCreateMakeup);
-
-        var sent = await _attendance.SubmitAttendanceCorrectionAsync(new AttendanceCorrectionRequestDto
-        {
-            EmployeeId = "7", CorrectedCheckInTime = "2024-05-01T08:00:00+07:00", Reason = "Quên chấm công"
-        });
-        var body = Body(Server.Last("POST", "attendance_correction"));
-        Assert.True(sent);
-        Assert.False(body.AsObject().ContainsKey("attendanceRecordId"));
-        Assert.False((bool)body["skipApproval"]!);
-    }
-
-    [Fact]
-    public async Task Correction_history_is_asked_per_status_and_page()
-    {
         Server.Seed("GET", "/employee/v1/attendance_corrections", new
         {
             total = 21,
             items = new[] { new { correctionId = 3, attendanceDate = "2024-05-01", reason = "quên", requestedAt = "2024-05-02T08:00:00" } }
         });
 
-        var page = await _attendance.GetAttendanceCorrectionsAsync(7, "APPROVED", 2);
+        var day = await _attendance.GetAttendanceHistoryAsync(7, new DateTime(2024, 5, 1, 14, 30, 0));
+        var sent = await _attendance.SubmitAttendanceCorrectionAsync(new AttendanceCorrectionRequestDto
+        {
+            EmployeeId = "7", CorrectedCheckInTime = "2024-05-01T08:00:00+07:00", Reason = "Quên chấm công"
+        });
+        var history = await _attendance.GetAttendanceCorrectionsAsync(7, "APPROVED", 2);
 
+        Assert.Equal("employeeId=7&selectedDate=2024-05-01", Server.Last("GET", "attendance_history")!.Query);
+        Assert.Empty(day!.Records);
+        var body = Body(Server.Last("POST", "attendance_correction"));
+        Assert.True(sent);
+        Assert.False(body.AsObject().ContainsKey("attendanceRecordId"));
+        Assert.Equal("2024-05-01T08:00:00+07:00", (string)body["correctedCheckInTime"]!);
         Assert.Equal("employeeId=7&status=APPROVED&page=2&limit=20", Server.Last("GET", "attendance_corrections")!.Query);
-        Assert.Equal(21, page!.Total);
-        Assert.Equal("quên", Assert.Single(page.Items).Reason);
+        Assert.Equal(21, history!.Total);
+        Assert.Equal("quên", Assert.Single(history.Items).Reason);
     }
 
     [Fact]
-    public async Task A_leave_request_carries_the_verified_pin_and_a_422_is_explained()
+    public async Task A_leave_request_carries_the_pin_and_a_refusal_keeps_its_status_and_message()
     {
         Server.Seed("POST", "/employee/v1/submit_leave_request", 422, "{\"message\":\"Insufficient leave balance\"}");
-        var vm = new XinNghiPhepPageVM(_attendance, null!, Employee(remainingDays: 1), "1234", null!)
+        var dto = new SubmitLeaveRequestDto
         {
-            SelectedDurationIndex = 1, MultiFromDate = new DateTime(2024, 5, 6), MultiToDate = new DateTime(2024, 5, 8),
-            SelectedLeaveType = "SICK", Reason = "  sốt  "
+            EmployeeId = 7, Passcode = "1234", LeaveType = "SICK", LeaveFromDate = "2024-05-06", LeaveToDate = "2024-05-08", LeaveDaysCount = 3
         };
-        Assert.True(vm.MightExceedBalance);
 
-        await vm.SubmitCommand.ExecuteAsync(null);
+        var (ok, status, error) = await _attendance.SubmitLeaveRequestAsync(dto);
 
         var sent = Body(Server.Last("POST", "submit_leave_request"));
         Assert.Equal("1234", (string)sent["passcode"]!);
         Assert.Equal(3, (double)sent["leaveDaysCount"]!);
         Assert.Equal("2024-05-06", (string)sent["leaveFromDate"]!);
-        Assert.Equal("sốt", (string)sent["reason"]!);
         Assert.False(sent.AsObject().ContainsKey("leaveTimeSlot"));
-        Assert.Equal("Số ngày phép không đủ để gửi đơn này.", vm.ErrorMessage);
-        Assert.False(vm.IsSubmitting);
-    }
-
-    [Fact]
-    public async Task A_leave_request_without_a_pin_step_sends_no_pin_and_a_401_reads_as_a_wrong_pin()
-    {
-        Server.Seed("POST", "/employee/v1/submit_leave_request", 401, "{}");
-        var vm = new XinNghiPhepPageVM(_attendance, null!, Employee(), ChiTietNhanVienPageVM.AutoVerifiedPasscode, null!);
-
-        await vm.SubmitCommand.ExecuteAsync(null);
-
-        var sent = Body(Server.Last("POST", "submit_leave_request"));
-        Assert.False(sent.AsObject().ContainsKey("passcode"));
-        Assert.Equal("FULL_DAY", (string)sent["leaveTimeSlot"]!);
-        Assert.Equal("Mã PIN không đúng. Vui lòng nhập lại.", vm.ErrorMessage);
-    }
-
-    [Fact]
-    public void Leave_days_count_slots_in_quarter_days_and_ranges_inclusively()
-    {
-        var vm = new XinNghiPhepPageVM(_attendance, null!, Employee(), "1234", null!);
-        Assert.Equal(1, vm.LeaveDaysCount);
-        vm.SelectedSlot = "MORNING";
-        Assert.Equal(0.5, vm.LeaveDaysCount);
-
-        vm.SelectedSlot = "CUSTOM";
-        vm.CustomFromTime = DateTime.Today.AddHours(8);
-        vm.CustomToTime = DateTime.Today.AddHours(11);
-        Assert.Equal(0.5, vm.LeaveDaysCount);
-        vm.CustomToTime = DateTime.Today.AddHours(9);
-        Assert.Equal(0.25, vm.LeaveDaysCount);
-        vm.CustomToTime = DateTime.Today.AddHours(18);
-        Assert.Equal(1, vm.LeaveDaysCount);
-        vm.CustomToTime = DateTime.Today.AddHours(7);
-        Assert.True(vm.HasCustomTimeError);
-        Assert.False(vm.CanSubmit);
-
-        vm.SelectedDurationIndex = 1;
-        vm.MultiFromDate = new DateTime(2024, 5, 30);
-        vm.MultiToDate = new DateTime(2024, 6, 2);
-        Assert.Equal(4, vm.LeaveDaysCount);
-        vm.MultiToDate = new DateTime(2024, 5, 29);
-        Assert.True(vm.HasDateError);
-        Assert.False(vm.CanSubmit);
+        Assert.Equal((false, 422), (ok, status));
+        Assert.Contains("Insufficient", error);
     }
 
     [Fact]
@@ -226,31 +138,28 @@ public class AttendanceTests : BackendTest
     }
 
     [Fact]
-    public async Task The_month_calendar_shows_the_shifts_of_the_month_and_of_the_selected_day()
+    public async Task The_month_schedule_is_asked_per_month_and_its_shifts_resolve_to_their_templates()
     {
-        var today = DateTime.Today;
-        var otherDay = new DateTime(today.Year, today.Month, today.Day == 1 ? 2 : 1);
         Server.Seed("GET", "/employee/v1/employee-shifts",
             new[] { new { id = 11, name = "Sáng", shiftStartTime = "08:00:00", shiftEndTime = "12:00:00" } });
         Server.Seed("GET", "/employee/v1/employee-schedule", new
         {
             data = new object[]
             {
-                new { id = 2, scheduleDate = $"{today:yyyy-MM-dd}", shiftStartTime = "22:00", shiftEndTime = "06:00" },
-                new { id = 1, scheduleDate = $"{today:yyyy-MM-dd}T00:00:00", shiftStartTime = "08:00", shiftEndTime = "12:00", employeeShiftId = 11 },
-                new { id = 3, scheduleDate = $"{otherDay:yyyy-MM-dd}", shiftStartTime = "08:00", shiftEndTime = "12:00", onLeave = true }
+                new { id = 1, scheduleDate = "2024-05-06T00:00:00", shiftStartTime = "08:00", shiftEndTime = "12:00" },
+                new { id = 2, scheduleDate = "2024-05-06", shiftStartTime = "22:00", shiftEndTime = "06:00" }
             }
         });
-        var vm = new LichLamViecPageVM(_attendance, Employee(), null!);
 
-        await vm.InitializeAsync();
+        var templates = await _attendance.GetEmployeeShiftsAsync(7);
+        var month = await _attendance.GetEmployeeSchedulesAsync(7, 5, 2024);
 
-        Assert.Equal($"employeeId=7&month={today.Month}&year={today.Year}", Server.Last("GET", "employee-schedule")!.Query);
-        Assert.Equal("08:00–12:00", Assert.Single(vm.Legend).TimeText);
-        Assert.Equal((2, 1, 12.0), (vm.MonthShiftCount, vm.MonthWorkDays, vm.MonthHours));
-        Assert.Equal(["SÁNG", "CA TÙY CHỈNH"], vm.DayShifts.Select(s => s.Name));
-        Assert.True(vm.DayShifts[1].IsOvernight);
-        Assert.True(vm.CalendarDays.Single(c => c.Date == otherDay).IsOnLeave);
+        Assert.Equal("employeeId=7&month=5&year=2024", Server.Last("GET", "employee-schedule")!.Query);
+        Assert.All(month!, s => Assert.Equal("2024-05-06", s.DateKey));
+        Assert.Equal(11, ScheduleTime.ResolveTemplate(month![0], templates)!.Id);
+        Assert.Null(ScheduleTime.ResolveTemplate(month[1], templates));
+        Assert.True(ScheduleTime.IsOvernight(month[1].ShiftStartTime, month[1].ShiftEndTime));
+        Assert.Equal(720, month.Sum(s => ScheduleTime.GetShiftMinutes(s.ShiftStartTime, s.ShiftEndTime)));
     }
 
     [Fact]

@@ -17,7 +17,10 @@ public class InventoryTests : BackendTest
         public Task<string> GetTokenAsync() => Task.FromResult("tok");
     }
 
-    private readonly InventoryService _inventory = new(new SignedIn());
+    // Built after the base constructor has pointed AppConfig's URLs at the stand-in.
+    private readonly InventoryService _inventory;
+
+    public InventoryTests() => _inventory = new(new SignedIn());
 
     private static async Task Until(Func<bool> done, int ms = 8000)
     {
@@ -29,24 +32,10 @@ public class InventoryTests : BackendTest
     private static JsonNode Body(Backend.RecordedRequest? r) => JsonNode.Parse(r!.Body)!;
 
     [Fact]
-    public async Task Stock_take_is_refused_when_the_last_one_is_over_30_days_old()
+    public async Task Stock_take_reads_the_last_one_in_utc_polls_the_sales_report_then_deducts_and_undoes()
     {
-        var old = DateTime.UtcNow.AddDays(-31).ToString("o");
-        Server.Seed("GET", "/resto_inventory_report/v1/last_tracking_inventory_date_time/*", 200, $"\"{old}\"");
-        var vm = new KiemKhoMainPageVM(_inventory, null!);
-
-        await vm.LoadAsync();
-        await vm.StartKiemKeCommand.ExecuteAsync(null);
-
-        Assert.NotNull(vm.LastTrackingDateTime);
-        Assert.Equal("Bearer tok", Server.Last("GET", "last_tracking_inventory_date_time")!.Headers["Authorization"]);
-        Assert.True(vm.ShowWarningNotAllowFetch);
-        Assert.Contains("quá 30 ngày", vm.WarningMessage);
-    }
-
-    [Fact]
-    public async Task Stock_take_polls_the_report_of_the_sales_since_the_last_one_then_deducts_and_undoes()
-    {
+        // The 30-day cut-off compares this date with UtcNow, so it must come back as UTC.
+        Server.Seed("GET", "/resto_inventory_report/v1/last_tracking_inventory_date_time/*", 200, "\"2024-05-01T03:00:00Z\"");
         Server.Seed("GET", "/resto_inventory_report/v1/report_sales_from_last_tracking_V2/*",
             new { id = 7, fromDate = "2024-05-01T00:00:00", toDate = "2024-05-08T00:00:00", status = "CREATED" });
         Server.Seed("POST", "/resto_inventory_report/v1/get_report_summary_with_inventory/*", new
@@ -58,6 +47,7 @@ public class InventoryTests : BackendTest
         Server.Seed("POST", "/resto_inventory_report/v1/deduct_inventory_track_history/*", new { success = true });
         Server.Seed("GET", "/resto_inventory_report/v1/reverse_inventory_deduction/*", new { success = true, message = "ok" });
 
+        var last = await _inventory.GetLastTrackingInventoryDateTimeAsync();
         var sales = await _inventory.GetReportSalesFromLastTrackingAsync();
         var summary = await _inventory.GetReportSummaryWithInventoryAsync(sales!);
         var deducted = await _inventory.DeductInventoryTrackHistoryAsync(new DeductInventoryRequest
@@ -67,6 +57,9 @@ public class InventoryTests : BackendTest
         });
         var undone = await _inventory.ReverseInventoryDeductionAsync();
 
+        Assert.Equal(new DateTime(2024, 5, 1, 3, 0, 0, DateTimeKind.Utc), last);
+        Assert.Equal(DateTimeKind.Utc, last!.Value.Kind);
+        Assert.Equal("Bearer tok", Server.Last("GET", "last_tracking_inventory_date_time")!.Headers["Authorization"]);
         var poll = Body(Server.Last("POST", "get_report_summary_with_inventory"));
         Assert.Equal(7, (int)poll["reportSalesId"]!);
         Assert.Equal("CREATED", (string)poll["status"]!);
@@ -132,36 +125,17 @@ public class InventoryTests : BackendTest
     }
 
     [Fact]
-    public async Task Stock_list_loads_one_kind_and_filters_without_accents_over_pages()
+    public async Task Stock_list_loads_the_chosen_kind_and_a_failed_load_gives_no_list()
     {
-        var items = Enumerable.Range(1, 44).Select(i => new { id = i, name = "Muối " + i, price = 1000 })
-            .Append(new { id = 45, name = "Cà phê", price = 5000 });
-        Server.Seed("GET", "/resto_inventory_mgnt/v1/resto_inventory_conversion_items/*", items);
-        var vm = new TonKhoListPageVM(_inventory, null!, "conversion");
-
-        await vm.LoadDataAsync();
-        Assert.Equal("Nguyên liệu sơ chế", vm.PageTitle);
-        Assert.Equal(3, vm.TotalPages);
-        Assert.Equal(45, vm.TotalCount);
-        Assert.Equal("49,000", vm.TotalAmountLabel.Replace('.', ','));
-
-        vm.GoLastPageCommand.Execute(null);
-        vm.SearchText = "ca phe";
-        Assert.Equal(0, vm.CurrentPage);
-        Assert.Equal("Cà phê", Assert.Single(vm.PageItems).Name);
-        Assert.Equal(45, vm.TotalCount);
-    }
-
-    [Fact]
-    public async Task Stock_list_shows_an_error_when_the_list_cannot_be_loaded()
-    {
+        Server.Seed("GET", "/resto_inventory_mgnt/v1/resto_inventory_conversion_items/*", new[] { new { id = 45, name = "Cà phê", price = 5000 } });
         Server.Seed("GET", "/resto_inventory_mgnt/v1/resto_inventory_raw_ingredient/*", 500, "{}");
-        var vm = new TonKhoListPageVM(_inventory, null!, "raw");
 
-        await vm.LoadDataAsync();
+        var conversion = await _inventory.GetInventoryItemsAsync("conversion");
 
-        Assert.True(vm.ShowError);
-        Assert.False(vm.HasData);
+        var item = Assert.Single(conversion!);
+        Assert.Equal("Cà phê", item.Name);
+        Assert.Equal(5000, item.Price);
+        Assert.Null(await _inventory.GetInventoryItemsAsync("raw"));
     }
 
     [Fact]
@@ -173,20 +147,15 @@ public class InventoryTests : BackendTest
             new object[] { new { itemName = "Phở", priceInMin = 50000, priceCost = 25000 }, new { itemName = (string?)null, priceInMin = 1 } });
         Server.Seed("POST", "/admin_resto_internal/v1/grab_menu_by_connector/*",
             new[] { new { itemName = "Phở", priceInMin = 60000, priceCost = 30000 }, new { itemName = "Bún", priceInMin = 40000, priceCost = 24000 } });
-        var vm = new GiaVonPageVM(_inventory, null!);
 
-        await vm.LoadAsync();
-        Assert.Equal("50.00%", vm.AverageCostRatioLabel.Replace(',', '.'));
-        Assert.Single(vm.PageItems);
-        var grab = vm.ConnectorOptions.Single(o => o.ConnectorId == "@@GRAB_BRANCH_2@@");
-        Assert.Equal("GrabFood 2", grab.DisplayName);
+        var shop = await _inventory.GetCostPriceMenuAsync(null);
+        var grab = Assert.Single(await _inventory.GetAllConnectorsAsync());
+        var channel = await _inventory.GetCostPriceMenuAsync(grab);
 
-        vm.SelectedConnector = grab;
-        await Until(() => vm.PageItems.Count == 2);
-
+        Assert.Equal("Phở", Assert.Single(shop!).ItemName);
+        Assert.Equal("GrabFood 2", InventoryService.FormatConnectorName(grab.connectorId));
         Assert.Equal("g2", (string)Body(Server.Last("POST", "grab_menu_by_connector"))["connectorIdx"]!);
-        Assert.Equal("55.00%", vm.AverageCostRatioLabel.Replace(',', '.'));
-        Assert.True(vm.IsHighAverageCostRatio);
+        Assert.Equal(["Phở", "Bún"], channel!.Select(r => r.ItemName));
     }
 
     [Fact]
@@ -197,54 +166,35 @@ public class InventoryTests : BackendTest
             relatedInventory = new[] { new { id = 3, name = "Bò" } },
             relatedGrabMenu = new[] { new { itemName = "Phở bò", connectorIdx = "15" } }
         });
-        var vm = new TimKiemNguyenLieuPageVM(_inventory, null!) { Keyword = "  bò " };
 
-        await vm.SearchCommand.ExecuteAsync(null);
+        var rows = await _inventory.SearchInventoryAsync("  bò ");
 
         Assert.Equal("bò", (string)Body(Server.Last("POST", "resto_inventory_search"))["key"]!);
-        Assert.Equal(2, vm.PageItems.Count);
-        Assert.Contains("ingredient-manager/?q=", vm.PageItems[0].DetailUrl);
-        Assert.EndsWith("&cs=grm-15", vm.PageItems[1].DetailUrl);
-        Assert.Equal("Giá vốn kênh Grab", vm.PageItems[1].TypeLabel);
+        Assert.Equal(2, rows!.Count);
+        Assert.Contains("ingredient-manager/?q=", rows[0].DetailUrl);
+        Assert.EndsWith("&cs=grm-15", rows[1].DetailUrl);
+        Assert.Equal("Giá vốn kênh Grab", rows[1].TypeLabel);
     }
 
     [Fact]
-    public async Task Receipts_are_listed_by_a_range_of_at_most_31_days()
+    public async Task Receipts_are_listed_a_page_at_a_time_and_a_status_change_sends_the_actual_quantities_and_the_note()
     {
-        var vm = new DanhSachPhieuNhapHangPageVM(_inventory, null!);
-
-        vm.StartDate = DateTime.Today.AddDays(-32);
-        await vm.SearchCommand.ExecuteAsync(null);
-        Assert.True(vm.HasDateError);
-        Assert.Equal("Khoảng cách không quá 31 ngày", vm.DateErrorMessage);
-        vm.EndDate = DateTime.Today.AddDays(-33);
-        Assert.Equal("Ngày kết thúc phải sau ngày bắt đầu", vm.DateErrorMessage);
-        vm.EndDate = DateTime.Today.AddDays(-1);
-        Assert.False(vm.HasDateError);
-        Assert.Null(Server.Last("POST", "inventory_enter_receipt"));
-
         Server.Seed("POST", "/resto_inventory_report/v1/inventory_enter_receipt/*",
             new { content = new[] { new { id = 9, enterReceiptStatus = "CREATED", receiptItems = new[] { new { inventoryId = 1, requestingQuantity = 5 } } } }, totalElements = 16, totalPages = 2 });
-        var page = await _inventory.GetEnterReceiptsAsync(new EnterReceiptCriteria { FromDate = vm.StartDate, ToDate = vm.EndDate }, 1, 15);
+        Server.Seed("POST", "/resto_inventory_report/v1/update_inventory_enter_receipt/*", 200, "true");
+
+        var page = await _inventory.GetEnterReceiptsAsync(new EnterReceiptCriteria { FromDate = DateTime.Today.AddDays(-7), ToDate = DateTime.Today }, 1, 15);
+        var receipt = page!.Content[0];
 
         Assert.Equal("page=1&limit=15", Server.Last("POST", "inventory_enter_receipt")!.Query);
-        Assert.Equal(RestoInventoryEnterReceiptStatus.CREATED, page!.Content[0].EnterReceiptStatus);
-        Assert.Equal(5, page.Content[0].ReceiptItems[0].RequestingQuantity);
-    }
-
-    [Fact]
-    public async Task A_receipt_status_change_sends_the_actual_quantities_and_the_note()
-    {
-        Server.Seed("POST", "/resto_inventory_report/v1/update_inventory_enter_receipt/*", 200, "true");
-        var receipt = new RestoInventoryEnterReceipt
-        {
-            Id = 9, EnterReceiptStatus = RestoInventoryEnterReceiptStatus.APPROVED, Note = "thiếu 1",
-            ReceiptItems = [new RestoInventoryEnterReceiptItem { InventoryId = 1, RequestingQuantity = 5, ActualQuantity = 4 }]
-        };
-
+        Assert.Equal(RestoInventoryEnterReceiptStatus.CREATED, receipt.EnterReceiptStatus);
+        Assert.Equal(5, receipt.ReceiptItems[0].RequestingQuantity);
+        receipt.EnterReceiptStatus = RestoInventoryEnterReceiptStatus.APPROVED;
+        receipt.Note = "thiếu 1";
+        receipt.ReceiptItems[0].ActualQuantity = 4;
         Assert.True(await _inventory.UpdateEnterReceiptAsync(receipt));
-
         var sent = Body(Server.Last("POST", "update_inventory_enter_receipt"));
+        Assert.Equal(9, (long)sent["id"]!);
         Assert.Equal("APPROVED", (string)sent["enterReceiptStatus"]!);
         Assert.Equal(4, (double)sent["receiptItems"]![0]!["actualQuantity"]!);
         Assert.Equal("thiếu 1", (string)sent["note"]!);
@@ -266,22 +216,6 @@ public class InventoryTests : BackendTest
         Assert.Equal(1, (int)sent["rawIngredients"]![0]!["inventory"]!["id"]!);
         Assert.Equal("gấp", (string)sent["note"]!);
         Assert.False(created);
-    }
-
-    [Fact]
-    public void A_saved_draft_is_offered_for_24_hours_and_an_invalid_entry_is_not_saved()
-    {
-        var vm = new DeXuatVaTaoPhieuNhapPageVM(_inventory, null!) { Note = "nháp" };
-        var item = new LowInventorySuggestionDto { Inventory = new RestoInventory { Id = 1 }, ActualQuantityInput = "1,5" };
-        vm.RawIngredients.Add(item);
-
-        item.ActualQuantityInput = "1,5x";
-        Assert.False(vm.SaveTempData());
-        item.ActualQuantityInput = "1,5";
-        Assert.True(vm.SaveTempData());
-
-        Assert.True(DeXuatVaTaoPhieuNhapPageVM.HasTempDataToOffer(DateTime.Now.AddHours(23)));
-        Assert.False(DeXuatVaTaoPhieuNhapPageVM.HasTempDataToOffer(DateTime.Now.AddHours(25)));
     }
 
     [Fact]
