@@ -79,34 +79,23 @@ public class FloatNullNaNToZeroConverter : JsonConverter<float>
 }
 
 /// <summary>Reads a name or a number; an unknown value reads as null instead of failing the payload.</summary>
-public class TolerantRestoPaymentTypeConverter : JsonConverter<RestoPaymentType?>
+public class TolerantNullableEnumConverter<TEnum> : JsonConverter<TEnum?> where TEnum : struct, System.Enum
 {
     public override bool HandleNull => true;
 
-    public override RestoPaymentType? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        => JsonTolerant.ReadEnum<RestoPaymentType>(ref reader);
+    public override TEnum? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        => JsonTolerant.ReadEnum<TEnum>(ref reader);
 
-    public override void Write(Utf8JsonWriter writer, RestoPaymentType? value, JsonSerializerOptions options)
+    public override void Write(Utf8JsonWriter writer, TEnum? value, JsonSerializerOptions options)
     {
         if (value.HasValue) writer.WriteStringValue(value.Value.ToString());
         else writer.WriteNullValue();
     }
 }
 
-/// <summary>Reads a name or a number; an unknown value reads as null instead of failing the payload.</summary>
-public class TolerantRestoPaymentMethodConverter : JsonConverter<RestoPaymentMethod?>
-{
-    public override bool HandleNull => true;
+public class TolerantRestoPaymentTypeConverter : TolerantNullableEnumConverter<RestoPaymentType> { }
 
-    public override RestoPaymentMethod? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        => JsonTolerant.ReadEnum<RestoPaymentMethod>(ref reader);
-
-    public override void Write(Utf8JsonWriter writer, RestoPaymentMethod? value, JsonSerializerOptions options)
-    {
-        if (value.HasValue) writer.WriteStringValue(value.Value.ToString());
-        else writer.WriteNullValue();
-    }
-}
+public class TolerantRestoPaymentMethodConverter : TolerantNullableEnumConverter<RestoPaymentMethod> { }
 
 /// <summary>A number or a numeric string; anything else reads as null.</summary>
 public class TolerantNullableLongConverter : JsonConverter<long?>
