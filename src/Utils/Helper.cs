@@ -126,14 +126,12 @@ public static class Helper
 
     /// <summary>
     /// When merchant roles are off every action is allowed. When they are on, the permission must
-    /// be in the list; an ADMIN staff role has every granting permission, but never the BLOCK_,
-    /// HIDE_ or EXTERNAL_ ones, which restrict or change the device mode when granted.
+    /// be in the list.
     /// </summary>
     public static bool CheckPermission(List<string> permissions, MerchantRolePermission permission, bool? isTurnOnMerchantRole)
     {
         if (isTurnOnMerchantRole != true) return true;
-        if (HasPermission(permissions, permission)) return true;
-        return IsCurrentStaffRole(MerchantRoleName.ADMIN) && IsGrantingPermission(permission);
+        return HasPermission(permissions, permission);
     }
 
     /// <summary>
@@ -197,14 +195,6 @@ public static class Helper
             PermissionWireNames[permission] = wire;
             return wire;
         }
-    }
-
-    private static bool IsGrantingPermission(MerchantRolePermission permission)
-    {
-        string wire = GetPermissionWireName(permission);
-        return !wire.StartsWith("BLOCK_", StringComparison.Ordinal)
-               && !wire.StartsWith("EXTERNAL_", StringComparison.Ordinal)
-               && !wire.Contains("HIDE_", StringComparison.Ordinal);
     }
 
     private static bool IsCurrentStaffRole(MerchantRoleName role) =>

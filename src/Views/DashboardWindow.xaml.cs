@@ -102,20 +102,6 @@ public partial class DashboardWindow : Window
     }
 
     /// <summary>
-    /// Opens the HTTP debug log from the drawer; a second click brings the open one forward.
-    /// </summary>
-    private void OpenHttpDebugLog_Click(object sender, RoutedEventArgs e)
-    {
-        var existing = Application.Current.Windows.OfType<DebugHttpLogWindow>().FirstOrDefault();
-        if (existing != null)
-        {
-            existing.Activate();
-            return;
-        }
-        new DebugHttpLogWindow().Show();
-    }
-
-    /// <summary>
     /// Closing the main window while not exiting only hides it to the tray; a real close also stops
     /// polling and clears the static bridge handlers so they no longer refer to this window.
     /// </summary>

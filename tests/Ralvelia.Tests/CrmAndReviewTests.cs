@@ -123,7 +123,7 @@ public class CrmAndReviewTests : BackendTest
     }
 
     [Fact]
-    public async Task Point_lookup_shows_tier_card_progress_and_history_and_reloads_on_return()
+    public async Task Point_lookup_shows_tier_card_progress_and_history()
     {
         Server.Seed("POST", "/crm_mgnt/v1/find_loyalty_wallet/*", new { customerPhone = "0901234567", totalPoint = 1500, crmLoyaltyLevelType = "HANG_DONG" });
         Server.Seed("GET", "/crm_mgnt/v1/crm_loyalty_point_configuration/*", 200, TierConfig);
@@ -153,11 +153,6 @@ public class CrmAndReviewTests : BackendTest
         await panel.LoadMoreCommand.ExecuteAsync(null);
         Assert.Equal(1, (int)LastBody("POST", "loyalty_point_transactions")["page"]!);
         Assert.Equal(3, panel.Transactions.Count);
-
-        Server.ClearRequests();
-        vm.OnNavigatedTo(null);
-        await Until(() => Server.Last("POST", "find_loyalty_wallet") != null && !panel.WalletLoading && !panel.TxLoading);
-        Assert.Equal(2, panel.Transactions.Count);
     }
 
     [Fact]

@@ -11,20 +11,14 @@ namespace Ralvelia.Tests;
 public class HelperRuleTests : BackendTest
 {
     [Fact]
-    public void Permissions_are_open_without_merchant_roles_and_admin_gets_granting_ones_only()
+    public void Permissions_are_open_without_merchant_roles_and_otherwise_must_be_in_the_list()
     {
         var none = new List<string>();
         var granted = new List<string> { "MANAGE_DON_ONLINE" };
-        GlobalCurrentUserState.Instance.StaffRole = "CASHIER";
 
         Assert.True(Helper.CheckPermission(none, MerchantRolePermission.MANAGE_DON_ONLINE, false));
         Assert.False(Helper.CheckPermission(none, MerchantRolePermission.MANAGE_DON_ONLINE, true));
         Assert.True(Helper.CheckPermission(granted, MerchantRolePermission.MANAGE_DON_ONLINE, true));
-
-        GlobalCurrentUserState.Instance.StaffRole = "ADMIN";
-        Assert.True(Helper.CheckPermission(none, MerchantRolePermission.BAO_CAO_BAN_HANG, true));
-        Assert.False(Helper.CheckPermission(none, MerchantRolePermission.BLOCK_CANCEL_ORDER_TAI_QUAN, true));
-        GlobalCurrentUserState.Instance.StaffRole = null;
     }
 
     [Fact]

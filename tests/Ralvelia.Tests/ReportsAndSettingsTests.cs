@@ -234,7 +234,7 @@ public class ReportsAndSettingsTests : BackendTest
     }
 
     [Fact]
-    public void The_ledger_takes_month_and_quarter_presets_at_most_93_days_and_a_valid_email()
+    public void The_ledger_takes_month_and_quarter_presets_ending_at_most_93_days_after_the_start_and_a_valid_email()
     {
         var vm = new BaoCaoSoDoanhThuVM();
         var firstOfMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
@@ -249,11 +249,11 @@ public class ReportsAndSettingsTests : BackendTest
         Assert.False(vm.IsRangeInvalid);
 
         vm.EndDate = DateTime.Today;
-        vm.StartDate = DateTime.Today.AddDays(-92);
-        Assert.Equal((93, false, ""), (vm.DayCount, vm.IsRangeInvalid, vm.ActivePreset));
         vm.StartDate = DateTime.Today.AddDays(-93);
+        Assert.Equal((94, false, ""), (vm.DayCount, vm.IsRangeInvalid, vm.ActivePreset));
+        vm.StartDate = DateTime.Today.AddDays(-94);
         Assert.True(vm.IsRangeInvalid);
-        Assert.Equal("94 ngày, vượt quá giới hạn 93 ngày", vm.RangeSummaryText);
+        Assert.Equal("95 ngày, vượt quá giới hạn 93 ngày", vm.RangeSummaryText);
         vm.StartDate = DateTime.Today.AddDays(1);
         Assert.Equal("Ngày kết thúc phải sau ngày bắt đầu", vm.RangeSummaryText);
 

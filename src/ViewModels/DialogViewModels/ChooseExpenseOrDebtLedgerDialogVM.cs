@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
-using Ralvelia.ViewModels.PageViewModels;
-using Ralvelia.Views.Dialogs;
 
 namespace Ralvelia.ViewModels.DialogViewModels;
 
@@ -40,20 +38,6 @@ public partial class ChooseExpenseOrDebtLedgerDialogVM : ObservableObject
         // Closing with null means nothing was chosen; Confirm closes with the chosen option
         // instead.
         DialogHost.CloseDialogCommand.Execute(null, null);
-    }
-
-    /// <summary>
-    /// Mở hộp chọn trên RootDialog (nút "Khoản chi" ở header) rồi chuyển tới trang Thêm khoản chi
-    /// hoặc Sổ công nợ của host; đóng không chọn thì không làm gì.
-    /// </summary>
-    public static async Task ShowAndNavigateAsync(TaiQuanPageVM host)
-    {
-        var dialog = new ChooseExpenseOrDebtLedgerDialog { DataContext = new ChooseExpenseOrDebtLedgerDialogVM() };
-        var result = await DialogHost.Show(dialog, "RootDialog");
-        if (result is ExpenseOrDebtLedgerOption.Expense)
-            host.NavigateToAddExpenseCommand.Execute(null);
-        else if (result is ExpenseOrDebtLedgerOption.DebtLedger)
-            host.NavigateToDebtLedgerCommand.Execute(null);
     }
 
     [RelayCommand]

@@ -142,8 +142,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         private bool IsValidDateRange()
         {
             if (EndDate.Date < StartDate.Date) return false;
-            // Both ends count, as in DayCount, so at most 93 calendar days are asked for.
-            return DayCount <= MaxDays;
+            return (EndDate.Date - StartDate.Date).TotalDays <= MaxDays;
         }
 
         private bool CanExportReport()

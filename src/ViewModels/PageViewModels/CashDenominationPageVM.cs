@@ -30,15 +30,6 @@ public partial class CashDenominationPageVM : ObservableObject
     private void RecalculateTotal() =>
         TotalAmount = (decimal)Rows.Sum(r => r.Value * r.Quantity);
 
-    /// <summary>
-    /// Nạp lại số tờ từng mệnh giá của lần đếm trước (khoá như Confirm ghi, ví dụ "500000").
-    /// </summary>
-    public void RestoreCounts(System.Collections.Generic.IReadOnlyDictionary<string, int> counts)
-    {
-        foreach (var r in Rows)
-            r.Quantity = counts.TryGetValue(r.Value.ToString(CultureInfo.InvariantCulture), out var q) ? q : 0;
-    }
-
     [RelayCommand]
     private void Confirm()
     {

@@ -341,10 +341,7 @@ public partial class TaiQuanEndShiftPageVM : ObservableObject
     {
         var page = App.ServiceProvider.GetRequiredService<CashDenominationPage>();
         page.SetNavigationService(_navPageService);
-        // The last count is handed on so reopening the page keeps what was already counted.
-        _navPageService.NavigateTo(page, CloseShiftMoneySummary.Count > 0
-            ? new CashDenominationResult { ByDenomination = CloseShiftMoneySummary }
-            : null);
+        _navPageService.NavigateTo(page);
     }
 
     [RelayCommand]

@@ -106,7 +106,6 @@ namespace Ralvelia.ViewModels.PageViewModels
         {
             OnPropertyChanged(nameof(ShowCloseShiftInHeader));
             OnPropertyChanged(nameof(ShowAddExpenseInHeader));
-            OnPropertyChanged(nameof(ShowDebtLedgerInHeader));
         }
 
         [RelayCommand]

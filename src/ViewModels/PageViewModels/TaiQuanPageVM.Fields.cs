@@ -114,8 +114,6 @@ public partial class TaiQuanPageVM : ObservableObject
     /// <summary>Nút Khoản chi / Sổ công nợ: ẩn với tài khoản bếp và khi bật ca mà chưa mở ca.</summary>
     public bool ShowAddExpenseInHeader => !IsBepKitchenRole && !(IsTurnOnShift && IsNotStartingShift);
 
-    public bool ShowDebtLedgerInHeader => !IsBepKitchenRole;
-
     /// <summary>Bếp đang ở tab đơn hàng: hiện danh sách đơn bếp, ẩn panel phải.</summary>
     public bool ShowBepOrderList => IsBepKitchenRole && ActiveLeftTab == "ordersTab";
 

@@ -485,7 +485,6 @@ public partial class TaiQuanPageVM : ObservableObject
 
         OnPropertyChanged(nameof(ShowCloseShiftInHeader));
         OnPropertyChanged(nameof(ShowAddExpenseInHeader));
-        OnPropertyChanged(nameof(ShowDebtLedgerInHeader));
     }
 
     /// <summary>Nhãn header / cờ bếp / ẩn Trạng thái bàn (Firebase) phụ thuộc cùng quyền tài khoản bếp.</summary>

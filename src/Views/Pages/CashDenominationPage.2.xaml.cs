@@ -1,5 +1,4 @@
 using Ralvelia.Navigation;
-using Ralvelia.Navigation.ParameterModels;
 using Ralvelia.ViewModels.PageViewModels;
 using System.Windows;
 using System.Windows.Controls;
@@ -33,12 +32,11 @@ public partial class CashDenominationPage : UserControl, INavigatablePage, IComp
     }
 
     /// <summary>
-    /// ViewModel đã được khởi tạo trong SetNavigationService; một lần đếm trước đó (nếu có) được
-    /// nạp lại để thu ngân đếm tiếp thay vì đếm lại từ đầu.
+    /// Empty on purpose: the page takes no navigation parameter, so the view model must already
+    /// exist from SetNavigationService.
     /// </summary>
     public void OnNavigatedTo(object parameter)
     {
-        if (parameter is CashDenominationResult previous && DataContext is CashDenominationPageVM vm)
-            vm.RestoreCounts(previous.ByDenomination);
+        // ViewModel đã được khởi tạo trong SetNavigationService — không cần xử lý thêm
     }
 }

@@ -42,8 +42,10 @@ public static class TaiQuanHeaderContentFactory
             Converter = new System.Windows.Controls.BooleanToVisibilityConverter()
         });
 
+        // This button is bound to the same ShowAddExpenseInHeader flag as the expense button, so
+        // the two always show and hide together.
         var debtLedgerButton = CreateDebtLedgerButton(vm);
-        debtLedgerButton.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(TaiQuanPageVM.ShowDebtLedgerInHeader))
+        debtLedgerButton.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(TaiQuanPageVM.ShowAddExpenseInHeader))
         {
             Converter = new System.Windows.Controls.BooleanToVisibilityConverter()
         });
@@ -62,8 +64,8 @@ public static class TaiQuanHeaderContentFactory
     }
 
     /// <summary>
-    /// For sub-accounts this returns just the reload button. Every other user gets the expense
-    /// button, which asks whether to add an expense or open the debt ledger.
+    /// For sub-accounts this returns just the reload button. For every other user it returns an
+    /// empty panel, so no expense button is ever added here.
     /// </summary>
     public static UIElement CreateAddExpenseOnlyToolbar(TaiQuanPageVM vm)
     {
@@ -78,14 +80,6 @@ public static class TaiQuanHeaderContentFactory
             root.Children.Add(CreateReloadOrdersButton(vm));
             return root;
         }
-        var expenseOrDebtButton = CreateAddExpenseButton(vm);
-        expenseOrDebtButton.Command = null;
-        expenseOrDebtButton.Click += (_, _) => _ = Ralvelia.ViewModels.DialogViewModels.ChooseExpenseOrDebtLedgerDialogVM.ShowAndNavigateAsync(vm);
-        expenseOrDebtButton.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(TaiQuanPageVM.ShowAddExpenseInHeader))
-        {
-            Converter = new System.Windows.Controls.BooleanToVisibilityConverter()
-        });
-        root.Children.Add(expenseOrDebtButton);
         return root;
     }
 

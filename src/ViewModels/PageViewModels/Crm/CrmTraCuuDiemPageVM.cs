@@ -41,21 +41,6 @@ public partial class CrmTraCuuDiemPageVM : ObservableObject
     private static string NormalizePhone(string text) =>
         new(text.Where(c => char.IsDigit(c) || c == '+').ToArray());
 
-    /// <summary>
-    /// A phone handed in is looked up at once; coming back to the page reloads the wallet shown,
-    /// so points that changed meanwhile are current.
-    /// </summary>
-    public void OnNavigatedTo(object? parameter)
-    {
-        if (parameter is string phone && !string.IsNullOrWhiteSpace(phone))
-        {
-            Draft = phone;
-            Search();
-            return;
-        }
-        Panel?.Reload();
-    }
-
     [RelayCommand]
     private void Search()
     {

@@ -29,6 +29,9 @@ namespace Ralvelia.Views.Pages.Crm
         public bool ShowBackButton => true;
         public bool CanGoBack => true;
         public bool ShowBottomTab => false;
-        public void OnNavigatedTo(object? parameter) => _viewModel.OnNavigatedTo(parameter);
+        /// <summary>
+        /// Navigating here does nothing, so any earlier input stays in the view model.
+        /// </summary>
+        public void OnNavigatedTo(object? parameter) { }
     }
 }
