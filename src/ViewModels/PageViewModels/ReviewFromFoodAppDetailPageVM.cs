@@ -192,14 +192,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         {
             if (order == null || _nav == null) return;
 
-            // The page comes from the service provider, so it may be a shared instance; it is fed
-            // the order before navigation and nothing happens when the provider is missing.
-            var reviewPage = App.ServiceProvider?.GetRequiredService<CustomerReviewPage>();
-            if (reviewPage != null)
-            {
-                reviewPage.OnNavigatedTo(order);
-                _nav.NavigateTo(reviewPage, null);
-            }
+            _nav.NavigateTo<CustomerReviewPage, MerchantOrder>(order);
         }
     }
 }
