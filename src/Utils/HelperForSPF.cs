@@ -44,7 +44,7 @@ public static class HelperForSPF
     private static readonly ConcurrentDictionary<string, SignCacheEntry> SignCache = new();
 
     /// <summary>
-    /// Last connection check per connectorIdx.
+    /// Last connection check per connectorId.
     /// </summary>
     private static readonly ConcurrentDictionary<string, (bool Connected, DateTime CheckedAtUtc)> ConnectionCache = new();
 
@@ -251,8 +251,8 @@ public static class HelperForSPF
         if (isTurnOnSpfClient != true || skipSpfPartnerconnections) return status;
 
         var connectors = connectorsSpf?
-            .Where(c => c != null && !string.IsNullOrEmpty(c.connectorIdx))
-            .GroupBy(c => c.connectorIdx)
+            .Where(c => c != null && !string.IsNullOrEmpty(c.connectorId))
+            .GroupBy(c => c.connectorId)
             .Select(g => g.First())
             .ToList();
         if (connectors == null || connectors.Count == 0) return status;
@@ -260,12 +260,12 @@ public static class HelperForSPF
         var options = SpfCallOptions.From(retrySpfCheckConnection, spfClientSign, spfClientSignReuseTimes, usingSpfAlternativeProvider,
             usingSpfGateway, usingSpfThirdV, usingSpfSecondV, numberOfSecondV, usingSpfFourNa: false);
         var checks = await Task.WhenAll(connectors.Select(async c =>
-            (c.connectorIdx, connected: await CheckSpfConnectorAsync(c, options, useCache, previousSpfConnected))));
+            (c.connectorId, connected: await CheckSpfConnectorAsync(c, options, useCache, previousSpfConnected))));
 
         status ??= new MerchantConnectionStatusV2();
         var spf = status.spf_connected != null ? new Dictionary<string, bool>(status.spf_connected) : new Dictionary<string, bool>();
-        foreach (var (connectorIdx, connected) in checks)
-            spf[connectorIdx] = connected;
+        foreach (var (connectorId, connected) in checks)
+            spf[connectorId] = connected;
         status.spf_connected = spf;
         return status;
     }
@@ -282,7 +282,7 @@ public static class HelperForSPF
     {
         if (string.IsNullOrEmpty(connector.merchantId) || string.IsNullOrEmpty(connector.merchantTokenKey)) return false;
 
-        if (useCache && ConnectionCache.TryGetValue(connector.connectorIdx, out var cached)
+        if (useCache && ConnectionCache.TryGetValue(connector.connectorId, out var cached)
             && DateTime.UtcNow - cached.CheckedAtUtc < ConnectionCacheTtl)
         {
             return cached.Connected;
@@ -297,7 +297,7 @@ public static class HelperForSPF
         else if (response.StatusCode == 0)
         {
             // Not reached at all: the connection state is unknown, so the last one stands.
-            connected = previous != null && previous.TryGetValue(connector.connectorIdx, out var before) && before;
+            connected = previous != null && previous.TryGetValue(connector.connectorId, out var before) && before;
             return connected;
         }
         else
@@ -305,7 +305,7 @@ public static class HelperForSPF
             connected = false;
         }
 
-        ConnectionCache[connector.connectorIdx] = (connected, DateTime.UtcNow);
+        ConnectionCache[connector.connectorId] = (connected, DateTime.UtcNow);
         return connected;
     }
 

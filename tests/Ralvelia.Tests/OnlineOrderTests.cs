@@ -251,3 +251,21 @@ public class OnlineOrderRuleTests
         Assert.False(ExternalViewerPageVM.IsReady(order));
     }
 }
+
+/// <summary>The ShopeeFood client-mode connection check, against the backend stand-in.</summary>
+[Collection("backend")]
+public class OnlineOrderLinkTests : BackendTest
+{
+    [Fact]
+    public async Task The_spf_client_check_keys_each_connector_by_its_id()
+    {
+        Server.Seed("GET", "/api/partner/v2/merchant_connection_status_v2/*", new { spf_connected = new Dictionary<string, bool> { ["c1"] = true } });
+        // No merchant token: the client check finds the connector not connected without calling SPF.
+        var connectors = new ObservableCollection<MerchantConnector> { new() { connectorId = "c1", connectorIdx = "1" } };
+
+        var status = await HelperForSPF.UpdateMerchantConnectionStatus(true, connectors, 1, false, 0, false, false, false, false, 0, false,
+            new Dictionary<string, bool> { ["c1"] = true }, false);
+
+        Assert.Equal(new Dictionary<string, bool> { ["c1"] = false }, status!.spf_connected);
+    }
+}
