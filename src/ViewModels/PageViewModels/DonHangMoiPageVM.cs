@@ -2376,7 +2376,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
 
             // Delivery for in-store orders needs the in-store feature on.
-            if (Helper.IsOrderAtKDelivery(order.orderSource) && !AllowDonHangTaiQuan)
+            if (Helper.IsOrderAtKDelivery(order.orderSource) && !FeatureState.Instance.AllowDonHangTaiQuan)
             {
                 SnackbarMessageQueue.Enqueue("Bạn cần bật tính năng Tại Quán để sử dụng giao hàng");
                 return;
