@@ -256,4 +256,18 @@ public class InventoryTests : BackendTest
         Assert.Equal("0.5 kg - Đường", Assert.Single(vm.DishFormulaRows[0].FormulaItems).Replace(',', '.'));
         Assert.False(vm.DishFormulaRows[1].HasFormula);
     }
+
+    [Fact]
+    public void The_suggestion_page_shows_its_empty_message_once_loading_ends()
+    {
+        // Its load runs through the WPF dispatcher and its constructor cannot run here; the flag the load clears can.
+        var vm = (DeXuatVaTaoPhieuNhapPageVM)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(DeXuatVaTaoPhieuNhapPageVM));
+        vm.IsLoading = true;
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        vm.IsLoading = false;
+
+        Assert.Contains(nameof(vm.ShowEmpty), raised);
+    }
 }

@@ -63,7 +63,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         [ObservableProperty] private string note = "";
 
         // ─── Loading flag ───
-        [ObservableProperty] private bool isLoading;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowEmpty))] private bool isLoading;
         [ObservableProperty] private bool isCreatingReceipt;
 
         // ─── Temp data (static — persist across navigation) ───

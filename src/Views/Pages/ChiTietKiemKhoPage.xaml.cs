@@ -23,9 +23,6 @@ public partial class ChiTietKiemKhoPage : UserControl, IComponentHeaderConfig, I
         InitializeComponent();
 
         _inventoryService = inventoryService;
-        // The page leaves the tree when going back or being replaced by the success page; the
-        // report polling stops then.
-        Unloaded += (_, _) => _viewModel?.Dispose();
     }
 
     /// <summary>
