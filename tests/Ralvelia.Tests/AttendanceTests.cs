@@ -216,4 +216,47 @@ public class AttendanceTests : BackendTest
         await vm.SubmitCommand.ExecuteAsync(null);
         Assert.True(closed);
     }
+
+    // ── Rules held by the pages' view models, made without their WPF page navigator ──
+
+    private static T PageVM<T>() => (T)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(T));
+
+    [Fact]
+    public void Leave_days_count_slots_in_quarter_days_and_ranges_inclusively()
+    {
+        var vm = PageVM<Ralvelia.ViewModels.PageViewModels.XinNghiPhepPageVM>();
+
+        vm.SelectedSlot = "MORNING";
+        Assert.Equal(0.5, vm.LeaveDaysCount);
+        vm.SelectedSlot = "CUSTOM";
+        vm.CustomFromTime = DateTime.Today.AddHours(8);
+        vm.CustomToTime = DateTime.Today.AddHours(11);
+        Assert.Equal(0.5, vm.LeaveDaysCount);
+        vm.CustomToTime = DateTime.Today.AddHours(9);
+        Assert.Equal(0.25, vm.LeaveDaysCount);
+        vm.CustomToTime = DateTime.Today.AddHours(18);
+        Assert.Equal(1, vm.LeaveDaysCount);
+
+        vm.SelectedDurationIndex = 1;
+        vm.MultiFromDate = new DateTime(2024, 5, 30);
+        vm.MultiToDate = new DateTime(2024, 6, 2);
+        Assert.Equal(4, vm.LeaveDaysCount);
+        vm.MultiToDate = new DateTime(2024, 5, 29);
+        Assert.Equal(0, vm.LeaveDaysCount);
+        Assert.False(vm.CanSubmit);
+    }
+
+    [Fact]
+    public void Records_of_the_last_7_days_can_be_corrected_and_a_make_up_entry_is_for_past_days_only()
+    {
+        var vm = PageVM<Ralvelia.ViewModels.PageViewModels.ChamCongActionPageVM>();
+
+        vm.SelectedDate = DateTime.Today;
+        Assert.True(vm.CanEditRecords);
+        Assert.False(vm.CanCreateMakeup);
+        vm.SelectedDate = DateTime.Today.AddDays(-7);
+        Assert.True(vm.CanEditRecords && vm.CanCreateMakeup);
+        vm.PrevDayCommand.Execute(null);
+        Assert.False(vm.CanEditRecords || vm.CanCreateMakeup);
+    }
 }

@@ -256,4 +256,58 @@ public class InventoryTests : BackendTest
         Assert.Equal("0.5 kg - Đường", Assert.Single(vm.DishFormulaRows[0].FormulaItems).Replace(',', '.'));
         Assert.False(vm.DishFormulaRows[1].HasFormula);
     }
+
+    // ── Rules held by the pages' view models, made without their WPF page navigator ──
+
+    private static T PageVM<T>() => (T)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(T));
+
+    [Fact]
+    public async Task Stock_take_is_refused_once_the_last_one_is_over_30_days_old()
+    {
+        var vm = PageVM<KiemKhoMainPageVM>();
+
+        vm.LastTrackingDateTime = DateTime.UtcNow.AddDays(-29);
+        // Within 30 days it goes on to open the stock-take page, which needs WPF here.
+        await Record.ExceptionAsync(() => vm.StartKiemKeCommand.ExecuteAsync(null));
+        Assert.False(vm.ShowWarningNotAllowFetch);
+
+        vm.LastTrackingDateTime = DateTime.UtcNow.AddDays(-31);
+        await vm.StartKiemKeCommand.ExecuteAsync(null);
+        Assert.True(vm.ShowWarningNotAllowFetch);
+        Assert.Contains("quá 30 ngày", vm.WarningMessage);
+    }
+
+    [Fact]
+    public async Task Receipts_are_searched_over_at_most_31_days()
+    {
+        var vm = PageVM<DanhSachPhieuNhapHangPageVM>();
+
+        vm.EndDate = DateTime.Today;
+        vm.StartDate = DateTime.Today.AddDays(-31);
+        Assert.False(vm.HasDateError);
+        vm.StartDate = DateTime.Today.AddDays(-32);
+        await vm.SearchCommand.ExecuteAsync(null);
+
+        Assert.Equal((true, "Khoảng cách không quá 31 ngày"), (vm.HasDateError, vm.DateErrorMessage));
+        Assert.Empty(Server.Requests);
+    }
+
+    [Fact]
+    public void A_saved_draft_is_offered_for_24_hours_and_an_invalid_entry_is_not_saved()
+    {
+        var vm = PageVM<DeXuatVaTaoPhieuNhapPageVM>();
+        foreach (var list in new[] { "RawIngredients", "ConversionItems", "CookConversions" })
+            typeof(DeXuatVaTaoPhieuNhapPageVM).GetField($"<{list}>k__BackingField", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .SetValue(vm, new System.Collections.ObjectModel.ObservableCollection<LowInventorySuggestionDto>());
+        var item = new LowInventorySuggestionDto { Inventory = new RestoInventory { Id = 1 }, ActualQuantityInput = "1,5x" };
+        vm.RawIngredients.Add(item);
+        vm.Note = "nháp";
+
+        Assert.False(vm.SaveTempData());
+        item.ActualQuantityInput = "1,5";
+        Assert.True(vm.SaveTempData());
+
+        Assert.True(DeXuatVaTaoPhieuNhapPageVM.HasTempDataToOffer(DateTime.Now.AddHours(23)));
+        Assert.False(DeXuatVaTaoPhieuNhapPageVM.HasTempDataToOffer(DateTime.Now.AddHours(25)));
+    }
 }

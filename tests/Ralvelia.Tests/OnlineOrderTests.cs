@@ -251,3 +251,51 @@ public class OnlineOrderRuleTests
         Assert.False(ExternalViewerPageVM.IsReady(order));
     }
 }
+
+/// <summary>What the order tabs hear from outside: partner cancellations and an expired subscription.</summary>
+[Collection("backend")]
+public class OrderTabSignalTests : BackendTest
+{
+    private sealed class Token : IAuthService
+    {
+        public Task<string> GetTokenAsync() => Task.FromResult("t");
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 400 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task The_spf_listener_reports_a_new_cancel_but_not_one_already_there_nor_another_status()
+    {
+        Server.SetDb("7_spf", System.Text.Json.Nodes.JsonNode.Parse("""{"o1":{"status":"cancel","connectorIdx":"2","updatedAt":1}}"""));
+        var seen = new List<(string, string)>();
+        using var listener = new FirebaseSpfCancellationService();
+
+        listener.StartListening(7, (id, connector) => { lock (seen) seen.Add((id, connector)); });
+        await Until(() => Server.Requests.Count(r => r.Path.Contains("7_spf")) >= 2);
+        Server.SetDb("7_spf/o2", System.Text.Json.Nodes.JsonNode.Parse("""{"status":"ready","connectorIdx":"2","updatedAt":2}"""));
+        Server.SetDb("7_spf/o3", System.Text.Json.Nodes.JsonNode.Parse("""{"status":"CANCEL","connectorIdx":"5","updatedAt":3}"""));
+        await Until(() => { lock (seen) return seen.Count > 0; });
+
+        Assert.Equal([("o3", "5")], seen);
+    }
+
+    /// <summary>
+    /// DonHangMoiPageVM stops every order tab on this status; its check shows a MessageBox through
+    /// Application.Current, so it cannot load here: the status is checked as the service hands it on.
+    /// </summary>
+    [Fact]
+    public async Task No_valid_subscription_reaches_the_order_tabs_as_428_with_no_configuration()
+    {
+        Server.Seed("GET", "/api/v1/all_general_configuration", 428, """{"message":"no valid subscription"}""");
+
+        var result = await new SettingsService(new Token()).GetAllGeneralConfigurationExAsync();
+
+        Assert.Equal(428, result.HttpStatusCode);
+        Assert.Null(result.Data);
+        Assert.Equal("Bearer t", Server.Last("GET", "all_general_configuration")!.Headers["Authorization"]);
+    }
+}

@@ -315,4 +315,25 @@ public class PrintingTests : BackendTest
         Assert.Equal("L", (string)sent["labelSize"]!);
         Assert.Equal(60, GlobalCurrentUserState.Instance.PrinterLabelSetting.printerWidthMM);
     }
+
+    // ── Job 1: the bill (rendering it to the printer's raster needs WPF, so its markup is checked) ──
+
+    [Fact]
+    public void A_bill_carries_the_header_the_order_its_dishes_and_the_total()
+    {
+        var setting = new PrinterSetting { ip = "127.0.0.1", printerWidthMM = 80, billHeader = "Quan Ngon\r\n\r\n12 Le Loi" };
+        var order = Order("B1", Item("Pho bo", 2), Item("++Trung", 2), Item("Tra da", 1));
+        order.items[0].fare = new MerchantOrderItemFee { original_price = 100000, discount_price = 100000 };
+        order.subTotalDisplay = order.totalDisplay = 100000;
+
+        var bill = new XPrinter().BuildBillContent(order, setting, new PrinterOption(), null!, new Dictionary<string, string>());
+
+        Assert.StartsWith("[C,B]Quan Ngon" + NL + "[C,B]12 Le Loi" + NL + "[C]**********" + NL, bill);
+        Assert.Contains("[B,XL]Tại quán-DB1" + NL, bill);
+        Assert.Contains("3 món" + NL, bill);
+        Assert.Contains("[B,S]2 x Pho bo[R]100,000 " + NL, bill);
+        Assert.Contains("[B]1 x Tra da" + NL, bill); // no price: a free dish prints without an amount
+        Assert.Contains("[B,S]Tổng (tạm tính)[B,R]100,000" + NL, bill);
+        Assert.Contains("Tổng còn lại[B,R,L]100,000" + NL, bill);
+    }
 }
