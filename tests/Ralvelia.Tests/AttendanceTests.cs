@@ -21,7 +21,7 @@ public class AttendanceTests : BackendTest
     private static JsonNode Body(Backend.RecordedRequest? r) => JsonNode.Parse(r!.Body)!;
 
     [Fact]
-    public async Task Employees_are_listed_a_page_at_a_time()
+    public async Task Employees_are_listed_a_page_at_a_time_or_as_a_bare_list()
     {
         Server.Seed("GET", "/employee/v1/active_employees",
             new { content = new[] { new { id = 7, name = "Lan" } }, totalElements = 21, totalPages = 2 });
@@ -33,6 +33,11 @@ public class AttendanceTests : BackendTest
         Assert.Equal("Bearer tok", sent.Headers["Authorization"]);
         Assert.Equal("Lan", Assert.Single(page!.Content).Name);
         Assert.Equal(2, page.TotalPages);
+
+        Server.Seed("GET", "/employee/v1/active_employees", 200, "[{\"id\":1,\"name\":\"An\"},{\"id\":2,\"name\":\"Bình\"}]");
+        var list = await _attendance.GetActiveEmployeesAsync(0);
+        Assert.Equal(new[] { "An", "Bình" }, list!.Content.Select(e => e.Name));
+        Assert.Equal(1, list.TotalPages);
     }
 
     [Fact]

@@ -123,6 +123,18 @@ public class CrmAndReviewTests : BackendTest
     }
 
     [Fact]
+    public async Task A_loyalty_wallet_is_found_by_phone_and_a_blank_phone_asks_nothing()
+    {
+        Server.Seed("POST", "/crm_mgnt/v1/find_loyalty_wallet/*", 200, "{\"id\":3,\"customerPhone\":\"0901234567\",\"totalPoint\":120}");
+        var wallet = await new CrmLoyaltyService(_auth).FindLoyaltyWalletAsync("0901234567");
+        Assert.Equal(120m, wallet!.TotalPoint);
+
+        Server.ClearRequests();
+        Assert.Null(await new CrmLoyaltyService(_auth).FindLoyaltyWalletAsync("  "));
+        Assert.Empty(Server.Requests);
+    }
+
+    [Fact]
     public async Task Point_lookup_shows_tier_card_progress_and_history_and_reloads_on_return()
     {
         Server.Seed("POST", "/crm_mgnt/v1/find_loyalty_wallet/*", new { customerPhone = "0901234567", totalPoint = 1500, crmLoyaltyLevelType = "HANG_DONG" });

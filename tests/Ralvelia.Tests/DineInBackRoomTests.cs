@@ -60,6 +60,22 @@ public class DineInBackRoomTests : BackendTest
     }
 
     [Fact]
+    public async Task The_billing_listener_reports_a_new_table_request_but_not_the_one_already_waiting()
+    {
+        Server.SetDb("resto_billing_requests/7/Ban 1", JsonNode.Parse("{\"requestedAt\":100}"));
+        var heard = new TaskCompletionSource<(string, long?)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var listener = new FirebaseBillingRequestService();
+        listener.StartListening(7, (table, at) => heard.TrySetResult((table, at)));
+
+        await Task.Delay(300);
+        Server.SetDb("resto_billing_requests/7/Ban 2", JsonNode.Parse("{\"requestedAt\":200}"));
+
+        var done = await Task.WhenAny(heard.Task, Task.Delay(10000));
+        Assert.Same(heard.Task, done);
+        Assert.Equal(("Ban 2", (long?)200), heard.Task.Result);
+    }
+
+    [Fact]
     public async Task Opening_and_closing_a_shift_post_the_amounts_and_read_back_the_shift()
     {
         Server.Seed("POST", "/resto_mgnt/v1/start_shift/*", new { id = 7, restoShiftStatus = "OPEN" });

@@ -51,11 +51,13 @@ public class OnlineOrderTests : BackendTest
     {
         Server.Seed("POST", "/api/v1/approve_web_order/w1", 200, "true");
         Server.Seed("POST", "/api/v1/approve_web_order/w2", 200, "false");
+        Server.Seed("POST", "/api/v1/approve_web_order/w3", 200, "{\"success\":false}");
 
         Assert.True(await _orders.ApproveWebOrderAsync("w1"));
         Assert.False(await _orders.ApproveWebOrderAsync("w2"));
+        Assert.False(await _orders.ApproveWebOrderAsync("w3"));
         Assert.False(await _orders.ApproveWebOrderAsync(""));
-        Assert.Equal(2, Server.Requests.Count);
+        Assert.Equal(3, Server.Requests.Count);
     }
 
     [Theory]
