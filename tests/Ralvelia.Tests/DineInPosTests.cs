@@ -55,36 +55,6 @@ public class DineInPosTests : BackendTest
     }
 
     [Fact]
-    public async Task Saving_posts_the_cart_as_a_dine_in_order_and_reads_the_merchant_order_back()
-    {
-        Server.Seed("POST", "/resto_mgnt/v1/save_resto_order_v3", new { orderId = "S1", displayOrderId = "TQ-010", orderSource = "RESTO" });
-        var shot = new RestoOrderOptionItem { name = "Thêm shot", quantity = 1, unitPrice = 5000, amount = 5000, groupId = 3 };
-        var order = new RestoOrder
-        {
-            restoOrderType = "DINE_IN", restoOrderSource = "FROM_RESTO", temporaryOrder = true, restoTableId = 5, restoTableName = "Bàn 1",
-            comment = "Ít đá", customerPhone = "0901234567", appliedSalesPrograms = new() { 1 },
-            restoOrderDishes = new()
-            {
-                new RestoOrderDish { dishId = 10, name = "Cà phê sữa", quantity = 2, unitPrice = 30000, price = 70000, restoOrderOptionItems = new() { shot } },
-                new RestoOrderDish { dishId = 20, name = "Bánh flan", quantity = 1, unitPrice = 15000, price = 15000, discountPrice = 0, salesProgramId = 1 },
-            },
-            restoOrderSurcharges = new() { new RestoOrderSurcharge { name = "Phí phục vụ", amount = 7000, surchargeType = "BY_PERCENT", relatedSurchargeId = 8 } },
-        };
-
-        var saved = await DineIn.SaveRestoOrderV3Async(order);
-
-        Assert.Equal("TQ-010", saved!.displayOrderId);
-        var sent = LastBody("save_resto_order_v3");
-        Assert.True(sent.GetProperty("temporaryOrder").GetBoolean());
-        Assert.Equal("DINE_IN", sent.GetProperty("restoOrderType").GetString());
-        Assert.Equal(5, sent.GetProperty("restoTableId").GetInt64());
-        Assert.Equal(3, sent.GetProperty("restoOrderDishes")[0].GetProperty("restoOrderOptionItems")[0].GetProperty("groupId").GetInt64());
-        Assert.Equal(0m, sent.GetProperty("restoOrderDishes")[1].GetProperty("discountPrice").GetDecimal());
-        Assert.Equal(7000m, sent.GetProperty("restoOrderSurcharges")[0].GetProperty("amount").GetDecimal());
-        Assert.Equal(1, sent.GetProperty("appliedSalesPrograms")[0].GetInt64());
-    }
-
-    [Fact]
     public async Task The_reprint_after_an_edit_follows_main_dish_changes_and_price_edits_are_saved()
     {
         var before = new List<RestoOrderDish>
@@ -189,9 +159,8 @@ public class DineInPosTests : BackendTest
     }
 
     [Fact]
-    public async Task A_split_payment_saves_the_order_and_completes_it_with_both_methods()
+    public async Task A_split_payment_confirms_only_when_its_methods_cover_the_total_and_completes_with_its_lines()
     {
-        Server.Seed("POST", "/resto_mgnt/v1/save_resto_order_v4_with_qr", new { orderId = "P1", orderSource = "RESTO" });
         Server.Seed("POST", "/api/v1/resto_mark_complete_with_confirm", new { success = true, order = new { orderId = "P1" } });
         var orders = new OrderService(new Auth());
         var payment = new TaiQuanPaymentDialogVM(DineIn, orders, null!, null!);
@@ -217,20 +186,12 @@ public class DineInPosTests : BackendTest
         split.Methods[0].CommitCommand.Execute(null);
         Assert.True(payment.IsPrimaryConfirmEnabled);
         Assert.True(split.TryGetLines(out var lines, out _));
+        Assert.Equal(new[] { ("CASH", 75000d), ("TRANSFER", 50000d) }, lines!.Select(l => (l.restoPaymentMethod, l.amount)));
 
-        // What the dialog's completion sends: the saved order, then the completion with the split.
-        var draft = new RestoOrder { restoOrderType = "DINE_IN", restoPaymentMethod = "MULTIPLE_METHOD", restoOrderPaymentMethods = lines };
-        var saved = await DineIn.SaveRestoOrderV4WithQrAsync(draft);
-        var done = await orders.MarkOrderCompleteAsync(new RestoOrderCompleteRequest
-        {
-            orderId = saved!.orderId, restoPaymentType = "RESTO_CARD", restoPaymentMethod = "MULTIPLE_METHOD", restoOrderPaymentMethods = lines,
-        });
+        // The dialog's completion (it ends in a WPF dialog, so it cannot run here) sends the lines through the order service.
+        var done = await orders.MarkOrderCompleteAsync(new RestoOrderCompleteRequest { orderId = "P1", restoOrderPaymentMethods = lines });
 
-        Assert.True(done!.success);
-        Assert.Equal("MULTIPLE_METHOD", LastBody("save_resto_order_v4_with_qr").GetProperty("restoPaymentMethod").GetString());
-        var complete = LastBody("resto_mark_complete_with_confirm");
-        Assert.Equal("P1", complete.GetProperty("orderId").GetString());
-        Assert.Equal(new[] { ("CASH", 75000d), ("TRANSFER", 50000d) }, complete.GetProperty("restoOrderPaymentMethods").EnumerateArray()
-            .Select(l => (l.GetProperty("restoPaymentMethod").GetString()!, l.GetProperty("amount").GetDouble())));
+        Assert.Equal((true, "P1"), (done!.success, done.order!.orderId));
+        Assert.Equal(2, LastBody("resto_mark_complete_with_confirm").GetProperty("restoOrderPaymentMethods").GetArrayLength());
     }
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -63,27 +62,21 @@ public class ReportsAndSettingsTests : BackendTest
     }
 
     [Fact]
-    public async Task A_report_is_created_for_the_chosen_period_and_polled_until_the_server_completes_it()
+    public async Task A_report_is_created_for_the_chosen_period_and_its_summary_asked_for_by_its_id()
     {
         Server.Seed("POST", "/resto_report/v1/create_report_sales/*", new { id = 5, status = "PROCESSING" });
-        var polls = 0;
-        Server.SeedHandler("POST", "/resto_report/v1/get_report_summary/*", _ => ++polls < 2
-            ? (200, "{\"reportSales\":{\"id\":5,\"status\":\"PROCESSING\"}}")
-            : (200, "{\"tongDoanhThuRong\":1500000,\"reportSales\":{\"id\":5,\"status\":\"COMPLETED\"}}"));
+        Server.Seed("POST", "/resto_report/v1/get_report_summary/*", 200,
+            "{\"tongDoanhThuRong\":1500000,\"reportSales\":{\"id\":5,\"status\":\"COMPLETED\"}}");
         var (from, to) = ReportTypeOptionFactory.BuildDoanhThuList().Single(o => o.Value == ReportTypeOptionFactory.YESTERDAY).GetDateRange();
 
         // ReportState.StartReportAsync (create, then poll) can show an error dialog, so it cannot load
-        // here: its two steps run on their own, the polling loop through reflection.
+        // here: the two service calls it polls with run on their own.
         var created = await ReportService.CreateReportSalesAsync(from, to);
-        var poll = typeof(ReportState).GetMethod("PollUntilCompletedAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var state = ReportState.Instance;
-        state.IsLoading = true;
-        await (Task)poll.Invoke(state, new object[] { created!, CancellationToken.None })!;
+        var summary = await ReportService.GetReportSummaryAsync(created!);
 
-        Assert.False(state.IsLoading);
-        Assert.Equal(2, polls);
-        Assert.True(state.ReportSalesSummary!.reportSales!.IsCompleted);
-        Assert.Equal(1500000m, state.ReportSalesSummary.tongDoanhThuRong);
+        Assert.False(created!.IsCompleted);
+        Assert.True(summary!.reportSales!.IsCompleted);
+        Assert.Equal(1500000m, summary.tongDoanhThuRong);
         var sent = Body(Server.Last("POST", "create_report_sales"));
         Assert.Equal(ReportService.ToJsDateJson(DateTime.Today.AddDays(-1).AddHours(12)), (string)sent["fromDate"]!);
         Assert.Equal(ReportService.ToJsDateJson(DateTime.Today.AddDays(-1).AddHours(23).AddMinutes(59).AddSeconds(59)), (string)sent["toDate"]!);

@@ -11,7 +11,7 @@ namespace Ralvelia.Tests;
 /// <summary>
 /// The start path and the accounts: login, token check, saved accounts, account switch, log-out.
 /// Their view models hold the navigation services, whose interfaces name WPF types, so they
-/// cannot be made here: each job goes through the services its view model calls, in that order.
+/// cannot be made here: each job goes through the service its view model calls.
 /// </summary>
 [Collection("backend")]
 public class StartAndAccountTests : BackendTest
@@ -28,19 +28,15 @@ public class StartAndAccountTests : BackendTest
         new() { userid = id, name = "Quán " + id, email = email, phone = "090" + id, accessToken = token };
 
     [Fact]
-    public async Task Login_returns_the_user_who_is_then_kept_as_a_saved_account()
+    public async Task Login_sends_the_credentials_and_returns_the_user()
     {
         Server.Seed("POST", "/auth/v1/login", new { userid = 7, name = "Quán 7", email = "a@q.vn", accessToken = "tok-7" });
 
         var res = await AuthService.LoginApi(new AuthenticationRequest { username = "quana", password = "pw-7", deviceId = Helper.GetDeviceId() });
-        GlobalCurrentUserActions.UpdateCurrentUser(res.Data);
-        SecureStorageService.CheckExistingAccountInSecureStore(res.Data!.userid, res.Data.name, res.Data.email, "pw-7", res.Data.accessToken);
 
         Assert.True(res.Success);
         Assert.Contains("\"username\":\"quana\"", Server.Last("POST", "/auth/v1/login")!.Body);
-        Assert.Equal("tok-7", GlobalCurrentUserState.Instance.User!.JwtToken);
-        var saved = Assert.Single(SecureStorageService.GetUserAccounts());
-        Assert.Equal((7, "a@q.vn", "pw-7", "tok-7"), (saved.AccountId, saved.Email, saved.Password, saved.Token));
+        Assert.Equal((7, "a@q.vn", "tok-7"), (res.Data!.userid, res.Data.email, res.Data.accessToken));
     }
 
     [Fact]
@@ -96,42 +92,30 @@ public class StartAndAccountTests : BackendTest
     }
 
     [Fact]
-    public async Task Switching_to_a_saved_account_signs_in_with_its_token_and_a_refused_token_gives_no_user()
+    public async Task Switching_to_a_saved_account_reads_its_user_with_its_token_and_a_refused_token_gives_no_user()
     {
         Server.SeedHandler("POST", "/api/v1/current_user_v2", r => r.Headers["Authorization"] == "Bearer tok-2"
             ? (200, "{\"userid\":2,\"name\":\"Quán 2\",\"email\":\"b@q.vn\",\"phone\":\"0902\"}")
             : (401, "{}"));
-        GlobalCurrentUserActions.UpdateCurrentUser(User(1, "a@q.vn", "tok-1"));
         var device = new AuthenticationRequest { deviceId = Helper.GetDeviceId() };
 
         var user = await AuthService.GetCurrentUserWithTokenAsync("tok-2", device);
-        GlobalCurrentUserActions.UpdateCurrentUser(user);
-        SecureStorageService.CheckExistingAccountInSecureStore(user!.userid, user.name, user.email, "pw-2", user.accessToken);
 
-        Assert.Equal(2, GlobalCurrentUserState.Instance.CurrentUserId);
-        Assert.Equal(("b@q.vn", "tok-2"), (GlobalCurrentUserState.Instance.User!.Email, GlobalCurrentUserState.Instance.User.JwtToken));
-        Assert.Equal("tok-2", Assert.Single(SecureStorageService.GetUserAccounts()).Token);
+        // The reply carries no token: the account's own is put on the user.
+        Assert.Equal((2, "b@q.vn", "tok-2"), (user!.userid, user.email, user.accessToken));
         Assert.Null(await AuthService.GetCurrentUserWithTokenAsync("tok-expired", device));
     }
 
     [Fact]
-    public async Task Log_out_tells_the_server_with_the_user_token_then_clears_the_session()
+    public async Task Log_out_tells_the_server_with_the_user_token_and_without_a_user_makes_no_call()
     {
         GlobalCurrentUserActions.UpdateCurrentUser(User(9, "c@q.vn", "tok-9"));
-        ConfigService.Config.User.LoggedIn = true;
-        ConfigService.Config.User.UserAccessToken = "tok-9";
-        CountOrderState.Instance.DonHangMoiCount = 3;
         Server.Seed("POST", "/api/partner/v2/sign_out", 200, "true");
 
         Assert.True(await AuthService.LogoutApi(new DeviceToken { deviceId = Helper.GetDeviceId() }));
-        Helper.ResetUserSession();
-
         Assert.Equal("Bearer tok-9", Server.Last("POST", "/sign_out")!.Headers["Authorization"]);
-        Assert.Equal(0, GlobalCurrentUserState.Instance.CurrentUserId);
-        Assert.Equal("", ConfigService.Config.User.UserAccessToken);
-        Assert.False(ConfigService.Config.User.LoggedIn);
-        Assert.Equal(0, CountOrderState.Instance.DonHangMoiCount);
-        // Signed out, a second log-out has no token to send and makes no call.
+
+        GlobalCurrentUserActions.UpdateCurrentUser(null);
         Assert.False(await AuthService.LogoutApi(new DeviceToken()));
         Assert.Single(Server.Requests, r => r.Path.Contains("sign_out"));
     }

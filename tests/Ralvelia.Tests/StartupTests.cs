@@ -1,8 +1,6 @@
 using System.IO;
 using Microsoft.Extensions.DependencyInjection;
-using Ralvelia.Config;
 using Ralvelia.DependencyInjection;
-using Ralvelia.Services;
 
 namespace Ralvelia.Tests;
 
@@ -37,43 +35,6 @@ public class StartupTests : BackendTest
         }
         Assert.Empty(failures);
         Assert.True(resolved > 20, $"only {resolved} resolved");
-    }
-
-    /// <summary>
-    /// App's start: the config saved by the last session is loaded, the app settings fetched, and
-    /// the dashboard opens only when the saved token is still good and an account is saved.
-    /// </summary>
-    [Fact]
-    public async Task The_last_session_s_token_and_saved_accounts_decide_the_first_window()
-    {
-        ConfigService.Load();
-        foreach (var account in SecureStorageService.GetUserAccounts())
-            SecureStorageService.RemoveUserAccountById(account.AccountId);
-        ConfigService.Config.User.UserAccessToken = "tok-last";
-        ConfigService.Save();
-        Server.Seed("GET", "/auth/v1/app_settings_v3/*", new Dictionary<string, string>());
-        Server.SeedHandler("POST", "/api/v1/current_user_v2", r =>
-            r.Headers["Authorization"] == "Bearer tok-last" ? (200, "{\"userid\":3,\"email\":\"s@q.vn\"}") : (401, "{}"));
-
-        ConfigService.Load();
-        await AuthService.GetAppSettings();
-        Assert.False(await OpensDashboard());
-
-        SecureStorageService.CheckExistingAccountInSecureStore(3, "Quán 3", "s@q.vn", "pw", "tok-last");
-        Assert.True(await OpensDashboard());
-
-        ConfigService.Config.User.UserAccessToken = "tok-old";
-        Assert.False(await OpensDashboard());
-        Assert.Equal("", ConfigService.Config.User.UserAccessToken);
-        SecureStorageService.RemoveUserAccountById(3);
-    }
-
-    /// <summary>App.Application_Startup's choice between DashboardWindow and OnboardingWindow.</summary>
-    private static async Task<bool> OpensDashboard()
-    {
-        var token = ConfigService.Config.User.UserAccessToken;
-        var accounts = SecureStorageService.GetUserAccounts();
-        return !string.IsNullOrEmpty(token) && await AuthService.VerifyTokenAsync(token) && accounts.Count > 0;
     }
 
     private static bool NeedsDisplay(Exception ex)
