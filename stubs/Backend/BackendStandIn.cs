@@ -1,6 +1,6 @@
 // Stands in for the merchant's REST backend (AppConfig.ServerBaseUrl and AppConfig.ServerC2BaseUrl)
 // and its realtime database (AppConfig.FirebaseDatabaseUrl): one HTTP server on 127.0.0.1 that answers
-// what a test seeded, records every request, and serves `*.json` paths from an in-memory JSON tree.
+// what a test seeded, records every request, and serves `*.json` reads and streams from an in-memory JSON tree.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -90,10 +90,7 @@ public sealed class BackendStandIn : IDisposable
     public void SeedHandler(string method, string path, Func<RecordedRequest, (int status, string body)> handler) =>
         AddRoute(new Route(method, path, "application/json", handler));
 
-    /// <summary>The realtime database node at a path like "resto_shift/123" (null when absent).</summary>
-    public JsonNode? GetDb(string path) => _db.Get(RealtimeDatabase.Segments(path));
-
-    /// <summary>Sets (null removes) the realtime database node at a path; open streams are told.</summary>
+    /// <summary>Sets (null removes) the realtime database node at a path like "resto_shift/123"; open streams are told.</summary>
     public void SetDb(string path, JsonNode? value) => _db.Put(RealtimeDatabase.Segments(path), value);
 
     private void AddRoute(Route route)
@@ -188,60 +185,15 @@ public sealed class BackendStandIn : IDisposable
     private async Task HandleDbAsync(HttpListenerContext context, RecordedRequest request)
     {
         var path = RealtimeDatabase.Segments(request.Path);
-        var method = request.Method.ToUpperInvariant();
-        var silent = request.Query.Split('&').Contains("print=silent");
-
-        if (method == "GET")
-        {
-            if (request.Headers.TryGetValue("Accept", out var accept) && accept.Contains("text/event-stream", StringComparison.OrdinalIgnoreCase))
-                await StreamAsync(context.Response, path);
-            else
-                await WriteAsync(context.Response, 200, _db.Get(path)?.ToJsonString() ?? "null", "application/json");
-            return;
-        }
-        if (method == "DELETE")
-        {
-            _db.Put(path, null);
-            await WriteAsync(context.Response, silent ? 204 : 200, silent ? "" : "null", "application/json");
-            return;
-        }
-        if (method is not ("PUT" or "POST" or "PATCH"))
+        if (request.Method.ToUpperInvariant() != "GET")
         {
             await WriteAsync(context.Response, 405, """{"error":"Method not allowed."}""", "application/json");
             return;
         }
-
-        JsonNode? value;
-        try
-        {
-            value = JsonNode.Parse(request.Body);
-        }
-        catch (JsonException)
-        {
-            await WriteAsync(context.Response, 400, """{"error":"Invalid data; couldn't parse JSON object."}""", "application/json");
-            return;
-        }
-
-        string answer;
-        if (method == "PUT")
-        {
-            answer = _db.Put(path, value)?.ToJsonString() ?? "null";
-        }
-        else if (method == "POST")
-        {
-            answer = new JsonObject { ["name"] = _db.Push(path, value) }.ToJsonString();
-        }
-        else if (value is JsonObject changes)
-        {
-            _db.Patch(path, changes);
-            answer = changes.ToJsonString();
-        }
+        if (request.Headers.TryGetValue("Accept", out var accept) && accept.Contains("text/event-stream", StringComparison.OrdinalIgnoreCase))
+            await StreamAsync(context.Response, path);
         else
-        {
-            await WriteAsync(context.Response, 400, """{"error":"Invalid data; couldn't parse JSON object."}""", "application/json");
-            return;
-        }
-        await WriteAsync(context.Response, silent ? 204 : 200, silent ? "" : answer, "application/json");
+            await WriteAsync(context.Response, 200, _db.Get(path)?.ToJsonString() ?? "null", "application/json");
     }
 
     /// <summary>Server-Sent Events for one path until the server stops or the client goes away.</summary>

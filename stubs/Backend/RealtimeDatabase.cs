@@ -1,6 +1,6 @@
 // Stands in for the merchant's Firebase-style realtime database (AppConfig.FirebaseDatabaseUrl):
-// the in-memory JSON tree behind `{url}/{path}.json`, its push keys, and the listeners that
-// receive Server-Sent Events (`event: put` / `event: patch`) when the tree changes.
+// the in-memory JSON tree behind `{url}/{path}.json` and the listeners that receive
+// Server-Sent Events (`event: put`) when the tree changes.
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 
@@ -8,14 +8,11 @@ namespace Backend;
 
 internal sealed class RealtimeDatabase
 {
-    private const string PushChars = "-0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ_abcdefghijklmnopqrstuvwxyz";
     private const int MaxQueuedEvents = 1024;
 
     private readonly object _gate = new();
     private readonly List<Listener> _listeners = new();
     private JsonNode? _root;
-    private long _lastPushTime;
-    private readonly int[] _lastPushRandom = new int[12];
 
     /// <summary>A stream of SSE event texts for one listened path.</summary>
     internal sealed class Listener(string[] path)
@@ -37,44 +34,13 @@ internal sealed class RealtimeDatabase
         lock (_gate) return Find(path)?.DeepClone();
     }
 
-    public JsonNode? Put(string[] path, JsonNode? value)
+    public void Put(string[] path, JsonNode? value)
     {
         lock (_gate)
         {
             value = Normalize(value?.DeepClone());
             SetCore(path, value);
-            Notify(path, "put", value);
-            return value?.DeepClone();
-        }
-    }
-
-    /// <summary>Adds <paramref name="value"/> under a new, increasing push key and returns the key.</summary>
-    public string Push(string[] path, JsonNode? value)
-    {
-        lock (_gate)
-        {
-            var key = NextPushKey();
-            value = Normalize(value?.DeepClone());
-            string[] childPath = [.. path, key];
-            SetCore(childPath, value);
-            Notify(childPath, "put", value);
-            return key;
-        }
-    }
-
-    /// <summary>Sets each child of <paramref name="changes"/> (keys may be "a/b" paths) under <paramref name="path"/>.</summary>
-    public void Patch(string[] path, JsonObject changes)
-    {
-        lock (_gate)
-        {
-            var applied = new JsonObject();
-            foreach (var (key, child) in changes)
-            {
-                var value = Normalize(child?.DeepClone());
-                SetCore([.. path, .. Segments(key)], value);
-                applied[key] = value?.DeepClone();
-            }
-            Notify(path, "patch", applied);
+            Notify(path, value);
         }
     }
 
@@ -83,7 +49,7 @@ internal sealed class RealtimeDatabase
         lock (_gate)
         {
             var listener = new Listener(path);
-            listener.Events.Writer.TryWrite(Event("put", "/", Find(path)));
+            listener.Events.Writer.TryWrite(Event("/", Find(path)));
             _listeners.Add(listener);
             return listener;
         }
@@ -176,22 +142,19 @@ internal sealed class RealtimeDatabase
         }
     }
 
-    private void Notify(string[] changed, string kind, JsonNode? data)
+    private void Notify(string[] changed, JsonNode? data)
     {
         foreach (var listener in _listeners.ToList())
         {
             string ev;
             if (StartsWith(changed, listener.Path))
             {
-                ev = Event(kind, "/" + string.Join('/', changed[listener.Path.Length..]), data);
+                ev = Event("/" + string.Join('/', changed[listener.Path.Length..]), data);
             }
             else if (StartsWith(listener.Path, changed))
             {
-                // A change above the listened path: resend the listened node when it may have changed.
-                var below = listener.Path[changed.Length];
-                if (kind == "patch" && data is JsonObject patch && !patch.Any(kv => Segments(kv.Key).FirstOrDefault() == below))
-                    continue;
-                ev = Event("put", "/", Find(listener.Path));
+                // A change above the listened path: resend the listened node.
+                ev = Event("/", Find(listener.Path));
             }
             else continue;
 
@@ -207,29 +170,6 @@ internal sealed class RealtimeDatabase
     private static bool StartsWith(string[] path, string[] prefix) =>
         path.Length >= prefix.Length && path.AsSpan(0, prefix.Length).SequenceEqual(prefix);
 
-    private static string Event(string kind, string path, JsonNode? data) =>
-        $"event: {kind}\ndata: {new JsonObject { ["path"] = path, ["data"] = data?.DeepClone() }.ToJsonString()}\n\n";
-
-    /// <summary>A 20-character key like the database's push ids: 8 time characters and 12 random ones,
-    /// increasing even within one millisecond.</summary>
-    private string NextPushKey()
-    {
-        var now = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), _lastPushTime);
-        if (now == _lastPushTime)
-        {
-            var i = _lastPushRandom.Length - 1;
-            for (; i >= 0 && _lastPushRandom[i] == 63; i--) _lastPushRandom[i] = 0;
-            if (i >= 0) _lastPushRandom[i]++;
-        }
-        else
-        {
-            for (var i = 0; i < _lastPushRandom.Length; i++) _lastPushRandom[i] = Random.Shared.Next(64);
-        }
-        _lastPushTime = now;
-
-        var key = new char[20];
-        for (var i = 7; i >= 0; i--, now /= 64) key[i] = PushChars[(int)(now % 64)];
-        for (var i = 0; i < 12; i++) key[8 + i] = PushChars[_lastPushRandom[i]];
-        return new string(key);
-    }
+    private static string Event(string path, JsonNode? data) =>
+        $"event: put\ndata: {new JsonObject { ["path"] = path, ["data"] = data?.DeepClone() }.ToJsonString()}\n\n";
 }

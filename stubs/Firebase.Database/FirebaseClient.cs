@@ -25,7 +25,7 @@ public sealed class FirebaseClient : IDisposable
     /// <summary>Cancelled when the client is disposed; every read and stream of the client ends with it.</summary>
     internal CancellationToken DisposedToken => _disposed.Token;
 
-    public ChildQuery Child(string resourceName) => new(this, null, resourceName);
+    public ChildQuery Child(string resourceName) => new(this, resourceName);
 
     public void Dispose()
     {

@@ -9,14 +9,8 @@ public class FirebaseException : Exception
     public FirebaseException(string requestUrl, string? responseData, HttpStatusCode statusCode, Exception? innerException = null)
         : base(BuildMessage(requestUrl, responseData, statusCode, innerException), innerException)
     {
-        RequestUrl = requestUrl;
-        ResponseData = responseData;
         StatusCode = statusCode;
     }
-
-    public string RequestUrl { get; }
-
-    public string? ResponseData { get; }
 
     /// <summary>0 when no HTTP answer was received (network failure, broken stream).</summary>
     public HttpStatusCode StatusCode { get; }

@@ -11,11 +11,6 @@ public delegate void DialogClosingEventHandler(object sender, DialogClosingEvent
 /// <summary>Passed to the closing handler given to <see cref="DialogHost.Show(object, object?, DialogClosingEventHandler?)"/>; <see cref="Cancel"/> keeps the dialog open.</summary>
 public class DialogClosingEventArgs : EventArgs
 {
-    public DialogClosingEventArgs(object? parameter) => Parameter = parameter;
-
-    /// <summary>What the dialog is being closed with.</summary>
-    public object? Parameter { get; }
-
     public bool IsCancelled { get; private set; }
 
     public void Cancel() => IsCancelled = true;
@@ -169,7 +164,7 @@ public class DialogHost : ContentControl
     private void CloseDialog(object? parameter)
     {
         if (!IsOpen || _closing) return;
-        var args = new DialogClosingEventArgs(parameter);
+        var args = new DialogClosingEventArgs();
         _closingHandler?.Invoke(this, args);
         if (args.IsCancelled) return;
 
@@ -200,7 +195,7 @@ public class DialogHost : ContentControl
         // closing handler may refuse.
         if (!host._closing && host._session != null)
         {
-            var args = new DialogClosingEventArgs(null);
+            var args = new DialogClosingEventArgs();
             host._closingHandler?.Invoke(host, args);
             if (args.IsCancelled)
             {

@@ -25,8 +25,6 @@ public class SnackbarMessageQueue : ISnackbarMessageQueue
     private readonly TimeSpan _messageDuration;
     private bool _pumping;
 
-    public SnackbarMessageQueue() : this(TimeSpan.FromSeconds(3)) { }
-
     public SnackbarMessageQueue(TimeSpan messageDuration) => _messageDuration = messageDuration;
 
     public void Enqueue(object content)

@@ -11,15 +11,12 @@ public abstract class FirebaseQuery
 {
     private static readonly TimeSpan DefaultReadTimeout = TimeSpan.FromSeconds(100);
 
-    protected FirebaseQuery(FirebaseClient client, FirebaseQuery? parent)
+    protected FirebaseQuery(FirebaseClient client)
     {
         Client = client;
-        Parent = parent;
     }
 
     public FirebaseClient Client { get; }
-
-    public FirebaseQuery? Parent { get; }
 
     /// <summary>The path of this location below the database root, e.g. "a/b/c", without slashes at either end.</summary>
     internal abstract string Path { get; }

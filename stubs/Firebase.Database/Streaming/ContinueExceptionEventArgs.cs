@@ -7,13 +7,7 @@ namespace Firebase.Database.Streaming;
 /// </summary>
 public class ContinueExceptionEventArgs<T> : EventArgs where T : Exception
 {
-    public ContinueExceptionEventArgs(T exception, bool ignoreAndContinue)
-    {
-        Exception = exception;
-        IgnoreAndContinue = ignoreAndContinue;
-    }
-
-    public T Exception { get; }
+    public ContinueExceptionEventArgs(bool ignoreAndContinue) => IgnoreAndContinue = ignoreAndContinue;
 
     public bool IgnoreAndContinue { get; set; }
 }

@@ -67,7 +67,7 @@ internal sealed class FirebaseObservable<T> : IObservable<FirebaseEvent<T>>
 
                 if (failure != null)
                 {
-                    var args = new ContinueExceptionEventArgs<FirebaseException>(failure, IsTransient(failure.StatusCode));
+                    var args = new ContinueExceptionEventArgs<FirebaseException>(IsTransient(failure.StatusCode));
                     try { _exceptionHandler?.Invoke(this, args); }
                     catch (Exception ex) { Debug.WriteLine($"[Firebase stream] exception handler threw: {ex.Message}"); }
                     if (!args.IgnoreAndContinue)
@@ -218,13 +218,13 @@ internal sealed class FirebaseObservable<T> : IObservable<FirebaseEvent<T>>
         FirebaseEvent<T> evt;
         if (node == null)
         {
-            evt = new FirebaseEvent<T>(key, default!, FirebaseEventType.Delete);
+            evt = new FirebaseEvent<T>(key, default!);
         }
         else
         {
             try
             {
-                evt = new FirebaseEvent<T>(key, node.ToObject<T>()!, FirebaseEventType.InsertOrUpdate);
+                evt = new FirebaseEvent<T>(key, node.ToObject<T>()!);
             }
             catch (Exception ex) when (ex is JsonException or ArgumentException or FormatException or InvalidCastException)
             {
