@@ -123,6 +123,13 @@ public class CrmAndReviewTests : BackendTest
     }
 
     [Fact]
+    public async Task A_blank_phone_asks_for_no_loyalty_wallet()
+    {
+        Assert.Null(await new CrmLoyaltyService(_auth).FindLoyaltyWalletAsync("  "));
+        Assert.Empty(Server.Requests);
+    }
+
+    [Fact]
     public async Task Point_lookup_shows_tier_card_progress_and_history()
     {
         Server.Seed("POST", "/crm_mgnt/v1/find_loyalty_wallet/*", new { customerPhone = "0901234567", totalPoint = 1500, crmLoyaltyLevelType = "HANG_DONG" });
