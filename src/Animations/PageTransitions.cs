@@ -32,7 +32,8 @@ namespace Ralvelia.Animations
                 // No transition if no old page
                 host.Content = newPage;
                 // The callback still runs on the no-animation path, so callers can rely on
-                // onCompleted firing once whether or not a transition plays.
+                // onCompleted firing once whether or not a transition plays; only a transition
+                // overtaken by a newer navigation does not report.
                 onCompleted?.Invoke();
                 return;
             }
@@ -162,11 +163,16 @@ namespace Ralvelia.Animations
                 // Children are cleared so newPage is detached from the grid before it becomes
                 // host.Content again.
                 grid.Children.Clear();
-                host.Content = newPage;
+                // A newer navigation may already have replaced the grid; then this page is not
+                // shown and its completion is not reported.
+                var isCurrent = host.Content == grid;
+                if (isCurrent)
+                    host.Content = newPage;
                 // Only the new page's transform is reset; the old page keeps its off-screen
                 // TranslateTransform.
                 newPage.RenderTransform = null;
-                onCompleted?.Invoke();
+                if (isCurrent)
+                    onCompleted?.Invoke();
             };
 
             oldTransform.BeginAnimation(TranslateTransform.XProperty, slideOut);
@@ -218,9 +224,12 @@ namespace Ralvelia.Animations
             slideIn.Completed += (s, e) =>
             {
                 grid.Children.Clear();
-                host.Content = newPage;
+                var isCurrent = host.Content == grid;
+                if (isCurrent)
+                    host.Content = newPage;
                 newPage.RenderTransform = null;
-                onCompleted?.Invoke();
+                if (isCurrent)
+                    onCompleted?.Invoke();
             };
 
             oldTransform.BeginAnimation(TranslateTransform.YProperty, slideOut);
@@ -301,12 +310,15 @@ namespace Ralvelia.Animations
             newSlideIn.Completed += (s, e) =>
             {
                 grid.Children.Clear();
-                host.Content = newPage;
+                var isCurrent = host.Content == grid;
+                if (isCurrent)
+                    host.Content = newPage;
                 newPage.RenderTransform = null;
                 // Opacity is set to 1 explicitly after the fade-in so the page is fully visible
                 // once the transition ends.
                 newPage.Opacity = 1;
-                onCompleted?.Invoke();
+                if (isCurrent)
+                    onCompleted?.Invoke();
             };
             
             newTransform.BeginAnimation(TranslateTransform.XProperty, newSlideIn);
