@@ -12,6 +12,7 @@ namespace Ralvelia.Controls.Settings.Existing
 
         protected override async void OnInitialized(System.EventArgs e)
         {
+            base.OnInitialized(e);
             // The view model must already be the DataContext when initialization runs; otherwise
             // nothing loads and the guide-scroll request is never wired.
             if (DataContext is ShopeeSettingsVM vm) {
