@@ -26,6 +26,13 @@ namespace Ralvelia.Converters
             new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
+        /// Decode width each cached bitmap was loaded for; a bitmap may come out narrower when the
+        /// source image itself is narrower.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, int> CachedDecodeWidths =
+            new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
         /// One shared client for all conversions so connections are reused instead of opening a
         /// socket per image.
         /// </summary>
@@ -51,14 +58,15 @@ namespace Ralvelia.Converters
             if (!TryNormalizeToAbsoluteUri(raw.Trim(), out var key, out var uri))
                 return null;
 
-            if (Cache.TryGetValue(key, out var cached))
-                return cached;
-
             // Default decode width of 320 pixels; the binding parameter overrides it only when it
             // parses as a positive integer.
             var decodeWidth = 320;
             if (parameter != null && int.TryParse(parameter.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var w) && w > 0)
                 decodeWidth = w;
+
+            if (Cache.TryGetValue(key, out var cached)
+                && CachedDecodeWidths.TryGetValue(key, out var cachedWidth) && cachedWidth >= decodeWidth)
+                return cached;
 
             if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
             {
@@ -68,6 +76,7 @@ namespace Ralvelia.Converters
                     // Only successful loads are cached, so a failed URL is retried on every
                     // conversion.
                     Cache[key] = bmp;
+                    CachedDecodeWidths[key] = decodeWidth;
                     return bmp;
                 }
             }
@@ -76,8 +85,12 @@ namespace Ralvelia.Converters
             // giving BitmapImage one more try with its own loader.
             var fromUri = TryLoadFromUriSource(uri, decodeWidth);
             if (fromUri != null)
+            {
                 Cache[key] = fromUri;
-            return fromUri;
+                CachedDecodeWidths[key] = decodeWidth;
+            }
+            // A narrower cached bitmap is still better than none when the wider load fails.
+            return fromUri ?? cached;
         }
 
         /// <summary>Thử lấy từ cache theo key đã normalize (giống convert).</summary>
@@ -101,13 +114,17 @@ namespace Ralvelia.Converters
                 if (bmp != null)
                 {
                     Cache[key] = bmp;
+                    CachedDecodeWidths[key] = decodeWidth;
                     return bmp;
                 }
             }
 
             var fromFile = TryLoadFromUriSource(uri, decodeWidth);
             if (fromFile != null)
+            {
                 Cache[key] = fromFile;
+                CachedDecodeWidths[key] = decodeWidth;
+            }
             return fromFile;
         }
 
@@ -210,7 +227,7 @@ namespace Ralvelia.Converters
                 wb.Lock();
                 using (var skImage = SKImage.FromBitmap(working))
                 using (var pixmap = new SKPixmap(
-                           new SKImageInfo(working.Width, working.Height, SKColorType.Bgra8888),
+                           new SKImageInfo(working.Width, working.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul),
                            wb.BackBuffer,
                            wb.BackBufferStride))
                 {
