@@ -35,7 +35,7 @@ namespace Ralvelia.Models
             var endDate = today.AddDays(-EndDaysAgo);
 
             // Attach time so Query can filter inclusively.
-            var fromDate = startDate.AddHours(12);
+            var fromDate = startDate;
             // Ends one second before midnight, so the end day's final second is not covered at
             // sub-second precision.
             var toDate = endDate.AddHours(23).AddMinutes(59).AddSeconds(59);

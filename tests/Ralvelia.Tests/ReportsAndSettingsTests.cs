@@ -78,7 +78,7 @@ public class ReportsAndSettingsTests : BackendTest
         Assert.True(summary!.reportSales!.IsCompleted);
         Assert.Equal(1500000m, summary.tongDoanhThuRong);
         var sent = Body(Server.Last("POST", "create_report_sales"));
-        Assert.Equal(ReportService.ToJsDateJson(DateTime.Today.AddDays(-1).AddHours(12)), (string)sent["fromDate"]!);
+        Assert.Equal(ReportService.ToJsDateJson(DateTime.Today.AddDays(-1)), (string)sent["fromDate"]!);
         Assert.Equal(ReportService.ToJsDateJson(DateTime.Today.AddDays(-1).AddHours(23).AddMinutes(59).AddSeconds(59)), (string)sent["toDate"]!);
         Assert.Equal(5, (int)Body(Server.Last("POST", "get_report_summary"))["reportSalesId"]!);
         Assert.Equal("Bearer tok", Server.Last("POST", "create_report_sales")!.Headers["Authorization"]);
@@ -211,7 +211,7 @@ public class ReportsAndSettingsTests : BackendTest
         Assert.Equal(9, revenue.Count);
         Assert.DoesNotContain(ReportTypeOptionFactory.BuildMonBanRaList(), o => o.Value == ReportTypeOptionFactory.LAST_30_DAYS);
         var week = revenue.Single(o => o.Value == ReportTypeOptionFactory.LAST_7_DAYS);
-        Assert.Equal((DateTime.Today.AddDays(-6).AddHours(12), DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)), week.GetDateRange());
+        Assert.Equal((DateTime.Today.AddDays(-6), DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)), week.GetDateRange());
         Assert.Equal((3, 7), (week.StartEstimateMinute, week.EndEstimateMinute));
         Assert.Equal(DateTime.Today.AddDays(-3).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), revenue.Single(o => o.Value == "MINUS3_TODAY").Label);
 
