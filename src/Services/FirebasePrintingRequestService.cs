@@ -112,6 +112,17 @@ namespace Ralvelia.Services
                 client?.Dispose();
                 if (generation != Volatile.Read(ref _generation) || ct.IsCancellationRequested)
                     return;
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5), ct);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                if (generation != Volatile.Read(ref _generation))
+                    return;
+                _ = InitAndListenAsync(userId, onPrintRequest, generation, ct);
             }
         }
 
