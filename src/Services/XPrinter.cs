@@ -655,7 +655,7 @@ namespace Ralvelia.Services
             var items = Helper.FindPrintableMerchantItems(merchantOrder, printerOption?.restoDishConfigurations, true, printerSetting?.id);
             // Returning empty here also drops the header already built; callers treat empty as
             // nothing to print.
-            if (items == null || items.Count == 0) return string.Empty;
+            if (items == null || items.Count == 0 || (isPrintOnlyChangeDish && !items.Any(i => i?.editedState != null))) return string.Empty;
 
             bool showPriceInBill = Helper.IsShowPriceInBill(printerSetting, merchantOrder);
             bool showDiscountInfo = HelperForPrinter.IsShowDiscountInfoInBill(printerSetting, merchantOrder);
