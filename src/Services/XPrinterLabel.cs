@@ -592,9 +592,9 @@ namespace Ralvelia.Services
                         var fare = dto.fare?.has_promotion ?? false ? dto.fare.discount_price : (dto.fare?.original_price ?? 0);
 
                         // The topping price is spread across the rounded topping quantity and the
-                        // dish count. A topping quantity that rounds to 0 makes the divisor 0 and
-                        // throws DivideByZeroException.
-                        singlePartDishPrice += fare / ((int)Math.Round(ratingQuantity) * dishCount);
+                        // dish count. A topping quantity that rounds to 0 is treated as 1, so the
+                        // divisor is never 0.
+                        singlePartDishPrice += fare / (Math.Max(1, (int)Math.Round(ratingQuantity)) * dishCount);
 
                         var wrappedLines = Helper.SplitString(ReduceTextLengthInTem((Helper.RemovePrice(dto.name ?? "") ?? "") + (dto.quantity != null ? $" (x{dto.quantity})" : "")), maxChars);
                         foreach (var line in wrappedLines)
