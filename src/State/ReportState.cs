@@ -95,9 +95,13 @@ namespace Ralvelia.State
                     return;
                 }
 
-                // Without a status there is nothing to poll, so the loop returns and IsLoading
-                // stays true.
-                if (!current.HasStatus) return;
+                // Without a status there is nothing to poll, so the loop clears IsLoading
+                // and returns.
+                if (!current.HasStatus)
+                {
+                    IsLoading = false;
+                    return;
+                }
 
                 // The delay runs before every fetch, so the first summary arrives about one second
                 // after creation; cancelling during the delay throws OperationCanceledException.
