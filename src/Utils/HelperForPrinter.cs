@@ -26,6 +26,12 @@ namespace Ralvelia.Utils
 
             return false;
         }
+        private static bool IsBluetoothPrinter(object printerType)
+        {
+            return printerType?.ToString() == PrinterType.BLUETOOH_PRINTER.ToString() ||
+                    printerType?.ToString() == PrinterType.BLE_BIXOLON_ANATEK.ToString() ||
+                    printerType?.ToString() == PrinterType.BLE_AIVALAB_ANATEK.ToString();
+        }
         public static bool IsUsbXPrinter(PrinterType? type)
         {
             if (type == PrinterType.USB_XPRINTER)
