@@ -32,13 +32,15 @@ namespace Ralvelia.Utils
         /// </summary>
         public static void ShowSuccessToast(string message, int durationMs = 5000)
         {
-            var window = Application.Current?.MainWindow;
-            if (window == null) return;
+            var app = Application.Current;
+            if (app == null) return;
 
             // Queued through the dispatcher, so it can be called from a worker thread. The method
             // returns before the toast is shown.
-            window.Dispatcher.InvokeAsync(() =>
+            app.Dispatcher.InvokeAsync(() =>
             {
+                var window = app.MainWindow;
+                if (window == null) return;
                 // FindName only sees the window's own name scope. The visual tree walk also finds
                 // a ToastHost declared inside a template or user control.
                 var toastHost = window.FindName("ToastHost") as Panel
@@ -522,7 +524,7 @@ namespace Ralvelia.Utils
                 var result = await DialogHost.Show(card, "RootDialog") as bool?;
                 return result;
             }
-            catch (InvalidOperationException ex) when (ex.Message.Contains("No loaded DialogHost instances."))
+            catch (InvalidOperationException ex) when (ex.Message.Contains("Unable to find a DialogHost") || ex.Message.Contains("No loaded DialogHost") || ex.Message.Contains("DialogHost is already open"))
             {
                 var result = MessageBox.Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Question);
                 return result == MessageBoxResult.Yes;
