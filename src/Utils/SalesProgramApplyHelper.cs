@@ -371,8 +371,8 @@ public static class SalesProgramApplyHelper
 
         // Only the changed line gives up units, for example a limit of 3 with 5 applied and a
         // changed quantity of 4 moves 2 and leaves 2 on promotion.
-        int toOriginal = System.Math.Min(excess, (int)changedDish.quantity);
-        int stayOnPromo = (int)changedDish.quantity - toOriginal;
+        var toOriginal = System.Math.Min(excess, changedDish.quantity);
+        var stayOnPromo = changedDish.quantity - toOriginal;
 
         // Picks an unpromoted line with the same dish, options, unit and comment, so moved units
         // merge instead of duplicating.
