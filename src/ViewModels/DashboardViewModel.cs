@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -51,6 +52,11 @@ namespace Ralvelia.ViewModels
 
         // Navigation
         private Stack<UserControl> _drawerNavigationStack = new Stack<UserControl>();
+
+        // Handlers attached to the shared state singletons by the latest instance
+        private static PropertyChangedEventHandler? _countOrderStateHandler;
+        private static PropertyChangedEventHandler? _currentUserStateHandler;
+        private static PropertyChangedEventHandler? _featureStateHandler;
 
         [ObservableProperty]
         private int selectedTabIndex;
@@ -441,7 +447,10 @@ namespace Ralvelia.ViewModels
             _navPage.SetDefaultTransition(TransitionType.Fade, TransitionType.Fade);
 
             // Subscribe to order state changes để share cho vanhanh + pagedonhangmoi
-            CountOrderState.Instance.PropertyChanged += (_, e) =>
+            CountOrderState.Instance.PropertyChanged -= _countOrderStateHandler;
+            GlobalCurrentUserState.Instance.PropertyChanged -= _currentUserStateHandler;
+            FeatureState.Instance.PropertyChanged -= _featureStateHandler;
+            _countOrderStateHandler = (_, e) =>
             {
                 // Update UI cho các thuộc tính count thay đổi
                 if (e.PropertyName == nameof(CountOrderState.ThongBaoChuaDocCount) ||
@@ -457,8 +466,9 @@ namespace Ralvelia.ViewModels
                     OnPropertyChanged(nameof(CountOrderState));
                 }
             };
+            CountOrderState.Instance.PropertyChanged += _countOrderStateHandler;
 
-            GlobalCurrentUserState.Instance.PropertyChanged += (s, e) =>
+            _currentUserStateHandler = (s, e) =>
             {
                 if (e.PropertyName == nameof(GlobalCurrentUserState.RequiresAuthorization))
                 {
@@ -536,6 +546,7 @@ namespace Ralvelia.ViewModels
                     UpdateLowQtyInventoryFirebaseListenerState();
                 }
             };
+            GlobalCurrentUserState.Instance.PropertyChanged += _currentUserStateHandler;
 
             // These initial reads cover values set before the handler above was attached, which
             // raised no event for this instance.
@@ -546,7 +557,7 @@ namespace Ralvelia.ViewModels
             IsExternalViewer = CheckIsExternalViewer();
 
             // Subscribe to feature changes (lắng nghe AllowDonHangTaiQuan)
-            FeatureState.Instance.PropertyChanged += (s, e) =>
+            _featureStateHandler = (s, e) =>
             {
                 // While in external viewer mode, feature flag changes are ignored entirely,
                 // including inventory listener and tab updates.
@@ -579,6 +590,7 @@ namespace Ralvelia.ViewModels
                     }
                 }
             };
+            FeatureState.Instance.PropertyChanged += _featureStateHandler;
 
             // Load initial page (DonHangMoiPage)
             selectedTabIndex = 1;
