@@ -346,7 +346,18 @@ namespace Ralvelia.ViewModels.DialogViewModels
                     // and discountPrice stays null.
                     Dish.price = savedDiscountPrice.HasValue ? savedPrice : newPrice;
                     Dish.discountPrice = savedDiscountPrice.HasValue ? newPrice : null;
-                    var ok = await _dineInService.SaveRestoDishAsync(Dish);
+                    bool ok;
+                    try
+                    {
+                        ok = await _dineInService.SaveRestoDishAsync(Dish);
+                    }
+                    catch
+                    {
+                        Dish.name = savedName;
+                        Dish.price = savedPrice;
+                        Dish.discountPrice = savedDiscountPrice;
+                        throw;
+                    }
                     // A false result restores the old name and prices, and the popup stays open so
                     // the user can retry.
                     if (!ok)
@@ -379,6 +390,8 @@ namespace Ralvelia.ViewModels.DialogViewModels
                     {
                         // Cập nhật tên + giá trong dialog với giá trị mới
                         var dialogItem = dialogGroup.restoOptionGroupItems.First(i => i.id == _editingOptionItem.id);
+                        var savedItemName = dialogItem.name;
+                        var savedItemAmount = dialogItem.amount;
                         dialogItem.name = name;
                         dialogItem.amount = newPrice;
                         // Cập nhật cả trong Dish.optionGroups gốc rồi lưu nhóm đó
@@ -386,8 +399,23 @@ namespace Ralvelia.ViewModels.DialogViewModels
                         if (dishGroup != null)
                         {
                             var dishItem = dishGroup.restoOptionGroupItems.FirstOrDefault(i => i.id == _editingOptionItem.id);
+                            var savedDishItemName = dishItem?.name;
+                            var savedDishItemAmount = dishItem?.amount;
                             if (dishItem != null) { dishItem.name = name; dishItem.amount = newPrice; }
-                            var ok = await _dineInService.SaveRestoOptionGroupAsync(dishGroup);
+                            var ok = false;
+                            try
+                            {
+                                ok = await _dineInService.SaveRestoOptionGroupAsync(dishGroup);
+                            }
+                            finally
+                            {
+                                if (!ok)
+                                {
+                                    dialogItem.name = savedItemName;
+                                    dialogItem.amount = savedItemAmount;
+                                    if (dishItem != null) { dishItem.name = savedDishItemName!; dishItem.amount = savedDishItemAmount; }
+                                }
+                            }
                             if (ok)
                             {
                                 PriceWasEdited = true;
