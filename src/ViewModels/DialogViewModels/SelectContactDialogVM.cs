@@ -16,6 +16,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
         private const int PAGE_SIZE = 20;
         private bool _hasMore = true;
         private bool _initialized = false; // 初始化完成标记
+        private int _searchVersion = 0;
 
         [ObservableProperty]
         private ObservableCollection<ContactBook> _contacts = new();
@@ -67,6 +68,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
         {
             if (_dineInService == null) return;
 
+            var version = ++_searchVersion;
             _pageIndex = 0;
             _hasMore = true;
             // LoadMoreAsync returns early while IsLoading is true, so a scroll during a reset
@@ -78,6 +80,8 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 // A null search text is sent as an empty string, and the reset always asks for
                 // page 0.
                 var results = await _dineInService.QueryContactBooksAsync(SearchText ?? string.Empty, 0, PAGE_SIZE);
+                if (version != _searchVersion)
+                    return;
                 // 直接赋值（会触发属性更新通知），不再 Clear + Add
                 Contacts = new ObservableCollection<ContactBook>(results);
                 // A full page means more results may exist; a short or empty page ends paging
@@ -96,7 +100,8 @@ namespace Ralvelia.ViewModels.DialogViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (version == _searchVersion)
+                    IsLoading = false;
             }
         }
 
@@ -118,10 +123,13 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 return;
 
             IsLoadingMore = true;
+            var version = _searchVersion;
 
             try
             {
                 var results = await _dineInService.QueryContactBooksAsync(SearchText ?? string.Empty, _pageIndex, PAGE_SIZE);
+                if (version != _searchVersion)
+                    return;
                 foreach (var item in results)
                 {
                     Contacts.Add(item);
