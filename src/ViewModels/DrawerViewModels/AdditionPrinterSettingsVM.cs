@@ -263,8 +263,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         {
             var settings = connector.additionPrinterSetting;
 
-            // A connector without settings gets the defaults. RetryIfFailed and the three nullable
-            // numbers are not reset here and keep their previous values.
+            // A connector without settings gets the defaults.
             if (settings == null)
             {
                 // New connector with no settings yet - apply defaults
@@ -281,6 +280,10 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 AllowPrintOrderIdFooter = false;
                 AllowPrintBillWithAccent = false;
                 AllowPrintingTimeAsOrderTime = false;
+                ReceiptImageWidth = null;
+                WaitTimeBetweenBills = null;
+                WaitTimeBeforeClosed = null;
+                RetryIfFailed = false;
                 AllowOpenCashDrawer = false;
                 PrintCancelBillFoodApp = false;
                 PrintBillAfterDetailPayment = false;
@@ -304,9 +307,13 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
             if (!string.IsNullOrEmpty(settings.printerType))
             {
-                // The type is only replaced when the server sends a non-empty value. Otherwise the
-                // type from the previously opened connector stays selected.
+                // The type is parsed when the server sends a non-empty value. Otherwise no type is
+                // selected.
                 SelectedPrinterType = Helper.GetEnumValueFromString<PrinterType>(settings.printerType);
+            }
+            else
+            {
+                SelectedPrinterType = null;
             }
 
             Ip = settings.ip ?? string.Empty;
@@ -323,9 +330,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
             AllowPrintOrderIdFooter = settings.allowPrintOrderIdFooter ?? false;
             AllowPrintBillWithAccent = settings.allowPrintBillWithAccent ?? false;
             AllowPrintingTimeAsOrderTime = settings.allowPrintingTimeAsOrderTime ?? false;
-            // These three nullable values are copied as they come, with no default applied. They
-            // are also not reset in the branch for a connector without settings, so values from
-            // the previous connector carry over.
+            // These three nullable values are copied as they come, with no default applied.
             ReceiptImageWidth = settings.receiptImageWidth;
             WaitTimeBetweenBills = settings.waitTimeBetweenBills;
             WaitTimeBeforeClosed = settings.waitTimeBeforeClosed;
