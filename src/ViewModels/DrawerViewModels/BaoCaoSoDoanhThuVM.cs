@@ -182,7 +182,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
             IsSubmitting = true;
             try
             {
-                var startDateTime = StartDate.Date.AddHours(12);
+                var startDateTime = StartDate.Date;
                 // The end bound is the last millisecond of the end day, e.g. 31/03 becomes 31/03
                 // 23:59:59.999, so the whole day is included.
                 var endDateTime = EndDate.Date.AddDays(1).AddMilliseconds(-1);
