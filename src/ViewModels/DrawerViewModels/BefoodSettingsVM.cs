@@ -376,13 +376,16 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 {
                     var items = BuildBefoodStoreItems(response.Data);
                     _befoodStoresByConnector[id] = items;
+                    // A reply for a connector that is no longer selected only fills the cache.
+                    if (SelectedConnector == null || Key(SelectedConnector) != id)
+                        return;
                     BefoodStores = new ObservableCollection<GrabStoreListItem>(items);
                     SyncSelectedStoreFromConnector(connector);
                 }
-                else
+                else if (SelectedConnector != null && Key(SelectedConnector) == id)
                 {
-                    // A failed fetch clears the list and the selection. Exceptions are swallowed,
-                    // and in that case the previous list is left in place.
+                    // A failed fetch for the selected connector clears the list and the selection.
+                    // An exception does the same.
                     BefoodStores = new ObservableCollection<GrabStoreListItem>();
                     SelectedBefoodStoreId = null;
                 }
@@ -390,6 +393,11 @@ namespace Ralvelia.ViewModels.DrawerViewModels
             catch (Exception ex)
             {
                 _ = ex;
+                if (SelectedConnector != null && Key(SelectedConnector) == id)
+                {
+                    BefoodStores = new ObservableCollection<GrabStoreListItem>();
+                    SelectedBefoodStoreId = null;
+                }
             }
             finally
             {
