@@ -660,9 +660,11 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                         // The cache holds the store list even when it is empty, so reselecting
                         // this connector shows the same state without another connect.
                         _grabStoresByConnector[connectorId] = stores;
-                        GrabStores = new ObservableCollection<GrabStoreListItem>(stores);
+                        var isShown = ReferenceEquals(SelectedConnector, selectedConnector);
+                        if (isShown)
+                            GrabStores = new ObservableCollection<GrabStoreListItem>(stores);
 
-                        if (stores.Count > 0)
+                        if (isShown && stores.Count > 0)
                         {
                             // The store sent in the request is reselected if the server still
                             // lists it; otherwise the first store is used.
@@ -675,9 +677,10 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
                         // The name comes from the request copy, which holds the picked store's
                         // label when ApplySelectedStore chose one.
-                        MerchantNameDisplay = post.connector.merchantName
-                            ?? selectedConnector.merchantName
-                            ?? string.Empty;
+                        if (isShown)
+                            MerchantNameDisplay = post.connector.merchantName
+                                ?? selectedConnector.merchantName
+                                ?? string.Empty;
 
                         NotifyConnectionDisplay();
                         OnPropertyChanged(nameof(ShowStorePicker));
