@@ -199,8 +199,15 @@ public partial class PrinterSettingsVM : ObservableObject
             {
                 InitializeFromSetting(result.Data);
             }
+            else if (!result.Success)
+            {
+                ShowStatus("Không thể tải cài đặt máy in, vui lòng liên hệ kỹ thuật.");
+            }
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            ShowStatus("Không thể tải cài đặt máy in, vui lòng liên hệ kỹ thuật.");
+        }
         finally
         {
             IsLoading = false;
