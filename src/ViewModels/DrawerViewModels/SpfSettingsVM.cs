@@ -320,12 +320,24 @@ public partial class SpfSettingsVM : ObservableObject
                 }
 
                 _spfStoresByConnector[id] = items;
+                if (SelectedConnector == null || Key(SelectedConnector) != id)
+                    return;
                 SpfStores = new ObservableCollection<GrabStoreListItem>(items);
                 SyncSelectedStoreFromConnector(connector);
+            }
+            else if (SelectedConnector != null && Key(SelectedConnector) == id)
+            {
+                SpfStores = new ObservableCollection<GrabStoreListItem>();
+                SelectedSpfStoreId = null;
             }
         }
         catch
         {
+            if (SelectedConnector != null && Key(SelectedConnector) == id)
+            {
+                SpfStores = new ObservableCollection<GrabStoreListItem>();
+                SelectedSpfStoreId = null;
+            }
         }
         finally
         {
