@@ -252,9 +252,9 @@ public partial class AddExpensePageVM : ObservableObject
     private async Task SubmitAsync()
     {
         // The amount is parsed with the invariant culture and any number style, so "50,000" reads
-        // as fifty thousand (comma as group separator) while "50.000" reads as fifty; a leading
-        // minus is accepted here and would then flip to a positive price below.
-        var isAmountValid = decimal.TryParse(ExpenseAmount.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var amountAbs);
+        // as fifty thousand (comma as group separator) while "50.000" reads as fifty; a negative
+        // amount is rejected because the price below is negated.
+        var isAmountValid = decimal.TryParse(ExpenseAmount.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var amountAbs) && amountAbs >= 0;
         IsExpenseAmountValid = isAmountValid;
         IsExpenseNameValid = !string.IsNullOrWhiteSpace(ExpenseNameText);
         if (!IsExpenseAmountValid || !IsExpenseNameValid)
