@@ -28,7 +28,7 @@ public partial class CashDenominationPageVM : ObservableObject
     private void OnRowChanged() => RecalculateTotal();
 
     private void RecalculateTotal() =>
-        TotalAmount = (decimal)Rows.Sum(r => r.Value * r.Quantity);
+        TotalAmount = Rows.Sum(r => (decimal)r.Value * r.Quantity);
 
     [RelayCommand]
     private void Confirm()
@@ -101,7 +101,7 @@ public partial class CashDenominationPageVM : ObservableObject
         }
 
         public int Value { get; }
-        public decimal LineTotal => Value * Quantity;
+        public decimal LineTotal => (decimal)Value * Quantity;
     }
 
     private static readonly int[] DenominationValues =
