@@ -66,6 +66,7 @@ public partial class CustomerExternalReviewsPageVM : ObservableObject
     private int _page;
     private bool _hasMore = true;
     private string _phone = string.Empty;
+    private int _loadGeneration;
 
     [ObservableProperty]
     private string customerPhoneDisplay = string.Empty;
@@ -127,6 +128,7 @@ public partial class CustomerExternalReviewsPageVM : ObservableObject
         CustomerPhoneDisplay = string.IsNullOrEmpty(_phone) ? "—" : _phone;
         // All paging and display state is reset before any early return, so a new order never
         // shows the previous customer's reviews.
+        _loadGeneration++;
         _page = 0;
         _hasMore = true;
         Rows.Clear();
@@ -134,6 +136,8 @@ public partial class CustomerExternalReviewsPageVM : ObservableObject
         TotalReviews = 0;
         ShowOverview = false;
         ShowLoadMore = false;
+        // A superseded load-more no longer clears its own spinner, so it is cleared here.
+        IsLoadingMore = false;
         AverageRatingDisplay = "";
         ShowEmptyCommunity = false;
         ShowEndAllMessage = false;
@@ -182,6 +186,7 @@ public partial class CustomerExternalReviewsPageVM : ObservableObject
             return;
         if (isInitial) InitialLoading = true;
         else IsLoadingMore = true;
+        int gen = _loadGeneration;
 
         try
         {
@@ -192,6 +197,8 @@ public partial class CustomerExternalReviewsPageVM : ObservableObject
                 size = PageSize
             };
             var res = await _reviews.SearchAllCustomerReviewsAsync(req);
+            if (gen != _loadGeneration)
+                return;
             // A null response or null list ends paging; on a later page the rows already shown
             // stay in place and only the footer flags are cleared.
             if (res?.reviews == null)
@@ -266,8 +273,11 @@ public partial class CustomerExternalReviewsPageVM : ObservableObject
         {
             // Both spinners are cleared even when the service call throws, so the screen never
             // stays stuck on loading.
-            InitialLoading = false;
-            IsLoadingMore = false;
+            if (gen == _loadGeneration)
+            {
+                InitialLoading = false;
+                IsLoadingMore = false;
+            }
         }
     }
 
