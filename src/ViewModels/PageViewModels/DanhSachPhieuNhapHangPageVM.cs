@@ -1,6 +1,7 @@
 using Ralvelia.Models.Inventory;
 using Ralvelia.Navigation;
 using Ralvelia.Services;
+using Ralvelia.Utils;
 using Ralvelia.Views.Pages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -14,6 +15,7 @@ namespace Ralvelia.ViewModels.PageViewModels
     {
         private readonly IInventoryService _inventoryService;
         private readonly IPageNavigationService _nav;
+        private int _loadedPage;
 
         /// <summary>
         /// CurrentPage is zero-based. Page 0 is shown as "Trang 1" and is the first PAGE_SIZE
@@ -169,6 +171,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                         foreach (var item in result.Content)
                             Receipts.Add(item);
 
+                        _loadedPage = CurrentPage;
                         TotalElements = result.TotalElements;
                         // Clamping to at least 1 keeps PageInfo at "1/1" and CanNextPage false
                         // when the result has no pages.
@@ -183,9 +186,18 @@ namespace Ralvelia.ViewModels.PageViewModels
                         OnPropertyChanged(nameof(TotalInfo));
                     });
                 }
+                else
+                {
+                    // The service answers null on any failure; the page index goes back to the
+                    // page still on screen.
+                    CurrentPage = _loadedPage;
+                    await MaterialDialogHelper.ShowWarningAsync("Không thể tải danh sách phiếu nhập. Vui lòng thử lại.", "Lỗi");
+                }
             }
             catch (Exception)
             {
+                CurrentPage = _loadedPage;
+                await MaterialDialogHelper.ShowWarningAsync("Không thể tải danh sách phiếu nhập. Vui lòng thử lại.", "Lỗi");
             }
             finally
             {
