@@ -121,9 +121,17 @@ namespace Ralvelia.ViewModels.PageViewModels
                     // items, since restoring into empty lists would match nothing.
                     hasData = rawList.Count > 0 || convList.Count > 0 || cookList.Count > 0;
                 }
+                else
+                {
+                    // The service answers null on any failure.
+                    _ = Application.Current.Dispatcher.Invoke(() =>
+                        MaterialDialogHelper.ShowWarningAsync("Không thể tải danh sách đề xuất. Vui lòng thử lại.", "Lỗi"));
+                }
             }
             catch (Exception)
             {
+                _ = Application.Current.Dispatcher.Invoke(() =>
+                    MaterialDialogHelper.ShowWarningAsync("Không thể tải danh sách đề xuất. Vui lòng thử lại.", "Lỗi"));
             }
             finally
             {
