@@ -405,7 +405,7 @@ public partial class DebtLedgerPageVM : ObservableObject
     private async Task LoadMoreAsync()
     {
         if (!IsDateMode || _isLoadingGate || !DateHasMore || HasErrRangeDate) return;
-        await FetchDebtListAsync(reset: false);
+        await FetchDebtListAsync(reset: !DateLoaded);
     }
 
     [RelayCommand]
@@ -509,12 +509,14 @@ public partial class DebtLedgerPageVM : ObservableObject
     /// </summary>
     private async Task FetchByPhoneAsync(string phone)
     {
-        // A date fetch holding the gate makes a debounced phone search drop out, with no retry. It
-        // clears the debounce flag so the spinner does not stay on. A pull-to-refresh is let
-        // through even while the gate is held.
+        // A fetch holding the gate makes a phone search wait: the debounce timer restarts, so the
+        // latest phone is tried again once the gate is free. It clears the debounce flag so the
+        // spinner does not stay on. A pull-to-refresh is let through even while the gate is held.
         if (_isLoadingGate && !IsRefreshing)
         {
             IsSearchingDebounce = false;
+            _phoneDebounceTimer.Stop();
+            _phoneDebounceTimer.Start();
             return;
         }
 
