@@ -181,11 +181,10 @@ public partial class DetailPageVM
         }
 
         var unitStep = MerchantOrderObj.mexOPT.maximumAdditionOPT ?? GrabOptDefaultMaxIncrementSeconds;
-        // Each press adds three times maximumAdditionOPT while a decrease removes a single
+        // Each press adds a single maximumAdditionOPT, as a decrease removes a single
         // maximumSubtractionOPT; for example, with a unit step of 60 an increase moves 5:00 to
-        // 8:00, but a decrease with a step of 60 only moves it to 4:00.
-        var tripleStepSeconds = unitStep * 3;
-        ApplyGrabOptDisplayTotal(_grabOptDisplayTotalSeconds + tripleStepSeconds);
+        // 6:00, and a decrease with a step of 60 moves it to 4:00.
+        ApplyGrabOptDisplayTotal(_grabOptDisplayTotalSeconds + unitStep);
     }
 
     [RelayCommand]
