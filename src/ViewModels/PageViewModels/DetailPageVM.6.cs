@@ -419,7 +419,14 @@ namespace Ralvelia.ViewModels.PageViewModels
                         temporary = false
                     };
 
-                    var updatedOrder = await _orderService.CalculateFinalOrderAmountAsync(request);
+                    MerchantOrder updatedOrder = null;
+                    try
+                    {
+                        updatedOrder = await _orderService.CalculateFinalOrderAmountAsync(request);
+                    }
+                    catch
+                    {
+                    }
                     if (updatedOrder != null)
                     {
                         MerchantOrderObj = updatedOrder;
