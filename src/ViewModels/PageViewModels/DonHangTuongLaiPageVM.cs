@@ -12,6 +12,7 @@ using MQTTnet;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
@@ -246,11 +247,14 @@ namespace Ralvelia.ViewModels.PageViewModels
         public void StartPolling()
         {
             _pollingTimer.Start();
+            GlobalCurrentUserState.Instance.PropertyChanged -= OnGlobalStatePropertyChanged;
+            GlobalCurrentUserState.Instance.PropertyChanged += OnGlobalStatePropertyChanged;
         }
 
         public void StopPolling()
         {
             _pollingTimer.Stop();
+            GlobalCurrentUserState.Instance.PropertyChanged -= OnGlobalStatePropertyChanged;
             // Cancelling first makes the DisconnectedAsync handlers skip their reconnect before
             // the clients are torn down. Clearing the key lets a later restart connect again even
             // if the restaurant set is unchanged.
@@ -576,18 +580,20 @@ namespace Ralvelia.ViewModels.PageViewModels
         /// </summary>
         private void SetupMqttListener()
         {
-            // This subscription to the global singleton is never removed, so it keeps this view
-            // model alive. A new instance also adds another handler, and each one restarts its own
-            // MQTT clients.
-            GlobalCurrentUserState.Instance.PropertyChanged += (s, e) =>
-            {
-                if (e.PropertyName == nameof(GlobalCurrentUserState.ConnectorsSpf))
-                {
-                    _ = RestartMqttConnectionAsync();
-                }
-            };
+            // This subscription to the global singleton is removed in StopPolling and added again
+            // in StartPolling, so a stopped view model no longer restarts its own MQTT clients.
+            GlobalCurrentUserState.Instance.PropertyChanged -= OnGlobalStatePropertyChanged;
+            GlobalCurrentUserState.Instance.PropertyChanged += OnGlobalStatePropertyChanged;
 
             _ = RestartMqttConnectionAsync();
+        }
+
+        private void OnGlobalStatePropertyChanged(object? s, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(GlobalCurrentUserState.ConnectorsSpf))
+            {
+                _ = RestartMqttConnectionAsync();
+            }
         }
 
         private async Task RestartMqttConnectionAsync()
