@@ -155,6 +155,11 @@ namespace Ralvelia.ViewModels.PageViewModels
             try
             {
                 var menu = await _inventoryService.GetCostPriceMenuAsync(option.Connector);
+                if (SelectedConnector?.ConnectorId != cacheKey)
+                {
+                    if (menu != null) _menuCache[cacheKey] = menu;
+                    return;
+                }
                 if (menu != null)
                 {
                     _allItems = menu;
@@ -176,6 +181,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
             catch (Exception)
             {
+                if (SelectedConnector?.ConnectorId != cacheKey) return;
                 _allItems = new List<RestoAdminMenu>();
                 ShowError = true;
                 HasData = false;
