@@ -132,7 +132,9 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
             catch (Exception)
             {
-                // Giữ dữ liệu cũ nếu có lỗi
+                // Báo lỗi nếu tải thất bại cho tháng đang xem
+                if (target == Month)
+                    await MaterialDialogHelper.ShowErrorAsync("Không thể tải lịch làm việc. Thử lại.");
             }
             finally
             {
