@@ -242,7 +242,8 @@ namespace Ralvelia.ViewModels.PageViewModels
             IsLoading = true;
             try
             {
-                InventoryDeductionHistoryCriteria criteria = GetCriteriaForTab(SelectedTabIndex);
+                int tab = SelectedTabIndex;
+                InventoryDeductionHistoryCriteria criteria = GetCriteriaForTab(tab);
                 InventoryDeductionHistoryResponse result = await _inventoryService.GetInventoryDeductionHistoryAsync(
                     criteria, CurrentPage, PAGE_SIZE);
 
@@ -253,7 +254,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                     // to WPF.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        var list = CurrentList;
+                        var list = tab == TAB_NL_SO_CHE ? ConversionItems : tab == TAB_NL_CHE_BIEN ? CookItems : RawItems;
                         list.Clear();
                         if (result.Content != null)
                         {
@@ -264,7 +265,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                         }
                         // Only the ingredient tabs are handled here. Sold-dish and order tabs
                         // never reach this code because they return early above.
-                        switch (SelectedTabIndex)
+                        switch (tab)
                         {
                             // A page count of 0 from the server is clamped to 1, so "Trang 1/1"
                             // shows and CanNextPage stays false on empty results.
