@@ -259,6 +259,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
                 if (historyDto == null)
                 {
+                    SnackbarMessageQueue.Enqueue("Lỗi khi tải lịch sử đơn hàng, vui lòng thử lại");
                     return;
                 }
 
@@ -266,6 +267,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
             catch (Exception ex)
             {
+                SnackbarMessageQueue.Enqueue($"Lỗi khi tải lịch sử đơn hàng: {ex.Message}");
             }
         }
 
@@ -431,9 +433,14 @@ namespace Ralvelia.ViewModels.PageViewModels
                 {
                     ProcessOrderHistory(historyDto);
                 }
+                else
+                {
+                    SnackbarMessageQueue.Enqueue("Lỗi khi tải lịch sử đơn hàng, vui lòng thử lại");
+                }
             }
             catch (Exception ex)
             {
+                SnackbarMessageQueue.Enqueue($"Lỗi khi tải lịch sử đơn hàng: {ex.Message}");
             }
         }
 
