@@ -436,7 +436,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             IsPickupPhoneValid = fullPickupPhoneValid;
             IsPickupEmailValid = fullPickupEmailValid;
 
-            IsDropoffAddressValid = !string.IsNullOrWhiteSpace(DropoffAddress) && DropoffAddressLat != 0;
+            IsDropoffAddressValid = !string.IsNullOrWhiteSpace(DropoffAddress) && (DropoffAddressLat ?? 0) != 0;
             IsDropoffNameValid = !string.IsNullOrWhiteSpace(DropoffName);
             IsDropoffPhoneValid = fullDropoffPhoneValid;
             IsDropoffEmailValid = fullDropoffEmailValid;
