@@ -122,7 +122,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 _cache[1]       = new List<MerchantOrderReview>();
                 _errorCache[1]  = null;
-                _loaded[1]      = true;
+                _loaded.Remove(1);
             }
         }
 
@@ -136,26 +136,28 @@ namespace Ralvelia.ViewModels.PageViewModels
             ErrorMessage = null;
             _currentPage = 1;
             _hasMore     = true;
+            var tab = SelectedTabIndex;
 
             try
             {
                 PaginatedReviewResult result;
                 // Tabs 2–4 are paged; Grab (0) takes a date range and ShopeeFood (1) returns
                 // everything in one call, so they never page.
-                if (SelectedTabIndex is 2 or 3 or 4)
+                if (tab is 2 or 3 or 4)
                 {
-                    result = SelectedTabIndex switch
+                    result = tab switch
                     {
                         2 => await _reviewService.GetKDeliveryReviewsAsync(1, PAGE_SIZE),
                         3 => await _reviewService.GetXanhReviewsAsync(1, PAGE_SIZE),
                         4 => await _reviewService.GetBefoodReviewsAsync(1, PAGE_SIZE),
                         _ => new PaginatedReviewResult()
                     };
-                    _hasMore = EvaluateHasMore(SelectedTabIndex, result, result.Reviews, result.Reviews.Count);
+                    if (tab == SelectedTabIndex)
+                        _hasMore = EvaluateHasMore(tab, result, result.Reviews, result.Reviews.Count);
                 }
                 else
                 {
-                    result = SelectedTabIndex switch
+                    result = tab switch
                     {
                         0 => await _reviewService.GetGrabReviewsAsync(
                                 GrabFromDate.ToString("yyyy-MM-dd"),
@@ -163,15 +165,18 @@ namespace Ralvelia.ViewModels.PageViewModels
                         1 => await _reviewService.GetSpfReviewsAsync(),
                         _ => new PaginatedReviewResult()
                     };
-                    _hasMore = false;
+                    if (tab == SelectedTabIndex)
+                        _hasMore = false;
                 }
 
                 var reviews = result.Reviews;
                 // Cache, error and loaded flag are keyed by tab index and written together;
                 // OnSelectedTabIndexChanged reads _cache[value] whenever _loaded has the key.
-                _cache[SelectedTabIndex]      = reviews;
-                _errorCache[SelectedTabIndex]  = result.ErrorMessage;
-                _loaded[SelectedTabIndex]      = true;
+                _cache[tab]      = reviews;
+                _errorCache[tab]  = result.ErrorMessage;
+                _loaded[tab]      = true;
+
+                if (tab != SelectedTabIndex) return;
 
                 ErrorMessage = result.ErrorMessage;
 
@@ -182,6 +187,8 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
             catch (Exception)
             {
+                if (tab == SelectedTabIndex)
+                    ErrorMessage = "Không thể tải đánh giá. Vui lòng thử lại.";
             }
             finally
             {
@@ -199,16 +206,19 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             IsLoadingMore = true;
             _currentPage++;
+            var tab = SelectedTabIndex;
 
             try
             {
-                var result = SelectedTabIndex switch
+                var result = tab switch
                 {
                     2 => await _reviewService.GetKDeliveryReviewsAsync(_currentPage, PAGE_SIZE),
                     3 => await _reviewService.GetXanhReviewsAsync(_currentPage, PAGE_SIZE),
                     4 => await _reviewService.GetBefoodReviewsAsync(_currentPage, PAGE_SIZE),
                     _ => new PaginatedReviewResult()
                 };
+                // A page of a tab left while it loaded is dropped.
+                if (tab != SelectedTabIndex) return;
 
                 var newReviews = result.Reviews;
                 // totalLoaded counts the cached items plus this page before the page is appended,
