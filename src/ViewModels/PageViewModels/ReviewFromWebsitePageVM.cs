@@ -168,6 +168,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 {
                     Reviews.Clear();
                     _totalElements = null;
+                    ErrorMessage = "Không thể tải đánh giá, vui lòng thử lại";
                 }
             }
             finally
