@@ -384,9 +384,9 @@ public partial class TaiQuanEndShiftPageVM : ObservableObject
             }
 
             // This cannot throw, because TryParseMoney just accepted the same text with the same
-            // culture; it does allow more number styles than Parse's default, though.
-            closeAmount = decimal.Parse(CloseShiftAmount.Trim(), CultureInfo.InvariantCulture);
-            takeHomeAmount = decimal.Parse(TakeHomeAmount.Trim(), CultureInfo.InvariantCulture);
+            // culture and the same number styles.
+            closeAmount = decimal.Parse(CloseShiftAmount.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture);
+            takeHomeAmount = decimal.Parse(TakeHomeAmount.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture);
             // Taking out more than was counted would leave a negative amount in the drawer, so it
             // is refused here and not only flagged by the field.
             if (takeHomeAmount > closeAmount)
