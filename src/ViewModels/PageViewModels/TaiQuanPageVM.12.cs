@@ -348,15 +348,20 @@ public partial class TaiQuanPageVM : ObservableObject
             };
             var strPaymentInfo = JsonConvert.SerializeObject(paymentInfo, Formatting.Indented);
 
-            // The completed order is fetched in the background, so the preview opened below may
-            // receive the empty instance before the fetch fills it in.
+            // The completed order is fetched before the preview opens; if the fetch fails the
+            // preview receives the empty instance.
             var completedOrder = new RestoCompletedOrderResponse();
             if (res?.result?.order is not null)
-                _ = RunFireAndForgetAsync(skipRestart: true,
-                async () =>
+            {
+                try
                 {
                     completedOrder = await _restoPosPaymentService.GetCompletedOrdersResponse(res.result.order.id);
-                });
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine($"[PayOrder] GetCompletedOrdersResponse: {ex.Message}");
+                }
+            }
             // In Auto mode the bill preview is skipped and printing happens without user input.
             bool showInvoicePopup = !string.Equals(AppSettings.PosPrintingMode, PosPrintingMode.Auto, StringComparison.OrdinalIgnoreCase);
             if (showInvoicePopup)  
@@ -410,8 +415,9 @@ public partial class TaiQuanPageVM : ObservableObject
             currentTable.customers.Clear();
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            TaiQuanNotifyUiSafe("Thanh toán", $"Lỗi thanh toán: {ex.Message}", MessageType.Error);
         }
         finally
         {
