@@ -81,6 +81,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
             catch (Exception)
             {
+                SnackbarMessageQueue.Enqueue("Không tải được thực đơn");
             }
             finally
             {
@@ -273,19 +274,20 @@ namespace Ralvelia.ViewModels.PageViewModels
                 // The first batch is fixed at 6 dishes so something appears quickly; later batches
                 // use DISHES_PROGRESSIVE_BATCH_COUNT.
                 int take = offset == 0 ? 6 : DISHES_PROGRESSIVE_BATCH_COUNT;
-                var batch = snapshot.Skip(offset).Take(take).ToList();
-                if (batch.Count == 0) break;
+                var batch = new List<RestoDish>();
 
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     // Checked again on the dispatcher, since the filter may change between the
                     // check above and this callback running.
                     if (!ReferenceEquals(FilteredDishes, snapshot)) return;
+                    batch = snapshot.Skip(VisibleFilteredDishes.Count).Take(take).ToList();
                     foreach (var dish in batch)
                         VisibleFilteredDishes.Add(dish);
+                    offset = VisibleFilteredDishes.Count;
                 }, System.Windows.Threading.DispatcherPriority.Background);
 
-                offset += batch.Count;
+                if (batch.Count == 0) break;
                 await Task.Delay(1);
             }
         }
