@@ -222,7 +222,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 List<RestoOrderDish> mainDishes = allDishes.Except(attachedDishes).ToList();
 
                 CartItems = new ObservableCollection<RestoOrderDish>(mainDishes);
-                CartDiscounts = new ObservableCollection<RestoOrderDiscount>(restoOrder.restoOrderDiscounts);
+                CartDiscounts = new ObservableCollection<RestoOrderDiscount>(restoOrder.restoOrderDiscounts ?? new List<RestoOrderDiscount>());
                 CartSurcharges = new ObservableCollection<RestoOrderSurcharge>(restoOrder.restoOrderSurcharges ?? new List<RestoOrderSurcharge>());
                 OrderComment = restoOrder.comment;
 
