@@ -105,7 +105,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                             // Non-size option amounts are per unit and added for every unit; size
                             // options are assumed to be part of unitPrice already. For example,
                             // unit 50,000 with an option of 5,000 and quantity 3 gives 165,000.
-                            foreach (var opt in existing.restoOrderOptionItems)
+                            foreach (var opt in existing.restoOrderOptionItems ?? new List<RestoOrderOptionItem>())
                             {
                                 if (!opt.isSize && opt.amount > 0)
                                 {
