@@ -146,6 +146,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
 
             var maxCount = SalesProgramApplyHelper.GetMaxDishCountPerOrder(program);
+            RestoOrderDish? overLimitDish = null;
             foreach (var dish in CartItems.Where(d => selectedDishIds.Contains(d.dishId ?? 0) && !string.Equals(d.name, "Phí ship", StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 // The per-order limit is spent in cart order; once it reaches zero or below, every
@@ -158,12 +159,18 @@ namespace Ralvelia.ViewModels.PageViewModels
                 }
                 var currentUnitPrice = SalesProgramApplyHelper.GetMenuUnitPriceByDishId(dish.dishId, specificDishes);
                 SalesProgramApplyHelper.ApplyPromoPriceToDish(dish, program, currentUnitPrice);
-                // The whole quantity of a line is charged against the limit, so a line of 3 with a
-                // limit of 2 still gets the promo price and leaves the remainder at -1, which
-                // blocks every later line.
+                // A line larger than the remaining limit is split after the loop, so only the
+                // allowed units keep the promo price and the rest go back to the original price.
                 if (maxCount.HasValue)
+                {
+                    if (dish.quantity > maxCount)
+                        overLimitDish = dish;
                     maxCount -= (int)dish.quantity;
+                }
             }
+            if (overLimitDish != null)
+                CartItems = new ObservableCollection<RestoOrderDish>(
+                    SalesProgramApplyHelper.EnforceSpecialQuotaAfterQtyChange(CartItems.ToList(), overLimitDish, program));
             RefreshAllCartItems();
             RecalculateCart();
         }
