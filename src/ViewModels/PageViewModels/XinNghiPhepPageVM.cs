@@ -252,7 +252,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                         if (hours <= 0) return 0;
                         // Rounds hours to the nearest quarter day on an 8-hour day, e.g. 3h gives
                         // 0.375 days, which rounds to 0.5; 1h gives 0.125, which rounds to 0.25.
-                        var days = Math.Round(hours / 8.0 * 4.0) / 4.0;
+                        var days = Math.Round(hours / 8.0 * 4.0, MidpointRounding.AwayFromZero) / 4.0;
                         // Clamps the result to between 0.25 and 1 day, so a custom span longer
                         // than 8 hours still counts as one day and a very short one counts as a
                         // quarter.
