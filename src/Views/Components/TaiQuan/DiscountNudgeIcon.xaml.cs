@@ -150,10 +150,11 @@ public partial class DiscountNudgeIcon : UserControl
         if (!Waiting || NudgeKey <= 0)
         {
             StopIdle();
-            // A single frame at 120 ms shrinks the dot from its current size, then Stop returns it
-            // to the base value.
-            Animate(DotScale, ScaleTransform.ScaleXProperty, Kf(0, 120));
-            Animate(DotScale, ScaleTransform.ScaleYProperty, Kf(0, 120));
+            // Two frames shrink the dot from its current size by 120 ms, then Stop returns it
+            // to the hidden base value set below.
+            Animate(DotScale, ScaleTransform.ScaleXProperty, Kf(DotScale.ScaleX, 0), Kf(0, 120));
+            Animate(DotScale, ScaleTransform.ScaleYProperty, Kf(DotScale.ScaleY, 0), Kf(0, 120));
+            DotScale.ScaleX = DotScale.ScaleY = 0;
             return;
         }
 
@@ -174,6 +175,7 @@ public partial class DiscountNudgeIcon : UserControl
             Kf(0, 0), Kf(0, appear), Kf(1.4, appear + 200), Kf(1, appear + 280));
         Animate(DotScale, ScaleTransform.ScaleYProperty,
             Kf(0, 0), Kf(0, appear), Kf(1.4, appear + 200), Kf(1, appear + 280));
+        DotScale.ScaleX = DotScale.ScaleY = 1;
 
         StartIdle();
     }
