@@ -25,6 +25,7 @@ public partial class DebugHttpLogWindow : Window
 
         // Subscribe to collection changes
         HttpLogger.Instance.Logs.CollectionChanged += Logs_CollectionChanged;
+        IsVisibleChanged += DebugHttpLogWindow_IsVisibleChanged;
 
         // Load existing logs
         foreach (var log in HttpLogger.Instance.Logs)
@@ -316,6 +317,17 @@ public partial class DebugHttpLogWindow : Window
         // Don't actually close, just hide
         e.Cancel = true;
         Hide();
+    }
+
+    private void DebugHttpLogWindow_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (!IsVisible)
+            return;
+
+        // Re-subscribe when shown again and catch up on entries logged while hidden
+        HttpLogger.Instance.Logs.CollectionChanged -= Logs_CollectionChanged;
+        HttpLogger.Instance.Logs.CollectionChanged += Logs_CollectionChanged;
+        txtSearch_TextChanged(txtSearch, null!);
     }
 
     protected override void OnClosed(EventArgs e)
