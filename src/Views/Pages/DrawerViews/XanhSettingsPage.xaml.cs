@@ -37,8 +37,7 @@ public partial class XanhSettingsPage
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
-        // Handlers are removed on unload, yet the constructor adds them only once; a page that is
-        // reloaded stops getting view-model events.
+        // Handlers are removed on unload and added again in OnLoaded.
         _viewModel.ScrollToGuideSectionRequested -= OnScrollToGuideSectionRequested;
         _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
     }
@@ -87,6 +86,11 @@ public partial class XanhSettingsPage
 
             _otpBoxesWired = true;
         }
+
+        _viewModel.ScrollToGuideSectionRequested -= OnScrollToGuideSectionRequested;
+        _viewModel.ScrollToGuideSectionRequested += OnScrollToGuideSectionRequested;
+        _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         await _viewModel.InitializeAsync();
     }
@@ -164,12 +168,15 @@ public partial class XanhSettingsPage
 
         string t = box.Text ?? string.Empty;
         // More than one character means the box got several digits at once, e.g. typing into a box
-        // whose text wasn't selected; the text is spread over the four boxes with focus on the box
-        // after the last digit, capped at the last box.
+        // whose text wasn't selected; the text is spread from this box onward, keeping the earlier
+        // boxes and any later box it does not reach, with focus on the box after the last digit,
+        // capped at the last box.
         if (t.Length > 1)
         {
-            string digitsOnly = new string(t.Where(c => c is >= '0' and <= '9').ToArray());
-            ApplyOtpDigits(digitsOnly, focusIndexAfter: digitsOnly.Length == 0 ? 0 : Math.Min(digitsOnly.Length, 3));
+            string typed = string.Concat(_otpBoxes!.Take(index).Select(b => b.Text))
+                + new string(t.Where(c => c is >= '0' and <= '9').ToArray());
+            string digitsOnly = typed + string.Concat(_otpBoxes.Skip(Math.Max(typed.Length, index + 1)).Select(b => b.Text));
+            ApplyOtpDigits(digitsOnly, focusIndexAfter: typed.Length == 0 ? 0 : Math.Min(typed.Length, 3));
             return;
         }
 
