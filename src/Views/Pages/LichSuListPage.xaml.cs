@@ -427,7 +427,7 @@ namespace Ralvelia.Views.Pages
                         }
                         
                         // Find TextBlocks with weekday text and replace with Vietnamese
-                        // The weekday headers are in the Calendar's MonthView, ordered from Monday to Sunday
+                        // The weekday headers are in the Calendar's MonthView, ordered from the calendar's first day of the week
                         // Only take the first 7 TextBlocks found (weekday headers), not day numbers
                         var weekdayTextBlocks = allTextBlocks
                             .Where(tb => tb.Text.Length <= 2 && !int.TryParse(tb.Text, out _))
@@ -437,9 +437,10 @@ namespace Ralvelia.Views.Pages
                         if (weekdayTextBlocks.Count == 7)
                         {
                             var vietnameseWeekdays = new[] { "T2", "T3", "T4", "T5", "T6", "T7", "CN" };
+                            var firstDay = (int)datePicker.FirstDayOfWeek;
                             for (int i = 0; i < 7; i++)
                             {
-                                weekdayTextBlocks[i].Text = vietnameseWeekdays[i];
+                                weekdayTextBlocks[i].Text = vietnameseWeekdays[(firstDay + i + 6) % 7];
                             }
                         }
                     }
