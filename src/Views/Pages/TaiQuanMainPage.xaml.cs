@@ -26,6 +26,7 @@ namespace Ralvelia.Views.Pages
         private const int LEFT_TAB_RENDER_DELAY_MS = 270; // Hiệu ứng slide 250ms + 20ms buffer cho render
 
         private bool _isAnimatingRightPanel;
+        private Storyboard? _rightPanelStoryboard;
         private CancellationTokenSource? _leftTabTransitionCts;
         private bool _deferredContentLoaded;
         /// <summary>
@@ -219,6 +220,10 @@ namespace Ralvelia.Views.Pages
 
         private void SetRightPanelCollapsedImmediate()
         {
+            RightPanelColumn.BeginAnimation(ColumnDefinition.WidthProperty, null);
+            RightPanelRoot.BeginAnimation(UIElement.OpacityProperty, null);
+            // A running storyboard's Completed must not undo this state.
+            _rightPanelStoryboard = null;
             RightPanelColumn.Width = new GridLength(RIGHT_PANEL_COLLAPSE_WIDTH, GridUnitType.Star);
             // A zero-width separator column removes the 1 px gap while the panel is hidden.
             MainSeparatorColumn.Width = new GridLength(0);
@@ -232,6 +237,10 @@ namespace Ralvelia.Views.Pages
 
         private void SetRightPanelExpandedImmediate()
         {
+            RightPanelColumn.BeginAnimation(ColumnDefinition.WidthProperty, null);
+            RightPanelRoot.BeginAnimation(UIElement.OpacityProperty, null);
+            // A running storyboard's Completed must not undo this state.
+            _rightPanelStoryboard = null;
             RightPanelColumn.Width = new GridLength(RIGHT_PANEL_EXPAND_WIDTH, GridUnitType.Star);
             MainSeparatorColumn.Width = GridLength.Auto;
             RightPanelRoot.Visibility = Visibility.Visible;
@@ -242,12 +251,8 @@ namespace Ralvelia.Views.Pages
 
         private void AnimateRightPanelCollapse()
         {
-            // A request made while a panel animation is running is dropped, not queued.
-            if (_isAnimatingRightPanel)
-            {
-                return;
-            }
-
+            // A request made while a panel animation is running replaces it, and the new
+            // storyboard continues from the current animated values.
             _isAnimatingRightPanel = true;
             // The panel and separator must be visible during the fade. They are collapsed only in
             // Completed.
@@ -296,6 +301,11 @@ namespace Ralvelia.Views.Pages
             storyboard.Children.Add(widthAnimation);
             storyboard.Completed += (_, _) =>
             {
+                if (_rightPanelStoryboard != storyboard)
+                {
+                    return;
+                }
+
                 // The separator column is zeroed and the panel collapsed only after the fade
                 // finishes, so the panel disappears at the end rather than snapping away at the
                 // start.
@@ -304,16 +314,12 @@ namespace Ralvelia.Views.Pages
                 MainSeparator.Visibility = Visibility.Collapsed;
                 _isAnimatingRightPanel = false;
             };
+            _rightPanelStoryboard = storyboard;
             storyboard.Begin();
         }
 
         private void AnimateRightPanelExpand()
         {
-            if (_isAnimatingRightPanel)
-            {
-                return;
-            }
-
             _isAnimatingRightPanel = true;
             RightPanelRoot.Visibility = Visibility.Visible;
             MainSeparator.Visibility = Visibility.Visible;
@@ -363,8 +369,14 @@ namespace Ralvelia.Views.Pages
             storyboard.Children.Add(widthAnimation);
             storyboard.Completed += (_, _) =>
             {
+                if (_rightPanelStoryboard != storyboard)
+                {
+                    return;
+                }
+
                 _isAnimatingRightPanel = false;
             };
+            _rightPanelStoryboard = storyboard;
             storyboard.Begin();
         }
 
