@@ -110,10 +110,26 @@ namespace Ralvelia.Views.Pages
                 _boundTaiQuanVm.PropertyChanged -= BoundTaiQuanVmOnPropertyChanged;
             }
 
+            bool isNewViewModel = !ReferenceEquals(_boundTaiQuanVm, viewModel);
             _boundTaiQuanVm = viewModel;
             viewModel.PropertyChanged += BoundTaiQuanVmOnPropertyChanged;
-            // If the new VM has the same HostMode as the last one applied, this returns early and
-            // the inner page keeps its earlier VM.
+
+            // A different VM whose mode is already applied is handed to that mode's inner page
+            // in place; navigating to the page already shown would add it to the transition twice.
+            if (isNewViewModel && _currentHostMode == viewModel.HostMode)
+            {
+                if (_currentHostMode == TaiQuanHostMode.SubAccountOrderList)
+                {
+                    _cachedListPage?.InitializeWithViewModel(viewModel);
+                }
+                else
+                {
+                    _cachedMainPage?.InitializeWithViewModel(viewModel);
+                }
+
+                return;
+            }
+
             ApplyHostModeNavigation(viewModel);
         }
 
