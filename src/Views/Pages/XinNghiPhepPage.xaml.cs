@@ -160,11 +160,12 @@ namespace Ralvelia.Views.Pages
                 // count means the headers could not be told apart, so nothing is renamed.
                 if (shortTextBlocks.Count == 7)
                 {
+                    int firstDay = (int)pickerInstance.FirstDayOfWeek;
                     for (int i = 0; i < 7; i++)
                     {
-                        // Assumes the headers come out in Monday-first order, matching "T2"
-                        // through "CN".
-                        shortTextBlocks[i].Text = dayOfWeekNames[i];
+                        // Headers start at the picker's first day of week; the names are
+                        // Monday-first, "T2" through "CN".
+                        shortTextBlocks[i].Text = dayOfWeekNames[(firstDay + i + 6) % 7];
                     }
                 }
             }));
