@@ -115,8 +115,22 @@ public sealed class FirebaseBillingRequestService : IFirebaseBillingRequestServi
         }
         catch (Exception)
         {
-            // Loi Firebase -> bo qua, chi khong nhan duoc thong bao real-time
             client?.Dispose();
+            if (generation != Volatile.Read(ref _generation) || ct.IsCancellationRequested)
+                return;
+
+            // Retry the initial read until it succeeds or listening is stopped/restarted.
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            if (generation != Volatile.Read(ref _generation))
+                return;
+            _ = InitAndListenAsync(userId, onBillingRequest, generation, ct);
         }
     }
 
