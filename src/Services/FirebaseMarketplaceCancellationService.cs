@@ -133,6 +133,19 @@ public abstract class FirebaseMarketplaceCancellationService : IFirebaseMarketpl
             // If generation has changed, a new listener was already started → no side effects
             if (generation != Volatile.Read(ref _generation) || ct.IsCancellationRequested)
                 return;
+
+            // Retry the initial read until it succeeds or listening is stopped/restarted.
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            if (generation != Volatile.Read(ref _generation))
+                return;
+            _ = InitAndListenAsync(userId, onCancellation, generation, ct);
         }
     }
 
