@@ -97,6 +97,19 @@ public sealed class FirebaseRestoFeedbackService : IFirebaseRestoFeedbackService
             client?.Dispose();
             if (generation != Volatile.Read(ref _generation) || ct.IsCancellationRequested)
                 return;
+
+            // Retry the initial read until it succeeds or listening is stopped/restarted.
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            if (generation != Volatile.Read(ref _generation))
+                return;
+            _ = InitAndListenAsync(userId, onNewFeedback, generation, ct);
         }
     }
 
