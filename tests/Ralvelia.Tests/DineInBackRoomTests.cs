@@ -260,4 +260,24 @@ public class DineInBackRoomTests : BackendTest
         Assert.True(merged);
         Assert.Equal(new[] { "c", "a" }, Sent("POST", "combine_resto_orders_V2")["orderIds"]!.AsArray().Select(n => n!.GetValue<string>()));
     }
+
+    [Fact]
+    public async Task A_shift_listener_whose_first_read_fails_tries_again_and_hears_later_changes_only()
+    {
+        Server.SetDb("resto_shift/42", JsonNode.Parse("""{"action":"START_SHIFT","updatedAt":1}"""));
+        var events = new BlockingCollection<string?>();
+        // The first read goes to a port where nothing listens; the database is reachable after that.
+        Ralvelia.Config.AppConfig.FirebaseDatabaseUrl = "http://127.0.0.1:1";
+        using var service = new FirebaseRestoShiftService();
+        service.StartListening(42, a => events.Add(a));
+        Ralvelia.Config.AppConfig.FirebaseDatabaseUrl = Server.BaseUrl;
+        for (var i = 0; i < 300 && !Server.Requests.Any(r => r.Headers.TryGetValue("Accept", out var a) && a.Contains("event-stream")); i++)
+            await Task.Delay(50);
+
+        Server.SetDb("resto_shift/42", JsonNode.Parse("""{"action":"CLOSED_SHIFT","updatedAt":2}"""));
+
+        Assert.True(events.TryTake(out var first, 5000));
+        Assert.Equal("CLOSED_SHIFT", first);
+        Assert.False(events.TryTake(out _, 300));
+    }
 }
