@@ -318,4 +318,22 @@ public class OrderTabSignalTests : BackendTest
         Assert.Null(result.Data);
         Assert.Equal("Bearer t", Server.Last("GET", "all_general_configuration")!.Headers["Authorization"]);
     }
+
+    [Fact]
+    public async Task The_spf_listener_whose_first_read_fails_tries_again_and_reports_a_later_cancel()
+    {
+        Server.SetDb("7_spf", System.Text.Json.Nodes.JsonNode.Parse("""{"o1":{"status":"cancel","connectorIdx":"2","updatedAt":1}}"""));
+        var seen = new List<(string, string)>();
+        // The first read goes to a port where nothing listens; the database is reachable after that.
+        Ralvelia.Config.AppConfig.FirebaseDatabaseUrl = "http://127.0.0.1:1";
+        using var listener = new FirebaseSpfCancellationService();
+
+        listener.StartListening(7, (id, connector) => { lock (seen) seen.Add((id, connector)); });
+        Ralvelia.Config.AppConfig.FirebaseDatabaseUrl = Server.BaseUrl;
+        for (var i = 0; i < 300 && Server.Requests.Count(r => r.Path.Contains("7_spf")) < 2; i++) await Task.Delay(50);
+        Server.SetDb("7_spf/o3", System.Text.Json.Nodes.JsonNode.Parse("""{"status":"cancel","connectorIdx":"5","updatedAt":3}"""));
+        await Until(() => { lock (seen) return seen.Count > 0; });
+
+        Assert.Equal([("o3", "5")], seen);
+    }
 }
