@@ -336,4 +336,50 @@ public class PrintingTests : BackendTest
         Assert.Contains("[B,S]Tổng (tạm tính)[B,R]100,000" + NL, bill);
         Assert.Contains("Tổng còn lại[B,R,L]100,000" + NL, bill);
     }
+
+    [Fact]
+    public async Task The_print_request_listener_whose_first_read_fails_tries_again_and_reports_a_later_request()
+    {
+        Server.SetDb("printing_requests/7/orders/o1", JsonNode.Parse("""{"newDishToPrintAt":1}"""));
+        var heard = new System.Collections.Concurrent.BlockingCollection<string>();
+        // The first read goes to a port where nothing listens; the database is reachable after that.
+        Ralvelia.Config.AppConfig.FirebaseDatabaseUrl = "http://127.0.0.1:1";
+        using var listener = new FirebasePrintingRequestService();
+        listener.StartListening(7, heard.Add);
+        Ralvelia.Config.AppConfig.FirebaseDatabaseUrl = Server.BaseUrl;
+        for (var i = 0; i < 300 && Server.Requests.Count(r => r.Path.Contains("printing_requests")) < 2; i++)
+            await Task.Delay(50);
+
+        Server.SetDb("printing_requests/7/orders/o2", JsonNode.Parse("""{"newDishToPrintAt":2}"""));
+
+        Assert.True(heard.TryTake(out var first, 5000));
+        Assert.Equal("o2", first);
+        Assert.False(heard.TryTake(out _, 300));
+    }
+
+    [Fact]
+    public void A_bill_of_changed_dishes_only_is_not_built_when_no_dish_was_changed()
+    {
+        var setting = new PrinterSetting { ip = "127.0.0.1", printerWidthMM = 80 };
+        var order = Order("B2", Item("Pho bo", 2), Item("Tra da", 1));
+        var changedOnly = new PrinterOption { isPrintOnlyChangeDish = true };
+
+        Assert.Equal(string.Empty, new XPrinter().BuildBillContent(order, setting, changedOnly, null!, new Dictionary<string, string>()));
+
+        order.items[1].editedState = DishEditState.ITEM_ADDED;
+        var bill = new XPrinter().BuildBillContent(order, setting, changedOnly, null!, new Dictionary<string, string>());
+        Assert.Contains("Tra da", bill);
+        Assert.DoesNotContain("Pho bo", bill);
+    }
+
+    [Fact]
+    public void Labels_are_built_for_a_dish_with_a_half_portion_topping()
+    {
+        var setting = new PrinterLabelSetting { id = 3, ip = "127.0.0.1", labelSize = "L", printerWidthMM = 50, printerHeightMM = 30 };
+        var order = Order("L2", Item("Tra sua", 1, price: 60000), Item("++Tran chau", 0.5, price: 5000));
+
+        var labels = new XPrinterLabel().BuildBillContent(order, setting, new Dictionary<string, string>(), null);
+
+        Assert.Contains("Tran chau", Assert.Single(labels));
+    }
 }
