@@ -226,9 +226,14 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 {
                     InitializeFromSetting(response.Data);
                 }
+                else if (!response.Success)
+                {
+                    ShowStatus("Không thể tải cài đặt máy in tem, vui lòng liên hệ kỹ thuật.");
+                }
             }
             catch (Exception)
             {
+                ShowStatus("Không thể tải cài đặt máy in tem, vui lòng liên hệ kỹ thuật.");
             }
             finally
             {
