@@ -194,4 +194,30 @@ public class DineInPosTests : BackendTest
         Assert.Equal((true, "P1"), (done!.success, done.order!.orderId));
         Assert.Equal(2, LastBody("resto_mark_complete_with_confirm").GetProperty("restoOrderPaymentMethods").GetArrayLength());
     }
+
+    [Fact]
+    public async Task A_contact_search_that_answers_late_does_not_replace_the_newer_results()
+    {
+        using var late = new ManualResetEventSlim();
+        Server.SeedHandler("POST", "/contact_mgnt/v1/query_contact_book/*", r =>
+        {
+            var slow = r.Body.Contains("\"keyword\":\"an\"");
+            if (slow) late.Wait(5000);
+            var name = slow ? "Ân" : r.Body.Contains("\"keyword\":\"anh\"") ? "Anh" : "Khách";
+            return (200, JsonSerializer.Serialize(new { content = Enumerable.Range(1, 20).Select(i => new { id = i, name = $"{name} {i}" }).ToArray() }));
+        });
+        var vm = new SelectContactDialogVM();
+        vm.Initialize(DineIn);
+        for (var i = 0; i < 100 && (vm.IsLoading || vm.Contacts.Count < 20); i++) await Task.Delay(20);
+
+        vm.SearchText = "an";
+        for (var i = 0; i < 100 && !Server.Requests.Any(r => r.Body.Contains("\"keyword\":\"an\"")); i++) await Task.Delay(20);
+        vm.SearchText = "anh";
+        for (var i = 0; i < 100 && vm.Contacts[0].name != "Anh 1"; i++) await Task.Delay(20);
+        late.Set();
+        await Task.Delay(300);
+
+        Assert.Equal(20, vm.Contacts.Count);
+        Assert.All(vm.Contacts, c => Assert.StartsWith("Anh ", c.name));
+    }
 }
