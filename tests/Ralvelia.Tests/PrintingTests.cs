@@ -382,4 +382,55 @@ public class PrintingTests : BackendTest
 
         Assert.Contains("Tran chau", Assert.Single(labels));
     }
+
+    [Fact]
+    public async Task A_failed_printer_settings_load_is_told_to_the_user()
+    {
+        Server.Seed("GET", "/api/v1/printer_settings", 500, """{"message":"down"}""");
+        Server.Seed("GET", "/api/v1/printer_label_settings", 500, """{"message":"down"}""");
+        var bill = new PrinterSettingsVM(null!, new Token());
+        var label = new LabelPrinterSettingsVM(new Token());
+
+        await bill.LoadAsync();
+        await label.LoadAsync();
+
+        Assert.Equal("Không thể tải cài đặt máy in, vui lòng liên hệ kỹ thuật.", bill.StatusMessage);
+        Assert.Equal("Không thể tải cài đặt máy in tem, vui lòng liên hệ kỹ thuật.", label.StatusMessage);
+    }
+
+    [Fact]
+    public async Task An_extra_printer_opened_after_another_saves_only_its_own_settings()
+    {
+        Server.SeedHandler("POST", "/api/v1/save_addition_printer_settings", r => (200, "[" + r.Body + "]"));
+        var vm = new AdditionPrinterSettingsVM(new Token());
+
+        vm.SelectedConnector = new AdditionPrinterConnector
+        {
+            connectorId = 1, connectorName = "Bếp",
+            additionPrinterSetting = new AdditionPrinterSetting { id = 3, printerType = "XPRINTER", ip = "10.0.0.5", retryIfFailed = true, receiptImageWidth = 500, waitTimeBetweenBills = 2 }
+        };
+        vm.OpenSettingsCommand.Execute(null);
+        vm.SelectedConnector = new AdditionPrinterConnector { connectorId = 2, connectorName = "Quầy" };
+        vm.OpenSettingsCommand.Execute(null);
+        vm.SelectedPrinterType = PrinterType.XPRINTER;
+        vm.Ip = "10.0.0.6";
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        var sent = JsonNode.Parse(Server.Last("POST", "save_addition_printer_settings")!.Body)!;
+        Assert.Equal(2, (int)sent["connectorIdx"]!);
+        Assert.False((bool)sent["retryIfFailed"]!);
+        Assert.Null(sent["receiptImageWidth"]);
+        Assert.Null(sent["waitTimeBetweenBills"]);
+
+        // A stored setting without a printer type asks for one instead of saving the last type.
+        vm.SelectedConnector = new AdditionPrinterConnector
+        {
+            connectorId = 3, connectorName = "Bar",
+            additionPrinterSetting = new AdditionPrinterSetting { id = 4, printerType = "", ip = "10.0.0.7" }
+        };
+        vm.OpenSettingsCommand.Execute(null);
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.Single(Server.Requests, r => r.Path.EndsWith("save_addition_printer_settings"));
+        Assert.Equal("Vui lòng chọn loại máy in.", vm.StatusMessage);
+    }
 }
