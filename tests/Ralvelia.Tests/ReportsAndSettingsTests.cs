@@ -257,4 +257,45 @@ public class ReportsAndSettingsTests : BackendTest
         vm.AccountantEmail = "";
         Assert.True(vm.ExportReportCommand.CanExecute(null));
     }
+
+    [Fact]
+    public async Task A_befood_store_list_answered_after_the_connector_changed_fills_only_the_cache_and_a_failed_one_clears_the_list()
+    {
+        // The ShopeeFood page runs the same store loading, but its connector switch stops WPF
+        // timers, so it cannot run here.
+        using var late = new ManualResetEventSlim();
+        static string Stores(string a, string b) =>
+            $$"""[{"storeId":"{{a}}","merchantName":"{{a}}"},{"storeId":"{{b}}","merchantName":"{{b}}"}]""";
+        Server.SeedHandler("POST", "/api/partner/v2/befood_stores", r =>
+        {
+            if (r.Body.Contains("\"connectorId\":\"A\"")) { late.Wait(5000); return (200, Stores("A1", "A2")); }
+            return r.Body.Contains("\"connectorId\":\"B\"") ? (200, Stores("B1", "B2")) : (500, """{"message":"down"}""");
+        });
+        MerchantConnector Connector(string id) => new() { connectorId = id, merchantId = "m" + id };
+        var vm = new BefoodSettingsVM();
+        int StoreRequests() => Server.Requests.Count(r => r.Path.EndsWith("befood_stores"));
+        async Task WaitFor(Func<bool> done) { for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20); }
+
+        vm.SelectedConnector = Connector("A");
+        await WaitFor(() => StoreRequests() == 1);
+        vm.SelectedConnector = Connector("B");
+        await WaitFor(() => vm.BefoodStores.Count == 2);
+        late.Set();
+        await WaitFor(() => !vm.IsLoadingBefoodStores);
+        await Task.Delay(300);
+
+        Assert.Equal(new[] { "B1", "B2" }, vm.BefoodStores.Select(s => s.Value));
+        Assert.Equal("B1", vm.SelectedBefoodStoreId);
+
+        // The late answer was kept for its own connector, so going back to it asks nothing more.
+        vm.SelectedConnector = Connector("A");
+        Assert.Equal(new[] { "A1", "A2" }, vm.BefoodStores.Select(s => s.Value));
+        Assert.Equal(2, StoreRequests());
+
+        // A connector whose store list cannot be read shows none, not the last connector's.
+        vm.SelectedConnector = Connector("C");
+        await WaitFor(() => StoreRequests() == 3 && vm.BefoodStores.Count == 0);
+        Assert.Empty(vm.BefoodStores);
+        Assert.Null(vm.SelectedBefoodStoreId);
+    }
 }
