@@ -19,6 +19,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
 
         // 接口调用的防抖处理
         private CancellationTokenSource? _debounceCts;
+        private int _searchVersion;
 
         [ObservableProperty]
         private string _searchQuery = string.Empty;
@@ -46,6 +47,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
         {
             if (_orderService == null) return;
 
+            var version = Interlocked.Increment(ref _searchVersion);
             try
             {
                 // The debounce continuation runs on a thread-pool thread, so bound properties are
@@ -53,6 +55,8 @@ namespace Ralvelia.ViewModels.DialogViewModels
                 Application.Current?.Dispatcher.Invoke(() => IsSearching = true);
 
                 var results = await _orderService.FindAddressAsync(keyword);
+                if (version != _searchVersion)
+                    return;
 
                 // 更新列表
                 Application.Current?.Dispatcher.Invoke(() =>
@@ -68,7 +72,8 @@ namespace Ralvelia.ViewModels.DialogViewModels
             }
             finally
             {
-                Application.Current?.Dispatcher.Invoke(() => IsSearching = false);
+                if (version == _searchVersion)
+                    Application.Current?.Dispatcher.Invoke(() => IsSearching = false);
             }
         }
 
