@@ -16,6 +16,7 @@ public partial class DriverExternalReviewsPageVM : ObservableObject
 	private int _page;
 	private bool _hasMore = true;
 	private string _phone = string.Empty;
+	private int _loadGeneration;
 
 	[ObservableProperty]
 	private string driverPhoneDisplay = string.Empty;
@@ -75,6 +76,7 @@ public partial class DriverExternalReviewsPageVM : ObservableObject
 		DriverPhoneDisplay = string.IsNullOrEmpty(_phone) ? "—" : _phone;
 		// All state is reset before the early return, so the previous order's results never stay
 		// on screen.
+		_loadGeneration++;
 		_page = 0;
 		_hasMore = true;
 		Rows.Clear();
@@ -82,6 +84,7 @@ public partial class DriverExternalReviewsPageVM : ObservableObject
 		TotalReviews = 0;
 		ShowOverview = false;
 		ShowLoadMore = false;
+		IsLoadingMore = false;
 		AverageRatingDisplay = "";
 		ShowEmptyCommunity = false;
 		ShowEndAllMessage = false;
@@ -137,6 +140,7 @@ public partial class DriverExternalReviewsPageVM : ObservableObject
 			InitialLoading = true;
 		else
 			IsLoadingMore = true;
+		var gen = _loadGeneration;
 
 		try
 		{
@@ -148,6 +152,9 @@ public partial class DriverExternalReviewsPageVM : ObservableObject
 			};
 
 			var response = await _reviews.SearchAllDriverReviewsAsync(request);
+			// A reply for an earlier order is dropped.
+			if (gen != _loadGeneration)
+				return;
 			// A missing review list ends paging. The empty-state message appears only when nothing
 			// was loaded.
 			if (response?.reviews == null)
@@ -212,8 +219,11 @@ public partial class DriverExternalReviewsPageVM : ObservableObject
 		}
 		finally
 		{
-			InitialLoading = false;
-			IsLoadingMore = false;
+			if (gen == _loadGeneration)
+			{
+				InitialLoading = false;
+				IsLoadingMore = false;
+			}
 		}
 	}
 
