@@ -463,4 +463,67 @@ public class CrmAndReviewTests : BackendTest
         Assert.Equal(new[] { new CrmKeyValue("a", "1"), new CrmKeyValue("b", "2") }, CrmFormat.ParseMessageContent("""{"a":"1","b":2}"""));
         Assert.Equal(new[] { new CrmKeyValue("Nội dung", "xin chào") }, CrmFormat.ParseMessageContent("xin chào"));
     }
+
+    [Fact]
+    public async Task Community_ratings_of_an_earlier_customer_arriving_late_do_not_replace_the_next_customers()
+    {
+        using var earlierAnswers = new SemaphoreSlim(0);
+        Server.SeedHandler("POST", "/cust_review_from_mer/v1/search_all_customer_review/*", r =>
+        {
+            var earlier = r.Body.Contains("0901111111");
+            if (earlier) earlierAnswers.Wait(5000);
+            return (200, JsonSerializer.Serialize(new
+            {
+                reviews = new[] { new { merchantName = earlier ? "Quán A" : "Quán B", rating = 5, comment = "tốt" } },
+                totalElements = 1,
+            }));
+        });
+        var first = new MerchantOrder { orderId = "O1" };
+        first.customer.mobileNumber = "0901111111";
+        var next = new MerchantOrder { orderId = "O2" };
+        next.customer.mobileNumber = "0902222222";
+        var vm = new CustomerExternalReviewsPageVM(new MerchantReviewService(_auth));
+
+        vm.Load(first);
+        await Until(() => Server.Requests.Count == 1);
+        vm.Load(next);
+        await Until(() => !vm.InitialLoading);
+        earlierAnswers.Release();
+        await Task.Delay(500);
+
+        Assert.Equal(new[] { "Quán B" }, vm.Rows.Select(r => r.merchantName));
+        Assert.Equal("0902222222", vm.CustomerPhoneDisplay);
+    }
+
+    [Fact]
+    public async Task Food_app_reviews_of_a_tab_left_while_loading_stay_out_of_the_next_tab()
+    {
+        using var grabAnswers = new SemaphoreSlim(0);
+        Server.SeedHandler("POST", "/crm_mgnt/v1/get_grab_reviews/*", _ =>
+        {
+            grabAnswers.Wait(5000);
+            return (200, """{"reviews":[{"reviewID":"g1","rating":5.0}]}""");
+        });
+        Server.Seed("POST", "/crm_mgnt/v1/get_kdelivery_reviews/*", new { reviews = new[] { new { reviewID = "k1", rating = 3.0 } }, hasNextPage = false });
+        // Its constructor needs WPF here; the view model is made without it and given what the load uses.
+        var vm = (ReviewFromFoodAppPageVM)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(ReviewFromFoodAppPageVM));
+        void Set(string field, object value) =>
+            typeof(ReviewFromFoodAppPageVM).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(vm, value);
+        Set("_reviewService", new FoodAppReviewService(_auth));
+        Set("<Reviews>k__BackingField", new System.Collections.ObjectModel.ObservableCollection<Ralvelia.Models.FoodAppReview.MerchantOrderReview>());
+        Set("_cache", new Dictionary<int, List<Ralvelia.Models.FoodAppReview.MerchantOrderReview>>());
+        Set("_loaded", new Dictionary<int, bool>());
+        Set("_errorCache", new Dictionary<int, string?>());
+
+        var grab = vm.LoadCurrentTabCommand.ExecuteAsync(null);
+        await Until(() => Server.Last("POST", "get_grab_reviews") != null);
+        vm.SwitchTabCommand.Execute(2);
+        await Until(() => vm.Reviews.Count == 1);
+        grabAnswers.Release();
+        await grab;
+
+        Assert.Equal(new[] { "k1" }, vm.Reviews.Select(r => r.ReviewID));
+        vm.SwitchTabCommand.Execute(0);
+        Assert.Equal(new[] { "g1" }, vm.Reviews.Select(r => r.ReviewID));
+    }
 }
