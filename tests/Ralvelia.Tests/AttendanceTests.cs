@@ -237,6 +237,8 @@ public class AttendanceTests : BackendTest
         vm.CustomFromTime = DateTime.Today.AddHours(8);
         vm.CustomToTime = DateTime.Today.AddHours(11);
         Assert.Equal(0.5, vm.LeaveDaysCount);
+        vm.CustomToTime = DateTime.Today.AddHours(13);
+        Assert.Equal(0.75, vm.LeaveDaysCount);
         vm.CustomToTime = DateTime.Today.AddHours(9);
         Assert.Equal(0.25, vm.LeaveDaysCount);
         vm.CustomToTime = DateTime.Today.AddHours(18);
