@@ -280,4 +280,39 @@ public class DineInBackRoomTests : BackendTest
         Assert.Equal("CLOSED_SHIFT", first);
         Assert.False(events.TryTake(out _, 300));
     }
+
+    [Fact]
+    public async Task Scrolling_to_the_end_after_a_date_edit_lists_the_new_range_from_its_first_page()
+    {
+        Server.SeedHandler("POST", "/api/v1/merchant/debt_list/*", r =>
+        {
+            var sent = JsonNode.Parse(r.Body)!;
+            var from = sent["startDate"]!.GetValue<string>();
+            var page = sent["page"]!.GetValue<int>();
+            return (200, JsonSerializer.Serialize(new
+            {
+                items = Enumerable.Range(0, 50).Select(i => new { orderId = $"{from}/{page}/{i}", remainingDebtAmount = 1000.0 }),
+                totalRecords = 120, remainingDebtAmount = 120000.0
+            }));
+        });
+        // Its constructor starts a WPF timer; the date list needs only what is set here.
+        var vm = (DebtLedgerPageVM)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(DebtLedgerPageVM));
+        void Set(string field, object value) =>
+            typeof(DebtLedgerPageVM).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(vm, value);
+        Set("_debtService", new DebtService(Auth));
+        Set("_dateItemsCache", new List<DebtListItem>());
+        Set("_phoneItemsCache", new List<DebtListItem>());
+        Set("_displayItems", new System.Collections.ObjectModel.ObservableCollection<DebtListItem>());
+        vm.StartDate = new DateTime(2026, 1, 1);
+        vm.EndDate = new DateTime(2026, 1, 31);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(50, vm.DisplayItems.Count);
+
+        vm.StartDate = new DateTime(2026, 1, 10);
+        await vm.LoadMoreCommand.ExecuteAsync(null);
+
+        Assert.Equal(0, Sent("POST", "debt_list")["page"]!.GetValue<int>());
+        Assert.Equal(50, vm.DisplayItems.Count);
+        Assert.All(vm.DisplayItems, item => Assert.StartsWith("2026-01-10/0/", item.orderId));
+    }
 }
