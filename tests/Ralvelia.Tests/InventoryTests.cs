@@ -324,4 +324,39 @@ public class InventoryTests : BackendTest
         Assert.True(DeXuatVaTaoPhieuNhapPageVM.HasTempDataToOffer(DateTime.Now.AddHours(23)));
         Assert.False(DeXuatVaTaoPhieuNhapPageVM.HasTempDataToOffer(DateTime.Now.AddHours(25)));
     }
+
+    [Fact]
+    public async Task The_cost_price_menu_of_a_channel_left_while_loading_does_not_replace_the_chosen_ones()
+    {
+        using var onsiteAnswers = new SemaphoreSlim(0);
+        Server.Seed("GET", "/api/partner/v2/grab_connectors", new[] { new { connectorId = "@@GRAB_BRANCH_3@@" } });
+        Server.SeedHandler("POST", "/admin_resto_internal/v1/resto_admin_menu/*", _ =>
+        {
+            onsiteAnswers.Wait(5000);
+            return (200, """[{"itemName":"Cà phê tại quán","priceInMin":20000,"priceCost":5000}]""");
+        });
+        Server.Seed("POST", "/admin_resto_internal/v1/grab_menu_by_connector/*", 200, """[{"itemName":"Cà phê Grab","priceInMin":25000,"priceCost":5000}]""");
+        // Its constructor needs WPF here; the view model is made without it and given what the page uses.
+        var vm = PageVM<GiaVonPageVM>();
+        void Set(string field, object value) =>
+            typeof(GiaVonPageVM).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(vm, value);
+        Set("_inventoryService", _inventory);
+        Set("_allItems", new List<RestoAdminMenu>());
+        Set("_filteredItems", new List<RestoAdminMenu>());
+        Set("_menuCache", new Dictionary<string, List<RestoAdminMenu>>());
+        Set("searchText", "");
+        Set("pageItems", new System.Collections.ObjectModel.ObservableCollection<RestoAdminMenu>());
+        Set("pageNumbers", new System.Collections.ObjectModel.ObservableCollection<PageNumberItem>());
+        Set("connectorOptions", new System.Collections.ObjectModel.ObservableCollection<ConnectorOption>());
+
+        var load = vm.LoadAsync();
+        await Until(() => vm.ConnectorOptions.Count == 2);
+        vm.SelectedConnector = vm.ConnectorOptions[1];
+        await Until(() => vm.PageItems.Count == 1);
+        onsiteAnswers.Release();
+        await load;
+
+        Assert.Equal(new[] { "Cà phê Grab" }, vm.PageItems.Select(i => i.ItemName));
+        Assert.Equal("20.00%", vm.AverageCostRatioLabel);
+    }
 }
