@@ -1,9 +1,13 @@
+using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Ralvelia.Models;
 using Ralvelia.Models.Enum;
 using Ralvelia.Services;
 using Ralvelia.Utils;
 using Ralvelia.ViewModels.DialogViewModels;
+using Ralvelia.ViewModels.PageViewModels;
 using Xunit;
 
 namespace Ralvelia.Tests;
@@ -219,5 +223,41 @@ public class DineInPosTests : BackendTest
 
         Assert.Equal(20, vm.Contacts.Count);
         Assert.All(vm.Contacts, c => Assert.StartsWith("Anh ", c.name));
+    }
+
+    [Fact]
+    public void A_programme_limited_per_order_discounts_only_the_allowed_portions_of_a_larger_line()
+    {
+        var coffee = Dish(10, "Cà phê sữa", 30000);
+        var limited = new RestoSalesProgram { id = 5, name = "Cà phê -20% (2 ly)", restoSalesProgramType = SalesProgramApplyHelper.SPECIAL_DISCOUNT_MULTIPLE_SAME_DISH, restoDiscountType = "PERCENT", amount = 20, maxDishCountPerOrder = 2, specificDishes = new() { coffee } };
+        // The page's view model is made without its constructor (see above) and given the cart the
+        // dialog's choice is priced onto.
+        var vm = (TaiQuanPageVM)RuntimeHelpers.GetUninitializedObject(typeof(TaiQuanPageVM));
+        vm.CartItems = new ObservableCollection<RestoOrderDish> { new() { dishId = 10, name = "Cà phê sữa", quantity = 3, unitPrice = 30000, price = 90000 } };
+        vm.CartDiscounts = new ObservableCollection<RestoOrderDiscount>();
+        vm.CartSurcharges = new ObservableCollection<RestoOrderSurcharge>();
+        vm.Tables = new ObservableCollection<RestoTable>();
+        typeof(TaiQuanPageVM).GetField("_menuSurcharges", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, new List<RestoSurcharge>());
+
+        typeof(TaiQuanPageVM).GetMethod("ApplySpecialSelectionToCart", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(vm, new object[] { limited, new HashSet<long> { 10 }, new List<RestoDish>() });
+
+        Assert.Equal(new (long?, double, decimal)[] { (5, 2, 48000m), (null, 1, 30000m) },
+            vm.CartItems.Select(d => (d.salesProgramId, d.quantity, d.DisplayLinePrice)));
+        Assert.Equal(78000m, vm.CartTotal);
+    }
+
+    [Fact]
+    public void A_fractional_line_over_its_programme_limit_keeps_its_whole_quantity_when_split()
+    {
+        var limited = new RestoSalesProgram { id = 5, restoSalesProgramType = SalesProgramApplyHelper.SPECIAL_DISCOUNT_MULTIPLE_SAME_DISH, restoDiscountType = "PERCENT", amount = 20, maxDishCountPerOrder = 2 };
+        var line = new RestoOrderDish { dishId = 10, quantity = 3.5, unitPrice = 30000 };
+        SalesProgramApplyHelper.ApplyPromoPriceToDish(line, limited, 30000m);
+
+        var cart = SalesProgramApplyHelper.EnforceSpecialQuotaAfterQtyChange(new List<RestoOrderDish> { line }, line, limited);
+
+        Assert.Equal(2, cart.Count);
+        Assert.Equal(3.5, cart.Sum(d => d.quantity));
+        Assert.Equal(2, SalesProgramApplyHelper.CountAppliedSpecialUnits(cart, 5));
     }
 }
