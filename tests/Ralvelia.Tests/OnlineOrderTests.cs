@@ -181,6 +181,33 @@ public class OnlineOrderTests : BackendTest
         Assert.Contains("\"amount\":125000", booking);
         // The page then goes back through the WPF navigator, which cannot load here, so its closing message is not checked.
     }
+
+    [Fact]
+    public async Task A_delivery_address_without_coordinates_is_not_quoted()
+    {
+        Server.Seed("GET", "/resto_dlvr/v1/delivery_discounts/*", new[] { new { code = "SHIP10" } });
+        Server.Seed("POST", "/resto_dlvr/v1/get_quote/*", new { quotes = new[] { new { amount = 25000, distance = 3200.0 } } });
+        var info = new RestoOrderDeliveryInfo
+        {
+            restoStore = new RestoStore { name = "Quán", phoneNumber = "0912345678", address = "1 Lê Lợi", addressLat = 10.7, addressLong = 106.7 },
+            restoOrder = new RestoOrder
+            {
+                id = 7, orderId = "r1", customerName = "An", customerPhone = "0987654321", totalAmount = 100000,
+                deliveryAddress = "2 Hai Bà Trưng", restoPaymentType = "RESTO_CASH",
+                restoOrderDishes = { new RestoOrderDish { name = "Phở", quantity = 2, price = 50000 } },
+            },
+        };
+        var vm = (OrderDeliveryPageVM)RuntimeHelpers.GetUninitializedObject(typeof(OrderDeliveryPageVM));
+        typeof(OrderDeliveryPageVM).GetField("_orderService", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, _orders);
+        vm.QuoteRows = new ObservableCollection<DeliveryQuoteDisplayRow>();
+
+        vm.LoadDeliveryInfo(new OrderDeliveryNavigationParameter { SourcePage = "DonHangMoi", RestoOrderDeliveryInfo = info });
+        for (var i = 0; i < 100 && (vm.IsLoading || vm.DeliveryDiscounts.Count == 0); i++) await Task.Delay(50);
+        await vm.CheckPriceCommand.ExecuteAsync(null);
+
+        Assert.False(vm.IsDropoffAddressValid);
+        Assert.Null(Server.Last("POST", "/get_quote/"));
+    }
 }
 
 /// <summary>The rules the online-order tabs rest on, without the backend.</summary>
