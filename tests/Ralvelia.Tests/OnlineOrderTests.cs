@@ -208,6 +208,21 @@ public class OnlineOrderTests : BackendTest
         Assert.False(vm.IsDropoffAddressValid);
         Assert.Null(Server.Last("POST", "/get_quote/"));
     }
+
+    [Fact]
+    public void A_grab_preparation_time_grows_by_one_allowed_step_per_press()
+    {
+        // The detail page's view model needs WPF services in its constructor; the adjuster only
+        // needs the order and the time shown, as the order's load leaves them.
+        var vm = (DetailPageVM)RuntimeHelpers.GetUninitializedObject(typeof(DetailPageVM));
+        vm.MerchantOrderObj = new MerchantOrder { mexOPT = new MerchantOrderMexOPT { submittedOPTFromMex = 300, remainEditableOPTInSec = 120, maximumAdditionOPT = 60, maximumSubtractionOPT = 60 } };
+        typeof(DetailPageVM).GetField("_grabOptDisplayTotalSeconds", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, 300);
+        vm.GrabOptIncreaseEnabled = true;
+
+        vm.GrabOptIncreaseCommand.Execute(null);
+
+        Assert.Equal("6:00", vm.GrabOptTimeDisplay);
+    }
 }
 
 /// <summary>The rules the online-order tabs rest on, without the backend.</summary>
