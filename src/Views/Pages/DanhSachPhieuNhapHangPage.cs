@@ -119,8 +119,8 @@ namespace Ralvelia.Views.Pages
                     btn.Foreground = lightBrush;
                 }
 
-                // Order must match the header cells from left to right, which assumes the calendar
-                // shows Monday as the first day of the week.
+                // Monday-first names; the header cells from left to right start at the picker's
+                // first day of week.
                 string[] vietnameseDays = { "T2", "T3", "T4", "T5", "T6", "T7", "CN" };
                 // Day headers are picked as short non-numeric texts; day numbers parse as int, and
                 // longer texts such as the month title are excluded.
@@ -133,7 +133,7 @@ namespace Ralvelia.Views.Pages
                 {
                     for (int i = 0; i < 7; i++)
                     {
-                        dayNameTbs[i].Text = vietnameseDays[i];
+                        dayNameTbs[i].Text = vietnameseDays[((int)datePicker.FirstDayOfWeek + i + 6) % 7];
                     }
                 }
             }));
