@@ -163,7 +163,7 @@ namespace Ralvelia.Views.Pages
                     btn.Foreground = lightBrush;
                 }
 
-                // Order assumes Monday is the first header column.
+                // Monday-first names; the header columns start at the picker's first day of week.
                 string[] vietnameseDays = { "T2", "T3", "T4", "T5", "T6", "T7", "CN" };
                 // Short non-numeric texts are taken as weekday headers; numeric day cells are
                 // excluded by the int parse.
@@ -176,7 +176,7 @@ namespace Ralvelia.Views.Pages
                 {
                     for (int i = 0; i < 7; i++)
                     {
-                        dayNameTbs[i].Text = vietnameseDays[i];
+                        dayNameTbs[i].Text = vietnameseDays[((int)datePicker.FirstDayOfWeek + i + 6) % 7];
                     }
                 }
             }));
