@@ -419,12 +419,12 @@ namespace Ralvelia.Views.Pages
                         .ToList<TextBlock>();
 
                     // Weekday names are replaced only when exactly 7 candidates are found, so an
-                    // extra empty text block means no translation at all. The order used is Monday
-                    // first.
+                    // extra empty text block means no translation at all. The headers start at
+                    // the picker's first day of week.
                     if (weekdayTextBlocks.Count == 7)
                     {
                         for (int i = 0; i < 7; i++)
-                            weekdayTextBlocks[i].Text = vnDay[i];
+                            weekdayTextBlocks[i].Text = vnDay[((int)datePicker.FirstDayOfWeek + i + 6) % 7];
                     }
 
                     // Translate month+year header (e.g. "June 2026" → "Tháng 6 2026")
