@@ -70,13 +70,13 @@ namespace Ralvelia.Views.Pages.DrawerViews
                 var shortTextBlocks = FindVisualChildren<TextBlock>(popup.Child)
                     .Where(tb => tb.Text.Length <= 2 && !int.TryParse(tb.Text, out _))
                     .ToList();
-                // Relabels only when exactly seven candidates are found, in Monday-first order;
-                // otherwise headers stay as they were.
+                // Relabels only when exactly seven candidates are found, starting at the picker's
+                // first day of week; otherwise headers stay as they were.
                 if (shortTextBlocks.Count == 7)
                 {
                     for (int i = 0; i < 7; i++)
                     {
-                        shortTextBlocks[i].Text = dayOfWeekNames[i];
+                        shortTextBlocks[i].Text = dayOfWeekNames[((int)pickerInstance.FirstDayOfWeek + i + 6) % 7];
                     }
                 }
             }));
