@@ -160,7 +160,7 @@ namespace Ralvelia.Views.Pages
                 {
                     for (int i = 0; i < 7; i++)
                     {
-                        dayHeaders[i].Text = days[i];
+                        dayHeaders[i].Text = days[((int)datePicker.FirstDayOfWeek + i + 6) % 7];
                     }
                 }
             }));
