@@ -142,8 +142,8 @@ namespace Ralvelia.Views.Pages
                     btn.Foreground = whiteBrush;
                 }
 
-                // Monday-first Vietnamese day abbreviations, replacing the calendar's own headers
-                // in order.
+                // Monday-first Vietnamese day abbreviations; the calendar's own headers start at
+                // the picker's first day of week.
                 var dayNames = new[] { "T2", "T3", "T4", "T5", "T6", "T7", "CN" };
                 // Headers are picked as short non-numeric text blocks; the rename only happens
                 // when exactly seven are found, so any other match count leaves the headers
@@ -154,7 +154,7 @@ namespace Ralvelia.Views.Pages
                 if (headers.Count == 7)
                 {
                     for (int i = 0; i < 7; i++)
-                        headers[i].Text = dayNames[i];
+                        headers[i].Text = dayNames[((int)datePicker.FirstDayOfWeek + i + 6) % 7];
                 }
             }));
         }
