@@ -94,13 +94,13 @@ namespace Ralvelia.Views.Pages
                     .Where(tb => tb.Text.Length <= 2 && !int.TryParse(tb.Text, out _))
                     .ToList();
                 // The rename is skipped unless exactly seven headers are found, so an unexpected
-                // template is left alone. The labels are applied in tree order, so they assume the
-                // week starts on Monday.
+                // template is left alone. The headers in tree order start at the picker's first
+                // day of week.
                 if (dayHeaders.Count == 7)
                 {
                     for (int i = 0; i < 7; i++)
                     {
-                        dayHeaders[i].Text = dayNames[i];
+                        dayHeaders[i].Text = dayNames[((int)datePicker.FirstDayOfWeek + i + 6) % 7];
                     }
                 }
             }));
