@@ -63,15 +63,15 @@ public partial class SwitchAccountVM : ObservableObject
         {
             // Used when storage is empty or no user is signed in. AccountId -1 marks an account
             // built from config, so Name holds the phone number and the password is blank.
-            var temp = ConfigService.Config.User;
+            var configUser = ConfigService.Config.User;
             CurrentAccount = new StoredUserData
             {
                 AccountId = -1,
                 BgColorAvatar = "#77dd77",
-                Email = temp.UserEmail ?? "",
-                Name = temp.UserPhone ?? "",
+                Email = configUser.UserEmail ?? "",
+                Name = configUser.UserPhone ?? "",
                 Password = "",
-                Token = temp.UserAccessToken ?? ""
+                Token = configUser.UserAccessToken ?? ""
             };
             OtherAccounts.Clear();
             HasOtherAccounts = false;

@@ -973,8 +973,8 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             // Rounds up to the next multiple of the step. An amount already on a step boundary is
             // kept, so 50000 gives 50000, 100000 and 150000.
-            decimal a1 = Math.Ceiling(total / step) * step;
-            return new List<decimal> { a1, a1 + step, a1 + 2 * step };
+            decimal firstSuggestedAmount = Math.Ceiling(total / step) * step;
+            return new List<decimal> { firstSuggestedAmount, firstSuggestedAmount + step, firstSuggestedAmount + 2 * step };
         }
     }
 }
