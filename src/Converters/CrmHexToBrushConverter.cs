@@ -31,10 +31,10 @@ namespace Ralvelia.Converters
             if (parameter != null
                 && double.TryParse(parameter.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var opacity))
             {
-                ((Brush)brush).Opacity = opacity;
+                brush.Opacity = opacity;
             }
 
-            ((System.Windows.Freezable)brush).Freeze();
+            brush.Freeze();
             return brush;
         }
 

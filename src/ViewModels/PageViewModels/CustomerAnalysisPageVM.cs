@@ -216,7 +216,7 @@ public partial class CustomerAnalysisPageVM : ObservableObject {
         // Order stats - card-based display
         MaxOrderAmountDisplay = $"{FormatCurrency(data.maxOrderAmount)}đ";
         // The average is rounded to a whole amount before formatting; 125000.6 becomes 125,001.
-        AvgOrderAmountDisplay = $"{FormatCurrency((decimal)Math.Round(data.avgOrderAmount))}đ";
+        AvgOrderAmountDisplay = $"{FormatCurrency(Math.Round(data.avgOrderAmount))}đ";
         MinOrderAmountDisplay = $"{FormatCurrency(data.minOrderAmount)}đ";
         CompleteOrderCountDisplay = data.completeOrderCount.ToString();
         CancelledOrderCountDisplay = data.cancelledOrderCount.ToString();
