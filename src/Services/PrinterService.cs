@@ -89,8 +89,7 @@ namespace Ralvelia.Services
             }
             // The caller should use the returned order, since XPrinter may return a different or
             // updated instance.
-            var canceledOrder = await XPrinter.PrintCanceled(printerSetting, merchantOrder, printerOption);
-            return canceledOrder;
+            return await XPrinter.PrintCanceled(printerSetting, merchantOrder, printerOption);
         }
         // QR CODE
         public async Task PrintQRCode(PrinterSetting printerSetting, QRReceiptInfo receiptInfo, Dictionary<string, string> appSettings, object user)

@@ -31,8 +31,7 @@ namespace Ralvelia.Services
                 if (!_updateManager.IsInstalled)
                     return null;
 
-                var updateInfo = await _updateManager.CheckForUpdatesAsync();
-                return updateInfo;
+                return await _updateManager.CheckForUpdatesAsync();
             }
             catch (Exception)
             {
