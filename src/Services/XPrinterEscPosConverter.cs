@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using QRCoder;
+using Ralvelia.Config;
 
 namespace Ralvelia.Services;
 
@@ -133,7 +134,7 @@ public static class XPrinterEscPosConverter
         // uses 384 dots and the rest use 576.
         int pixelWidth = receiptImageWidth > 0
             ? receiptImageWidth
-            : (printerWidthMM <= 58 ? PIXELS_58MM : PIXELS_80MM);
+            : (printerWidthMM <= AppConfig.smaller_printer_width ? PIXELS_58MM : PIXELS_80MM);
 
         // Example for 58 mm (384 dots): 384/576 = 0.667, plus 0.05 is 0.717, times 0.96 is about
         // 0.688. 80 mm gives 1.0. Widths between 384 and 576 get the +0.05 but not the 0.96.
@@ -531,7 +532,7 @@ public static class XPrinterEscPosConverter
 
         // This must equal TABLE_CELL_PADDING_X, which sizes innerWidth. If the two differ, text is
         // wrapped for one width and drawn at another offset.
-        const int HORIZONTAL_MARGIN = 6; // must match TableCellPaddingX
+        const int HORIZONTAL_MARGIN = TABLE_CELL_PADDING_X; // must match TableCellPaddingX
 
         int paddingY = 6;
         // Example: a content height of 33.2 gives 6 + 34 + 6 − 2 = 44 rows, or 46 on the last row.
