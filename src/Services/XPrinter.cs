@@ -130,38 +130,38 @@ namespace Ralvelia.Services
 
             // Every layout choice keys on exact equality with the smaller width; a null or any
             // other width takes the wide layout.
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
-            var bNation = is80PrinterSetting ? ",BL" : "";
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
             // Usable characters per line for this slip, narrower on the small printer because of
             // the bigger font.
-            var maxCharsLine = is80PrinterSetting ? 25 : 33;
+            var maxCharsLine = isSmallPaper ? 25 : 33;
 
             // Header - Mã hóa đơn
             if (!string.IsNullOrEmpty(receiptInfo.displayOrderId))
-                sb.Append($"[C,B{bNation}]Mã HĐ{receiptInfo.displayOrderId}{NewLine}");
+                sb.Append($"[C,B{extraSizeTag}]Mã HĐ{receiptInfo.displayOrderId}{NewLine}");
             if (receiptInfo.isDynamicQr)
             {
-                sb.Append($"[C,B{bNation}]QR đa năng{NewLine}");
+                sb.Append($"[C,B{extraSizeTag}]QR đa năng{NewLine}");
                 foreach (var item in Helper.SplitString($"Thanh toán qua mọi ứng dụng", maxCharsLine))
                 {
-                    sb.Append($"[C,B{bNation}]{item}{NewLine}");
+                    sb.Append($"[C,B{extraSizeTag}]{item}{NewLine}");
                 }
             }
             else
             {
                 foreach (var item in Helper.SplitString($"Vui lòng quét mã QR sau để thanh toán chuyển khoản nhanh chóng", maxCharsLine))
                 {
-                    sb.Append($"[C,B{bNation}]{item}{NewLine}");
+                    sb.Append($"[C,B{extraSizeTag}]{item}{NewLine}");
                 }
             }
 
             // Ngày giờ
-            sb.Append($"[C,B{bNation}]{Helper.FormatDateTime(DateTime.Now)}{NewLine}");
+            sb.Append($"[C,B{extraSizeTag}]{Helper.FormatDateTime(DateTime.Now)}{NewLine}");
 
             // QR Code
             if (Helper.IsNotBlank(receiptInfo.qrCode))
             {
-                sb.Append($"[P{bNation}] {NewLine}");
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
                 // The _QRCODE_SMALL_ marker is read by the converter, which renders the rest of
                 // the line as a QR image.
                 sb.Append($"[C]_QRCODE_SMALL_{receiptInfo.qrCode}{NewLine}");
@@ -174,7 +174,7 @@ namespace Ralvelia.Services
                 DateTime linkExpiredTime = DateTime.Now.AddMinutes(15);
                 foreach (var item in Helper.SplitString($"Mã QR chỉ tồn tại trong 15 phút (đến {Helper.FormatTimeOnly(linkExpiredTime)})", maxCharsLine))
                 {
-                    sb.Append($"[C{bNation}]{item}{NewLine}");
+                    sb.Append($"[C{extraSizeTag}]{item}{NewLine}");
                 }
             }
 
@@ -183,14 +183,14 @@ namespace Ralvelia.Services
             {
                 // The space in "[C,B ,BL]" is passed on as is in the font tag on the narrow
                 // printer.
-                sb.Append($"[C,B {bNation}]Tổng tiền: {receiptInfo.totalAmount}{NewLine}");
+                sb.Append($"[C,B {extraSizeTag}]Tổng tiền: {receiptInfo.totalAmount}{NewLine}");
             }
 
             // Blank feed lines push the slip past the cutter; the wide printer gets one extra.
-            sb.Append($"[P{bNation}] {NewLine}");
-            if (!is80PrinterSetting)
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            if (!isSmallPaper)
             {
-                sb.Append($"[P{bNation}] {NewLine}");
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
             }
 
             try
@@ -215,15 +215,15 @@ namespace Ralvelia.Services
             var printer = new XPrinter();
             var sb = new StringBuilder();
 
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
-            var bNation = is80PrinterSetting ? ",BL" : "";
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
 
             // The standalone slip builds the fragment with its default width and prefixes, then
             // adds its own trailing feed.
             sb.Append(BuildQRFeedbackContent(printerSetting, feedbackInfo));
-            sb.Append($"[P{bNation}] {NewLine}");
-            if (!is80PrinterSetting)
-                sb.Append($"[P{bNation}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            if (!isSmallPaper)
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
 
             try
             {
@@ -258,15 +258,15 @@ namespace Ralvelia.Services
 
             // Layout is chosen only by exact equality with the smaller width, as in the other
             // builders.
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
-            var bNation = is80PrinterSetting ? ",BL" : "";
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
             // Note wrap width when the caller doesn't precompute one. The caller
             // (BuildBillContent) knows the remaining horizontal room in its layout and passes
             // the exact width it wants here.
-            int noteMax = is80PrinterSetting ? 23 : 33;
+            int noteMax = isSmallPaper ? 23 : 33;
 
-            sb.Append($"[C,B{bNation}]Mã QR đánh giá{NewLine}");
-            sb.Append($"[C{bNation}] {NewLine}");
+            sb.Append($"[C,B{extraSizeTag}]Mã QR đánh giá{NewLine}");
+            sb.Append($"[C{extraSizeTag}] {NewLine}");
             // A blank QR value drops only the image line; the title and note still print.
             if (Helper.IsNotBlank(feedbackInfo.qrCode))
                 sb.Append($"[C]{qrLinePrefix ?? "_QRCODE_"}{feedbackInfo.qrCode}{NewLine}");
@@ -274,7 +274,7 @@ namespace Ralvelia.Services
             {
                 // A caller-supplied prefix replaces the whole font tag, so the bill passes plain
                 // "[C]" without the narrow-printer size.
-                sb.Append($"{noteLinePrefix ?? ("[C" + bNation + "]")}{item}{NewLine}");
+                sb.Append($"{noteLinePrefix ?? ("[C" + extraSizeTag + "]")}{item}{NewLine}");
             }
 
             return sb.ToString();
@@ -285,13 +285,13 @@ namespace Ralvelia.Services
             var printer = new XPrinter();
             var sb = new StringBuilder();
 
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
-            var bNation = is80PrinterSetting ? ",BL" : "";
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
 
             sb.Append(BuildQRLoyaltyContent(printerSetting, loyaltyInfo));
-            sb.Append($"[P{bNation}] {NewLine}");
-            if (!is80PrinterSetting)
-                sb.Append($"[P{bNation}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            if (!isSmallPaper)
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
 
             try
             {
@@ -325,13 +325,13 @@ namespace Ralvelia.Services
         {
             var sb = new StringBuilder();
 
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
-            var bNation = is80PrinterSetting ? ",BL" : "";
-            int noteMax = is80PrinterSetting ? 23 : 33;
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
+            int noteMax = isSmallPaper ? 23 : 33;
             // One prefix is shared by info lines and note lines so both align the same way.
-            var notePrefix = noteLinePrefix ?? ("[C" + bNation + "]");
+            var notePrefix = noteLinePrefix ?? ("[C" + extraSizeTag + "]");
 
-            sb.Append($"[C,B{bNation}]Tích điểm thành viên{NewLine}");
+            sb.Append($"[C,B{extraSizeTag}]Tích điểm thành viên{NewLine}");
             if (!hideInfoLines)
             {
                 foreach (var infoLine in Helper.BuildQRLoyaltyInfoLines(loyaltyInfo))
@@ -389,12 +389,12 @@ namespace Ralvelia.Services
             var printer = new XPrinter();
             var sb = new StringBuilder();
 
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
             // Unlike the other slips, the table name and feeds here always use the big font,
             // whatever the printer width.
-            var bNation = ",BL";
+            var extraSizeTag = ",BL";
             // One char narrower than the order slips (24/32) for this layout.
-            var maxCharsLine = is80PrinterSetting ? 24 : 32;
+            var maxCharsLine = isSmallPaper ? 24 : 32;
 
             // Restaurant name and address print only when the user is a UserModel; any other
             // object starts straight at the guide line.
@@ -430,15 +430,15 @@ namespace Ralvelia.Services
             }
 
             // Table Name
-            sb.Append($"[C,B{bNation}]{tableServiceInfo.tableName}{NewLine}");
+            sb.Append($"[C,B{extraSizeTag}]{tableServiceInfo.tableName}{NewLine}");
 
             // QR Code
             if (Helper.IsNotBlank(tableServiceInfo.qrCode))
                 sb.Append($"[C]_QRCODE_{tableServiceInfo.qrCode}{NewLine}");
 
-            sb.Append($"[P{bNation}] {NewLine}");
-            if (!is80PrinterSetting)
-                sb.Append($"[P{bNation}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            if (!isSmallPaper)
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
 
             try
             {
@@ -473,12 +473,12 @@ namespace Ralvelia.Services
         public string BuildCanceledBillContent(MerchantOrder merchantOrder, PrinterSetting printerSetting)
         {
             var sb = new StringBuilder();
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
 
             // The cancel title is larger (XL) on the narrow printer only; the order id below is
             // always XL.
-            var bNation = is80PrinterSetting ? ",XL" : "";
-            sb.Append($"[B{bNation}]Đơn hàng bị huỷ{NewLine}");
+            var extraSizeTag = isSmallPaper ? ",XL" : "";
+            sb.Append($"[B{extraSizeTag}]Đơn hàng bị huỷ{NewLine}");
             // The order id is cut to at most two lines of 17 chars, sized for the XL font.
             foreach (var item in Helper.SplitInto2Strings(Helper.DisplayOrderSource(merchantOrder) + "-" + merchantOrder.displayOrderId, 17))
             {
@@ -490,8 +490,8 @@ namespace Ralvelia.Services
             if (merchantOrder.canceledTime.HasValue)
                 sb.Append($"Thời gian huỷ: {merchantOrder.canceledTime.Value:HH:mm dd/MM/yyyy}{NewLine}");
 
-            sb.Append($"[P{bNation}] {NewLine}");
-            sb.Append($"[P{bNation}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
             return sb.ToString();
         }
 
@@ -502,24 +502,24 @@ namespace Ralvelia.Services
         public string BuildBillContent(MerchantOrder merchantOrder, PrinterSetting printerSetting, PrinterOption printerOption, object user, Dictionary<string, string> appSettings)
         {
             var sb = new StringBuilder();
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
             // Both branches are "XL", so the order id font does not change with paper width.
-            string normalFontSize = is80PrinterSetting ? "XL" : "XL";
+            string normalFontSize = isSmallPaper ? "XL" : "XL";
             // Empty on the wide printer, so every "[" + this + "]" use checks for empty first to
             // avoid a stray "[]" tag.
-            string normalFontSizeWithComma = is80PrinterSetting ? "BL" : "";
-            string normalFontSizeWithComma2 = is80PrinterSetting ? "BL" : "L";
-            string normalFontSize2 = is80PrinterSetting ? "[BL]" : "";
+            string normalFontSizeWithComma = isSmallPaper ? "BL" : "";
+            string normalFontSizeWithComma2 = isSmallPaper ? "BL" : "L";
+            string normalFontSize2 = isSmallPaper ? "[BL]" : "";
 
-            var bNation = is80PrinterSetting ? ",BL" : "";
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
 
             // Footer and QR-note wrap width comes from per-printer settings, not from
             // maxCharsLine.
-            var numberOfCharsDeducted = is80PrinterSetting ? AppConfig.smaller_xprinter_numberchars : AppConfig.default_xprinter_numberchars;
-            var maxCharsLine = is80PrinterSetting ? 25 : 33;
+            var numberOfCharsDeducted = isSmallPaper ? AppConfig.smaller_xprinter_numberchars : AppConfig.default_xprinter_numberchars;
+            var maxCharsLine = isSmallPaper ? 25 : 33;
             // Item rows reserve a wider budget (29) than text lines (25) on the narrow printer; on
             // the wide one both are 33.
-            var maxCharsLinePriceSplitter = is80PrinterSetting ? 29 : 33;
+            var maxCharsLinePriceSplitter = isSmallPaper ? 29 : 33;
             var strFullWidthSplitter = FullWidthSeparator;
 
             if (HelperForPrinter.IsShowHeaderInBill(printerSetting, merchantOrder) && !string.IsNullOrEmpty(printerSetting.billHeader))
@@ -536,7 +536,7 @@ namespace Ralvelia.Services
                     string headerFont = string.IsNullOrEmpty(normalFontSizeWithComma) ? "[C,B]" : $"[C,B,{normalFontSizeWithComma}]";
                     sb.Append($"{headerFont}{sanitizedHeaderLine}{NewLine}");
                 }
-                sb.Append($"[C{bNation}]**********{NewLine}");
+                sb.Append($"[C{extraSizeTag}]**********{NewLine}");
                 sb.Append("[P]@@NL@@");
             }
 
@@ -548,7 +548,7 @@ namespace Ralvelia.Services
                 var displayIndex = Helper.FormatOrderIndexDisplay(merchantOrder.orderIndex.Value);
                 foreach (var item in Helper.SplitString("STT: " + displayIndex, maxCharsLine))
                 {
-                    sb.Append($"[XL{bNation}]{item}{NewLine}");
+                    sb.Append($"[XL{extraSizeTag}]{item}{NewLine}");
                 }
             }
 
@@ -570,7 +570,7 @@ namespace Ralvelia.Services
 
             foreach (var item in Helper.SplitString("Thời gian in: " + Helper.GetPrintingTime(printerSetting, merchantOrder), maxCharsLine))
             {
-                sb.Append($"[B{bNation}]{item}{NewLine}");
+                sb.Append($"[B{extraSizeTag}]{item}{NewLine}");
             }
 
             // Orders without customer info show only the item count; otherwise the name is
@@ -588,7 +588,7 @@ namespace Ralvelia.Services
             if (Helper.IsShowPriceInBill(printerSetting, merchantOrder) && !Helper.IsOrderAtRestoOrWebsite(merchantOrder.orderSource))
             {
                 sb.Append("[P] @@NL@@");
-                sb.Append($"[B{bNation}]Tài xế{NewLine}");
+                sb.Append($"[B{extraSizeTag}]Tài xế{NewLine}");
                 // A missing driver name prints an empty line while a missing phone prints "***",
                 // so the block always takes three lines.
                 sb.Append($"{normalFontSize2}{Helper.RemoveSpecialChars(merchantOrder.driver?.name ?? "")}{NewLine}");
@@ -604,15 +604,15 @@ namespace Ralvelia.Services
             // in-store or website orders.
             if (Helper.IsOrderAtWebsite(merchantOrder.orderSource) || Helper.IsDeliveryKOrder(merchantOrder.orderSource) || Helper.IsXanhOrder(merchantOrder.orderSource) || (Helper.IsHoanThanhStatus(merchantOrder.orderStatus) && Helper.IsOrderAtRestoOrWebsite(merchantOrder.orderSource)))
             {
-                var paymethodMethod = Helper.GetPaymentMethodDisplayName(merchantOrder.cash, merchantOrder.paymentMethod);
+                var paymentMethodName = Helper.GetPaymentMethodDisplayName(merchantOrder.cash, merchantOrder.paymentMethod);
                 // On the wide printer this gives "[]" since the font value is empty.
-                sb.Append($"[{normalFontSizeWithComma}]{paymethodMethod}{NewLine}");
+                sb.Append($"[{normalFontSizeWithComma}]{paymentMethodName}{NewLine}");
             }
 
             if (Helper.IsShowPriceInBill(printerSetting, merchantOrder) && !Helper.IsOrderAtRestoWithoutCustomerInfo(merchantOrder.orderSource, merchantOrder))
             {
                 sb.Append("[P] @@NL@@");
-                sb.Append($"[B{bNation}]Khách hàng{NewLine}");
+                sb.Append($"[B{extraSizeTag}]Khách hàng{NewLine}");
                 sb.Append($"{normalFontSize2}{Helper.RemoveSpecialChars(merchantOrder.customer?.name ?? "***")}{NewLine}");
                 // The phone prints only when it exists, the option does not hide it and the order
                 // source allows it; in every other case it is masked as "***".
@@ -638,7 +638,7 @@ namespace Ralvelia.Services
             if (Helper.IsNotBlank(merchantOrder.orderNote))
             {
                 sb.Append("[P] @@NL@@");
-                sb.Append($"[B{bNation}]Ghi chú từ khách hàng:{NewLine}");
+                sb.Append($"[B{extraSizeTag}]Ghi chú từ khách hàng:{NewLine}");
                 // The customer note is wrapped first and then sanitised line by line, so removing
                 // characters can make a line shorter than the limit but never longer.
                 foreach (var item in Helper.SplitString(merchantOrder.orderNote, maxCharsLine))
@@ -650,7 +650,7 @@ namespace Ralvelia.Services
             // Items
             bool isPrintOnlyChangeDish = printerOption?.isPrintOnlyChangeDish ?? false;
             sb.Append("[P] @@NL@@");
-            sb.Append(isPrintOnlyChangeDish ? $"[B{bNation}]Gồm các món đã sửa đổi:@@NL@@" : $"[B{bNation}]Gồm các món:@@NL@@");
+            sb.Append(isPrintOnlyChangeDish ? $"[B{extraSizeTag}]Gồm các món đã sửa đổi:@@NL@@" : $"[B{extraSizeTag}]Gồm các món:@@NL@@");
 
             var items = Helper.FindPrintableMerchantItems(merchantOrder, printerOption?.restoDishConfigurations, true, printerSetting?.id);
             // Returning empty here also drops the header already built; callers treat empty as
@@ -691,7 +691,7 @@ namespace Ralvelia.Services
                     maxCharsLine,
                     maxCharsDiscountLine,
                     normalFontSizeWithComma,
-                    bNation,
+                    extraSizeTag,
                     showPriceInBill,
                     showDiscountInfo);
             }
@@ -704,7 +704,7 @@ namespace Ralvelia.Services
                 sb.Append($"{strFullWidthSplitter}{NewLine}");
                 // The subtotal is the order's display value, not a sum of the printed lines, so
                 // with the only-changed filter it can differ from the items shown.
-                sb.Append($"[B,S{bNation}]Tổng (tạm tính)[B,R{bNation}]{FormatMoneyForBill(merchantOrder.subTotalDisplay)}{NewLine}");
+                sb.Append($"[B,S{extraSizeTag}]Tổng (tạm tính)[B,R{extraSizeTag}]{FormatMoneyForBill(merchantOrder.subTotalDisplay)}{NewLine}");
             }
 
             // Discount
@@ -712,7 +712,7 @@ namespace Ralvelia.Services
             {
                 if (merchantOrder.orderDiscounts?.Count > 0)
                 {
-                    sb.Append($"[B{bNation}]Giảm giá:{NewLine}");
+                    sb.Append($"[B{extraSizeTag}]Giảm giá:{NewLine}");
                     foreach (var item in merchantOrder.orderDiscounts)
                     {
                         var strLineItem = Helper.RemoveSpecialChars(item.discountName ?? item.discountType ?? "");
@@ -733,7 +733,7 @@ namespace Ralvelia.Services
                                     string catFont = showPriceInBill ? (string.IsNullOrEmpty(normalFontSizeWithComma) ? "[S]" : "[S," + normalFontSizeWithComma + "]") : (string.IsNullOrEmpty(normalFontSizeWithComma) ? "" : "[" + normalFontSizeWithComma + "]");
                                     sb.Append($"{catFont}{lineItem}");
                                     if(showPriceInBill)
-                                        sb.Append($"[R{bNation}]{FormatMoneyForBill(item.discountAmountValue)}{NewLine}");
+                                        sb.Append($"[R{extraSizeTag}]{FormatMoneyForBill(item.discountAmountValue)}{NewLine}");
                                     else
                                         sb.Append($"{NewLine}");
 
@@ -777,7 +777,7 @@ namespace Ralvelia.Services
                                 {
                                     string catFont = string.IsNullOrEmpty(normalFontSizeWithComma) ? "[S]" : "[S," + normalFontSizeWithComma + "]";
                                     sb.Append($"{catFont}{lineItem}");
-                                    sb.Append($"[R{bNation}]{FormatMoneyForBill(item.surchargeAmountValue)}{NewLine}");
+                                    sb.Append($"[R{extraSizeTag}]{FormatMoneyForBill(item.surchargeAmountValue)}{NewLine}");
                                     isFirstLineS = false;
                                 }
                                 else
@@ -802,8 +802,8 @@ namespace Ralvelia.Services
                 var cp = printerOption?.cashPaymentPrintInfo;
                 if (cp != null)
                 {
-                    sb.Append($"[S{bNation}]Tiền nhận[R{bNation}]{FormatMoneyForBill(cp.customerGivingAmount)}{NewLine}");
-                    sb.Append($"[S{bNation}]Tiền thừa[R{bNation}]{FormatMoneyForBill(cp.exchangeAfterGivingAmount)}{NewLine}");
+                    sb.Append($"[S{extraSizeTag}]Tiền nhận[R{extraSizeTag}]{FormatMoneyForBill(cp.customerGivingAmount)}{NewLine}");
+                    sb.Append($"[S{extraSizeTag}]Tiền thừa[R{extraSizeTag}]{FormatMoneyForBill(cp.exchangeAfterGivingAmount)}{NewLine}");
                 }
             }
 
@@ -821,7 +821,7 @@ namespace Ralvelia.Services
                         sb.Append($"[{normalFontSizeWithComma}]Đã bao gồm:{NewLine}");
                         foreach (var (tax, totalTax) in filteredVATInSameOrder)
                         {
-                            sb.Append($"[S{bNation}]  + VAT {tax}%[R{bNation}]{FormatMoneyForBill(totalTax)}{NewLine}");
+                            sb.Append($"[S{extraSizeTag}]  + VAT {tax}%[R{extraSizeTag}]{FormatMoneyForBill(totalTax)}{NewLine}");
                         }
                     }
 
@@ -829,7 +829,7 @@ namespace Ralvelia.Services
                     // display rate.
                     if (merchantOrder.taxFee != null && printerOption.restoElectronicInvoiceConfigurationDto.additionalTaxAmountShownOnBill != null)
                     {
-                        sb.Append($"[S{bNation}]  + Thuế TMĐT {printerOption.restoElectronicInvoiceConfigurationDto.additionalTaxAmountShownOnBill}%[R{bNation}]{FormatMoneyForBill(merchantOrder.taxFee.Value)}{NewLine}");
+                        sb.Append($"[S{extraSizeTag}]  + Thuế TMĐT {printerOption.restoElectronicInvoiceConfigurationDto.additionalTaxAmountShownOnBill}%[R{extraSizeTag}]{FormatMoneyForBill(merchantOrder.taxFee.Value)}{NewLine}");
                     }
                 }
             }
@@ -969,25 +969,25 @@ namespace Ralvelia.Services
                 // stars.
                 if (!showPriceInBill)
                 {
-                    sb.Append($"[P{bNation}] {NewLine}");
+                    sb.Append($"[P{extraSizeTag}] {NewLine}");
                 }
-                sb.Append($"[C{bNation}]**********{NewLine}");
+                sb.Append($"[C{extraSizeTag}]**********{NewLine}");
                 foreach (var item in splittedStrs)
                 {
                     var footerLine = Helper.RemoveSpecialChars(item);
                     string footerFont = string.IsNullOrEmpty(normalFontSizeWithComma) ? "[C,B]" : $"[C,B,{normalFontSizeWithComma}]";
                     sb.Append($"{footerFont}{footerLine}{NewLine}");
                 }
-                sb.Append($"[P{bNation}] {NewLine}");
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
             }
 
 
             // Trailing feeds clear the cutter; the wide printer needs one more.
-            sb.Append($"[P{bNation}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
 
-            if (!is80PrinterSetting)
+            if (!isSmallPaper)
             {
-                sb.Append($"[P{bNation}] {NewLine}");
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
             }
 
             return sb.ToString();
@@ -1014,9 +1014,9 @@ namespace Ralvelia.Services
 
             StringBuilder sb = new StringBuilder();
             // A null printerSetting is allowed here and gives the wide layout.
-            bool is80PrinterSetting = printerSetting?.printerWidthMM == AppConfig.smaller_printer_width;
-            var bNation = is80PrinterSetting ? ",BL" : "";
-            var maxCharsLine = is80PrinterSetting ? 23 : 33;
+            bool isSmallPaper = printerSetting?.printerWidthMM == AppConfig.smaller_printer_width;
+            var extraSizeTag = isSmallPaper ? ",BL" : "";
+            var maxCharsLine = isSmallPaper ? 23 : 33;
             var strFullWidthSplitter = FullWidthSeparator;
 
             sb.Append("[C,B,L]BÁO CÁO KẾT CA@@NL@@");
@@ -1024,103 +1024,103 @@ namespace Ralvelia.Services
 
             // Any status other than exactly "OPEN", including a null shift, prints as closed.
             string shiftStatus = shiftDetails.restoShift?.restoShiftStatus == "OPEN" ? "Đã mở" : "Đã đóng";
-            sb.Append($"[B{bNation}]Trạng thái ca: {shiftStatus}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Trạng thái ca: {shiftStatus}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Start Shift
-            sb.Append($"[B{bNation}]Đầu ca{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Đầu ca{NewLine}");
             // "[" + ",BL" gives "[,BL]" on the narrow printer and "[]" on the wide one; the
             // converter has to accept both.
-            sb.Append($"[{bNation}]Thời gian: {FormatDate(shiftDetails.restoShift?.startShift)}{NewLine}");
-            sb.Append($"[{bNation}]Nhân viên: {shiftDetails.restoShift?.startShiftStaff ?? "---"}{NewLine}");
-            sb.Append($"[{bNation}]Tiền mặt đầu ca: {FormatMoney((double)(shiftDetails.restoShift?.startShiftAmount ?? 0))}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thời gian: {FormatDate(shiftDetails.restoShift?.startShift)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Nhân viên: {shiftDetails.restoShift?.startShiftStaff ?? "---"}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Tiền mặt đầu ca: {FormatMoney((double)(shiftDetails.restoShift?.startShiftAmount ?? 0))}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // End Shift
-            sb.Append($"[B{bNation}]Cuối ca{NewLine}");
-            sb.Append($"[{bNation}]Thời gian: {FormatDate(shiftDetails?.restoShift?.endShift)}{NewLine}");
-            sb.Append($"[{bNation}]Nhân viên: {shiftDetails?.restoShift?.endShiftStaff ?? "---"}{NewLine}");
-            sb.Append($"[{bNation}]Tiền mặt thực tế: {FormatMoney((double)(shiftDetails?.restoShift?.endShiftAmount ?? 0))}{NewLine}");
-            sb.Append($"[{bNation}]Rút về: {FormatMoney((double)(shiftDetails?.restoShift?.takeHomeAmount ?? 0))}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Cuối ca{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thời gian: {FormatDate(shiftDetails?.restoShift?.endShift)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Nhân viên: {shiftDetails?.restoShift?.endShiftStaff ?? "---"}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Tiền mặt thực tế: {FormatMoney((double)(shiftDetails?.restoShift?.endShiftAmount ?? 0))}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Rút về: {FormatMoney((double)(shiftDetails?.restoShift?.takeHomeAmount ?? 0))}{NewLine}");
             // Remaining cash is the counted end amount minus what was taken home, with missing
             // values as 0, e.g. 2,000,000 - 1,500,000 = 500,000.
             decimal remainingAmount = (shiftDetails?.restoShift?.endShiftAmount ?? 0) - (shiftDetails?.restoShift?.takeHomeAmount ?? 0);
-            sb.Append($"[{bNation}]Còn lại: {FormatMoneyForBill(remainingAmount)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Còn lại: {FormatMoneyForBill(remainingAmount)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Cash
-            sb.Append($"[B{bNation}]Tổng tiền mặt{NewLine}");
-            sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalCashIn)}{NewLine}");
-            sb.Append($"[{bNation}]Nạp thêm: {FormatMoney(shiftDetails.totalCashTopup)}{NewLine}");
-            sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalCashOut)}{NewLine}");
-            sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalCashInTheory)}{NewLine}");
-            sb.Append($"[{bNation}]Thực tế: {FormatMoney((double)(shiftDetails.restoShift?.endShiftAmount ?? 0))}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Tổng tiền mặt{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalCashIn)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Nạp thêm: {FormatMoney(shiftDetails.totalCashTopup)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalCashOut)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalCashInTheory)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thực tế: {FormatMoney((double)(shiftDetails.restoShift?.endShiftAmount ?? 0))}{NewLine}");
 
             // Difference is counted cash minus expected cash: a negative value is labelled short
             // (Thiếu) and zero or more is labelled over (Dư).
             double diff = (double)(shiftDetails.restoShift?.endShiftAmount ?? 0) - (shiftDetails.totalCashInTheory ?? 0);
             string diffTitle = diff < 0 ? "Chênh lệch (Thiếu)" : "Chênh lệch (Dư)";
             // The sign is kept in the amount, so a shortfall prints as e.g. "-50,000".
-            sb.Append($"[{bNation}]{diffTitle}: {FormatMoneyForBill((decimal)diff)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]{diffTitle}: {FormatMoneyForBill((decimal)diff)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Bank
-            sb.Append($"[B{bNation}]Tổng chuyển khoản{NewLine}");
-            sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalBankIn)}{NewLine}");
-            sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalBankOut)}{NewLine}");
-            sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalBankInTheory)}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Tổng chuyển khoản{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalBankIn)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalBankOut)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalBankInTheory)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Zalopay
-            sb.Append($"[B{bNation}]Tổng Zalopay{NewLine}");
-            sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalZaloPayIn)}{NewLine}");
-            sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalZaloPayOut)}{NewLine}");
-            sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalZaloPayInTheory)}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Tổng Zalopay{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalZaloPayIn)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalZaloPayOut)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalZaloPayInTheory)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // VNPAY
-            sb.Append($"[B{bNation}]Tổng VNPAY{NewLine}");
-            sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalVnPayIn)}{NewLine}");
-            sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalVnPayOut)}{NewLine}");
-            sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalVnPayInTheory)}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Tổng VNPAY{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalVnPayIn)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalVnPayOut)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalVnPayInTheory)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Momo
-            sb.Append($"[B{bNation}]Tổng MoMo{NewLine}");
-            sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalMomoIn)}{NewLine}");
-            sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalMomoOut)}{NewLine}");
-            sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalMomoInTheory)}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Tổng MoMo{NewLine}");
+            sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalMomoIn)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalMomoOut)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalMomoInTheory)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Card Scanning
-            sb.Append($"[B{bNation}]Tổng quẹt thẻ (VISA/Master){NewLine}");
-            sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalCardScanningIn)}{NewLine}");
-            sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalCardScanningOut)}{NewLine}");
-            sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalCardScanningInTheory)}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Tổng quẹt thẻ (VISA/Master){NewLine}");
+            sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalCardScanningIn)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalCardScanningOut)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalCardScanningInTheory)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Grab Voucher
             if (shiftDetails.HasGrabVoucher)
             {
-                sb.Append($"[B{bNation}]Tổng Voucher Grab{NewLine}");
-                sb.Append($"[{bNation}]Thu vào: {FormatMoney(shiftDetails.totalGrabVoucherIn)}{NewLine}");
-                sb.Append($"[{bNation}]Chi ra: {FormatMoney(shiftDetails.totalGrabVoucherOut)}{NewLine}");
-                sb.Append($"[{bNation}]Dự kiến: {FormatMoney(shiftDetails.totalGrabVoucherInTheory)}{NewLine}");
+                sb.Append($"[B{extraSizeTag}]Tổng Voucher Grab{NewLine}");
+                sb.Append($"[{extraSizeTag}]Thu vào: {FormatMoney(shiftDetails.totalGrabVoucherIn)}{NewLine}");
+                sb.Append($"[{extraSizeTag}]Chi ra: {FormatMoney(shiftDetails.totalGrabVoucherOut)}{NewLine}");
+                sb.Append($"[{extraSizeTag}]Dự kiến: {FormatMoney(shiftDetails.totalGrabVoucherInTheory)}{NewLine}");
 
                 sb.Append($"{strFullWidthSplitter}{NewLine}");
             }
 
             // Total
-            sb.Append($"[B,L{bNation}]Tổng doanh thu tạm tính{NewLine}");
+            sb.Append($"[B,L{extraSizeTag}]Tổng doanh thu tạm tính{NewLine}");
             // Net figures and the grand total come from the shift DTO, not from the lines above,
             // so the printed parts need not add up to the total.
             double netCash = shiftDetails.NetCash;
@@ -1131,26 +1131,26 @@ namespace Ralvelia.Services
             double netCardScanning = shiftDetails.NetCardScanning;
             double grandTotalNet = shiftDetails.GrandTotalNet;
 
-            sb.Append($"[{bNation}]Tiền mặt: {FormatMoney(netCash)}{NewLine}");
-            sb.Append($"[{bNation}]Chuyển khoản: {FormatMoney(netBank)}{NewLine}");
-            sb.Append($"[{bNation}]Zalopay: {FormatMoney(netZaloPay)}{NewLine}");
-            sb.Append($"[{bNation}]VNPAY: {FormatMoney(netVnPay)}{NewLine}");
-            sb.Append($"[{bNation}]MoMo: {FormatMoney(netMomo)}{NewLine}");
-            sb.Append($"[{bNation}]Quẹt thẻ: {FormatMoney(netCardScanning)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Tiền mặt: {FormatMoney(netCash)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Chuyển khoản: {FormatMoney(netBank)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Zalopay: {FormatMoney(netZaloPay)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]VNPAY: {FormatMoney(netVnPay)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]MoMo: {FormatMoney(netMomo)}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Quẹt thẻ: {FormatMoney(netCardScanning)}{NewLine}");
             if (shiftDetails.HasGrabVoucher)
             {
-                sb.Append($"[{bNation}]Voucher Grab: {FormatMoney(shiftDetails.NetGrabVoucher)}{NewLine}");
+                sb.Append($"[{extraSizeTag}]Voucher Grab: {FormatMoney(shiftDetails.NetGrabVoucher)}{NewLine}");
             }
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
-            sb.Append($"[B,L{bNation}]Tổng cộng: {FormatMoney(grandTotalNet)}{NewLine}");
+            sb.Append($"[B,L{extraSizeTag}]Tổng cộng: {FormatMoney(grandTotalNet)}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
             // Stats
-            sb.Append($"[B{bNation}]Thống kê đơn hàng{NewLine}");
-            sb.Append($"[{bNation}]Tổng đơn hủy: {shiftDetails.restoShift?.totalCancelledOrders ?? 0}{NewLine}");
-            sb.Append($"[{bNation}]Tổng đơn sửa: {shiftDetails.restoShift?.totalEditedOrders ?? 0}{NewLine}");
+            sb.Append($"[B{extraSizeTag}]Thống kê đơn hàng{NewLine}");
+            sb.Append($"[{extraSizeTag}]Tổng đơn hủy: {shiftDetails.restoShift?.totalCancelledOrders ?? 0}{NewLine}");
+            sb.Append($"[{extraSizeTag}]Tổng đơn sửa: {shiftDetails.restoShift?.totalEditedOrders ?? 0}{NewLine}");
 
             sb.Append($"{strFullWidthSplitter}{NewLine}");
 
@@ -1162,11 +1162,11 @@ namespace Ralvelia.Services
 
             // Two feeds on every printer plus one more on the wide printer so the note clears the
             // cutter.
-            sb.Append($"[P{bNation}] {NewLine}");
-            sb.Append($"[P{bNation}] {NewLine}");
-            if (!is80PrinterSetting)
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            sb.Append($"[P{extraSizeTag}] {NewLine}");
+            if (!isSmallPaper)
             {
-                sb.Append($"[P{bNation}] {NewLine}");
+                sb.Append($"[P{extraSizeTag}] {NewLine}");
             }
 
             return sb.ToString();
@@ -1176,7 +1176,7 @@ namespace Ralvelia.Services
         /// Parameter names do not match what callers pass: BuildBillContent passes the per-item
         /// name width as maxCharsLine, the bill line width as maxCharsPerLineInBill, the discount
         /// price column (8 or 0) as charsDeducted, the font code without a leading comma as
-        /// normalFontSize and bNation (",BL" or "") as normalFontSizeWithComma.
+        /// normalFontSize and extraSizeTag (",BL" or "") as normalFontSizeWithComma.
         /// </summary>
         private static void AppendXPrinterItemLine(StringBuilder sb, MerchantOrderItem item, PrinterSetting printerSetting, MerchantOrder merchantOrder, bool isPrintingOnlyChange, int maxCharsLine, int maxCharsPerLineInBill, int charsDeducted, string normalFontSize, string normalFontSizeWithComma, bool showPrice, bool showDiscount)
         {
@@ -1206,12 +1206,12 @@ namespace Ralvelia.Services
                 priceStr = FormatMoneyForBill(isNormal ? originalPrice : (showDiscount && item.discountInfo != null && item.discountInfo.itemDiscountPrice > 0 && !string.IsNullOrEmpty(item.discountInfo.discountName) ? originalPrice : discountedPrice));
             }
 
-            bool is80PrinterSetting = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
+            bool isSmallPaper = printerSetting.printerWidthMM == AppConfig.smaller_printer_width;
             int charsDeductedForPrice = 0;
             // On the narrow printer the price column is a fixed width (column width plus one
             // space); on the wide printer the name gives up exactly as many chars as the formatted
             // price, e.g. "120,000" takes 7.
-            if (hasFare) charsDeductedForPrice = is80PrinterSetting ? charsDeducted + 1 : Math.Max(0, priceStr.Length);
+            if (hasFare) charsDeductedForPrice = isSmallPaper ? charsDeducted + 1 : Math.Max(0, priceStr.Length);
 
             // Clamped to at least 1 so a long price can never produce a zero or negative wrap
             // width for SplitString.
@@ -1279,15 +1279,15 @@ namespace Ralvelia.Services
             {
                 // The wrap width is the bill width minus the price column (8 when prices show, 0
                 // otherwise), e.g. 25 - 8 = 17 on the narrow printer.
-                var lineItem1 = Helper.SplitString(Helper.RemoveSpecialChars(Helper.GetItemDiscountName(item.discountInfo.discountName)), maxCharsPerLineInBill - charsDeducted);
+                var discountNameLines = Helper.SplitString(Helper.RemoveSpecialChars(Helper.GetItemDiscountName(item.discountInfo.discountName)), maxCharsPerLineInBill - charsDeducted);
                 bool isFirstLine = true;
-                foreach (var item1 in lineItem1)
+                foreach (var discountLine in discountNameLines)
                 {
-                    if (string.IsNullOrWhiteSpace(item1)) continue;
+                    if (string.IsNullOrWhiteSpace(discountLine)) continue;
                     if (isFirstLine)
                     {
                         string catFont = showPrice ? (string.IsNullOrEmpty(normalFontSize) ? "[S]" : "[S," + normalFontSize + "]") : (string.IsNullOrEmpty(normalFontSize) ? "" : "[" + normalFontSize + "]");
-                        sb.Append($"{catFont}{item1}");
+                        sb.Append($"{catFont}{discountLine}");
                         if (showPrice)
                             sb.Append($"[R{normalFontSizeWithComma}]-{FormatMoneyForBill(item.discountInfo.itemDiscountPrice)}{NewLine}");
                         else
@@ -1296,7 +1296,7 @@ namespace Ralvelia.Services
                     }
                     else
                     {
-                        sb.Append(string.IsNullOrEmpty(normalFontSize) ? $"{item1}{NewLine}" : $"[{normalFontSize}]{item1}{NewLine}");
+                        sb.Append(string.IsNullOrEmpty(normalFontSize) ? $"{discountLine}{NewLine}" : $"[{normalFontSize}]{discountLine}{NewLine}");
                     }
                 }
             }
