@@ -24,15 +24,15 @@ namespace Ralvelia.ViewModels.PageViewModels
             var state = GlobalCurrentUserState.Instance;
             var canSeePriceDetails = Helper.CheckPermission(state.Permissions, MerchantRolePermission.SEE_ORDER_PRICE_DETAILS, state.IsTurnOnMerchantRole);
             var isSubAccount = state.IsSubAccount == true;
-            var isHTSAccount = Helper.IsHoTroAccount(state.User);
+            var isHoTroAccount = Helper.IsHoTroAccount(state.User);
             var isKDeliveryOrder = Helper.CheckKDeliveryOrder(order.orderSource);
             var isWebOrTaiQuanOrder = Helper.CheckWebOrTaiQuanOrder(order.orderSource);
             var isLichSuDonHang = SourcePage == "LichSu";
 
-            ShowDishFormulaButton = !isHTSAccount && !isSubAccount && !Helper.IsMarketplaceOrder(order.orderSource);
+            ShowDishFormulaButton = !isHoTroAccount && !isSubAccount && !Helper.IsMarketplaceOrder(order.orderSource);
 
             var isDeliveryIdEmpty = order.deliveryPartner == null || string.IsNullOrEmpty(order.deliveryPartner.deliveryID);
-            var isDeliveryButtonAllowed = !isHTSAccount && Helper.IsSupportedOrderDelivery(order.orderSource) && !IsOrderCanceled && isDeliveryIdEmpty;
+            var isDeliveryButtonAllowed = !isHoTroAccount && Helper.IsSupportedOrderDelivery(order.orderSource) && !IsOrderCanceled && isDeliveryIdEmpty;
 
             ShowDeliveryButton = (isLichSuDonHang && !isSubAccount && !isKDeliveryOrder && isDeliveryButtonAllowed) ||
                                  (isWebOrTaiQuanOrder && IsOrderActive && !isSubAccount && isDeliveryButtonAllowed) ||
