@@ -354,8 +354,7 @@ namespace Ralvelia.Utils
                 printerLabelSetting.showPhoneOnLabel == true &&
                 !string.IsNullOrEmpty(userPhone))
             {
-                string billOrderWithShopPhone = billOrder + " - Hotline: " + userPhone;
-                return billOrderWithShopPhone;
+                return billOrder + " - Hotline: " + userPhone;
             }
             else
             {

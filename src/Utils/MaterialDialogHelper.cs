@@ -388,8 +388,7 @@ namespace Ralvelia.Utils
                     // Hosts are tried in order, RootDialog and then DetailDialog. Closing some
                     // other way than the two buttons can give a non-bool result, which becomes
                     // null here.
-                    var result = await DialogHost.Show(card, id) as bool?;
-                    return result;
+                    return await DialogHost.Show(card, id) as bool?;
                 }
                 catch (InvalidOperationException ex) when (ex.Message.Contains("Unable to find a DialogHost") || ex.Message.Contains("No loaded DialogHost") || ex.Message.Contains("DialogHost is already open"))
                 {
@@ -404,8 +403,7 @@ namespace Ralvelia.Utils
             // back to a message box.
             try
             {
-                var result = await DialogHost.Show(card) as bool?;
-                return result;
+                return await DialogHost.Show(card) as bool?;
             }
             catch (Exception)
             {
@@ -521,8 +519,7 @@ namespace Ralvelia.Utils
             {
                 // Only RootDialog is used here, unlike the alert helpers, which also try
                 // DetailDialog.
-                var result = await DialogHost.Show(card, "RootDialog") as bool?;
-                return result;
+                return await DialogHost.Show(card, "RootDialog") as bool?;
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("Unable to find a DialogHost") || ex.Message.Contains("No loaded DialogHost") || ex.Message.Contains("DialogHost is already open"))
             {
