@@ -112,7 +112,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         private string billHeader = string.Empty;
 
         [ObservableProperty]
-        private int printerWidthMM = 80;
+        private int printerWidthMM = PrinterSettingsVM.DefaultPrinterWidth;
 
         [ObservableProperty]
         private int numberPrintedBills = 1;
@@ -182,8 +182,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
 
         public ObservableCollection<PrinterWidthItem> PrinterWidthList { get; } = new()
         {
-            new PrinterWidthItem("Loại 80mm", 80),
-            new PrinterWidthItem("Loại 58mm", 58),
+            new PrinterWidthItem("Loại 80mm", PrinterSettingsVM.DefaultPrinterWidth),
+            new PrinterWidthItem("Loại 58mm", PrinterSettingsVM.SmallerPrinterWidth),
         };
 
         // ── Events ──────────────────────────────────
@@ -292,7 +292,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 DisallowPrintPaymentQrCode = false;
                 DisallowPrintInvoiceQrCode = false;
                 BillHeader = "Cảm ơn Quý khách đã ủng hộ quán. Mọi vấn đề xin liên hệ: ...... để được hỗ trợ sớm nhất. ";
-                PrinterWidthMM = 80;
+                PrinterWidthMM = PrinterSettingsVM.DefaultPrinterWidth;
                 NumberPrintedBills = 1;
                 NumberPrintedBillsText = "1";
                 UpdateIpPortState(SelectedPrinterType);

@@ -168,8 +168,8 @@ public partial class PrinterSettingsVM : ObservableObject
 
     public ObservableCollection<PrinterWidthItem> PrinterWidthList { get; } = new()
     {
-        new PrinterWidthItem("Loại 80mm", 80),
-        new PrinterWidthItem("Loại 58mm", 58),
+        new PrinterWidthItem("Loại 80mm", DefaultPrinterWidth),
+        new PrinterWidthItem("Loại 58mm", SmallerPrinterWidth),
     };
 
     // ── Constructor ───────────────────────────────────────────────────────

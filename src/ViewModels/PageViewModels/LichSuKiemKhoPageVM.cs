@@ -521,7 +521,7 @@ namespace Ralvelia.ViewModels.PageViewModels
         {
             // Tab 0 sends all three ingredient flags as false. This criteria is only passed to the
             // dish deduction query.
-            if (tab == 0)
+            if (tab == TAB_MON_BAN_RA)
                 return new InventoryDeductionHistoryCriteria
                 {
                     IsRawIngredient = false,
@@ -535,9 +535,9 @@ namespace Ralvelia.ViewModels.PageViewModels
             // fallback to RawItems.
             return tab switch
             {
-                1 => new InventoryDeductionHistoryCriteria { IsRawIngredient = true, IsConversion = false, IsCookConversion = false, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() },
-                2 => new InventoryDeductionHistoryCriteria { IsRawIngredient = false, IsConversion = true, IsCookConversion = false, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() },
-                3 => new InventoryDeductionHistoryCriteria { IsRawIngredient = false, IsConversion = false, IsCookConversion = true, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() },
+                TAB_NL_THO => new InventoryDeductionHistoryCriteria { IsRawIngredient = true, IsConversion = false, IsCookConversion = false, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() },
+                TAB_NL_SO_CHE => new InventoryDeductionHistoryCriteria { IsRawIngredient = false, IsConversion = true, IsCookConversion = false, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() },
+                TAB_NL_CHE_BIEN => new InventoryDeductionHistoryCriteria { IsRawIngredient = false, IsConversion = false, IsCookConversion = true, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() },
                 _ => new InventoryDeductionHistoryCriteria { IsRawIngredient = true, IsConversion = false, IsCookConversion = false, FromDate = GetFromDateUtc(), ToDate = GetToDateUtc() }
             };
         }
