@@ -25,7 +25,6 @@ namespace Ralvelia.Views.Pages
         /// </summary>
         private const int LEFT_TAB_RENDER_DELAY_MS = 270; // Hiệu ứng slide 250ms + 20ms buffer cho render
 
-        private bool _isAnimatingRightPanel;
         private Storyboard? _rightPanelStoryboard;
         private CancellationTokenSource? _leftTabTransitionCts;
         private bool _deferredContentLoaded;
@@ -253,7 +252,6 @@ namespace Ralvelia.Views.Pages
         {
             // A request made while a panel animation is running replaces it, and the new
             // storyboard continues from the current animated values.
-            _isAnimatingRightPanel = true;
             // The panel and separator must be visible during the fade. They are collapsed only in
             // Completed.
             RightPanelRoot.Visibility = Visibility.Visible;
@@ -312,7 +310,6 @@ namespace Ralvelia.Views.Pages
                 MainSeparatorColumn.Width = new GridLength(0);
                 RightPanelRoot.Visibility = Visibility.Collapsed;
                 MainSeparator.Visibility = Visibility.Collapsed;
-                _isAnimatingRightPanel = false;
             };
             _rightPanelStoryboard = storyboard;
             storyboard.Begin();
@@ -320,7 +317,6 @@ namespace Ralvelia.Views.Pages
 
         private void AnimateRightPanelExpand()
         {
-            _isAnimatingRightPanel = true;
             RightPanelRoot.Visibility = Visibility.Visible;
             MainSeparator.Visibility = Visibility.Visible;
             MainSeparatorColumn.Width = GridLength.Auto;
@@ -367,15 +363,6 @@ namespace Ralvelia.Views.Pages
             storyboard.Children.Add(fadeAnimation);
             storyboard.Children.Add(slideAnimation);
             storyboard.Children.Add(widthAnimation);
-            storyboard.Completed += (_, _) =>
-            {
-                if (_rightPanelStoryboard != storyboard)
-                {
-                    return;
-                }
-
-                _isAnimatingRightPanel = false;
-            };
             _rightPanelStoryboard = storyboard;
             storyboard.Begin();
         }
