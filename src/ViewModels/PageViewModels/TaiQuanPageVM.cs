@@ -220,8 +220,8 @@ public partial class TaiQuanPageVM : ObservableObject
                 continue;
             if (d == null || !d.dishId.HasValue || !idSet.Contains(d.dishId.Value))
                 continue;
-            // Each line adds its unit price once; quantity is not multiplied in, e.g. two lines at
-            // 30,000 and 45,000 give 75,000 regardless of quantities.
+            // price and discountPrice are already line totals (unit x quantity), so each line adds
+            // its amount once, e.g. lines of 60,000 and 45,000 give 105,000.
             sum += d.discountPrice ?? d.price;
         }
         return sum;
