@@ -112,7 +112,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
         }
 
-        // F3.3: Date navigation properties
+        // Date navigation properties
         public bool IsToday => SelectedDate.Date == DateTime.Today;
         public bool CanGoNext => SelectedDate.Date < DateTime.Today;
 
@@ -134,10 +134,10 @@ namespace Ralvelia.ViewModels.PageViewModels
         /// </summary>
         public bool CanCreateMakeup => !IsToday && CanEditRecords;
 
-        // F3.4: Makeup button visibility (show when in correction window)
+        // Makeup button visibility (show when in correction window)
         public bool ShowMakeupButton => CanCreateMakeup && !IsLoadingHistory;
 
-        // F3.3: Formatted date text
+        // Formatted date text
         public string SelectedDateText
         {
             get
@@ -152,7 +152,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             }
         }
 
-        // F3.6: Empty state (show "Chưa có lịch sử" ONLY when loaded but no records)
+        // Empty state (show "Chưa có lịch sử" ONLY when loaded but no records)
         public bool ShowEmpty => !IsLoadingHistory && Records.Count == 0;
 
         public ChamCongActionPageVM(
@@ -239,7 +239,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             });
         }
 
-        // F3.3: Date navigation commands
+        // Date navigation commands
         [RelayCommand]
         private void PrevDay()
         {
@@ -261,7 +261,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             SelectedDate = DateTime.Today;
         }
 
-        // F3.3: Trigger history reload when date changes
+        // Trigger history reload when date changes
         partial void OnSelectedDateChanged(DateTime value)
         {
             OnPropertyChanged(nameof(IsToday));

@@ -346,7 +346,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             _editedOrderMainDishSnapshotKey = null;
             _snapshotOrderId = null;
             _originalDishQuantities.Clear();
-            // v1.7.47: reset tracking auto-pick.
+            // Reset tracking auto-pick.
             _autoPickTrackedDishId = null;
             OnPropertyChanged(nameof(IsEditingOrder));
             NotifyTaiQuanOrderButtonsChanged();
