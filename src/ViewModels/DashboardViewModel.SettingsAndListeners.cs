@@ -400,7 +400,7 @@ namespace Ralvelia.ViewModels
             _restoServiceRequestCloseTimer?.Stop();
             _restoServiceRequestCloseTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(320)
+                Interval = TimeSpan.FromMilliseconds(RestoServiceRequestModalCloseDelayMs)
             };
             // After the 320 ms delay the closing flag is cleared before the queue is read, so
             // ShowRestoServiceRequest can present directly again once the queue is empty.

@@ -175,7 +175,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
         public string SaveText => IsPartial ? "Lưu phần hủy" : "Lưu";
         public bool IsOtherReason => SelectedReasonType == "OTHER";
         public string NotePlaceholder => IsOtherReason ? "Ghi rõ lý do hủy" : "Thêm ghi chú nếu cần";
-        public int NoteMaxLength => 500;
+        public int NoteMaxLength => InventoryDisposal.DisposeReasonMaxLength;
 
         partial void OnModeChanged(DisposalMode value)
         {
@@ -276,7 +276,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
             // A note is required only for the "OTHER" reason; for any reason the trimmed note may
             // not exceed 500 characters, matching NoteMaxLength.
             ReasonError = IsOtherReason && note.Length == 0 ? "Ghi rõ lý do khi chọn \"Khác\""
-                : note.Length > 500 ? "Ghi chú tối đa 500 ký tự"
+                : note.Length > NoteMaxLength ? "Ghi chú tối đa 500 ký tự"
                 : null;
 
             if (QuantityError != null || ReasonTypeError != null || ReasonError != null)

@@ -25,7 +25,7 @@ public sealed partial class MultiPaymentMethodPanelVM : ObservableObject
     public bool IsSelectStep => !IsSplitStep;
     public long Allocated => SelectedMethods.Sum(m => m.Amount);
     public long Remaining => Total - Allocated;
-    public bool CanContinue => SelectedMethods.Count >= 2;
+    public bool CanContinue => SelectedMethods.Count >= MultiPaymentMethodConfig.MinMethods;
     public string SelectionCaption => CanContinue ? $"Đã chọn {SelectedMethods.Count}" : "Chọn ít nhất 2 phương thức thanh toán";
     public bool CanSubmit => IsEnabled && IsSplitStep && CanContinue && Remaining >= 0;
     public bool IsMatched => Remaining == 0;
@@ -60,7 +60,7 @@ public sealed partial class MultiPaymentMethodPanelVM : ObservableObject
     {
         lines = [];
         message = string.Empty;
-        if (SelectedMethods.Count < 2) { message = "Chọn ít nhất 2 phương thức thanh toán"; return false; }
+        if (SelectedMethods.Count < MultiPaymentMethodConfig.MinMethods) { message = "Chọn ít nhất 2 phương thức thanh toán"; return false; }
         if (!IsSplitStep) { message = "Bấm Tiếp tục để chia số tiền cho từng phương thức"; return false; }
         // An open edit has an uncommitted Draft, so lines would not match what the user sees.
         if (_editing != null) { message = "Xác nhận số tiền đang sửa trước khi thanh toán"; return false; }

@@ -58,7 +58,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
             get
             {
                 if (EndDate.Date < StartDate.Date) return "Ngày kết thúc phải sau ngày bắt đầu";
-                if (IsRangeInvalid) return $"{DayCount} ngày, vượt quá giới hạn 93 ngày";
+                if (IsRangeInvalid) return $"{DayCount} ngày, vượt quá giới hạn {MaxDays} ngày";
                 return $"{DayCount} ngày";
             }
         }
