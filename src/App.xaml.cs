@@ -211,9 +211,7 @@ public partial class App : Application
         var token = ConfigService.Config.User.UserAccessToken;
         if (string.IsNullOrEmpty(token)) return false;
         
-        var isValid = await AuthService.VerifyTokenAsync(token);
-        
-        return isValid;
+        return await AuthService.VerifyTokenAsync(token);
     }
     
     protected override void OnExit(ExitEventArgs e)

@@ -60,7 +60,7 @@ namespace Ralvelia.Models
         /// </summary>
         public PrinterLabelSetting AsPrinterLabelSetting()
         {
-            var printerSetting = new PrinterLabelSetting
+            return new PrinterLabelSetting
             {
                 id = id,
                 userid = userid,
@@ -84,9 +84,6 @@ namespace Ralvelia.Models
                 retryIfFailed = retryIfFailed,
                 labelSize = labelSize
             };
-
-            return printerSetting;
-
         }
     }
 
@@ -137,7 +134,7 @@ namespace Ralvelia.Models
         /// </summary>
         public PrinterSetting AsPrinterSetting()
         {
-            var printerSetting = new PrinterSetting
+            return new PrinterSetting
             {
                 id = id,
                 userid = userid,
@@ -172,8 +169,6 @@ namespace Ralvelia.Models
                 disallowPrintPaymentQrCode = disallowPrintPaymentQrCode,
                 disallowPrintInvoiceQrCode = disallowPrintInvoiceQrCode
             };
-
-            return printerSetting;
         }
     }
 }

@@ -138,7 +138,6 @@ public class InventoryService : IInventoryService
             var encrypted = Helper.GetEncryptedPlaintextInventory();
             ApiResponse<LowInventorySuggestionSummary> res = await ApiClient.GetAsync<LowInventorySuggestionSummary>($"{_baseUrl}/resto_inventory_report/v1/suggest_low_inventory_v2/{encrypted}?onlyLowQuantity={(onlyLowQuantity ? "true" : "false")}", headers);
 
-            _ = res.Success;
             return res.Success ? res.Data : null;
         }
         catch (Exception)
@@ -184,11 +183,6 @@ public class InventoryService : IInventoryService
                 $"{_baseUrl}/resto_inventory_report/v1/inventory_deduction_history/{encrypted}?page={page}&limit={pageSize}",
                 criteria,
                 headers);
-
-            if (!res.Success)
-            {
-                _ = res.RawErrorJson;
-            }
 
             return res.Success ? res.Data : null;
         }

@@ -85,7 +85,7 @@ namespace Ralvelia.Services
                 return merchantOrder;
             }
 
-            var result = await XPrinterLabel.Print(
+            return await XPrinterLabel.Print(
                 printerLabelSetting,
                 merchantOrder,
                 appSettings,
@@ -93,8 +93,6 @@ namespace Ralvelia.Services
                 labelNumberToPrint,
                 restoDishConfigurations,
                 isPrintOnlyChangeDish);
-
-            return result;
         }
 
         /// <summary>

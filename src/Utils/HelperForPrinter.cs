@@ -141,13 +141,11 @@ namespace Ralvelia.Utils
 
         public static bool NotSupportLabelPrintForDesktopApp(PrinterLabelType type)
         {
-            var result = type switch
+            return type switch
             {
                 PrinterLabelType.OTHER_PRINTER => true,
                 _ => false
             };
-
-            return result;
         }
         /// <summary>
         /// Compares by enum name through ToString, so this accepts either the enum value itself or

@@ -76,14 +76,12 @@ namespace Ralvelia.Models.Inventory
 
         private static JsonSerializerOptions BuildFullOrderOptions()
         {
-            var options = new JsonSerializerOptions
+            return new JsonSerializerOptions
             {
                 // Tránh lỗi field casing lệch (ví dụ API trả 'id' nhưng model có property khác tên)
                 PropertyNameCaseInsensitive = true,
                 Converters = { new TolerantMerchantOrderSourceConverter() }
             };
-
-            return options;
         }
 
         /// <summary>

@@ -573,14 +573,13 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                     OnPropertyChanged(nameof(ShowStorePicker));
                     MaterialDialogHelper.ShowSuccessToast("Đã kết nối thành công với Befood Merchant");
                     // Keep the form (do not navigate away). Refresh connector list from the server.
-                    var keepId = cid;
                     // This reload can change SelectedConnector, which reruns
                     // OnSelectedConnectorChanged. Because of that, the connector is reselected by
                     // id afterwards.
                     await LoadConnectorsAsync();
-                    if (!string.IsNullOrEmpty(keepId))
+                    if (!string.IsNullOrEmpty(cid))
                     {
-                        var match = Connectors.FirstOrDefault(c => c.connectorId == keepId);
+                        var match = Connectors.FirstOrDefault(c => c.connectorId == cid);
                         if (match != null)
                             SelectedConnector = match;
                     }

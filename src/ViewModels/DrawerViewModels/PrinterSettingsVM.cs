@@ -646,14 +646,12 @@ public partial class PrinterSettingsVM : ObservableObject
     private static string NormalizeUsbPrinterName(string name)
     {
         var upper = name.ToUpperInvariant();
-        var cleaned = new string(upper.Replace("PRINTER", "")
+        return new string(upper.Replace("PRINTER", "")
             .Replace("XPRINTER", "")
             .Replace("USB", "")
             .Replace("SERIES", "")
             .Where(char.IsLetterOrDigit)
             .ToArray());
-
-        return cleaned;
     }
 
     private static HashSet<string> ExtractModelTokens(string name)

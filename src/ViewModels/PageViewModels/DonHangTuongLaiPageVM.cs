@@ -370,7 +370,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                                     return null;
                                 }
 
-                                var result = await HelperForSPF.GetSpfOrdersFutureAsync(
+                                return await HelperForSPF.GetSpfOrdersFutureAsync(
                                     connector.HeadersMap,
                                     connector.merchantId.ToString(),
                                     connector.merchantTokenKey,
@@ -384,7 +384,6 @@ namespace Ralvelia.ViewModels.PageViewModels
                                     State.GlobalCurrentUserState.Instance.UsingSpfSecondV,
                                     State.GlobalCurrentUserState.Instance.NumberOfSecondV
                                 );
-                                return result;
                             })
                         );
                 }

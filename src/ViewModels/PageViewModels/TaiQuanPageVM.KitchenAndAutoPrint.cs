@@ -334,11 +334,9 @@ namespace Ralvelia.ViewModels.PageViewModels
                         await MaterialDialogHelper.ShowWarningAsync("Không thể nhận đơn hàng này.", "Thông báo");
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    // Any failure shows the same warning as a null result; the exception itself is
-                    // not used.
-                    _ = ex;
+                    // Any failure shows the same warning as a null result.
                     await MaterialDialogHelper.ShowWarningAsync("Không thể nhận đơn hàng này.", "Thông báo");
                 }
             }

@@ -116,7 +116,7 @@ namespace Ralvelia.ViewModels.PageViewModels
             var vm     = new TaiQuanStartShiftDialogVM(_dineInService, AfterShiftStartedAsync);
             var dialog = new TaiQuanStartShiftDialog { DataContext = vm };
             await vm.LoadDefaultsAsync();
-            var contentWpf = await DialogHost.Show(dialog, "RootDialog");
+            await DialogHost.Show(dialog, "RootDialog");
         }
 
         private async Task AfterShiftStartedAsync()
