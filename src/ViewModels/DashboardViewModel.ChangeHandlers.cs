@@ -90,13 +90,13 @@ namespace Ralvelia.ViewModels
         /// Waits before refreshing, then runs the refresh on the UI thread because the continuation
         /// after the delay may not be on it.
         /// </summary>
-        private async Task WaitForTaiQuanToBecomAvailable()
+        private async Task WaitForFutureOrdersRefresh()
         {
             await Task.Delay(1500); // Delay 1.5 seconds
-            Application.Current.Dispatcher.Invoke(() => ForceTaiQuanToBecomAvailable());
+            Application.Current.Dispatcher.Invoke(() => ForceRefreshFutureOrders());
         }
 
-        private void ForceTaiQuanToBecomAvailable()
+        private void ForceRefreshFutureOrders()
         {
             // Force refresh orders in the cached DonHangTuongLaiPageVM
             _donHangTuongLaiPageVM?.RefreshOrdersCommand.Execute(null);

@@ -270,14 +270,14 @@ namespace Ralvelia.ViewModels
         private void OpenPrivacy()
         {
             var config = GlobalCurrentUserState.Instance.AppSetings;
-            string urlTerm = string.Empty;
+            string privacyUrl = string.Empty;
             // Same lookup as for the terms link, with the privacy key.
             if (config != null && config.ContainsKey("PRIVACY_POLICY_URL"))
             {
-                urlTerm = config["PRIVACY_POLICY_URL"];
+                privacyUrl = config["PRIVACY_POLICY_URL"];
             }
 
-            if (string.IsNullOrEmpty(urlTerm)) // Không thể lấy link từ mây nên hiệu ứng không làm gì cả
+            if (string.IsNullOrEmpty(privacyUrl)) // Không thể lấy link từ mây nên hiệu ứng không làm gì cả
             {
                 return;
             }
@@ -287,7 +287,7 @@ namespace Ralvelia.ViewModels
                 // Any failure to open the browser is ignored and nothing is shown to the user.
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = urlTerm,
+                    FileName = privacyUrl,
                     UseShellExecute = true
                 });
             }

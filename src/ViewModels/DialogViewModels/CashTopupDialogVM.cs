@@ -62,8 +62,8 @@ public partial class CashTopupDialogVM : ObservableObject
         IsTotalAmountValid = true;
         // Start from the signed-in staff name so the usual case needs no typing; a blank or
         // whitespace name becomes empty and fails validation on confirm.
-        var u = GlobalCurrentUserState.Instance.StaffName;
-        StaffName = string.IsNullOrWhiteSpace(u) ? string.Empty : u.Trim();
+        var signedInStaffName = GlobalCurrentUserState.Instance.StaffName;
+        StaffName = string.IsNullOrWhiteSpace(signedInStaffName) ? string.Empty : signedInStaffName.Trim();
         TotalAmount = string.Empty;
         Description = string.Empty;
         RefreshSuggestedAmounts();

@@ -215,10 +215,10 @@ namespace Ralvelia.ViewModels.DialogViewModels
         private void RefreshOptionGroups()
         {
             // Trigger UI update by reassigning collection reference
-            var temp = OptionGroups.ToList();
+            var currentGroups = OptionGroups.ToList();
             // The copied list holds the same group objects. Only the collection reference changes,
             // and that change is what makes the binding rebind.
-            OptionGroups = new ObservableCollection<RestoOptionGroup>(temp);
+            OptionGroups = new ObservableCollection<RestoOptionGroup>(currentGroups);
         }
 
         [RelayCommand]

@@ -830,8 +830,6 @@ namespace Ralvelia.ViewModels.DialogViewModels
                         ? CompleteMerchantStaff.Trim()
                         : defaultStaffName;
 
-                var forceRenew = forceRenewSubscriptions;
-
                 var completeReq = new RestoOrderCompleteRequest
                 {
                     orderId = savedOrder.orderId,
@@ -849,7 +847,7 @@ namespace Ralvelia.ViewModels.DialogViewModels
                             ?? RestoPaymentMethod.TRANSFER.ToString()
                     },
                     completeMerchantStaff = completeStaff,
-                    forceRenewSubscriptions = forceRenew
+                    forceRenewSubscriptions = forceRenewSubscriptions
                 };
 
                 if (multiPaymentLines != null)
@@ -1015,12 +1013,12 @@ namespace Ralvelia.ViewModels.DialogViewModels
         {
             var ps = state.PrinterSetting;
             int ms = 480;
-            var wb = ps?.waitTimeBeforeClosed ?? 0;
-            if (wb > 0)
-                ms = Math.Max(ms, wb);
-            var ns = ps?.waitTimeBetweenBills ?? 0;
-            if (ns > 0)
-                ms = Math.Max(ms, Math.Min(ns, 3000));
+            var waitBeforeClosedMs = ps?.waitTimeBeforeClosed ?? 0;
+            if (waitBeforeClosedMs > 0)
+                ms = Math.Max(ms, waitBeforeClosedMs);
+            var waitBetweenBillsMs = ps?.waitTimeBetweenBills ?? 0;
+            if (waitBetweenBillsMs > 0)
+                ms = Math.Max(ms, Math.Min(waitBetweenBillsMs, 3000));
             return ms;
         }
 

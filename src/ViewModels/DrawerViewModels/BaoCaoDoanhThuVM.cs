@@ -242,11 +242,11 @@ namespace Ralvelia.ViewModels.DrawerViewModels
             // (VAT đã bị trừ trong DB) — cộng lại giá trị VAT đã giảm theo NQ204 để hiển thị
             // doanh thu trước giảm theo web, tránh nhánh âm không-hợp-lệ trong CalculateCostAndFormat.
             // Chỉ áp dụng cho business-report (resto); marketplace (Shopee/TikTok/...) không có field này.
-            decimal vatReductionForZero = isResto ? (item.tongGiamThueNq204 ?? 0) : 0;
+            decimal vatReductionNq204 = isResto ? (item.tongGiamThueNq204 ?? 0) : 0;
             // A null net revenue keeps gross null, so the cost shows "0". Example: net 900000 plus
             // reduction 20000 gives gross 920000, and against 1000000 before discount the cost is
             // 80000.
-            var gross = item.tongDoanhThuRong.HasValue ? item.tongDoanhThuRong.Value + vatReductionForZero : (decimal?)null;
+            var gross = item.tongDoanhThuRong.HasValue ? item.tongDoanhThuRong.Value + vatReductionNq204 : (decimal?)null;
             return new RevenueSourceRow
             {
                 Name = name,
@@ -260,8 +260,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 OrderCountText = FormatNumber(item.tongSoDon),
                 HasExpenses = showExpenses && isDetailed,
                 ExpensesText = FormatNumber(item.tongExpenses),
-                HasVatReductionNq204 = vatReductionForZero > 0,
-                VatReductionNq204Text = FormatRounded(vatReductionForZero),
+                HasVatReductionNq204 = vatReductionNq204 > 0,
+                VatReductionNq204Text = FormatRounded(vatReductionNq204),
                 VatReductionNq204RevenueBeforeText = FormatRounded(item.doanhThuTruocGiamThueNq204
                     ?? item.tongDoanhThuRong ?? 0)
             };

@@ -42,16 +42,16 @@ namespace Ralvelia.ViewModels.DrawerViewModels
         {
             // Username, email and name are trimmed before checking and sending, so whitespace-only
             // input counts as empty; the password is sent exactly as typed.
-            var u = Username?.Trim() ?? string.Empty;
-            var e = Email?.Trim()    ?? string.Empty;
-            var n = Name?.Trim()     ?? string.Empty;
+            var username = Username?.Trim() ?? string.Empty;
+            var email    = Email?.Trim()    ?? string.Empty;
+            var name     = Name?.Trim()     ?? string.Empty;
 
             // All four flags are set before returning, so every invalid field is marked at once
             // rather than stopping at the first one.
-            IsUsernameValid = !string.IsNullOrEmpty(u);
-            IsEmailValid    = IsEmailFormatValid(e);
+            IsUsernameValid = !string.IsNullOrEmpty(username);
+            IsEmailValid    = IsEmailFormatValid(email);
             IsPasswordValid = !string.IsNullOrEmpty(Password);
-            IsNameValid     = !string.IsNullOrEmpty(n);
+            IsNameValid     = !string.IsNullOrEmpty(name);
 
             if (!IsUsernameValid || !IsEmailValid || !IsPasswordValid || !IsNameValid)
                 return;
@@ -64,7 +64,7 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 // A missing user or token is passed on as null; the service decides how to reject
                 // it.
                 var token  = GlobalCurrentUserState.Instance.User?.JwtToken;
-                var result = await InternalAccountService.SignUpInternalAccountAsync(u, e, Password, n, token);
+                var result = await InternalAccountService.SignUpInternalAccountAsync(username, email, Password, name, token);
 
                 if (!result.Success)
                 {
@@ -72,16 +72,13 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                     return;
                 }
 
-                // Copied before the fields are cleared, because the callback must receive the
-                // email that was actually sent.
-                var createdEmail = e;
                 MaterialDialogHelper.ShowSuccessToast(
                     "Tài khoản đã được tạo thành công, tiếp tục xác nhận email.", 5000);
                 Username = string.Empty;
                 Email    = string.Empty;
                 Password = string.Empty;
                 Name     = string.Empty;
-                _onAccountCreated?.Invoke(createdEmail);
+                _onAccountCreated?.Invoke(email);
             }
             finally
             {

@@ -164,8 +164,8 @@ public partial class SpfSettingsVM : ObservableObject
         {
             using var gen = new QRCodeGenerator();
             using var data = gen.CreateQrCode(qrData, QRCodeGenerator.ECCLevel.Q);
-            using var svgQr = new PngByteQRCode(data);
-            var bytes = svgQr.GetGraphic(8, new byte[] { 0, 0, 0 }, new byte[] { 255, 255, 255 });
+            using var pngQr = new PngByteQRCode(data);
+            var bytes = pngQr.GetGraphic(8, new byte[] { 0, 0, 0 }, new byte[] { 255, 255, 255 });
             var bmp = new BitmapImage();
             using var ms = new MemoryStream(bytes);
             bmp.BeginInit();

@@ -379,12 +379,12 @@ namespace Ralvelia.ViewModels.PageViewModels
             ShowPickupTime = Helper.IsSupportedOrderDriverPickupAt(order.orderSource) && !string.IsNullOrEmpty(PickupTimeDisplay);
 
             // Payment type badge — show for website, KDelivery, Xanh, or completed resto/website orders
-            bool isBaeminOrder = Helper.IsOrderAtWebsite(order.orderSource)
+            bool showPaymentTypeBadge = Helper.IsOrderAtWebsite(order.orderSource)
                 || Helper.IsKDeliveryOrder(order.orderSource)
                 || Helper.IsXanhOrder(order.orderSource)
                 || (isOrderCompleted && IsRestoOrWebsite);
             // This flag also gates the badge text and the multi-payment breakdown below.
-            ShowPaymentTypeBadge = isBaeminOrder;
+            ShowPaymentTypeBadge = showPaymentTypeBadge;
 
             // Edit payment type button — depends on merchant role permissions and order state
             bool hasHidePermission = Helper.CheckPermissionForHideUpdatePaymentMethodOnApp(
@@ -405,7 +405,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                 || (!hasHidePermission && isOrderCompleted
                     && (IsRestoOrWebsite || Helper.IsKDeliveryOrder(order.orderSource)));
 
-            if (isBaeminOrder)
+            if (showPaymentTypeBadge)
             {
                 var badge = Helper.GetPaymentMethodBadge(order.cash, order.paymentMethod);
                 PaymentTypeBadgeText = badge.text;
@@ -420,7 +420,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             // Populate multi-payment breakdown (only when MULTIPLE_METHOD)
             MultiPaymentBreakdownItems = new ObservableCollection<Ralvelia.ViewModels.DialogViewModels.MultiPaymentBreakdownItem>(
-                isBaeminOrder && order.paymentMethod == RestoPaymentMethod.MULTIPLE_METHOD
+                showPaymentTypeBadge && order.paymentMethod == RestoPaymentMethod.MULTIPLE_METHOD
                     ? Ralvelia.ViewModels.DialogViewModels.MultiPaymentBreakdownItem.From(order.paymentMethods)
                     : System.Array.Empty<Ralvelia.ViewModels.DialogViewModels.MultiPaymentBreakdownItem>());
 

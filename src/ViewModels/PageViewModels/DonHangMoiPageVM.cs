@@ -745,7 +745,7 @@ namespace Ralvelia.ViewModels.PageViewModels
 
                 // Missing global flags fall back to false, reuse 0 and five second-version
                 // attempts, the same defaults used by the merchant status check.
-                var merchantPhone = await HelperForSPF.RevealSpfPhoneAsync(
+                var revealedPhone = await HelperForSPF.RevealSpfPhoneAsync(
                     connector.HeadersMap,
                     connector.merchantId ?? string.Empty,
                     connector.merchantTokenKey,
@@ -761,10 +761,10 @@ namespace Ralvelia.ViewModels.PageViewModels
 
                 // A blank result counts as a failure. The masked phone stays and the entry will
                 // not be queued again while it remains in the queue.
-                if (!string.IsNullOrWhiteSpace(merchantPhone))
+                if (!string.IsNullOrWhiteSpace(revealedPhone))
                 {
-                    ApplyRevealedSpfPhoneToCollections(spfOrder.orderId!, merchantPhone);
-                    _orderService.UpdateCustomerInfoAsync(spfOrder.orderId!, spfOrder.customer?.name ?? string.Empty, merchantPhone, spfOrder.orderSource.ToString());
+                    ApplyRevealedSpfPhoneToCollections(spfOrder.orderId!, revealedPhone);
+                    _orderService.UpdateCustomerInfoAsync(spfOrder.orderId!, spfOrder.customer?.name ?? string.Empty, revealedPhone, spfOrder.orderSource.ToString());
                     lock (_spfPhoneQueueLock)
                     {
                         if (_spfPhoneQueue.TryGetValue(orderKey, out var doneItem))
@@ -2071,10 +2071,6 @@ namespace Ralvelia.ViewModels.PageViewModels
                     previousSpfConnected: userChanged ? null : prevSpfConnected,
                     skipSpfPartnerconnections: GlobalCurrentUserState.Instance.IsFoSpfCliPart ?? false
                 );
-                var json = JsonSerializer.Serialize(result, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
                 GlobalCurrentUserState.Instance.UpdateAllMerchantConnections(result?.grab_connected,
                     result?.spf_connected, result?.kdelivery_connected, result?.baemin_connected, result?.gojek_connected,
                     result?.befood_connected, result?.xanh_connected, result?.shopee_connected, result?.tiktok_connected);
@@ -2740,11 +2736,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                         .WithTopic(topic)
                         .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
                         .Build();
-                    var result = await client.SubscribeAsync(subscribeOptions);
-                    if (result?.Items != null)
-                    {
-                        var details = string.Join(";", result.Items.Select(i => $"{i.TopicFilter.Topic}:{i.ResultCode}"));
-                    }
+                    await client.SubscribeAsync(subscribeOptions);
                 };
 
                 // After an unexpected drop, it waits 3 s and reconnects with the same options,

@@ -291,8 +291,8 @@ namespace Ralvelia.ViewModels.PageViewModels
             try
             {
                 var payload = BuildPayload(EditRating, EditComment, EditingReviewId);
-                var ok = await _reviews.SaveDriverReviewAsync(payload);
-                if (ok != null)
+                var updated = await _reviews.SaveDriverReviewAsync(payload);
+                if (updated != null)
                 {
                     // Closing the editor before reloading clears EditingReviewId, so the reloaded
                     // rows do not point back at a stale edit target.

@@ -388,7 +388,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                     .ToArray();
                 }
 
-                // BƯỚC 3.2: Gzip + Base64 + Construct final request body
+                // Gzip + Base64 + Construct final request body
                 var spfPart = new MerchantPrefetchOrder();
 
                 // spfResults was built by a Select over uniqueConnectors, so index i in both lists
@@ -426,7 +426,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                     spfPart.SpfConnectorToPrefetchOrderJson[connector.connectorIdx] = Convert.ToBase64String(compressedStream.ToArray());
                 }
 
-                // BƯỚC 3.3: final API call
+                // Final API call
                 var historyDto = await _orderService.GetOrderHistoryWithPrefetchAsync(spfPart, _selectedDate);
 
                 if (historyDto != null)
@@ -460,8 +460,8 @@ namespace Ralvelia.ViewModels.PageViewModels
             int cancelCount = 0;
             int totalCount = 0;
 
-            var grabOrders = (historyDto.orders ?? new List<MerchantOrder>());
-            foreach (var order in grabOrders)
+            var historyOrders = (historyDto.orders ?? new List<MerchantOrder>());
+            foreach (var order in historyOrders)
             {
                 // When the hide setting is on, temporary orders are dropped unless they are
                 // cancelled, so cancelled temporary orders stay in the list and in the cancel

@@ -320,8 +320,8 @@ namespace Ralvelia.ViewModels.PageViewModels
                 && Helper.IsHoanThanhStatus(table.Orders[0].orderStatus))
                 return;
 
-            var markOccupied = await MaterialDialogHelper.ShowConfirmYesNoAsync($"{table.NameTable} đã được đặt. Bạn có muốn tiếp tục không?", "Xác nhận");
-            if (markOccupied != true)
+            var continueOnBookedTable = await MaterialDialogHelper.ShowConfirmYesNoAsync($"{table.NameTable} đã được đặt. Bạn có muốn tiếp tục không?", "Xác nhận");
+            if (continueOnBookedTable != true)
                 return;
 
             SelectedTable = Tables.FirstOrDefault(t => t.id == table.IdTable);

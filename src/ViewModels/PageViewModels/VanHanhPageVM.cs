@@ -262,12 +262,12 @@ namespace Ralvelia.ViewModels.PageViewModels
                 var result = await DialogHost.Show(dialog, "RootDialog");
 
                 // Mở TonKhoListPage theo lựa chọn người dùng
-                if (result is string kiKiDm && !string.IsNullOrEmpty(kiKiDm))
+                if (result is string inventoryKind && !string.IsNullOrEmpty(inventoryKind))
                 {
                     var page = App.ServiceProvider?.GetRequiredService<TonKhoListPage>();
                     if (page != null)
                     {
-                        page.Initialize(_navPageService, kiKiDm);
+                        page.Initialize(_navPageService, inventoryKind);
                         page.OnNavigatedTo();
                         _navPageService.NavigateTo(page);
                     }
