@@ -39,8 +39,8 @@ namespace Ralvelia.Services
                 var token = await _authService.GetTokenAsync();
                 // The merchant segment of the path comes from Helper.getEncryptedPlaintext, which
                 // differs from the helper used in AuthService.GetAppSettings.
-                var merchantOrder = Helper.getEncryptedPlaintext();
-                var url = $"{_baseC2}/crm_mgnt/v1/crm_loyalty_point_exchange_dishes_available/{merchantOrder}";
+                var encryptedPlaintext = Helper.getEncryptedPlaintext();
+                var url = $"{_baseC2}/crm_mgnt/v1/crm_loyalty_point_exchange_dishes_available/{encryptedPlaintext}";
                 var api = await ApiClient.GetAsync<List<CrmLoyaltyPointExchangeDishDto>>(url, AuthHeaders(token));
                 return api.Success ? api.Data : null;
             }
@@ -61,8 +61,8 @@ namespace Ralvelia.Services
                 }
 
                 var token = await _authService.GetTokenAsync();
-                var merchantOrder = Helper.getEncryptedPlaintext();
-                var url = $"{_baseC2}/crm_mgnt/v1/find_loyalty_wallet/{merchantOrder}";
+                var encryptedPlaintext = Helper.getEncryptedPlaintext();
+                var url = $"{_baseC2}/crm_mgnt/v1/find_loyalty_wallet/{encryptedPlaintext}";
                 var body = new CrmLoyaltyPointWalletRequest { PhoneNumber = phoneNumber };
                 var api = await ApiClient.PostAsync<CrmLoyaltyPointWalletRequest, CrmLoyaltyPointWallet>(url, body, AuthHeaders(token));
                 return api.Success ? api.Data : null;
@@ -86,8 +86,8 @@ namespace Ralvelia.Services
                 }
 
                 var token = await _authService.GetTokenAsync();
-                var merchantOrder = Helper.getEncryptedPlaintext();
-                var url = $"{_baseC2}/crm_mgnt/v1/loyalty_point_transactions/{merchantOrder}";
+                var encryptedPlaintext = Helper.getEncryptedPlaintext();
+                var url = $"{_baseC2}/crm_mgnt/v1/loyalty_point_transactions/{encryptedPlaintext}";
                 var body = new CrmLoyaltyPointTransactionsRequest
                 {
                     PhoneNumber = phoneNumber,
@@ -108,8 +108,8 @@ namespace Ralvelia.Services
             try
             {
                 var token = await _authService.GetTokenAsync();
-                var merchantOrder = Helper.getEncryptedPlaintext();
-                var url = $"{_baseC2}/crm_mgnt/v1/exchange_loyalty_point_dish/{merchantOrder}";
+                var encryptedPlaintext = Helper.getEncryptedPlaintext();
+                var url = $"{_baseC2}/crm_mgnt/v1/exchange_loyalty_point_dish/{encryptedPlaintext}";
                 var api = await ApiClient.PostAsync<CrmExchangePointRequest, CrmExchangePointResult>(url, request, AuthHeaders(token));
                 return api.Success ? api.Data : null;
             }

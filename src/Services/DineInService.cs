@@ -148,8 +148,8 @@ namespace Ralvelia.Services
                 var deviceInfo = Helper.GetCurrentDeviceInfo();
                 // The URL segment is whatever this helper returns. The same value keys the
                 // contact-book, shift and kitchen endpoints.
-                var userId = Helper.GetEncryptedPlaintextMerchantOrder();
-                var endpoint = $"{_baseUrlC2}/api/v1/resto_accepted_orders_v2/{userId}";
+                var encryptedPlaintext = Helper.GetEncryptedPlaintextMerchantOrder();
+                var endpoint = $"{_baseUrlC2}/api/v1/resto_accepted_orders_v2/{encryptedPlaintext}";
 
                 // The accepted-orders endpoint is a POST whose body carries the device identity,
                 // not a GET.
@@ -180,9 +180,9 @@ namespace Ralvelia.Services
                     showReadyOrder = showReadyOrder,
                     sortType = MerchantOrderSortType.IsValid(sortType) ? sortType : null
                 };
-                var userId = Helper.GetEncryptedPlaintextMerchantOrder();
+                var encryptedPlaintext = Helper.GetEncryptedPlaintextMerchantOrder();
                 // This is the only endpoint built on _baseUrl instead of _baseUrlC2.
-                var endpoint = $"{_baseUrl}/api/v1/kitchen_accepted_orders_v3/{userId}";
+                var endpoint = $"{_baseUrl}/api/v1/kitchen_accepted_orders_v3/{encryptedPlaintext}";
                 var response = await ApiClient.PostAsync<KitchenAcceptedOrdersRequest, List<MerchantOrder>>(endpoint, request, headers);
                 if (response.Success && response.Data != null)
                     return response.Data;
@@ -318,10 +318,10 @@ namespace Ralvelia.Services
             {
                 var token = await _authService.GetTokenAsync();
                 var headers = GetAuthHeaders(token);
-                var hash = Helper.GetEncryptedPlaintextMerchantOrder();
+                var encryptedPlaintext = Helper.GetEncryptedPlaintextMerchantOrder();
                 // page and size go into the query string unchecked, while the keyword is sent in
                 // the JSON body.
-                var endpoint = $"{_baseUrlC2}/contact_mgnt/v1/query_contact_book/{hash}?page={page}&size={size}";
+                var endpoint = $"{_baseUrlC2}/contact_mgnt/v1/query_contact_book/{encryptedPlaintext}?page={page}&size={size}";
                 var response = await ApiClient.PostAsync<object, ContactBookPageResponse>(endpoint, new { keyword = keyword }, headers);
                 // Only the content list of the page response is returned. Paging totals are
                 // discarded.
@@ -343,10 +343,10 @@ namespace Ralvelia.Services
             {
                 var token = await _authService.GetTokenAsync();
                 var headers = GetAuthHeaders(token);
-                var hash = Helper.GetEncryptedPlaintextMerchantOrder();
+                var encryptedPlaintext = Helper.GetEncryptedPlaintextMerchantOrder();
                 // Shift endpoints are scoped by the same helper value used for orders, not by the
                 // token alone.
-                var endpoint = $"{_baseUrlC2}/resto_mgnt/v1/shift_details/{hash}";
+                var endpoint = $"{_baseUrlC2}/resto_mgnt/v1/shift_details/{encryptedPlaintext}";
                 var response = await ApiClient.GetAsync<RestoShiftDetailsDto>(endpoint, headers);
                 if (response.Success && response.Data != null)
                     return response.Data;
@@ -364,8 +364,8 @@ namespace Ralvelia.Services
             {
                 var token = await _authService.GetTokenAsync();
                 var headers = GetAuthHeaders(token);
-                var hash = Helper.GetEncryptedPlaintextMerchantOrder();
-                var endpoint = $"{_baseUrlC2}/resto_mgnt/v1/start_shift/{hash}";
+                var encryptedPlaintext = Helper.GetEncryptedPlaintextMerchantOrder();
+                var endpoint = $"{_baseUrlC2}/resto_mgnt/v1/start_shift/{encryptedPlaintext}";
                 var response = await ApiClient.PostAsync<RestoStartShiftRequest, RestoShift>(endpoint, request, headers);
                 if (response.Success && response.Data != null)
                     return response.Data;
@@ -383,10 +383,10 @@ namespace Ralvelia.Services
             {
                 var token = await _authService.GetTokenAsync();
                 var headers = GetAuthHeaders(token);
-                var hash = Helper.GetEncryptedPlaintextMerchantOrder();
+                var encryptedPlaintext = Helper.GetEncryptedPlaintextMerchantOrder();
                 // Closing returns the updated shift details, so the caller can show the closing
                 // summary without a second fetch.
-                var endpoint = $"{_baseUrlC2}/resto_mgnt/v1/close_shift_with_details/{hash}";
+                var endpoint = $"{_baseUrlC2}/resto_mgnt/v1/close_shift_with_details/{encryptedPlaintext}";
                 
                 var response = await ApiClient.PostAsync<RestoCloseShiftRequest, RestoShiftDetailsDto>(endpoint, request, headers);
                 if (response.Success && response.Data != null)

@@ -202,7 +202,7 @@ namespace Ralvelia.Services
                             await PrintJobAsync(order, job, option);
 
                         bool allJobsProcessed;
-                        bool orderMarkedReady;
+                        bool printedOnAnyPrinter;
                         lock (Sync)
                         {
                             // An order is finished only when every job is printed or out of
@@ -210,14 +210,14 @@ namespace Ralvelia.Services
                             allJobsProcessed = jobs.All(job =>
                                 PrintedJobKeys.Contains(job.JobKey)
                                 || FailedAttempts.GetValueOrDefault(job.JobKey) >= MaxAttempts);
-                            orderMarkedReady = PrintedOrderIds.Contains(order.orderId);
+                            printedOnAnyPrinter = PrintedOrderIds.Contains(order.orderId);
                             // The order is recorded as done before the server call. It is not
                             // scheduled again, whatever MarkOrderKitchenPrintedAsync returns.
-                            if (allJobsProcessed && orderMarkedReady)
+                            if (allJobsProcessed && printedOnAnyPrinter)
                                 DoneOrderIds.Add(order.orderId);
                         }
 
-                        if (allJobsProcessed && orderMarkedReady && await printerService
+                        if (allJobsProcessed && printedOnAnyPrinter && await printerService
                                 .MarkOrderKitchenPrintedAsync(order))
                         {
                             // The callback runs only when the server mark reports success.
@@ -257,11 +257,11 @@ namespace Ralvelia.Services
             bool isAddition,
             bool showAlerts)
         {
-            var printer = setting.printerType ?? PrinterType.XPRINTER;
+            var printerType = setting.printerType ?? PrinterType.XPRINTER;
             // Only LAN printers get repeated connect attempts. Bluetooth and USB XPrinter devices
             // get a single try.
-            var isLanAttemptAllowed = !HelperForPrinter.IsBluetoothPrinter(printer)
-                                      && !HelperForPrinter.IsUsbXPrinter(printer);
+            var isLanAttemptAllowed = !HelperForPrinter.IsBluetoothPrinter(printerType)
+                                      && !HelperForPrinter.IsUsbXPrinter(printerType);
 
             // With no kitchen ticket the check below returns true. The auto-print path then
             // records both the job and the order as printed.

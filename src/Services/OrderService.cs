@@ -156,10 +156,10 @@ public class OrderService : IOrderService
                 // source X and order 42 become "X@@@@@42"; the backend splits on this separator.
                 var id = order.orderSource.ToString() + "@@@@@" + order.orderId;
                 var url = $"{_baseUrl}/resto_online_order_dlvr/v1/cancel_delivery_online_order/{id}/{order.deliveryPartner.deliveryID}/{encrytedPlainText}";
-                var response1 = await ApiClient.GetAsync<bool>(url, headers);
+                var cancelOnlineResponse = await ApiClient.GetAsync<bool>(url, headers);
                 
                 // Verify the API call was successful and the cancellation succeeded
-                if (response1.Success && response1.Data)
+                if (cancelOnlineResponse.Success && cancelOnlineResponse.Data)
                 {
                     // Replace the delivery partner with an empty one to indicate cancellation
                     var deliveryCanceled =  new MerchantOrderDeliveryPartner();

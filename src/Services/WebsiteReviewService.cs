@@ -109,8 +109,8 @@ namespace Ralvelia.Services
                 if (headers == null)
                     return new WebsiteReviewPageResult();
 
-                var encryptedUsername = Helper.getEncryptedPlaintext();
-                var url = $"{_baseUrl}/crm_mgnt/v1/{ENDPOINT}/{encryptedUsername}";
+                var encryptedPlaintext = Helper.getEncryptedPlaintext();
+                var url = $"{_baseUrl}/crm_mgnt/v1/{ENDPOINT}/{encryptedPlaintext}";
 
                 var requestObj = new WebsiteReviewRequest
                 {

@@ -672,7 +672,7 @@ namespace Ralvelia.Services
                 bool isModifierItem = item?.name != null && item.name.StartsWith("++");
                 // Regular items give 4 chars to the "n x " quantity prefix; modifiers ("++" names)
                 // print without it and keep the full width.
-                int modifierMaxChars = isModifierItem ? maxCharsLinePriceSplitter : maxCharsLinePriceSplitter - 4;
+                int itemNameMaxChars = isModifierItem ? maxCharsLinePriceSplitter : maxCharsLinePriceSplitter - 4;
 
                 if (!isModifierItem)
                 {
@@ -687,7 +687,7 @@ namespace Ralvelia.Services
                     printerSetting,
                     merchantOrder,
                     isPrintOnlyChangeDish,
-                    modifierMaxChars,
+                    itemNameMaxChars,
                     maxCharsLine,
                     maxCharsDiscountLine,
                     normalFontSizeWithComma,
@@ -723,12 +723,12 @@ namespace Ralvelia.Services
                             // The name is wrapped narrower to leave room for the right-aligned
                             // amount on its first line.
                             var arrLinesOfItem = Helper.SplitString(strLineItem, maxCharsLine - maxCharsDiscountLine);
-                            bool isFirstLine0 = true;
+                            bool isFirstDiscountLine = true;
 
                             foreach (var lineItem in arrLinesOfItem)
                             {
                                 if (string.IsNullOrWhiteSpace(lineItem)) continue;
-                                if (isFirstLine0)
+                                if (isFirstDiscountLine)
                                 {
                                     string catFont = showPriceInBill ? (string.IsNullOrEmpty(normalFontSizeWithComma) ? "[S]" : "[S," + normalFontSizeWithComma + "]") : (string.IsNullOrEmpty(normalFontSizeWithComma) ? "" : "[" + normalFontSizeWithComma + "]");
                                     sb.Append($"{catFont}{lineItem}");
@@ -737,7 +737,7 @@ namespace Ralvelia.Services
                                     else
                                         sb.Append($"{NewLine}");
 
-                                    isFirstLine0 = false;
+                                    isFirstDiscountLine = false;
                                 }
                                 else
                                 {
@@ -769,16 +769,16 @@ namespace Ralvelia.Services
                         if (item.surchargeAmountValue > 0)
                         {
                             var lineItems = Helper.SplitString(Helper.RemoveSpecialChars(item.surchargeName ?? item.surchargeType ?? ""), maxCharsLine - maxCharsDiscountLine);
-                            bool isFirstLineS = true;
+                            bool isFirstSurchargeLine = true;
                             foreach (var lineItem in lineItems)
                             {
                                 if (string.IsNullOrWhiteSpace(lineItem)) continue;
-                                if (isFirstLineS)
+                                if (isFirstSurchargeLine)
                                 {
                                     string catFont = string.IsNullOrEmpty(normalFontSizeWithComma) ? "[S]" : "[S," + normalFontSizeWithComma + "]";
                                     sb.Append($"{catFont}{lineItem}");
                                     sb.Append($"[R{extraSizeTag}]{FormatMoneyForBill(item.surchargeAmountValue)}{NewLine}");
-                                    isFirstLineS = false;
+                                    isFirstSurchargeLine = false;
                                 }
                                 else
                                 {
@@ -794,10 +794,10 @@ namespace Ralvelia.Services
             {
                 sb.Append($"{strFullWidthSplitter}{NewLine}");
 
-                // Despite its name this total adds the merchant fee and tax fee on top of
-                // totalDisplay, e.g. 5,000 + 100,000 + 8,000 = 113,000.
-                var totalBeforeTax = Helper.GetMerchantFeeAmount(merchantOrder) + merchantOrder.totalDisplay + (merchantOrder.taxFee ?? 0);
-                sb.Append($"[{normalFontSizeWithComma2},B,S]Tổng còn lại[B,R,{normalFontSizeWithComma2}]{FormatMoneyForBill(totalBeforeTax)}{NewLine}");
+                // This total adds the merchant fee and tax fee on top of totalDisplay, e.g.
+                // 5,000 + 100,000 + 8,000 = 113,000.
+                var totalRemaining = Helper.GetMerchantFeeAmount(merchantOrder) + merchantOrder.totalDisplay + (merchantOrder.taxFee ?? 0);
+                sb.Append($"[{normalFontSizeWithComma2},B,S]Tổng còn lại[B,R,{normalFontSizeWithComma2}]{FormatMoneyForBill(totalRemaining)}{NewLine}");
 
                 var cp = printerOption?.cashPaymentPrintInfo;
                 if (cp != null)
@@ -1173,12 +1173,11 @@ namespace Ralvelia.Services
         }
 
         /// <summary>
-        /// Parameter names do not match what callers pass: BuildBillContent passes the per-item
-        /// name width as maxCharsLine, the bill line width as maxCharsPerLineInBill, the discount
+        /// BuildBillContent passes the bill line width as maxCharsPerLineInBill, the discount
         /// price column (8 or 0) as charsDeducted, the font code without a leading comma as
         /// normalFontSize and extraSizeTag (",BL" or "") as normalFontSizeWithComma.
         /// </summary>
-        private static void AppendXPrinterItemLine(StringBuilder sb, MerchantOrderItem item, PrinterSetting printerSetting, MerchantOrder merchantOrder, bool isPrintingOnlyChange, int maxCharsLine, int maxCharsPerLineInBill, int charsDeducted, string normalFontSize, string normalFontSizeWithComma, bool showPrice, bool showDiscount)
+        private static void AppendXPrinterItemLine(StringBuilder sb, MerchantOrderItem item, PrinterSetting printerSetting, MerchantOrder merchantOrder, bool isPrintingOnlyChange, int itemNameMaxChars, int maxCharsPerLineInBill, int charsDeducted, string normalFontSize, string normalFontSizeWithComma, bool showPrice, bool showDiscount)
         {
             double qty = item.quantity ?? 0;
             double oldQty = item.oldQuantity ?? 0;
@@ -1215,7 +1214,7 @@ namespace Ralvelia.Services
 
             // Clamped to at least 1 so a long price can never produce a zero or negative wrap
             // width for SplitString.
-            int nameMaxChars = Math.Max(1, maxCharsLine - charsDeductedForPrice);
+            int nameMaxChars = Math.Max(1, itemNameMaxChars - charsDeductedForPrice);
             var itemName = Helper.RemoveSpecialChars(Helper.GetItemName(item));
             var lineByLineItemName = Helper.SplitString(itemName, nameMaxChars).ToList();
 
@@ -1385,14 +1384,14 @@ namespace Ralvelia.Services
                     client.SendTimeout = 5000;
                     client.ReceiveTimeout = 5000;
 
-                    var port9100ConnectTask = client.ConnectAsync(ipAddress, tcpPort);
+                    var connectTask = client.ConnectAsync(ipAddress, tcpPort);
                     // Connect is capped at 2.5 s; the abandoned connect task is disposed together
                     // with the client when the method exits.
-                    if (await Task.WhenAny(port9100ConnectTask, Task.Delay(2500)) != port9100ConnectTask || !client.Connected)
+                    if (await Task.WhenAny(connectTask, Task.Delay(2500)) != connectTask || !client.Connected)
                         return false;
                     // Awaiting the finished task surfaces any connect exception into the catch
                     // below, which turns it into false.
-                    await port9100ConnectTask;
+                    await connectTask;
 
                     using var stream = client.GetStream();
                     // Write and flush are each bounded at 3 s so a stalled printer cannot hang the
@@ -1577,12 +1576,12 @@ namespace Ralvelia.Services
                     client.SendTimeout = 5000;
                     client.ReceiveTimeout = 5000;
 
-                    var port9100ConnectTask = client.ConnectAsync(ipAddress, tcpPort);
+                    var connectTask = client.ConnectAsync(ipAddress, tcpPort);
                     // Same 2.5 s connect cap as the drawer path; a timeout returns false with no
                     // dialog, unlike USB and Bluetooth.
-                    if (await Task.WhenAny(port9100ConnectTask, Task.Delay(2500)) != port9100ConnectTask || !client.Connected)
+                    if (await Task.WhenAny(connectTask, Task.Delay(2500)) != connectTask || !client.Connected)
                         return false;
-                    await port9100ConnectTask;
+                    await connectTask;
 
                     using var stream = client.GetStream();
                     await stream.WriteAsync(data, 0, data.Length).WaitAsync(TimeSpan.FromSeconds(3));

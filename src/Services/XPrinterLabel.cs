@@ -288,7 +288,7 @@ namespace Ralvelia.Services
             // Available height is the label height minus the top offset, start Y, the bottom
             // safety margin, and one line step. Example: for 30 mm with a 19 px font and a top
             // offset of 0, 240 − 0 − 8 − 4 − 22.85 = 205.15.
-            double usable = (heightMm * 8) - spaceTop - 8 - 4 - lineStep; 
+            double usable = (heightMm * 8) - spaceTop - TsplLargeBottomSafety - TsplStartY - lineStep; 
 
             if (!string.IsNullOrEmpty(qrData))
             {
@@ -297,7 +297,7 @@ namespace Ralvelia.Services
                 {
                     // The QR's default module size is used here; the renderer may enlarge it later
                     // if there is room.
-                    usable -= qr.SidePx + 2;
+                    usable -= qr.SidePx + TsplQrSpacing;
                 }
             }
 
@@ -540,10 +540,10 @@ namespace Ralvelia.Services
                             string noteOrderLine = "Ghi chú đơn hàng:" + noteOrder;
                             // The order note is cut to three lines' worth of characters before
                             // wrapping.
-                            int maxNoteOrderLines = maxChars * 3;
-                            if (noteOrderLine.Length > maxNoteOrderLines)
+                            int maxNoteOrderChars = maxChars * 3;
+                            if (noteOrderLine.Length > maxNoteOrderChars)
                             {
-                                noteOrderLine = noteOrderLine.Substring(0, maxNoteOrderLines);
+                                noteOrderLine = noteOrderLine.Substring(0, maxNoteOrderChars);
                             }
 
                             foreach (var line in Helper.SplitString(noteOrderLine, maxChars))
@@ -588,13 +588,13 @@ namespace Ralvelia.Services
                     // Các topping/món ++
                     foreach (var dto in relatedItems)
                     {
-                        var ratingQuantity = dto.quantity ?? 1;
+                        var toppingQuantity = dto.quantity ?? 1;
                         var fare = dto.fare?.has_promotion ?? false ? dto.fare.discount_price : (dto.fare?.original_price ?? 0);
 
                         // The topping price is spread across the rounded topping quantity and the
                         // dish count. A topping quantity that rounds to 0 is treated as 1, so the
                         // divisor is never 0.
-                        singlePartDishPrice += fare / (Math.Max(1, (int)Math.Round(ratingQuantity)) * dishCount);
+                        singlePartDishPrice += fare / (Math.Max(1, (int)Math.Round(toppingQuantity)) * dishCount);
 
                         var wrappedLines = Helper.SplitString(ReduceTextLengthInTem((Helper.RemovePrice(dto.name ?? "") ?? "") + (dto.quantity != null ? $" (x{dto.quantity})" : "")), maxChars);
                         foreach (var line in wrappedLines)
@@ -1352,8 +1352,8 @@ namespace Ralvelia.Services
         /// </summary>
         private static byte[] BuildTsplData(string xprinterText, int widthMm, int heightMm, int spaceLeft, int spaceTop, bool reversePaper, PrinterLabelSetting? layoutSetting = null)
         {
-            int labelWidthMm = widthMm > 0 ? widthMm : 50;
-            int labelHeightMm = heightMm > 0 ? heightMm : 30;
+            int labelWidthMm = widthMm > 0 ? widthMm : AppConfig.default_printer_label_width;
+            int labelHeightMm = heightMm > 0 ? heightMm : AppConfig.default_printer_label_height;
             int offsetX = spaceLeft >= 0 ? spaceLeft : AppConfig.default_printer_label_space_left;
             int offsetY = spaceTop >= 0 ? spaceTop : AppConfig.default_printer_label_space_top;
 
