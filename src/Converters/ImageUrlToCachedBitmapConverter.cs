@@ -119,13 +119,13 @@ namespace Ralvelia.Converters
                 }
             }
 
-            var fromFile = TryLoadFromUriSource(uri, decodeWidth);
-            if (fromFile != null)
+            var fromUri = TryLoadFromUriSource(uri, decodeWidth);
+            if (fromUri != null)
             {
-                Cache[key] = fromFile;
+                Cache[key] = fromUri;
                 CachedDecodeWidths[key] = decodeWidth;
             }
-            return fromFile;
+            return fromUri;
         }
 
         private static async Task<BitmapSource?> TryLoadFromHttpAsync(Uri uri, int decodeWidth)
@@ -310,11 +310,11 @@ namespace Ralvelia.Converters
             if (t.StartsWith('/') && !t.StartsWith("//", StringComparison.Ordinal))
             {
                 var baseUrl = AppConfig.ServerC2BaseUrl.TrimEnd('/');
-                if (Uri.TryCreate(baseUrl + t, UriKind.Absolute, out var awsAbs) &&
-                    (awsAbs.Scheme == Uri.UriSchemeHttp || awsAbs.Scheme == Uri.UriSchemeHttps))
+                if (Uri.TryCreate(baseUrl + t, UriKind.Absolute, out var serverUri) &&
+                    (serverUri.Scheme == Uri.UriSchemeHttp || serverUri.Scheme == Uri.UriSchemeHttps))
                 {
-                    cacheKey = awsAbs.AbsoluteUri;
-                    uri = awsAbs;
+                    cacheKey = serverUri.AbsoluteUri;
+                    uri = serverUri;
                     return true;
                 }
             }

@@ -914,15 +914,15 @@ public static class Helper
 
     #region Dates
 
-    public static string FormatDate(DateTime? completeTime) =>
-        completeTime.HasValue ? completeTime.Value.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : string.Empty;
+    public static string FormatDate(DateTime? date) =>
+        date.HasValue ? date.Value.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : string.Empty;
 
-    public static string FormatDateTime(DateTime now) => now.ToString("HH:mm dd/MM/yyyy", CultureInfo.InvariantCulture);
+    public static string FormatDateTime(DateTime dateTime) => dateTime.ToString("HH:mm dd/MM/yyyy", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The label footer form, e.g. "21/3/2025 9:05".
     /// </summary>
-    public static string FormatDateTimeSlash(DateTime now) => now.ToString("d/M/yyyy H:mm", CultureInfo.InvariantCulture);
+    public static string FormatDateTimeSlash(DateTime dateTime) => dateTime.ToString("d/M/yyyy H:mm", CultureInfo.InvariantCulture);
 
     public static string FormatTimeOnly(DateTime linkExpiredTime) => linkExpiredTime.ToString("HH:mm", CultureInfo.InvariantCulture);
 
@@ -957,7 +957,7 @@ public static class Helper
 
     #region Text
 
-    public static bool IsNotBlank(string qrCode) => !string.IsNullOrWhiteSpace(qrCode);
+    public static bool IsNotBlank(string text) => !string.IsNullOrWhiteSpace(text);
 
     /// <summary>
     /// Wraps text into lines of at most maxCharsLine characters at spaces; longer words are cut.

@@ -34,10 +34,10 @@ namespace Ralvelia.Utils
         {
             // The wheel event is marked handled so the list does not scroll itself.
             e.Handled = true;
-            var parent = (UIElement)sender;
+            var element = (UIElement)sender;
             // A bubbling MouseWheel is raised from the same element, so it travels up to the
             // ancestors. Setting the property to true twice adds the handler twice.
-            parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
+            element.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
             {
                 RoutedEvent = UIElement.MouseWheelEvent
             });

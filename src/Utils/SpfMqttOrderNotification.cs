@@ -27,14 +27,14 @@ internal static class SpfMqttOrderNotification
             return false;
         }
 
-        var regex = RestaurantTopicRegex.Match(topic ?? string.Empty);
-        if (!regex.Success || regex.Groups.Count < 3)
+        var topicMatch = RestaurantTopicRegex.Match(topic ?? string.Empty);
+        if (!topicMatch.Success || topicMatch.Groups.Count < 3)
         {
             return false;
         }
 
         // Only a topic with a single segment after "/restaurant/" passes.
-        if (regex.Groups[1].Value != "/restaurant/")
+        if (topicMatch.Groups[1].Value != "/restaurant/")
         {
             return false;
         }

@@ -70,8 +70,8 @@ public partial class DashboardWindow : Window
             var child = VisualTreeHelper.GetChild(parent, i);
             if (child is T t) yield return t;
 
-            foreach (var t2 in FindVisualChildren<T>(child))
-                yield return t2;
+            foreach (var descendant in FindVisualChildren<T>(child))
+                yield return descendant;
         }
     }
 

@@ -39,8 +39,8 @@ namespace Ralvelia.Views.Pages
             // The view model is hooked in Loaded rather than here because DataContext is assigned
             // after construction. Unloaded unhooks it so the view model's event no longer
             // references this page.
-            Loaded += DonHangMoiListPage_Loaded;
-            Unloaded += DonHangMoiListPage_Unloaded;
+            Loaded += DonHangTuongLaiListPage_Loaded;
+            Unloaded += DonHangTuongLaiListPage_Unloaded;
         }
 
         #region INavigatablePage Implementation
@@ -58,7 +58,7 @@ namespace Ralvelia.Views.Pages
             }
         }
 
-        private void DonHangMoiListPage_Loaded(object sender, RoutedEventArgs e)
+        private void DonHangTuongLaiListPage_Loaded(object sender, RoutedEventArgs e)
         {
             if (ViewModel != null)
             {
@@ -66,7 +66,7 @@ namespace Ralvelia.Views.Pages
             }
         }
 
-        private void DonHangMoiListPage_Unloaded(object sender, RoutedEventArgs e)
+        private void DonHangTuongLaiListPage_Unloaded(object sender, RoutedEventArgs e)
         {
             if (ViewModel != null)
             {

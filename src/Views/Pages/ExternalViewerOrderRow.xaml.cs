@@ -16,7 +16,7 @@ public partial class ExternalViewerOrderRow : UserControl
     /// Keys are compared with the enum name of orderSource, so renaming an enum member silently
     /// drops its colours to the default blue. Each entry holds background hex, then text hex.
     /// </summary>
-    private static readonly Dictionary<string, (string code, string text)> SourceColors = new()
+    private static readonly Dictionary<string, (string background, string foreground)> SourceColors = new()
     {
         ["GRAB"] = ("#00b14f", "#fff"),
         ["SPF"] = ("#FE5621", "#fff"),
@@ -86,8 +86,8 @@ public partial class ExternalViewerOrderRow : UserControl
         SourceText.Text = sourceText;
         if (SourceColors.TryGetValue(sourceKey, out var sc))
         {
-            SourceTag.Background = BrushFromHex(sc.code);
-            SourceText.Foreground = BrushFromHex(sc.text);
+            SourceTag.Background = BrushFromHex(sc.background);
+            SourceText.Foreground = BrushFromHex(sc.foreground);
         }
         else
         {
@@ -127,11 +127,11 @@ public partial class ExternalViewerOrderRow : UserControl
         var user = GlobalCurrentUserState.Instance;
         // This one permission decides both the status text and colour and whether the total price
         // is shown.
-        var canSeeTestSystem = Helper.CheckPermission(user.Permissions,
+        var hasConfirmPermission = Helper.CheckPermission(user.Permissions,
             MerchantRolePermission.EXTERNAL_SEE_DON_BEP_CONFIRM_ORDER_BEFORE_COOK, user.IsTurnOnMerchantRole);
 
-        var (statusLabel, statusCode) = ExternalViewerPageVM.GetStatusInfo(order, canSeeTestSystem);
-        var color = BrushFromHex(statusCode);
+        var (statusLabel, statusColor) = ExternalViewerPageVM.GetStatusInfo(order, hasConfirmPermission);
+        var color = BrushFromHex(statusColor);
         var isReady = ExternalViewerPageVM.IsReady(order);
 
         // Status pill
@@ -149,7 +149,7 @@ public partial class ExternalViewerOrderRow : UserControl
         }
         else
         {
-            StatusPill.Background = BrushFromHex(statusCode, 0.12);
+            StatusPill.Background = BrushFromHex(statusColor, 0.12);
             StatusPill.BorderBrush = Brushes.Transparent;
             StatusPill.BorderThickness = new Thickness(0);
         }
@@ -184,7 +184,7 @@ public partial class ExternalViewerOrderRow : UserControl
         ItemsCountText.Text = $"{items} món";
 
         // Total price: only visible if no-permission-cook
-        if (!canSeeTestSystem)
+        if (!hasConfirmPermission)
         {
             var totalPrice = ExternalViewerPageVM.FormatMoney(order.totalDisplay);
             if (!string.IsNullOrEmpty(totalPrice))

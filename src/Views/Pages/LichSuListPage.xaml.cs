@@ -413,17 +413,17 @@ namespace Ralvelia.Views.Pages
                         
                         // Find all TextBlocks within the popup to style them as white bold
                         var allTextBlocks = FindVisualChildren<TextBlock>(popup.Child).ToList();
-                        var whiteBoldBrush = new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#E8EDFF")!);
+                        var calendarTextBrush = new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#E8EDFF")!);
                         foreach (var tb in allTextBlocks)
                         {
-                            tb.Foreground = whiteBoldBrush;
+                            tb.Foreground = calendarTextBrush;
                         }
                         
                         // Also style all Buttons within the popup
                         var allButtons = FindVisualChildren<System.Windows.Controls.Button>(popup.Child).ToList();
                         foreach (var button in allButtons)
                         {
-                            button.Foreground = whiteBoldBrush;
+                            button.Foreground = calendarTextBrush;
                         }
                         
                         // Find TextBlocks with weekday text and replace with Vietnamese

@@ -316,12 +316,12 @@ public partial class DeliveryTabContent : UserControl
             Margin = new Thickness(0, 0, 0, 8)
         };
 
-        var okCloseButton = new Button { Content = "Hủy", Margin = new Thickness(0, 0, 8, 0), MinWidth = 72 };
-        okCloseButton.Padding = new Thickness(12, 6, 12, 6);
-        okCloseButton.FontSize = 13;
-        okCloseButton.Style = Application.Current.FindResource("MaterialDesignFlatButton") as Style;
-        okCloseButton.Command = DialogHost.CloseDialogCommand;
-        okCloseButton.CommandParameter = false;
+        var cancelButton = new Button { Content = "Hủy", Margin = new Thickness(0, 0, 8, 0), MinWidth = 72 };
+        cancelButton.Padding = new Thickness(12, 6, 12, 6);
+        cancelButton.FontSize = 13;
+        cancelButton.Style = Application.Current.FindResource("MaterialDesignFlatButton") as Style;
+        cancelButton.Command = DialogHost.CloseDialogCommand;
+        cancelButton.CommandParameter = false;
 
         var okButton = new Button { Content = "Xác nhận", MinWidth = 88 };
         okButton.Padding = new Thickness(12, 6, 12, 6);
@@ -338,7 +338,7 @@ public partial class DeliveryTabContent : UserControl
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 10, 0, 0)
         };
-        buttonRow.Children.Add(okCloseButton);
+        buttonRow.Children.Add(cancelButton);
         buttonRow.Children.Add(okButton);
 
         var inner = new StackPanel();
