@@ -122,9 +122,8 @@ namespace Ralvelia.ViewModels
                     await MaterialDialogHelper.ShowErrorAsync("Mã code xác nhận chưa đúng. Vui lòng bấm Quên mật khẩu lần nữa và nhập lại mã code mới nhất", "Lỗi");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync("Mã code xác nhận chưa đúng. Vui lòng bấm Quên mật khẩu lần nữa và nhập lại mã code mới nhất", "Lỗi");
             }
             finally

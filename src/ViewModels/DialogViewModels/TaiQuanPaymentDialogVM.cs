@@ -691,9 +691,8 @@ namespace Ralvelia.ViewModels.DialogViewModels
                     state.AppSetings,
                     state.User);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                 _ = ex;
                 await MaterialDialogHelper.ShowWarningAsync(
                     "Lỗi khi in QR",
                     "Thanh toán");

@@ -204,9 +204,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                     await MaterialDialogHelper.ShowErrorAsync("Có lỗi xảy ra khi gửi yêu cầu. Vui lòng thử lại sau.", "Lỗi");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync("Có lỗi xảy ra khi gửi yêu cầu. Vui lòng thử lại sau.", "Lỗi");
             }
             finally

@@ -322,9 +322,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                         "Không thể kết nối hệ thống để lấy thông tin các quán befood cần kết nối.", "Lỗi");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync(
                     "Không thể kết nối hệ thống để lấy thông tin các quán cần kết nối.", "Lỗi");
             }
@@ -390,9 +389,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                     SelectedBefoodStoreId = null;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 if (SelectedConnector != null && Key(SelectedConnector) == id)
                 {
                     BefoodStores = new ObservableCollection<GrabStoreListItem>();
@@ -419,9 +417,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 // handler.
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
             }
         }
 
@@ -590,9 +587,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                         "Không thể kết nối với Befood, xin vui lòng thử lại.", "Lỗi");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync(
                     "Không thể kết nối với Befood, xin vui lòng thử lại sau.", "Lỗi");
             }
@@ -679,9 +675,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                 await MaterialDialogHelper.ShowErrorAsync(
                     "Không thể ngắt kết nối với Befood, xin vui lòng thử lại sau.", "Lỗi");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync(
                     "Không thể ngắt kết nối với Befood, xin vui lòng thử lại sau.", "Lỗi");
             }

@@ -59,9 +59,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                         "Không thể kết nối hệ thống để lấy thông tin cài đặt chiết khấu.", "Lỗi");
                 }
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync(
                     "Không thể kết nối hệ thống để lấy thông tin cài đặt chiết khấu.", "Lỗi");
             }
@@ -109,9 +108,8 @@ namespace Ralvelia.ViewModels.DrawerViewModels
                         "Không thể lưu trữ cài đặt của bạn, vui lòng kiểm tra lại.", "Lỗi");
                 }
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                _ = ex;
                 await MaterialDialogHelper.ShowErrorAsync(
                     "Không thể lưu trữ cài đặt của bạn, vui lòng kiểm tra lại.", "Lỗi");
             }
