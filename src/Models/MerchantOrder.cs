@@ -434,10 +434,7 @@ public class MerchantOrderSurcharge
     
     public string originalOrderId { get; set; }
     
-    /// <summary>
-    /// A float id; large ids lose precision above 2^24 (16,777,216).
-    /// </summary>
-    public float originalSurchargeId { get; set; }
+    public long originalSurchargeId { get; set; }
     
     public long? relatedSurchargeId { get; set; }
 }

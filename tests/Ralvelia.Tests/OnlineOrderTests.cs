@@ -27,7 +27,7 @@ public class OnlineOrderTests : BackendTest
     {
         Server.Seed("POST", "/api/v1/accepted_orders_v3/*", new object[]
         {
-            new { orderId = "o1", displayOrderId = "GF-101", orderSource = "GRAB", orderStatus = "MOI" },
+            new { orderId = "o1", displayOrderId = "GF-101", orderSource = "GRAB", orderStatus = "MOI", orderSurcharges = new[] { new { originalSurchargeId = 123456789 } } },
             new { orderId = "o2", displayOrderId = "WEB-7", orderSource = "WEBSITE", orderStatus = "MOI", fromOriginalOrderIds = "WEB-3,WEB-4" },
         });
 
@@ -44,6 +44,7 @@ public class OnlineOrderTests : BackendTest
         vm.SearchingOrderCode = "";
         Assert.Equal(2, vm.FilteredOrders.Count);
         Assert.Equal("Bearer t", Server.Last("POST", "/accepted_orders_v3/")!.Headers["Authorization"]);
+        Assert.Equal("123456789", fetched[0].orderSurcharges[0].originalSurchargeId.ToString());
     }
 
     [Fact]
