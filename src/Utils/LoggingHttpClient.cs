@@ -79,12 +79,9 @@ namespace Ralvelia.Utils
             {
                 if (content != null)
                 {
-                    // Reading the content consumes it, so it is rebuilt as UTF-8 StringContent
-                    // that keeps its media type, defaulting to application/json. Other content
-                    // headers are not copied across.
+                    // Reading the content buffers it, so the same content, with its bytes and
+                    // headers (a multipart boundary too), is sent after it is read for the log.
                     requestBody = await content.ReadAsStringAsync();
-                    var mediaType = content.Headers.ContentType?.MediaType ?? "application/json";
-                    content = new StringContent(requestBody, Encoding.UTF8, mediaType);
                 }
 
                 var response = await _client.SendAsync(CreateRequest(HttpMethod.Post, url, content, headers));
@@ -113,8 +110,6 @@ namespace Ralvelia.Utils
                 if (content != null)
                 {
                     requestBody = await content.ReadAsStringAsync();
-                    var mediaType = content.Headers.ContentType?.MediaType ?? "application/json";
-                    content = new StringContent(requestBody, Encoding.UTF8, mediaType);
                 }
 
                 var response = await _client.SendAsync(CreateRequest(HttpMethod.Put, url, content, headers));

@@ -102,6 +102,22 @@ public class ApiClientTests : BackendTest
         Assert.True(empty.Success);
         Assert.True(plain.Success);
     }
+
+    [Fact]
+    public async Task A_multipart_post_keeps_its_boundary_and_parts()
+    {
+        Server.Seed("POST", "/upload", 200, "\"ok\"");
+        using var client = new Ralvelia.Utils.LoggingHttpClient();
+        using var form = new MultipartFormDataContent { { new StringContent("photo"), "file", "checkin.jpg" } };
+        var boundary = form.Headers.ContentType!.Parameters.Single(p => p.Name == "boundary").Value!.Trim('"');
+
+        await client.PostAsync(Server.BaseUrl + "/upload", form);
+
+        var sent = Server.Last("POST", "/upload")!;
+        Assert.Contains("boundary=" + boundary, sent.Headers["Content-Type"].Replace("\"", ""));
+        Assert.Contains("--" + boundary, sent.Body);
+        Assert.Contains("photo", sent.Body);
+    }
 }
 
 [Collection("backend")]
