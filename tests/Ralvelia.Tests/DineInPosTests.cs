@@ -261,3 +261,30 @@ public class DineInPosTests : BackendTest
         Assert.Equal(2, SalesProgramApplyHelper.CountAppliedSpecialUnits(cart, 5));
     }
 }
+
+/// <summary>
+/// The dine-in list's load timeout. It touches no shared state, so it runs beside the backend
+/// collection rather than in it.
+/// </summary>
+public class DineInLoadTimeoutTests
+{
+    /// <summary>A dine-in backend whose order list never answers.</summary>
+    public class HungDineIn : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => new TaskCompletionSource<List<MerchantOrder>>().Task;
+    }
+
+    [Fact]
+    public async Task A_dine_in_load_that_hangs_gives_up_at_its_timeout_so_later_loads_run()
+    {
+        var vm = (TaiQuanPageVM)RuntimeHelpers.GetUninitializedObject(typeof(TaiQuanPageVM));
+        typeof(TaiQuanPageVM).GetField("_dineInService", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(vm, DispatchProxy.Create<IDineInService, HungDineIn>());
+
+        var load = vm.LoadDineInOrdersCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLoadingOrders);
+
+        Assert.Same(load, await Task.WhenAny(load, Task.Delay(30000)));
+        Assert.False(vm.IsLoadingOrders);
+    }
+}

@@ -1,11 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Ralvelia.Models;
 using Ralvelia.Models.Enum;
 using Ralvelia.Services;
 using Ralvelia.State;
 using Ralvelia.ViewModels.DrawerViewModels;
+using Ralvelia.ViewModels.PageViewModels;
 using Xunit;
 
 namespace Ralvelia.Tests;
@@ -83,6 +86,12 @@ public class PrintingTests : BackendTest
         new() { name = name, quantity = qty, unit = unit, comment = comment, fare = new MerchantOrderItemFee { original_price = price } };
 
     private static PrinterService Printers() => new(null!, new Token());
+
+    /// <summary>A bill or label printer whose every call throws, as a print call does when it fails.</summary>
+    public class ThrowingPrinter : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => throw new IOException("printer unreachable");
+    }
 
     public override void Dispose()
     {
@@ -213,6 +222,32 @@ public class PrintingTests : BackendTest
         var extra = new AdditionPrinterSetting { printerType = "XPRINTER", autoPrintKitchenBillResto = true };
         Assert.True(KitchenAutoPrintService.HasKitchenAutoPrint(state.PrinterSetting, new[] { extra }));
         Assert.True(extra.AsPrinterSetting().autoPrintKitchenBillResto);
+    }
+
+    [Fact]
+    public async Task A_dine_in_auto_print_that_throws_is_tried_again_on_the_next_tick()
+    {
+        // The POS view model builds WPF timers in its constructor; its print queues do not need them.
+        var vm = (TaiQuanPageVM)RuntimeHelpers.GetUninitializedObject(typeof(TaiQuanPageVM));
+        void Set(string field, object value) => typeof(TaiQuanPageVM).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, value);
+        var billKeys = new HashSet<string>();
+        var labelKeys = new HashSet<string>();
+        Set("_autoPrintedOrderIds", billKeys);
+        Set("_autoPrintedLabelOrderIds", labelKeys);
+        Set("_taiQuanPrintSemaphore", new SemaphoreSlim(1, 1));
+        Set("_taiQuanLabelPrintSemaphore", new SemaphoreSlim(1, 1));
+        Set("_printerService", DispatchProxy.Create<IPrinterService, ThrowingPrinter>());
+        Set("_labelPrinterService", DispatchProxy.Create<ILabelPrinterService, ThrowingPrinter>());
+        var state = GlobalCurrentUserState.Instance;
+        state.PrinterSetting = new PrinterSetting { ip = "127.0.0.1" };
+        state.PrinterLabelSetting = new PrinterLabelSetting { ip = "127.0.0.1" };
+
+        foreach (var queue in new[] { "HandleTaiQuanOrderPrintQueueAsync", "HandleTaiQuanLabelPrintQueueAsync" })
+            await (Task)typeof(TaiQuanPageVM).GetMethod(queue, BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(vm, new object[] { new List<MerchantOrder> { Order("TQ1") } })!;
+
+        Assert.Empty(billKeys);
+        Assert.Empty(labelKeys);
     }
 
     // ── Job 2: cancel slips ──────────────────────────────────────────────

@@ -383,8 +383,8 @@ namespace Ralvelia.ViewModels.PageViewModels
 
             try
             {
-                // The timeout cancels a hung request; a cancelled cycle keeps the last list shown
-                // and waits for the next tick.
+                // The timeout stops waiting for a hung request; a cancelled cycle keeps the last
+                // list shown and waits for the next tick.
                 using var cts = new CancellationTokenSource(DINE_IN_API_TIMEOUT_MS);
                 List<MerchantOrder> response;
                 try
@@ -392,8 +392,8 @@ namespace Ralvelia.ViewModels.PageViewModels
                     response = IsBepKitchenRole
                         ? await _dineInService.GetKitchenAcceptedOrdersV3Async(
                             showReadyOrder: false,
-                            sortType: KitchenSortType)
-                        : await _dineInService.GetDonHangTaiQuanAsync();
+                            sortType: KitchenSortType).WaitAsync(cts.Token)
+                        : await _dineInService.GetDonHangTaiQuanAsync().WaitAsync(cts.Token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -640,13 +640,15 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 while (ordersQueue.Count > 0)
                 {
+                    var key = string.Empty;
+                    var printedSuccessfully = false;
                     try
                     {
                         var order = ordersQueue[0];
                         ordersQueue.RemoveAt(0);
 
                         // Đánh dấu ID để sự kiện load mới nhất không in lại nếu server cập nhật chậm
-                        var key = GetOrderTrackingKey(order);
+                        key = GetOrderTrackingKey(order);
                         // The key is claimed before printing so a reload that sees the order again
                         // while this print is running will not queue it twice; it is released
                         // again only when no copy printed.
@@ -684,7 +686,6 @@ namespace Ralvelia.ViewModels.PageViewModels
                             delayBetweenBills = 800;
                         }
 
-                        var printedSuccessfully = false;
                         for (var i = 0; i < numberOfBills; i++)
                         {
                             if (i > 0)
@@ -718,7 +719,9 @@ namespace Ralvelia.ViewModels.PageViewModels
                     }
                     catch (Exception)
                     {
-                        // Bỏ qua khi thất bại
+                        // Bỏ qua khi thất bại; a print that threw with no copy out is retried on a
+                        // later tick
+                        if (!printedSuccessfully) _autoPrintedOrderIds.Remove(key);
                     }
                 }
             }
@@ -738,13 +741,15 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 while (ordersQueue.Count > 0)
                 {
+                    var key = string.Empty;
+                    var printedSuccessfully = false;
                     try
                     {
                         var order = ordersQueue[0];
                         ordersQueue.RemoveAt(0);
 
                         // Đánh dấu ID để sự kiện load mới nhất không in lại nếu server cập nhật chậm
-                        var key = GetOrderTrackingKey(order);
+                        key = GetOrderTrackingKey(order);
                         if (string.IsNullOrEmpty(key) || _autoPrintedAdditionOrderIds.Contains(key))
                         {
                             continue;
@@ -763,8 +768,6 @@ namespace Ralvelia.ViewModels.PageViewModels
                         {
                             continue;
                         }
-
-                        var printedSuccessfully = false;
 
                         // Each enabled addition printer prints its own copies; success on any
                         // printer counts for the order.
@@ -830,7 +833,9 @@ namespace Ralvelia.ViewModels.PageViewModels
                     }
                     catch (Exception)
                     {
-                        // Bỏ qua khi thất bại
+                        // Bỏ qua khi thất bại; a print that threw on every printer is retried on a
+                        // later tick
+                        if (!printedSuccessfully) _autoPrintedAdditionOrderIds.Remove(key);
                     }
                 }
             }
@@ -850,12 +855,13 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 while (ordersQueue.Count > 0)
                 {
+                    var key = string.Empty;
                     try
                     {
                         var order = ordersQueue[0];
                         ordersQueue.RemoveAt(0);
 
-                        var key = GetOrderTrackingKey(order);
+                        key = GetOrderTrackingKey(order);
                         if (string.IsNullOrEmpty(key) || _autoPrintedLabelOrderIds.Contains(key))
                         {
                             continue;
@@ -892,7 +898,8 @@ namespace Ralvelia.ViewModels.PageViewModels
                     }
                     catch (Exception)
                     {
-                        // Bỏ qua khi thất bại
+                        // Bỏ qua khi thất bại; a label print that threw is retried on a later tick
+                        _autoPrintedLabelOrderIds.Remove(key);
                     }
                 }
             }

@@ -39,13 +39,15 @@ namespace Ralvelia.ViewModels.PageViewModels
             {
                 while (ordersQueue.Count > 0)
                 {
-                    // The order is taken off the queue before anything can throw, so a failing
-                    // order is never picked up again and the loop cannot spin on it.
+                    string key = string.Empty;
+                    bool printedSuccessfully = false;
+                    // The order is taken off the queue before anything can throw, so this drain
+                    // never picks a failing order up again and the loop cannot spin on it.
                     try
                     {
                         MerchantOrder order = ordersQueue[0];
                         ordersQueue.RemoveAt(0);
-                        string key = GetOrderTrackingKey(order);
+                        key = GetOrderTrackingKey(order);
                         if (string.IsNullOrEmpty(key) || _autoPrintedAdditionLabelOrderIds.Contains(key))
                         {
                             continue;
@@ -67,7 +69,6 @@ namespace Ralvelia.ViewModels.PageViewModels
 
                         // One label printer accepting the job is enough to count the order as
                         // printed. Printers that fail are not retried on their own.
-                        bool printedSuccessfully = false;
                         foreach (AdditionPrinterLabelSetting label in autoPrintLabel)
                         {
                             PrinterLabelSetting printerLabelSetting = label.AsPrinterLabelSetting();
@@ -90,6 +91,8 @@ namespace Ralvelia.ViewModels.PageViewModels
                     catch (Exception ex)
                     {
                         Debug.WriteLine(ex.ToString());
+                        // A print that threw on every printer is retried by a later refresh.
+                        if (!printedSuccessfully) _autoPrintedAdditionLabelOrderIds.Remove(key);
                     }
                 }
             }
