@@ -196,7 +196,8 @@ namespace Ralvelia.ViewModels.PageViewModels
 
         /// <summary>
         /// Called on every date change without cancellation, so overlapping loads can finish out of
-        /// order. The last one to complete decides what Records shows.
+        /// order. A load whose date is no longer the selected one is not shown, so Records always
+        /// holds the selected day.
         /// </summary>
         public async Task LoadHistoryAsync()
         {
@@ -204,10 +205,12 @@ namespace Ralvelia.ViewModels.PageViewModels
             try
             {
                 int employeeId = EmployeeDetail.GetEmployeeIdInt();
+                var date = SelectedDate;
                 var response = await _attendanceService.GetAttendanceHistoryAsync(
                     employeeId,
-                    SelectedDate);
+                    date);
 
+                if (date != SelectedDate) return;
                 ShowRecords(response);
             }
             catch (Exception)
