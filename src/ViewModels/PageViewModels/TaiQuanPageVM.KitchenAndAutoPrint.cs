@@ -833,8 +833,8 @@ namespace Ralvelia.ViewModels.PageViewModels
                     }
                     catch (Exception)
                     {
-                        // Bỏ qua khi thất bại; a print that threw on every printer is retried on a
-                        // later tick
+                        // Bỏ qua khi thất bại; a print that threw before any printer printed is
+                        // retried on a later tick
                         if (!printedSuccessfully) _autoPrintedAdditionOrderIds.Remove(key);
                     }
                 }

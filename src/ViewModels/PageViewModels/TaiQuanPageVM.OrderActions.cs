@@ -91,7 +91,7 @@ namespace Ralvelia.ViewModels.PageViewModels
                     catch (Exception ex)
                     {
                         Debug.WriteLine(ex.ToString());
-                        // A print that threw on every printer is retried by a later refresh.
+                        // A print that threw before any printer printed is retried by a later refresh.
                         if (!printedSuccessfully) _autoPrintedAdditionLabelOrderIds.Remove(key);
                     }
                 }
